@@ -14,8 +14,6 @@ namespace RepoClassMod
 {
     public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks
     {
-        private DashRoute localDashRoute;
-
         private static DashRoute PlanDash(Vector3 start, Vector3 aim, int mask,
             float distance = 4f, PlayerAvatar player = null)
         {

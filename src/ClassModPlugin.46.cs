@@ -8,20 +8,9 @@ namespace RepoClassMod;
 public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks
 {
     /// <summary>
-    /// Eight parts, largest first. The five outer triangles use very low alpha and the last three
-    /// use higher alpha. Alternating spin signs turn neighbouring parts in opposite directions.
+    /// Shape, radius offset, strength and tint of each floating part; the static constructor fills it.
     /// </summary>
-    private static readonly (FloatingSigilShape Shape, float Radius, float Spin, Color Tint)[] HealingFloatingParts = new (FloatingSigilShape, float, float, Color)[8]
-    {
-            (FloatingSigilShape.Equilateral, 6.24f, 1.006f, new Color(1f, 0.305f, 0.122f, 0.024f)),
-            (FloatingSigilShape.Equilateral, 5.76f, -0.742f, new Color(1f, 0.448f, 0.206f, 0.02f)),
-            (FloatingSigilShape.Equilateral, 5.24f, 1.18f, new Color(1f, 0.56f, 0.187f, 0.018f)),
-            (FloatingSigilShape.Equilateral, 4.68f, -0.818f, new Color(1f, 0.705f, 0.279f, 0.016f)),
-            (FloatingSigilShape.Equilateral, 4.16f, 1.302f, new Color(1f, 0.77f, 0.318f, 0.014f)),
-            (FloatingSigilShape.FourPoint, 4.68f, 0.872f, new Color(1f, 0.915f, 0.622f, 0.14f)),
-            (FloatingSigilShape.Square, 4.08f, -1.044f, new Color(1f, 0.832f, 0.452f, 0.105f)),
-            (FloatingSigilShape.FourPoint, 3.36f, 0.928f, new Color(1f, 0.95f, 0.712f, 0.145f))
-    };
+    private static readonly (FloatingSigilShape Shape, float Radius, float Spin, Color Tint)[] HealingFloatingParts;
 
     /// <summary>
     /// The key includes the lit flag, so one texture name can hold two cached materials, one lit

@@ -12,8 +12,6 @@ using UnityEngine.InputSystem;
 
 namespace RepoClassMod
 {
-    [BepInPlugin("local.repoclassmod", "레포 직업 모드", "0.7.74")]
-    [BepInProcess("REPO.exe")]
     public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks
     {
         /// <summary>

@@ -27,8 +27,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// Shader.PropertyToID returns the same ID for the same name, so this equals CasterCoreTint;
     /// both refer to "_TintColor".
     /// </summary>
-    private static readonly int VfxTintColor = Shader.PropertyToID("_TintColor");
-    private static readonly int VfxColor = Shader.PropertyToID("_Color");
+    private static readonly int VfxTintColor;
+    private static readonly int VfxColor;
     private const float BarrierPursuitContactSeconds = .8f;
     private const float BarrierObstacleContactSeconds = 4f;
     private const float BarrierAttackWindupSeconds = 4.5f;
@@ -37,39 +37,28 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// entry goes with it, so nothing here needs manual removal. Keys match by reference, not by
     /// Equals.
     /// </summary>
-    private static readonly ConditionalWeakTable<HurtCollider, BangBarrierBlast> BangBarrierBlasts = [];
-    private static readonly ConditionalWeakTable<HurtCollider, BeamerBeam> BeamerBeams = [];
+    private static readonly ConditionalWeakTable<HurtCollider, BangBarrierBlast> BangBarrierBlasts;
+    private static readonly ConditionalWeakTable<HurtCollider, BeamerBeam> BeamerBeams;
     /// <summary>
     /// Each FieldRefAccess is resolved once, while the class's static fields initialise. The string
     /// must match the game's private field name exactly, and the same holds for every accessor
     /// below.
     /// </summary>
-    private static readonly AccessTools.FieldRef<EnemyBeamer, Enemy> BeamerEnemy =
-        AccessTools.FieldRefAccess<EnemyBeamer, Enemy>("enemy");
-    private static readonly AccessTools.FieldRef<EnemyBeamer, PlayerAvatar> BeamerPlayerTarget =
-        AccessTools.FieldRefAccess<EnemyBeamer, PlayerAvatar>("playerTarget");
-    private static readonly AccessTools.FieldRef<EnemyBeamer, SemiLaser> BeamerLaser =
-        AccessTools.FieldRefAccess<EnemyBeamer, SemiLaser>("laser");
-    private static readonly AccessTools.FieldRef<EnemyBeamer, Transform> BeamerLaserStart =
-        AccessTools.FieldRefAccess<EnemyBeamer, Transform>("laserStart");
-    private static readonly AccessTools.FieldRef<EnemyBeamer, Vector3> BeamerHitPosition =
-        AccessTools.FieldRefAccess<EnemyBeamer, Vector3>("hitPosition");
-    private static readonly AccessTools.FieldRef<EnemyBeamer, bool> BeamerHitImpact =
-        AccessTools.FieldRefAccess<EnemyBeamer, bool>("hitImpact");
+    private static readonly AccessTools.FieldRef<EnemyBeamer, Enemy> BeamerEnemy;
+    private static readonly AccessTools.FieldRef<EnemyBeamer, PlayerAvatar> BeamerPlayerTarget;
+    private static readonly AccessTools.FieldRef<EnemyBeamer, SemiLaser> BeamerLaser;
+    private static readonly AccessTools.FieldRef<EnemyBeamer, Transform> BeamerLaserStart;
+    private static readonly AccessTools.FieldRef<EnemyBeamer, Vector3> BeamerHitPosition;
+    private static readonly AccessTools.FieldRef<EnemyBeamer, bool> BeamerHitImpact;
     /// <summary>
     /// Reaches the same SemiLaser.hurtCollider field as LaserCollider.
     /// </summary>
-    private static readonly AccessTools.FieldRef<SemiLaser, HurtCollider> BeamHurtCollider =
-        AccessTools.FieldRefAccess<SemiLaser, HurtCollider>("hurtCollider");
-    private static readonly ConditionalWeakTable<HurtCollider, TrudgeHit> TrudgeHits = [];
-    private static readonly AccessTools.FieldRef<HurtCollider, Collider> AttackCollider =
-        AccessTools.FieldRefAccess<HurtCollider, Collider>("physColliderAttack");
-    private static readonly AccessTools.FieldRef<EnemyParent, Enemy> ParentEnemy =
-        AccessTools.FieldRefAccess<EnemyParent, Enemy>("Enemy");
-    private static readonly AccessTools.FieldRef<PlayerController, float> SprintRechargeAmount =
-        AccessTools.FieldRefAccess<PlayerController, float>("sprintRechargeAmount");
-    private static readonly AccessTools.FieldRef<PlayerAvatar, float> CrouchRestUpgrade =
-        AccessTools.FieldRefAccess<PlayerAvatar, float>("CrouchRestUpgrade");
+    private static readonly AccessTools.FieldRef<SemiLaser, HurtCollider> BeamHurtCollider;
+    private static readonly ConditionalWeakTable<HurtCollider, TrudgeHit> TrudgeHits;
+    private static readonly AccessTools.FieldRef<HurtCollider, Collider> AttackCollider;
+    private static readonly AccessTools.FieldRef<EnemyParent, Enemy> ParentEnemy;
+    private static readonly AccessTools.FieldRef<PlayerController, float> SprintRechargeAmount;
+    private static readonly AccessTools.FieldRef<PlayerAvatar, float> CrouchRestUpgrade;
     private ConfigEntry<float> barrierMaxHp;
     private float pendingBarrierStamina;
     private double nextBarrierRecovery;
@@ -83,21 +72,16 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// Holds no state, so one instance can stand as the value for any number of keys in
     /// instantEnemyDeaths without allocating one per enemy.
     /// </summary>
-    private static readonly object InstantEnemyDeath = new();
-    private static readonly ConditionalWeakTable<EnemyParent, object> instantEnemyDeaths = [];
-    private static readonly AccessTools.FieldRef<Enemy, EnemyAttackStuckPhysObject> HeadObstacleCheck =
-        AccessTools.FieldRefAccess<Enemy, EnemyAttackStuckPhysObject>("AttackStuckPhysObject");
-    private static readonly AccessTools.FieldRef<EnemyAttackStuckPhysObject, PhysGrabObject> HeadObstacleTarget =
-        AccessTools.FieldRefAccess<EnemyAttackStuckPhysObject, PhysGrabObject>("physGrabObject");
-    private static readonly AccessTools.FieldRef<EnemyHeadAnimationSystem, bool> HeadIdleBite =
-        AccessTools.FieldRefAccess<EnemyHeadAnimationSystem, bool>("attackBite");
+    private static readonly object InstantEnemyDeath;
+    private static readonly ConditionalWeakTable<EnemyParent, object> instantEnemyDeaths;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyAttackStuckPhysObject> HeadObstacleCheck;
+    private static readonly AccessTools.FieldRef<EnemyAttackStuckPhysObject, PhysGrabObject> HeadObstacleTarget;
+    private static readonly AccessTools.FieldRef<EnemyHeadAnimationSystem, bool> HeadIdleBite;
     /// <summary>
     /// Reaches the same EnemyTriggerAttack.triggered field as MeleeDashHeadAttackRequested.
     /// </summary>
-    private static readonly AccessTools.FieldRef<EnemyTriggerAttack, bool> HeadChaseBite =
-        AccessTools.FieldRefAccess<EnemyTriggerAttack, bool>("triggered");
-    private static readonly AccessTools.FieldRef<EnemyHeartHugger, Enemy> GasEnemy =
-        AccessTools.FieldRefAccess<EnemyHeartHugger, Enemy>("enemy");
+    private static readonly AccessTools.FieldRef<EnemyTriggerAttack, bool> HeadChaseBite;
+    private static readonly AccessTools.FieldRef<EnemyHeartHugger, Enemy> GasEnemy;
     private const float BarrierBodyClearance = 0.12f;
     /// <summary>
     /// At .006 this skin is small beside BarrierBodyClearance (.12).
@@ -113,16 +97,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private PhysGrabObject localMedium;
     private int localCastGrabRevision;
 
-    private static readonly AccessTools.FieldRef<Enemy, bool> EnemyUsesVision =
-        AccessTools.FieldRefAccess<Enemy, bool>("UseVision");
-    private static readonly AccessTools.FieldRef<Enemy, bool> EnemyUsesChase =
-        AccessTools.FieldRefAccess<Enemy, bool>("UseChase");
-    private static readonly AccessTools.FieldRef<Enemy, float> ChaseDisabledTime =
-        AccessTools.FieldRefAccess<Enemy, float>("DisableTimer");
-    private static readonly AccessTools.FieldRef<EnemyVision, float> VisionDisabledTime =
-        AccessTools.FieldRefAccess<EnemyVision, float>("DisabledTimer");
-    private static readonly AccessTools.FieldRef<EnemyDirector, List<string>> DebugNoVision =
-        AccessTools.FieldRefAccess<EnemyDirector, List<string>>("debugNoVision");
+    private static readonly AccessTools.FieldRef<Enemy, bool> EnemyUsesVision;
+    private static readonly AccessTools.FieldRef<Enemy, bool> EnemyUsesChase;
+    private static readonly AccessTools.FieldRef<Enemy, float> ChaseDisabledTime;
+    private static readonly AccessTools.FieldRef<EnemyVision, float> VisionDisabledTime;
+    private static readonly AccessTools.FieldRef<EnemyDirector, List<string>> DebugNoVision;
 
     /// <summary>
     /// 22050 Hz is half of 44100, so clips built at this rate carry frequencies up to 11025 Hz. A
@@ -144,58 +123,38 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// <summary>
     /// Same ID as VfxTintColor, since both are looked up from "_TintColor".
     /// </summary>
-    private static readonly int CasterCoreTint = Shader.PropertyToID("_TintColor");
+    private static readonly int CasterCoreTint;
     private MaterialPropertyBlock casterCoreProperties;
     private Material crystalSparkMaterial;
     private Material crystalCloudMaterial;
     private Material crystalActivationMaterial;
-    private static readonly AccessTools.FieldRef<ValuableObject, float> ValueNow =
-        AccessTools.FieldRefAccess<ValuableObject, float>("dollarValueCurrent");
-    private static readonly AccessTools.FieldRef<ValuableObject, bool> ValueSet =
-        AccessTools.FieldRefAccess<ValuableObject, bool>("dollarValueSetRunning");
-    private static readonly AccessTools.FieldRef<ValuableObject, PhotonView> ValueView =
-        AccessTools.FieldRefAccess<ValuableObject, PhotonView>("photonView");
-    private static readonly AccessTools.FieldRef<PhysGrabber, int> GripRevision =
-        AccessTools.FieldRefAccess<PhysGrabber, int>("gripRevision");
+    private static readonly AccessTools.FieldRef<ValuableObject, float> ValueNow;
+    private static readonly AccessTools.FieldRef<ValuableObject, bool> ValueSet;
+    private static readonly AccessTools.FieldRef<ValuableObject, PhotonView> ValueView;
+    private static readonly AccessTools.FieldRef<PhysGrabber, int> GripRevision;
 
     private const int FirstCasterIcon = 11;
-    private static readonly string[] CasterIconAssets =
-    [
-        "crystal-support-icon-256.png", "crystal-pulse-icon-256.png", "crystal-sweep-icon-256.png", "crystal-wall-icon-256.png",
-        "fire-pulse-icon-256.png", "fire-circle-icon-256.png", "fire-arc-icon-256.png",
-        "dark-lance-icon-256.png", "dark-vacuum-icon-256.png", "dark-storm-icon-256.png", "dark-castle-icon-256.png"
-    ];
+    private static readonly string[] CasterIconAssets;
 
-    private static readonly string[] FireChargeGroundAssets =
-    [
-        "fire-charge-pulse-ground-256.png", "fire-charge-circle-ground-256.png", "fire-charge-arc-ground-256.png"
-    ];
-    private static readonly (bool Flame, float Top, float Outer, float Inner, float Width, float End, float Hot)[] FireChargeOrbitArt =
-    [
-        (false, 0f, .93f, .32f, .11f, 1.05f, .08f),
-        (true, .48f, .92f, .23f, .34f, 1.08f, .18f),
-        (true, .72f, .91f, .38f, .25f, .92f, .06f),
-        (false, .93f, .85f, .30f, .09f, 1f, .05f)
-    ];
+    private static readonly string[] FireChargeGroundAssets;
+    private static readonly (bool Flame, float Top, float Outer, float Inner, float Width, float End, float Hot)[] FireChargeOrbitArt;
     /// <summary>
     /// The opposite signs turn the two marks in opposite directions, at 1.8 and 2.65 per unit of
     /// time.
     /// </summary>
-    private static readonly float[] FireChargeMarkSpeeds = [1.8f, -2.65f];
+    private static readonly float[] FireChargeMarkSpeeds;
     private const float FireChargeOrbitFeather = 6f;
     private const float FireChargeOrbitPadding = 1.4f;
     private const float FireChargeArcInnerRadius = .14f;
     private const float FireChargeArcOuterRadius = .5f;
     private const float FireChargeDetailPadding = 1.12f;
     private const float FireChargeUpgradeDuration = .43f;
-    private static readonly float[] MeteorAftershockBeats = [.26f, .53f, .81f];
+    private static readonly float[] MeteorAftershockBeats;
 
     private bool lastLocalSpellDark;
     private Material casterCircleMaterial;
-    private static readonly AccessTools.FieldRef<ParticlePrefabExplosion, PlayerAvatar> CasterExplosionPlayer =
-        AccessTools.FieldRefAccess<ParticlePrefabExplosion, PlayerAvatar>("playerAvatar");
-    private static readonly AccessTools.FieldRef<ItemAttributes, SemiFunc.itemType> CasterPhysicalItemType =
-        AccessTools.FieldRefAccess<ItemAttributes, SemiFunc.itemType>("itemType");
+    private static readonly AccessTools.FieldRef<ParticlePrefabExplosion, PlayerAvatar> CasterExplosionPlayer;
+    private static readonly AccessTools.FieldRef<ItemAttributes, SemiFunc.itemType> CasterPhysicalItemType;
     /// <summary>
     /// The ring band is 5 units wide (91.5 to 96.5). An outer diameter of 193 inside a 228 texture
     /// leaves 17.5 units of margin on each side.
@@ -213,12 +172,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private Texture2D castCaptionStarTexture;
     private Texture2D spellCastStarTexture;
     private Texture2D spellCaptionStarTexture;
-    private static readonly Color ReviveRingGold = new(1, .82f, .32f, .92f);
-    private static readonly Color ReviveTimerGold = new(.86f, .78f, .45f, .95f);
-    private static readonly Color FireCastAccent = new(.95f, .56f, .16f, .92f);
-    private static readonly Color FireCastLight = new(1, .78f, .42f);
-    private static readonly Color DarkCastAccent = new(.48f, .16f, 1, .92f);
-    private static readonly Color DarkCastLight = new(.56f, .22f, 1);
+    private static readonly Color ReviveRingGold;
+    private static readonly Color ReviveTimerGold;
+    private static readonly Color FireCastAccent;
+    private static readonly Color FireCastLight;
+    private static readonly Color DarkCastAccent;
+    private static readonly Color DarkCastLight;
     private Color32[] castRingPixels;
     private (int X, int Y, float Lateral, float HeightFade, float Red, float Green)[] castRingSamples;
     private const int CastGlyphCell = 96;
@@ -260,19 +219,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private string incomingId;
     private Role incomingRole;
     private float incomingUntil, statusUntil;
-    private static readonly Color HudGold = new(1, .82f, .35f), HudInk = new(.015f, .014f, .020f, .78f);
-    private static readonly string MeleeCutRecoveryLabel = RequireRehearsalText([0xac80, 0xaca9, 0xae40, 0xac00, 0x0020, 0xb490, 0xb824, 0xc9c0, 0xac8c, 0x0020, 0xc218, 0xce58, 0x0020, 0x0034, 0xb9e4, 0xb974, 0xc384, 0x0020, 0xac10, 0xc18c, 0x0045]);
+    private static readonly Color HudGold, HudInk;
+    private static readonly string MeleeCutRecoveryLabel;
     /// <summary>
     /// The healer file sits at position 1 of RevealIconAssets, and HealerRoleIcon is 23 = 22 + 1.
     /// Reordering the array changes which file each offset names.
     /// </summary>
     private const int FirstRevealIcon = 22;
-    private static readonly string[] RevealIconAssets =
-    [
-        "support-icon-256.png", "healer-icon-256.png", "mister-icon-256.png", "mechanic-icon-256.png",
-        "tank-icon-256.png", "sharpshooter-icon-256.png", "caster-icon-256.png",
-        "scout-icon-256.png", "brawler-icon-256.png", "melee-icon-256.png"
-    ];
+    private static readonly string[] RevealIconAssets;
     private const float RoleBadgeHeight = 70, AbilityTileWidth = 90, AbilityTileHeight = 82, AbilityTileIconHeight = 50;
     private const float AbilityTileKeyWidth = 50, AbilityTileKeyHeight = 17, AbilityTileKeyInset = 3;
     /// <summary>
@@ -291,14 +245,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const float PenaltyDiamondSide = 11.313708f;
     private const int MeleeSprintUpgradeBonus = 1, MeleeTumbleLaunchUpgradeBonus = 2;
     private const float MeleeCutRecoveryMultiplier = .4f;
-    private static readonly AccessTools.FieldRef<PlayerController, float> OriginalMoveSpeed =
-        AccessTools.FieldRefAccess<PlayerController, float>("OriginalMoveSpeed");
-    private static readonly AccessTools.FieldRef<PlayerTumble, PlayerAvatar> TumblePlayer =
-        AccessTools.FieldRefAccess<PlayerTumble, PlayerAvatar>("playerAvatar");
-    private static readonly AccessTools.FieldRef<PlayerAvatar, PlayerTumble> PlayerTumbleField =
-        AccessTools.FieldRefAccess<PlayerAvatar, PlayerTumble>("tumble");
-    private static readonly AccessTools.FieldRef<PlayerHealth, PlayerAvatar> HealthOwner =
-        AccessTools.FieldRefAccess<PlayerHealth, PlayerAvatar>("playerAvatar");
+    private static readonly AccessTools.FieldRef<PlayerController, float> OriginalMoveSpeed;
+    private static readonly AccessTools.FieldRef<PlayerTumble, PlayerAvatar> TumblePlayer;
+    private static readonly AccessTools.FieldRef<PlayerAvatar, PlayerTumble> PlayerTumbleField;
+    private static readonly AccessTools.FieldRef<PlayerHealth, PlayerAvatar> HealthOwner;
     private PlayerController passiveController;
     private float energyBonus;
     private bool localStealthBroken;
@@ -320,12 +270,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private bool stopRequested;
     private bool lastInCombat;
     private AudioClip darkChargeHum, darkMeteorDescent;
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabCart> DashCargoCurrentCart =
-        AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabCart>("currentCart");
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, float> DashCargoCartTimer =
-        AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, float>("cartTimer");
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> DashCargoImpactObject =
-        AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabObject>("previousCollisionPhysGrabObject");
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabCart> DashCargoCurrentCart;
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, float> DashCargoCartTimer;
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> DashCargoImpactObject;
     /// <summary>
     /// A tolerance of .02 around .12 s covers .10 to .14 s.
     /// </summary>
@@ -338,30 +285,21 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private float localDashLaunchAt;
     private bool localDashPrepared;
     private DashBody localDashBody;
-    private static readonly Color FireDartAmber = new(.72f, .25f, .035f);
-    private static readonly Color FireDartGold = new(1f, .72f, .26f);
-    private static readonly Color FireDartIvory = new(.82f, .72f, .54f);
+    private static readonly Color FireDartAmber;
+    private static readonly Color FireDartGold;
+    private static readonly Color FireDartIvory;
     /// <summary>
     /// Seven stops run from dark to pale. The last two drop alpha to 185 and then 0, so the hottest
     /// end turns transparent.
     /// </summary>
-    private static readonly Color32[] FireHeatColors =
-    [
-        new(78, 31, 4, 255),
-        new(168, 66, 5, 255),
-        new(239, 128, 15, 255),
-        new(247, 194, 52, 255),
-        new(232, 242, 178, 255),
-        new(206, 231, 88, 185),
-        new(118, 182, 26, 0)
-    ];
+    private static readonly Color32[] FireHeatColors;
     private const int FireWakeCoils = 3;
     private Material darkProjectileRibbonMaterial;
     private Texture2D darkProjectileRibbonTexture;
 
     private const int ImpactArcSamples = 33;
     private const int ImpactFlameTiles = 4;
-    private static readonly Color ImpactRingTint = new(.72f, .16f, 1f);
+    private static readonly Color ImpactRingTint;
     private const float FireMeteorAftermath = 6f, MeteorEmberFadeStart = 2.35f;
     private Mesh fireMeteorStone;
     private int nextSpellFlight;
@@ -372,14 +310,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private AudioClip meteorImpactSound, projectileImpactSound, burstImpactSound, meteorDescentSound;
     private Material deathSmokeMaterial, deathEmberMaterial;
 
-    private static readonly Color GlassMint = new(.32f, 1f, .78f), GlassTextWhite = new(.96f, 1f, .98f);
-    private static readonly Color GlassPenalty = new(1f, .22f, .32f);
-    private static readonly Color MeleeHudAccent = new(1, .24f, .05f), MeleeHudKey = new(1, .56f, .28f);
-    private static readonly Color MeleeHudEdge = new(1, .05f, .01f);
+    private static readonly Color GlassMint, GlassTextWhite;
+    private static readonly Color GlassPenalty;
+    private static readonly Color MeleeHudAccent, MeleeHudKey;
+    private static readonly Color MeleeHudEdge;
     private GUIStyle glassLabel;
     private const int HealerRoleIcon = 23;
     private const float RoleBadgeWidth = 228f;
-    private static readonly Color HealerCombatGold = new(1, .72f, .22f), HealerTitleGold = new(1, .85f, .38f), HealerFooterGold = new(1, .86f, .45f);
+    private static readonly Color HealerCombatGold, HealerTitleGold, HealerFooterGold;
     private const string SingleHealTitle = "단일 치유";
     private const string SingleHealGuide = "동료를 회복시킬 때 우클릭을 함께 누르면 체력 대신\n스태미나를 이용하여 회복.\n초당 스태미나 20 소모. 체력 20 회복.\n치유 중 스태미나 자연 회복 정지.";
     private const string ReviveTitle = "부활";
@@ -408,26 +346,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const float HolyRingRadiusInTexture = .455f;
     private HealingSigilTint healingSealTint;
     private const float HealingRimArtRadius = 191f, HealingRimLongGlint = 13.5f, HealingFieldAuraGlow = .82f;
-    private static readonly float[] HealingRimAngleNudges = { 1.9f, 4.1f, 5.3f, 7.0f, 8.7f, 12, 13.6f, 14.7f, 17.3f, 18.6f, 19.6f, 21.2f, 22.5f, 24.6f };
-    private static readonly Color HealingCenterLight = new(.835f, .886f, .796f);
-    private static readonly Color HealingChampagne = new(.995f, .905f, .76f), HealingGold = new(.905f, .71f, .285f), HealingLeafGold = new(.935f, .775f, .335f), HealingRimGlintTint = new(.995f, .78f, .24f);
-    private static readonly (FloatingSigilShape Shape, float X, float Y, Color Tint)[] HealingFloatingParts =
-    {
-        (FloatingSigilShape.SupportStarGlow, .50f, .50f, HealingGold), (FloatingSigilShape.GlowDisk, .50f, .48f, new(.75f, .865f, .765f, .8f)),
-        (FloatingSigilShape.SparkleGlyph, .50f, .52f, new(.96f, .999f, 1, .62f)), (FloatingSigilShape.LotusBloom, .50f, .445f, HealingChampagne),
-        (FloatingSigilShape.BloomCore, .50f, .445f, HealingGold), (FloatingSigilShape.OvalGlow, .50f, .45f, new(1, .87f, .35f, .7f)),
-        (FloatingSigilShape.ClassicCloudFront, .50f, .45f, new(.86f, .97f, .89f, .85f)),
-        (FloatingSigilShape.BowKnot, .50f, .18f, HealingGold),
-        (FloatingSigilShape.RibbonLooped, .25f, .24f, new(.95f, .7f, .22f)), (FloatingSigilShape.RibbonLooped, .75f, .24f, new(.95f, .7f, .22f)),
-        (FloatingSigilShape.RibbonTailed, .095f, .35f, HealingChampagne), (FloatingSigilShape.RibbonTailed, .75f, .535f, HealingChampagne),
-        (FloatingSigilShape.BloomCore, .47f, .40f, HealingLeafGold), (FloatingSigilShape.AzaleaFlower, .42f, .40f, new(.96f, .78f, .3f)),
-        (FloatingSigilShape.Capsule, .58f, .40f, new(.98f, .89f, .56f)), (FloatingSigilShape.HealingVines, .22f, .34f, new(.94f, .75f, .28f)),
-        (FloatingSigilShape.EllipticalPolygon, .24f, .58f, HealingGold), (FloatingSigilShape.RoundedRectangle, .24f, .75f, HealingChampagne), (FloatingSigilShape.Polygon, .39f, .72f, new(.98f, .83f, .49f)),
-        (FloatingSigilShape.PadLobe, .60f, .34f, HealingGold), (FloatingSigilShape.FlowerBud, .60f, .42f, new(.98f, .78f, .3f)), (FloatingSigilShape.FourPointStar, .60f, .35f, HealingChampagne),
-        (FloatingSigilShape.SparkleLattice, .31f, .57f, new(.92f, .975f, 1, .78f)), (FloatingSigilShape.ClassicCloudBack, .50f, .44f, new(.79f, .935f, .82f, .65f)),
-        (FloatingSigilShape.FourLeafClover, .19f, .30f, new(.99f, .86f, .32f, .82f)), (FloatingSigilShape.HeartSeal, .30f, .45f, new(.96f, .61f, .64f, .55f)), (FloatingSigilShape.RoundedRectangle, .79f, .15f, HealingChampagne),
-        (FloatingSigilShape.FourPointStar, .805f, .17f, HealingChampagne), (FloatingSigilShape.FourLeafClover, .785f, .74f, new(.99f, .8f, .3f))
-    };
+    private static readonly float[] HealingRimAngleNudges;
+    private static readonly Color HealingCenterLight;
+    private static readonly Color HealingChampagne, HealingGold, HealingLeafGold, HealingRimGlintTint;
     private Texture2D hudGlyphAtlas;
     private bool triedHudGlyphAtlas;
     /// <summary>
@@ -438,12 +359,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 
     private AudioClip immunityPing;
     private AudioSource immunityAudio;
-    private static readonly AccessTools.FieldRef<MenuCursor, GameObject> NativeCursorMesh =
-        AccessTools.FieldRefAccess<MenuCursor, GameObject>("DefaultCursorMesh");
+    private static readonly AccessTools.FieldRef<MenuCursor, GameObject> NativeCursorMesh;
     private GameObject hiddenLobbyCursorMesh;
     private Texture2D lobbyCursorTexture;
-    private static readonly AccessTools.FieldRef<MenuManager, MenuPageIndex> CurrentMenuPageIndex =
-        AccessTools.FieldRefAccess<MenuManager, MenuPageIndex>("currentMenuPageIndex");
+    private static readonly AccessTools.FieldRef<MenuManager, MenuPageIndex> CurrentMenuPageIndex;
 
     private Mesh luminousSphere, luminousDiamond, luminousLeaf;
     private Material luminousMoteMaterial;
@@ -454,7 +373,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// 360 + 198 = 558 degrees per second, about 1.55 turns each second.
     /// </summary>
     private const float BuffFloorRadius = .92f, BuffFloorDegreesPerSecond = 360 + 198;
-    private static readonly Color BuffVividRed = new(1f, .035f, .005f), BuffHotEdge = new(1, .92f, .52f);
+    private static readonly Color BuffVividRed, BuffHotEdge;
     private MaterialPropertyBlock meleeBuffRibbonTint;
     /// <summary>
     /// About 137.5 degrees, expressed in radians. Stepping successive sparks by this angle keeps
@@ -466,13 +385,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private Mesh meleeBuffNeedleMesh;
     private const float MeleeBuffDuration = 8f;
     private const float MeleeBuffBurstDuration = .56f;
-    private static readonly Color BuffScarlet = new(.82f, 0, 0), BuffCoral = new(1f, .18f, .08f), BuffWhite = new(1, .93f, .78f);
+    private static readonly Color BuffScarlet, BuffCoral, BuffWhite;
     private Material meleeBuffEmberMaterial;
 
-    private static ConditionalWeakTable<PhysGrabObject, MeleeThrownValuableSource> MeleeThrownValuables = new();
-    private static ConditionalWeakTable<HurtCollider, MeleeDashAttackDamageSnapshot> MeleeDashAttackSnapshots = new();
-    private static readonly AccessTools.FieldRef<EnemyBombThrower, Enemy> MeleeBombThrowerEnemy =
-        AccessTools.FieldRefAccess<EnemyBombThrower, Enemy>("enemy");
+    private static ConditionalWeakTable<PhysGrabObject, MeleeThrownValuableSource> MeleeThrownValuables;
+    private static ConditionalWeakTable<HurtCollider, MeleeDashAttackDamageSnapshot> MeleeDashAttackSnapshots;
+    private static readonly AccessTools.FieldRef<EnemyBombThrower, Enemy> MeleeBombThrowerEnemy;
     private const float MeleeDashContactSkin = .02f;
     private int nextMeleeDashCastId;
     /// <summary>
@@ -481,34 +399,25 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const double MeleeDashControlMaxLease = 3;
     private const double MeleeDashPredictionLease = .35;
     private const int MeleeDashControlBatchLimit = 64;
-    private static readonly AccessTools.FieldRef<EnemyStateStunned, float> MeleeDashNativeStunTimer =
-        AccessTools.FieldRefAccess<EnemyStateStunned, float>("timer");
+    private static readonly AccessTools.FieldRef<EnemyStateStunned, float> MeleeDashNativeStunTimer;
     private const float DashCutFreezeSeconds = 2.0f;
 
-    private static readonly AccessTools.FieldRef<Enemy, EnemyStateStunned> MonsterStunState =
-        AccessTools.FieldRefAccess<Enemy, EnemyStateStunned>("StateStun");
+    private static readonly AccessTools.FieldRef<Enemy, EnemyStateStunned> MonsterStunState;
     /// <summary>
     /// MethodDelegate binds StunSet once as an open delegate: the first argument is the
     /// EnemyStateStunned to act on and the second is the float StunSet takes. Calls then skip
     /// reflection.
     /// </summary>
-    private static readonly Action<EnemyStateStunned, float> StartMonsterStun =
-        AccessTools.MethodDelegate<Action<EnemyStateStunned, float>>(
-            AccessTools.DeclaredMethod(typeof(EnemyStateStunned), nameof(EnemyStateStunned.StunSet), [typeof(float)]));
-    private static readonly AccessTools.FieldRef<PhysGrabObject, bool> DashHeldFrozen =
-        AccessTools.FieldRefAccess<PhysGrabObject, bool>("TryForceFrozen");
-    private static readonly AccessTools.FieldRef<PhysGrabObject, float> DashHeldFrozenTimer =
-        AccessTools.FieldRefAccess<PhysGrabObject, float>("TryForceFrozenTimer");
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, float> DashHeldImpactTimer =
-        AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, float>("impactBounceTimer");
+    private static readonly Action<EnemyStateStunned, float> StartMonsterStun;
+    private static readonly AccessTools.FieldRef<PhysGrabObject, bool> DashHeldFrozen;
+    private static readonly AccessTools.FieldRef<PhysGrabObject, float> DashHeldFrozenTimer;
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, float> DashHeldImpactTimer;
     private int nextDashHeldToken;
-    private static readonly AccessTools.FieldRef<EnemyShadow, Enemy> MeleeDashShadowEnemy =
-        AccessTools.FieldRefAccess<EnemyShadow, Enemy>("enemy");
+    private static readonly AccessTools.FieldRef<EnemyShadow, Enemy> MeleeDashShadowEnemy;
     /// <summary>
     /// Same field as HeadChaseBite.
     /// </summary>
-    private static readonly AccessTools.FieldRef<EnemyTriggerAttack, bool> MeleeDashHeadAttackRequested =
-        AccessTools.FieldRefAccess<EnemyTriggerAttack, bool>("triggered");
+    private static readonly AccessTools.FieldRef<EnemyTriggerAttack, bool> MeleeDashHeadAttackRequested;
     private const int MeleeDashIcon = 28;
     private const int MeleeDashBaseCost = 6;
     private const double MeleeDashRepeatWindow = 10;
@@ -517,13 +426,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const float MeleePullDuration = .5f;
     private const float MeleeKnockdownDuration = 2f;
     private const float MeleePullStopDistance = .8f;
-    private static readonly string MeleeDashGuide = string.Concat(
-        RequireRehearsalText([0xb300, 0xc0c1, 0xc740, 0x0020, 0xb300, 0xc0c1, 0x0020, 0xb4a4, 0xb85c, 0x0020, 0xc704, 0xce58, 0xb974, 0xace0, 0x0020, 0xb3cc, 0xc5b4, 0x0020, 0xbc00, 0xc5b4, 0xb0c1, 0xb2c8, 0xb2e4, 0x002e]),
-        RequireRehearsalText([0x000a, 0xceb9, 0xc744, 0x0020, 0xc9c0, 0xb098, 0xac04, 0xb2e4, 0x0020]),
-        format3(0xc7a0, 0xae50, 0xc9c0, 0xb97c, 0x0020),
-        RequireRehearsalText([0x0020, 0xc18d, 0xc5d0, 0x0020, 0xb3c4, 0xb2ec, 0xce60, 0xb2c8, 0xb2e4, 0x002e, 0x000a, 0xac00, 0xae4c, 0xc6b4, 0x0020, 0xb300, 0xc0c1, 0xacfc, 0x0020, 0101, 0xcd08, 0x0020, 0xb3d9, 0xc548, 0xc5d0, 0x0020, 0xbe68, 0xc5b4, 0x0020, 0xb2ff, 0xb05c, 0xb2c8, 0xb2e4, 0x002e]));
-    private static readonly AccessTools.FieldRef<EnemyRigidbody, PhysGrabObjectImpactDetector> MeleePullImpactDetector =
-        AccessTools.FieldRefAccess<EnemyRigidbody, PhysGrabObjectImpactDetector>("impactDetector");
+    private static readonly string MeleeDashGuide;
+    private static readonly AccessTools.FieldRef<EnemyRigidbody, PhysGrabObjectImpactDetector> MeleePullImpactDetector;
     private float localMeleeDashUntil;
     private const float MeleePullDashImpactDuration = .5f;
 
@@ -532,76 +436,41 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// 3.13 sits just beyond MeleePullRadius (3).
     /// </summary>
     private const float PullWaveRadius = 3.13f;
-    private static readonly Color PullWaveRed = new(1f, .03f, .005f);
+    private static readonly Color PullWaveRed;
     /// <summary>
     /// Five angles are multiples of 2π/5 (72 degrees), giving evenly spaced rays at 0, 72, 144, 216
     /// and 288 degrees. The sixth, at 2.231 rad, falls between the 72- and 144-degree entries.
     /// </summary>
-    private static readonly (float Angle, float InnerEdge, float Streak, float Origin, float Travel)[] PullWaveProfile =
-    [
-        (0, .014f, .072f, .45f, 1.21f),
-        (1.25663717f, .012f, .070f, .45f, 1.25f),
-        (2.23102636f, .012f, .070f, .46f, 1.25f),
-        (2.51327435f, .022f, .090f, .44f, 1.26f),
-        (3.76991152f, .014f, .072f, .46f, 1.21f),
-        (5.02654870f, .012f, .070f, .45f, 1.25f)
-    ];
+    private static readonly (float Angle, float InnerEdge, float Streak, float Origin, float Travel)[] PullWaveProfile;
 
     private const float MeleePullDashTrailRelease = .2f;
     private const int MeleePullDashTrailSamples = 17;
-    private static readonly Color MeleePullTrailRed = new(.88f, .025f, 0), MeleePullTrailHotRed = new(1f, .07f, 0);
+    private static readonly Color MeleePullTrailRed, MeleePullTrailHotRed;
     /// <summary>
     /// Length grows by about .87 per row, from 2.53 to 6.98. Height falls row by row, and only the
     /// last row has End set.
     /// </summary>
-    private static readonly (float Height, float Length, float Width, float Start, float Wobble, float Phase, bool End)[] MeleePullDashStreaks =
-    [
-        (0.25f, 2.53f, .11f, 0, .020f, 0, false),
-        (0.10f, 3.48f, .14f, .02f, .030f, .8f, false),
-        (-0.05f, 4.35f, .17f, 0, .042f, 1.6f, false),
-        (-0.18f, 5.22f, .19f, .04f, .055f, 2.5f, false),
-        (-0.32f, 6.08f, .14f, .02f, .031f, 3.5f, false),
-        (-0.43f, 6.98f, .11f, 0, .023f, 4.4f, true)
-    ];
+    private static readonly (float Height, float Length, float Width, float Start, float Wobble, float Phase, bool End)[] MeleePullDashStreaks;
     private const int SlashBodyTrailSamples = 5;
     private const float SlashBodyTrailRelease = .18f, SlashBodyCoreFeatherScale = 1.48f;
     /// <summary>
     /// Only the last row has End = 1.
     /// </summary>
-    private static readonly (float Angle, float Length, float Width, float Start, float Wobble, float Phase, float End)[] SlashBodyStreaks =
-    [
-        (0.33f, 2.02f, .075f, .35f, .012f, 0, 0),
-        (-0.28f, 2.06f, .082f, .34f, .014f, .6f, 0),
-        (-0.20f, 2.68f, .115f, .37f, .021f, 1.2f, 0),
-        (0.04f, 3.33f, .135f, .42f, .026f, 1.8f, 0),
-        (0.25f, 3.95f, .109f, .39f, .022f, 2.4f, 0),
-        (-0.47f, 3.95f, .119f, .41f, .023f, 3, 0),
-        (-0.38f, 4.48f, .086f, .38f, .018f, 3.6f, 0),
-        (-0.11f, 4.75f, .074f, .35f, .014f, 4.2f, 0),
-        (0.15f, 5.98f, .079f, .36f, .015f, 4.8f, 0),
-        (-0.21f, 6.23f, .078f, .35f, .016f, 5.4f, 0),
-        (0.33f, 7.05f, .049f, .46f, .009f, 6, 1)
-    ];
+    private static readonly (float Angle, float Length, float Width, float Start, float Wobble, float Phase, float End)[] SlashBodyStreaks;
     /// <summary>
     /// Distances rise from 0 to .5. Alpha peaks at .91 at .045 and falls to .25 by .5, so the blade
     /// edge fades with distance.
     /// </summary>
-    private static readonly (float Distance, Color Color)[] OpeningBladeBands =
-    [
-        (0, new(1, .86f, .18f, .78f)), (.045f, new(1, .34f, .005f, .91f)), (.16f, new(.91f, .026f, 0, .88f)), (.30f, new(.78f, .018f, 0, .58f)), (.5f, new(.48f, .012f, 0, .25f))
-    ];
+    private static readonly (float Distance, Color Color)[] OpeningBladeBands;
     /// <summary>
     /// The last band sits at distance 1 with alpha 0, so the veil is fully transparent at its outer
     /// edge.
     /// </summary>
-    private static readonly (float Distance, Color Color)[] OpeningVeilBands =
-    [
-        (0, new(1, .80f, .16f, .25f)), (.14f, new(1, .16f, 0, .24f)), (.42f, new(.62f, .005f, 0, .12f)), (.78f, new(.34f, 0, 0, .045f)), (1, new(.25f, 0, 0, 0))
-    ];
+    private static readonly (float Distance, Color Color)[] OpeningVeilBands;
     private Material meleeSlashTraceMaterial;
     private Texture2D meleeSlashTraceMask;
-    private static readonly Color SlashSparkRed = new(1, .24f, .18f);
-    private static readonly Color SlashRed = new(1, .035f, .005f), SlashCoral = new(1, .30f, .04f), SlashWhite = new(1, .94f, .74f);
+    private static readonly Color SlashSparkRed;
+    private static readonly Color SlashRed, SlashCoral, SlashWhite;
     /// <summary>
     /// Timeline order: the sweep is drawn by .16 s, the fade starts at .22 s and the visual ends at
     /// 1.12 s. Keep the three in this order.
@@ -610,7 +479,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private MeleeSlashVisual dashCutVisual;
     private Mesh meleeSlashMesh;
     private const int MeleeBuffIcon = 9, MeleeUltimateIcon = 10;
-    private static readonly Color MeleeRed = new(1, .22f, .06f), MeleeOrange = new(1, .50f, .05f), MeleeHot = new(1, .88f, .52f);
+    private static readonly Color MeleeRed, MeleeOrange, MeleeHot;
     private Material meleeVisualMaterial;
     private AudioClip meteorEmberSound;
     private const float MeteorEmberSoundDelay = .3f;
@@ -618,12 +487,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private int meteorLightingScene;
     private Color meteorBaseAmbient;
     private float meteorBaseFogStart, meteorBaseFogEnd, meteorBaseFogDensity;
-    private static readonly (float Radius, float Height, float Turn, float Phase, float Drift, float Width)[] MeteorAccentOrbits =
-    [
-        (.50f, .69f, .18f, 0, .025f, 1.80f), (.57f, .54f, -.15f, 2.23f, .020f, 1.55f),
-        (.62f, .39f, .11f, 4.45f, .020f, 1.35f), (.70f, .25f, .26f, .84f, .024f, 1.05f),
-        (.79f, .14f, -.21f, 3.33f, .029f, .82f), (.88f, .055f, .048f, 1.45f, .036f, .56f),
-    ];
+    private static readonly (float Radius, float Height, float Turn, float Phase, float Drift, float Width)[] MeteorAccentOrbits;
     /// <summary>
     /// 22 sparks on each of the 11 ReadySparkOrbits plus 26 strays, 268 sparks in all.
     /// </summary>
@@ -632,30 +496,16 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// 2π as a float. TankGuardOrbitTurn holds the same value.
     /// </summary>
     private const float ReadySparkTau = 6.2831855f;
-    private static readonly (float Lift, float Turns, float Phase, float Overshoot, float Delta)[] ReadySparkOrbits =
-    [
-        (.045f, -1, .018f, .84f, .158f), (.215f, 2, .061f, -.42f, .224f), (.365f, -5, .134f, 1.16f, .130f),
-        (.520f, 3, .187f, -.18f, .202f), (.655f, -7, .245f, .72f, .115f), (.805f, 11, .294f, -.73f, .181f),
-        (.940f, -13, .371f, 1.02f, .095f), (.435f, 17, .426f, -.56f, .154f), (.695f, -9, .472f, .39f, .132f),
-        (.115f, 23, .548f, -.95f, .172f), (.970f, -19, .603f, .63f, .090f)
-    ];
-    private static readonly (float Phase, float Drift, float Youth, float Rim)[] ReadySparkRows =
-    [
-        (.326f, .024f, .26f, .82f), (.842f, .032f, .46f, .72f), (.417f, .016f, .11f, .96f), (.709f, .029f, .57f, .68f)
-    ];
-    private static readonly (float Close, float Far, float Shift)[] ReadySparkColumns =
-    [
-        (.62f, .92f, .31f), (.84f, .10f, .37f), (1.18f, .31f, .58f), (1.42f, .53f, .13f),
-        (1.66f, .73f, .86f), (1.96f, .93f, .64f)
-    ];
-    private static readonly Color DarkMeteorEdge = new(.08f, 0, .18f), DarkMeteorViolet = new(.82f, .32f, 1f), DarkMeteorHighlight = new(.28f, .62f, 1f);
+    private static readonly (float Lift, float Turns, float Phase, float Overshoot, float Delta)[] ReadySparkOrbits;
+    private static readonly (float Phase, float Drift, float Youth, float Rim)[] ReadySparkRows;
+    private static readonly (float Close, float Far, float Shift)[] ReadySparkColumns;
+    private static readonly Color DarkMeteorEdge, DarkMeteorViolet, DarkMeteorHighlight;
 
-    private static readonly AccessTools.FieldRef<EnemyParent, float> MonsterValuableSpawnTimer =
-        AccessTools.FieldRefAccess<EnemyParent, float>("valuableSpawnTimer");
+    private static readonly AccessTools.FieldRef<EnemyParent, float> MonsterValuableSpawnTimer;
     /// <summary>
     /// A shared marker with no state, usable as a presence value for any number of keys.
     /// </summary>
-    private static readonly object RoleKillMarker = new();
+    private static readonly object RoleKillMarker;
     /// <summary>
     /// Per-thread slot, like spellDamageTarget's neighbours; another thread never sees the value
     /// set here.
@@ -668,16 +518,15 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const float MonsterReactionOpacity = .35f;
     private const double MonsterReactionDuration = 1.9;
     private const int PendingMonsterReactionLimit = 64;
-    private static readonly int MonsterOverlayColor = Shader.PropertyToID("_OverlayColor");
-    private static readonly int MonsterOverlayAmount = Shader.PropertyToID("_OverlayAmount");
-    private static readonly AccessTools.FieldRef<EnemyHealth, List<Material>> MonsterReactionMaterials =
-        AccessTools.FieldRefAccess<EnemyHealth, List<Material>>("overlayMaterials");
+    private static readonly int MonsterOverlayColor;
+    private static readonly int MonsterOverlayAmount;
+    private static readonly AccessTools.FieldRef<EnemyHealth, List<Material>> MonsterReactionMaterials;
     private Camera monsterReactionCamera;
     private bool monsterReactionPassActive;
     /// <summary>
     /// Ordered from 6 down to .25.
     /// </summary>
-    private static readonly float[] RangeMarks = [6, 5, 4, 3, 2, 1, .25f];
+    private static readonly float[] RangeMarks;
     private const float RangePreviewHeaderY = 18, RangePreviewHeaderHeight = 52;
     /// <summary>
     /// 18 + 52 = 70.
@@ -701,7 +550,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private const int ReviveCastCueRate = 22050;
     private AudioClip reviveCastCue;
     private const float ReviveChargeRadius = 1.1f;
-    private static readonly Color ReviveChargeGold = new(1, .78f, .30f), ReviveChargeIvory = new(1, .94f, .64f);
+    private static readonly Color ReviveChargeGold, ReviveChargeIvory;
     private const float ReviveSealRadius = 1.67f, ReviveBloomScale = 1.12f, ReviveRimCloseAt = .24f, ReviveRimOpenAt = .04f;
 
     /// <summary>
@@ -735,19 +584,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// <summary>
     /// The expressions 10 * 5 and 20 * 5 evaluate to 50 and 100 while the string is built.
     /// </summary>
-    private static readonly string DarkLifeStealGuide = string.Join("\n",
-        RequireRehearsalText([0x30a8, 0xc2a4, 0x0020, 0xca5a, 0xcda9, 0xb8fc, 0xd53c, 0x0020, 0xb300, 0xc0c1, 0xc744, 0x0020, 0xc774, 0xbc88, 0xc9f8, 0x0020]),
-        format3(0xac00, 0xd55c, 0xb2e4, 0x000a),
-        "피해 약 " + 10 * 5 + "%가 성공하면 의식 복귀. 400% 초과 시 추가 " + 20 * 5 + "%.\n" + "처치 시 광선 종료 후 피해 약 " + 10 * 5 + "% 회복.\n" + "광선 사용 중 자연 회복됨 피해양 약 " + 10 * 5 + "%.");
-    private static readonly AccessTools.FieldRef<MenuManager, MenuPage> VisibleNativeMenuPage =
-        AccessTools.FieldRefAccess<MenuManager, MenuPage>("currentMenuPage");
-    private static readonly AccessTools.FieldRef<MenuManager, List<MenuPage>> NativeMenuOverlays =
-        AccessTools.FieldRefAccess<MenuManager, List<MenuPage>>("menuPagesOverlay");
-    private static readonly AccessTools.FieldRef<MenuPage, MenuPage.PageState> NativeMenuPageState =
-        AccessTools.FieldRefAccess<MenuPage, MenuPage.PageState>("currentState");
+    private static readonly string DarkLifeStealGuide;
+    private static readonly AccessTools.FieldRef<MenuManager, MenuPage> VisibleNativeMenuPage;
+    private static readonly AccessTools.FieldRef<MenuManager, List<MenuPage>> NativeMenuOverlays;
+    private static readonly AccessTools.FieldRef<MenuPage, MenuPage.PageState> NativeMenuPageState;
     private ConfigEntry<Key> rolePanelKey;
     private ConfigEntry<bool> showRolePanel;
-    private static readonly ConditionalWeakTable<SlowProjectile, PlayerAvatar> VoidStaffCasters = [];
+    private static readonly ConditionalWeakTable<SlowProjectile, PlayerAvatar> VoidStaffCasters;
     private ConfigEntry<float> ownSkillEffectsVolume, otherSkillEffectsVolume;
     private AudioSource localSkillCueSource;
     /// <summary>
@@ -780,62 +623,39 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private float spellFogFarClip;
     private bool spellFogRenderFailed;
     private int displayedSpellStage;
-    private static readonly Color DarkSpellLight = new(.46f, 0, .8f), DarkSpellCore = new(.90f, .74f, 1f);
+    private static readonly Color DarkSpellLight, DarkSpellCore;
     /// <summary>
     /// Fractions climb from 0 to 1 in order, and the final stop has alpha 0.
     /// </summary>
-    private static readonly (float Fraction, Color32 Color)[] DarkHeatColors =
-    [
-        (0, new(8, 0, 17)), (.18f, new(54, 0, 140)), (.42f, new(160, 45, 230)),
-        (.68f, new(228, 120, 255)), (.90f, Color.white), (1, new(145, 70, 255, 0))
-    ];
-    private static readonly (float Fraction, Color32 Color)[] DarkProjectileHeatColors =
-    [
-        (0, new(3, 1, 13)), (.25f, new(49, 5, 112)), (.52f, new(159, 31, 221)),
-        (.76f, new(227, 133, 251)), (.92f, new(248, 216, 255)), (1, new(248, 216, 255))
-    ];
+    private static readonly (float Fraction, Color32 Color)[] DarkHeatColors;
+    private static readonly (float Fraction, Color32 Color)[] DarkProjectileHeatColors;
     /// <summary>
     /// Six stops; the last has alpha 0.
     /// </summary>
-    private static readonly Color32[] DarkTextureRamp =
-    [
-        new(128, 128, 128, 255), new(191, 191, 191, 255), new(230, 230, 230, 255),
-        new(255, 255, 217, 255), new(96, 65, 225, 173), new(17, 0, 56, 0)
-    ];
-    private static readonly Color32[] DarkDartTextureRamp =
-    [
-        new(128, 128, 128, 255), new(177, 95, 225, 255), new(235, 185, 253, 255),
-        new(253, 222, 255, 255), new(83, 34, 197, 179), new(7, 0, 35, 0)
-    ];
+    private static readonly Color32[] DarkTextureRamp;
+    private static readonly Color32[] DarkDartTextureRamp;
     /// <summary>
     /// Reads the field "disabled". Disabled reads "isDisabled", a separate field, so the two can
     /// disagree.
     /// </summary>
-    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> StealthPlayerDisabled =
-        AccessTools.FieldRefAccess<PlayerAvatar, bool>("disabled");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyVision> StealthVision =
-        AccessTools.FieldRefAccess<Enemy, EnemyVision>("EnemyVision");
-    private static readonly AccessTools.FieldRef<EnemyVision, Dictionary<int, int>> StealthVisionCount =
-        AccessTools.FieldRefAccess<EnemyVision, Dictionary<int, int>>("VisionTriggeredID");
-    private static readonly AccessTools.FieldRef<EnemyVision, Dictionary<int, bool>> StealthVisionTriggered =
-        AccessTools.FieldRefAccess<EnemyVision, Dictionary<int, bool>>("VisionTriggered");
-    private static readonly AccessTools.FieldRef<EnemyVision, PlayerAvatar> StealthVisionPlayer =
-        AccessTools.FieldRefAccess<EnemyVision, PlayerAvatar>("playerAvatar");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyOnScreen> StealthOnScreen =
-        AccessTools.FieldRefAccess<Enemy, EnemyOnScreen>("EnemyOnScreen");
-    private static readonly AccessTools.FieldRef<EnemyOnScreen, Dictionary<int, bool>> StealthObservers =
-        AccessTools.FieldRefAccess<EnemyOnScreen, Dictionary<int, bool>>("playerIDs");
-    private static readonly ConditionalWeakTable<BirthdayBoyBalloon, AnonymousBalloonPop> AnonymousBalloonPops = [];
-    private static readonly ConditionalWeakTable<PlayerAvatar, StealthContactProbe> StealthContactProbes = [];
+    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> StealthPlayerDisabled;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyVision> StealthVision;
+    private static readonly AccessTools.FieldRef<EnemyVision, Dictionary<int, int>> StealthVisionCount;
+    private static readonly AccessTools.FieldRef<EnemyVision, Dictionary<int, bool>> StealthVisionTriggered;
+    private static readonly AccessTools.FieldRef<EnemyVision, PlayerAvatar> StealthVisionPlayer;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyOnScreen> StealthOnScreen;
+    private static readonly AccessTools.FieldRef<EnemyOnScreen, Dictionary<int, bool>> StealthObservers;
+    private static readonly ConditionalWeakTable<BirthdayBoyBalloon, AnonymousBalloonPop> AnonymousBalloonPops;
+    private static readonly ConditionalWeakTable<PlayerAvatar, StealthContactProbe> StealthContactProbes;
     private const float BarrierNearbyCueDistance = 10;
     private float localBarrierHitUntil, localBarrierContactUntil;
-    private static readonly Color BarrierFloorMint = new(.42f, 1, .8f), BarrierLineTeal = new(.45f, 1, .78f), BarrierLineMint = new(.50f, 1, .82f), BarrierLimeLight = new(.63f, 1, .47f), BarrierGoldLight = new(1, .79f, .31f), BarrierIvoryLight = new(1, .92f, .63f), BarrierWhiteCyan = new(.94f, 1, 1);
+    private static readonly Color BarrierFloorMint, BarrierLineTeal, BarrierLineMint, BarrierLimeLight, BarrierGoldLight, BarrierIvoryLight, BarrierWhiteCyan;
     private const float BarrierBandNear = .055f, BarrierBandFar = .365f;
-    private static readonly Color BarrierInteriorTeal = new(.58f, 1, .82f);
+    private static readonly Color BarrierInteriorTeal;
     private Material barrierInteriorMaterial;
     private const float SupportSigilSize = 2.55f;
     private const int SupportSigilGlintResolution = 21;
-    private static readonly Color SupportWardMint = new(.72f, 1, .82f), SupportSparkMint = new(.92f, 1, .82f);
+    private static readonly Color SupportWardMint, SupportSparkMint;
     private Material barrierMaterial, barrierCore, barrierFilm;
     private Texture2D barrierTexture, barrierCoreTexture, barrierFilmTexture, stealthGradient;
     private AudioClip effectOffCue;
@@ -854,9 +674,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private bool triedGlassType;
 
     private const int SupportBarrierIcon = 17, SupportStealthIcon = 18;
-    private static readonly Color SupportStealthJade = new(.24f, 1, .72f);
-    private static readonly AccessTools.FieldRef<PlayerAvatarVisuals, GameObject> SupportMeshParent =
-        AccessTools.FieldRefAccess<PlayerAvatarVisuals, GameObject>("meshParent");
+    private static readonly Color SupportStealthJade;
+    private static readonly AccessTools.FieldRef<PlayerAvatarVisuals, GameObject> SupportMeshParent;
     private Material stealthLines;
     private const float BarrierRiseDuration = .28f;
 
@@ -956,90 +775,54 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// </summary>
     private const float TankShopWeaponDamageMultiplier = .8f, CasterWeaponDamageMultiplier = .6f;
     private const int MeleeHeadbuttBaseDamage = 50;
-    private static readonly ConditionalWeakTable<HurtCollider, AttackTag> AttackTags = [];
-    private static readonly AccessTools.FieldRef<HurtCollider, PlayerAvatar> DamagePlayer =
-        AccessTools.FieldRefAccess<HurtCollider, PlayerAvatar>("playerAvatar");
-    private static readonly AccessTools.FieldRef<HurtCollider, PlayerAvatar> DamagePlayerOverride =
-        AccessTools.FieldRefAccess<HurtCollider, PlayerAvatar>("playerAvatarOverride");
-    private static readonly AccessTools.FieldRef<PhysGrabObject, PlayerAvatar> LastGrabber =
-        AccessTools.FieldRefAccess<PhysGrabObject, PlayerAvatar>("lastPlayerGrabbing");
-    private static readonly AccessTools.FieldRef<ItemGun, HurtCollider> BulletCollider =
-        AccessTools.FieldRefAccess<ItemGun, HurtCollider>("bulletHurtCollider");
+    private static readonly ConditionalWeakTable<HurtCollider, AttackTag> AttackTags;
+    private static readonly AccessTools.FieldRef<HurtCollider, PlayerAvatar> DamagePlayer;
+    private static readonly AccessTools.FieldRef<HurtCollider, PlayerAvatar> DamagePlayerOverride;
+    private static readonly AccessTools.FieldRef<PhysGrabObject, PlayerAvatar> LastGrabber;
+    private static readonly AccessTools.FieldRef<ItemGun, HurtCollider> BulletCollider;
     /// <summary>
     /// Same field as BeamHurtCollider.
     /// </summary>
-    private static readonly AccessTools.FieldRef<SemiLaser, HurtCollider> LaserCollider =
-        AccessTools.FieldRefAccess<SemiLaser, HurtCollider>("hurtCollider");
-    private static readonly AccessTools.FieldRef<ItemGun, ItemToggle> GunToggle =
-        AccessTools.FieldRefAccess<ItemGun, ItemToggle>("itemToggle");
-    private static readonly AccessTools.FieldRef<ItemGun, PhysGrabObject> GunGrab =
-        AccessTools.FieldRefAccess<ItemGun, PhysGrabObject>("physGrabObject");
-    private static readonly AccessTools.FieldRef<ItemToggle, int> ToggleView =
-        AccessTools.FieldRefAccess<ItemToggle, int>("PhotonViewID");
-    private static readonly AccessTools.FieldRef<ItemMelee, HurtCollider> MeleeCollider =
-        AccessTools.FieldRefAccess<ItemMelee, HurtCollider>("headHurtCollider");
-    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> ImpactObject =
-        AccessTools.FieldRefAccess<PhysGrabObjectImpactDetector, PhysGrabObject>("physGrabObject");
-    private static readonly AccessTools.FieldRef<EnemyHealth, Enemy> HealthEnemy =
-        AccessTools.FieldRefAccess<EnemyHealth, Enemy>("enemy");
+    private static readonly AccessTools.FieldRef<SemiLaser, HurtCollider> LaserCollider;
+    private static readonly AccessTools.FieldRef<ItemGun, ItemToggle> GunToggle;
+    private static readonly AccessTools.FieldRef<ItemGun, PhysGrabObject> GunGrab;
+    private static readonly AccessTools.FieldRef<ItemToggle, int> ToggleView;
+    private static readonly AccessTools.FieldRef<ItemMelee, HurtCollider> MeleeCollider;
+    private static readonly AccessTools.FieldRef<PhysGrabObjectImpactDetector, PhysGrabObject> ImpactObject;
+    private static readonly AccessTools.FieldRef<EnemyHealth, Enemy> HealthEnemy;
     [ThreadStatic] private static AttackTag currentAttack;
     [ThreadStatic] private static int flatDamage = -1;
     /// <summary>
     /// "isDisabled", not the "disabled" field read through StealthPlayerDisabled.
     /// </summary>
-    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Disabled =
-        AccessTools.FieldRefAccess<PlayerAvatar, bool>("isDisabled");
-    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Dead =
-        AccessTools.FieldRefAccess<PlayerAvatar, bool>("deadSet");
-    private static readonly AccessTools.FieldRef<PlayerAvatar, PlayerDeathHead> DeathHead =
-        AccessTools.FieldRefAccess<PlayerAvatar, PlayerDeathHead>("playerDeathHead");
-    private static readonly AccessTools.FieldRef<PlayerHealth, int> Health =
-        AccessTools.FieldRefAccess<PlayerHealth, int>("health");
-    private static readonly AccessTools.FieldRef<PlayerHealth, int> MaxHealth =
-        AccessTools.FieldRefAccess<PlayerHealth, int>("maxHealth");
-    private static readonly AccessTools.FieldRef<PlayerHealth, bool> HealthReady =
-        AccessTools.FieldRefAccess<PlayerHealth, bool>("healthReady");
-    private static readonly AccessTools.FieldRef<PlayerHealth, PhotonView> HealthView =
-        AccessTools.FieldRefAccess<PlayerHealth, PhotonView>("photonView");
-    private static readonly AccessTools.FieldRef<PlayerHealth, float> Invincible =
-        AccessTools.FieldRefAccess<PlayerHealth, float>("invincible");
-    private static readonly AccessTools.FieldRef<PhysGrabber, StaticGrabObject> StaticGrab =
-        AccessTools.FieldRefAccess<PhysGrabber, StaticGrabObject>("lastHoldGrab");
-    private static readonly AccessTools.FieldRef<PlayerHealthGrab, StaticGrabObject> NeckGrab =
-        AccessTools.FieldRefAccess<PlayerHealthGrab, StaticGrabObject>("staticGrabObject");
-    private static readonly AccessTools.FieldRef<PhysGrabber, PhysGrabObject> PhysicalGrab =
-        AccessTools.FieldRefAccess<PhysGrabber, PhysGrabObject>("lastPhysGrabObject");
-    private static readonly AccessTools.FieldRef<Enemy, PlayerAvatar> ChaseTarget =
-        AccessTools.FieldRefAccess<Enemy, PlayerAvatar>("TargetPlayerAvatar");
-    private static readonly AccessTools.FieldRef<Enemy, int> ChaseView =
-        AccessTools.FieldRefAccess<Enemy, int>("TargetPlayerViewID");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyState> ChaseState =
-        AccessTools.FieldRefAccess<Enemy, EnemyState>("CurrentState");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyParent> HearingEnemyParent =
-        AccessTools.FieldRefAccess<Enemy, EnemyParent>("EnemyParent");
-    private static readonly AccessTools.FieldRef<EnemyParent, bool> HearingEnemySpawned =
-        AccessTools.FieldRefAccess<EnemyParent, bool>("Spawned");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyStateInvestigate> EnemyInvestigation =
-        AccessTools.FieldRefAccess<Enemy, EnemyStateInvestigate>("StateInvestigate");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyHealth> MonsterHealth =
-        AccessTools.FieldRefAccess<Enemy, EnemyHealth>("EnemyHealth");
-    private static readonly AccessTools.FieldRef<EnemyHealth, int> MonsterHp =
-        AccessTools.FieldRefAccess<EnemyHealth, int>("health");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyNavMeshAgent> MonsterAgent =
-        AccessTools.FieldRefAccess<Enemy, EnemyNavMeshAgent>("NavMeshAgent");
-    private static readonly AccessTools.FieldRef<Enemy, EnemyRigidbody> MonsterBody =
-        AccessTools.FieldRefAccess<Enemy, EnemyRigidbody>("EnemyRigidbody");
-    private static readonly AccessTools.FieldRef<EnemyRigidbody, Rigidbody> MonsterRigidbody =
-        AccessTools.FieldRefAccess<EnemyRigidbody, Rigidbody>("rb");
-    private static readonly AccessTools.FieldRef<PlayerController, Rigidbody> ControllerBody =
-        AccessTools.FieldRefAccess<PlayerController, Rigidbody>("rb");
+    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Disabled;
+    private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Dead;
+    private static readonly AccessTools.FieldRef<PlayerAvatar, PlayerDeathHead> DeathHead;
+    private static readonly AccessTools.FieldRef<PlayerHealth, int> Health;
+    private static readonly AccessTools.FieldRef<PlayerHealth, int> MaxHealth;
+    private static readonly AccessTools.FieldRef<PlayerHealth, bool> HealthReady;
+    private static readonly AccessTools.FieldRef<PlayerHealth, PhotonView> HealthView;
+    private static readonly AccessTools.FieldRef<PlayerHealth, float> Invincible;
+    private static readonly AccessTools.FieldRef<PhysGrabber, StaticGrabObject> StaticGrab;
+    private static readonly AccessTools.FieldRef<PlayerHealthGrab, StaticGrabObject> NeckGrab;
+    private static readonly AccessTools.FieldRef<PhysGrabber, PhysGrabObject> PhysicalGrab;
+    private static readonly AccessTools.FieldRef<Enemy, PlayerAvatar> ChaseTarget;
+    private static readonly AccessTools.FieldRef<Enemy, int> ChaseView;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyState> ChaseState;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyParent> HearingEnemyParent;
+    private static readonly AccessTools.FieldRef<EnemyParent, bool> HearingEnemySpawned;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyStateInvestigate> EnemyInvestigation;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyHealth> MonsterHealth;
+    private static readonly AccessTools.FieldRef<EnemyHealth, int> MonsterHp;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyNavMeshAgent> MonsterAgent;
+    private static readonly AccessTools.FieldRef<Enemy, EnemyRigidbody> MonsterBody;
+    private static readonly AccessTools.FieldRef<EnemyRigidbody, Rigidbody> MonsterRigidbody;
+    private static readonly AccessTools.FieldRef<PlayerController, Rigidbody> ControllerBody;
     /// <summary>
     /// Same pattern for HurtEnd. The first argument is the EnemyHealth instance and the second is
     /// the Vector3 HurtEnd takes.
     /// </summary>
-    private static readonly Action<EnemyHealth, Vector3> KillMonster =
-        AccessTools.MethodDelegate<Action<EnemyHealth, Vector3>>(
-            AccessTools.Method(typeof(EnemyHealth), "HurtEnd", [typeof(Vector3)]));
+    private static readonly Action<EnemyHealth, Vector3> KillMonster;
     /// <summary>
     /// The heal volume is a cylinder of radius 3 reaching 5 above and 2 below its center, 7 tall in
     /// all.
