@@ -381,7 +381,7 @@ namespace RepoClassMod
             }
             else if (effect == "health")
             {
-                WriteHealth(controller.playerAvatarScript, Mathf.RoundToInt(amount));
+                WriteHealth(controller.playerAvatarScript, Mathf.RoundToInt(amount), null);
             }
             else if (effect == "revive")
             {
@@ -595,7 +595,7 @@ namespace RepoClassMod
 
             SyncState(actor, state);
             PublishClassEffect(state.Role == Role.Tank ? ClassEffect.Guard : state.Role == Role.Melee
-                ? ClassEffect.MeleePower : ClassEffect.Barrier, player.transform.position, actor: actor);
+                ? ClassEffect.MeleePower : ClassEffect.Barrier, player.transform.position, ownerActor: actor);
             NotifyAbility(actor, AbilityHint.Skill);
             if (state.Role == Role.Tank) StealTankGuardAggro(player);
             return null;

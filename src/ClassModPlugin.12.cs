@@ -30,7 +30,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         default: return null;
         }
         SyncState(actor, state);
-        PublishClassEffect(state.Role == Role.Tank ? ClassEffect.TankUltimate : ClassEffect.MeleeUltimate, player.transform.position, activeActor: actor);
+        PublishClassEffect(state.Role == Role.Tank ? ClassEffect.Taunt : ClassEffect.Stealth, player.transform.position, ownerActor: actor);
         NotifyAbility(actor, AbilityHint.Ultimate); return null;
     }
 

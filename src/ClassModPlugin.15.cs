@@ -86,7 +86,7 @@ namespace RepoClassMod
                 if (onSurface && Vector3.Dot(v, normal) < 0f) v = Vector3.Reflect(v, normal);
                 float d = SpellVisualTravel(
                     origin, v, radius * UnityEngine.Random.Range(
-                        large ? 0.39f : 0.29f, large ? 0.94f : 0.87f), mask);
+                        large ? 0.39f : 0.29f, large ? 0.94f : 0.87f), mask, default, default);
                 if (d < BarrierBandNear) continue;
                 float life = large ? UnityEngine.Random.Range(0.19f, 0.55f)
                     : UnityEngine.Random.Range(0.13f, 0.41f);

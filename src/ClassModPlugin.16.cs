@@ -166,7 +166,7 @@ namespace RepoClassMod
             GUI.color = new Color(original.r, original.g, original.b, original.a * gain * artAlpha);
             if (art == GlassArt.PenaltyFrame)
                 GUI.DrawTexture(rect, texture, ScaleMode.StretchToFill, true);
-            else if (art is GlassArt.SkillPanel or GlassArt.HealerWarning)
+            else if (art is GlassArt.TankBadgeTitle or GlassArt.HealerWarning)
                 GUI.DrawTexture(rect, texture, ScaleMode.ScaleToFit, true);
             else
             {
@@ -179,7 +179,7 @@ namespace RepoClassMod
                 float rimX = rect.width * inset / (texture.width / sourceScale - 2f * inset);
                 float rimY = rect.height * inset / (texture.height / sourceScale - 2f * inset);
                 Rect drawRect = Rect.MinMaxRect(rect.xMin - rimX, rect.yMin - rimY, rect.xMax + rimX, rect.yMax + rimY);
-                if (art is GlassArt.HealerPanel or GlassArt.SupportPanel)
+                if (art is GlassArt.HealerPanel or GlassArt.HealerHint)
                     DrawGuideFrame(rect, drawRect, texture);
                 else
                     GUI.DrawTexture(drawRect, texture, ScaleMode.StretchToFill, true);

@@ -250,7 +250,7 @@ namespace RepoClassMod
             GUI.color = new Color(1f, 1f, 1f, release * Mathf.Clamp01((RevealDuration - age) / 0.34f));
             bool healer = role == Role.Healer;
             DrawGlass(new Rect(-195f, -73f, 390f, AbilityTileTopInset),
-                healer ? GlassArt.HealerRing : GlassArt.CasterRing, 1f, theme);
+                healer ? GlassArt.HealerAssignment : GlassArt.RoleAssignment, 1f, theme);
             var roleColor = healer ? new Color(1f, 0.979f, 0.911f) : GlassKeyColor(theme);
             DrawHudGlyph(new Rect(-107f, -33f, 70f, 70f), HudRoleGlyph(role),
                 theme == GlassTheme.Support);

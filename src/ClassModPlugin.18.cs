@@ -20,7 +20,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		Vector3 position = SupportFloor(healer.transform.position);
 		HolyField holyField = new HolyField(healer, NewHolyRoot("Sustained healing field", position));
 		Transform transform = holyField.Root.transform;
-		holyField.Seal = HolyDisk(transform, "healer-field", 3f, 0.014f, halo: true);
+		holyField.Seal = HolyDisk(transform, "healer-field", 3f, 0.014f, alphaBlend: true);
 		if ((bool)holyField.Seal)
 		{
 			Texture2D texture2D = holyField.Seal.sharedMaterial.mainTexture as Texture2D;
@@ -36,7 +36,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// DropHealingField destroys these cloned meshes.
 			holyField.SealTint = healingSealTint.Clone();
 			holyField.Seal.GetComponent<MeshFilter>().sharedMesh = holyField.SealTint.Mesh;
-			holyField.SealGlow = HolyDisk(transform, "healer-field-glow", 3f, 0.011f, halo: false);
+			holyField.SealGlow = HolyDisk(transform, "healer-field-glow", 3f, 0.011f, alphaBlend: false);
 			if ((bool)holyField.SealGlow)
 			{
 				holyField.SealGlow.sharedMaterial.renderQueue = 3000;
@@ -63,19 +63,19 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			holyField.RimGlints[j] = meshRenderer2;
 			TintRune(meshRenderer2, Color.white, 0f);
 		}
-		holyField.InteriorLight = HolyDisk(transform, "healer-field-interior", 3f, BarrierStopSkin, halo: false);
+		holyField.InteriorLight = HolyDisk(transform, "healer-field-interior", 3f, BarrierStopSkin, alphaBlend: false);
 		if ((bool)holyField.InteriorLight)
 		{
 			holyField.InteriorLight.sharedMaterial.renderQueue = 2999;
 		}
-		holyField.Particles = NewHolyParticles(transform, mote: true);
-		holyField.Caster = NewHolyAura(transform, position, 0.74f, compact: false, 2, allyHalo: false, 0.76f, HealingFieldAuraGlow);
+		holyField.Particles = NewHolyParticles(transform, crosses: true);
+		holyField.Caster = NewHolyAura(transform, position, 0.74f, halo: false, 2, ground: false, 0.76f, HealingFieldAuraGlow);
 		holyField.Light = NewHolyLight(transform, 3.36f);
 		holyField.Light.color = HealingGold;
 		holyField.Light.transform.localPosition = Vector3.up * 0.94f;
 		for (int k = 0; k < holyField.Columns.Length; k++)
 		{
-			holyField.Columns[k] = HolyUpright(transform, "healer-shaft", 0.4f + FireChargeArcInnerRadius * (float)(k % 3), TrackingMinimumVisibleSpacing + 0.31f * (float)(k % 4), halo: false);
+			holyField.Columns[k] = HolyUpright(transform, "healer-shaft", 0.4f + FireChargeArcInnerRadius * (float)(k % 3), TrackingMinimumVisibleSpacing + 0.31f * (float)(k % 4), alphaBlend: false);
 		}
 		return holyField;
 	}
@@ -218,13 +218,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			Vector3 direction = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * (num4 * ((j % 3 == 0) ? 0.66f : BuffFloorRadius));
 			Vector3 position = vector + direction + Vector3.up * (0.6f + FireChargeArcInnerRadius * (float)(j % 4));
 			AimHolyUpright(field.Columns[j], position, quaternion);
-			Renderer renderer2 = field.Columns[j];
+			MeshRenderer renderer2 = field.Columns[j];
 			float value = 0.5f + 0.5f * Mathf.Sin(num2 * (TrackingHeightRange + SlashBodyTrailRelease * (float)j) + (float)j * 1.61f);
 			TintRune(renderer2, Color.white, num * num3 * (0.07f + value * 0.12f));
 		}
 		if (flag)
 		{
-			UpdateHolyAura(field.Caster, field.Healer, field.Particles, main, now, num, fluid: true);
+			UpdateHolyAura(field.Caster, field.Healer, field.Particles, main, now, num, castFocus: true);
 		}
 		else
 		{
@@ -233,16 +233,16 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		if (active)
 		{
 			EmitFieldLights(field, vector, num4, now);
-			PlayerAvatar[] array = SemiFunc.PlayerGetList();
+			List<PlayerAvatar> array = SemiFunc.PlayerGetList();
 			foreach (PlayerAvatar val in array)
 			{
 				if (InHolyField(field, localPoint, val))
 				{
 					if (!field.Allies.TryGetValue(val, out var value2))
 					{
-						value2 = (field.Allies[val] = NewHolyAura(field.Root.transform, val.transform.position, SlashTraceHeight, compact: false, 2, allyHalo: true, SlashTraceHeight, HealingFieldAuraGlow));
+						value2 = (field.Allies[val] = NewHolyAura(field.Root.transform, val.transform.position, SlashTraceHeight, halo: false, 2, ground: true, SlashTraceHeight, HealingFieldAuraGlow));
 					}
-					UpdateHolyAura(value2, val, field.Particles, main, now, num, fluid: false);
+					UpdateHolyAura(value2, val, field.Particles, main, now, num, castFocus: false);
 				}
 			}
 			foreach (KeyValuePair<PlayerAvatar, HolyAura> ally in field.Allies)
@@ -268,7 +268,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			{
 				if (Alive(ally2.Key))
 				{
-					UpdateHolyAura(ally2.Value, ally2.Key, field.Particles, main, now, num, fluid: true);
+					UpdateHolyAura(ally2.Value, ally2.Key, field.Particles, main, now, num, castFocus: true);
 				}
 				else
 				{
@@ -361,7 +361,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			field.NextMote = now + HolyRange(0.029f, 0.051f);
 			for (int i = 0; i < 2; i++)
 			{
-				EmitHolyMotes(field.Particles, center, radius * 0.98f, HolyRange(0.05f, 0.52f), HolyRange(0.44f, 1.45f), gold: true);
+				EmitHolyMotes(field.Particles, center, radius * 0.98f, HolyRange(0.05f, 0.52f), HolyRange(0.44f, 1.45f), bright: true);
 			}
 		}
 		if (now >= field.NextCross)
@@ -654,7 +654,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			immunityAudio.playOnAwake = false;
 			immunityAudio.spatialBlend = 0f;
 		}
-		SetSkillAudioVolume(immunityAudio, 1f, super: false, LocalActor);
+		SetSkillAudioVolume(immunityAudio, 1f, meleeDash: false, LocalActor);
 		immunityAudio.PlayOneShot(ImmunityPing(), SlashTraceHeight);
 	}
 
@@ -680,7 +680,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		return immunityPing;
 	}
 
-	private static bool RejectProtectedHit(PlayerAvatar player, bool sustained = false)
+	private static bool RejectProtectedHit(PlayerAvatar player, bool extendAlreadyTumbling = false)
 	{
 		ClassModPlugin classModPlugin = Active;
 		if (classModPlugin == null)
@@ -688,7 +688,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// With no active plugin, the hit is never blocked.
 			return false;
 		}
-		return classModPlugin.BlockProtectedHit(player, sustained);
+		return classModPlugin.BlockProtectedHit(player, extendAlreadyTumbling);
 	}
 
 	private void DrawLobbyCursor(Rect panel, float panelScale)

@@ -77,7 +77,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		// Anchors the panel's bottom-right corner; at 1920x1080 the ratio is 1 and the panel
 		// starts at (1035, 770).
 		float artX=Screen.width*.9682292f - 824*ratio, artY=Screen.height*.9027778f - 205*ratio;
-		var previousMatrix=GUI.matrix, previousColor=GUI.color; int previousDepth=GUI.depth;
+		var previousMatrix=GUI.matrix; var previousColor=GUI.color; int previousDepth=GUI.depth;
 		GUI.matrix=Matrix4x4.TRS(new Vector3(artX,artY,0),Quaternion.identity,new Vector3(ratio,ratio,1));
 		GUI.color=Color.white; GUI.depth=-20;
 		// The finally block puts back the saved GUI matrix, colour and depth even if drawing
@@ -88,7 +88,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// Candidates 0 to 4 are roles and 5 is the random tile, which has no role to preview.
 			Role? previewRole=candidate<5?(Role)candidate:(Role?)null;
 			Role? shownRole=own??previewRole;
-			GlassTheme headerTheme=shownRole.HasValue?RoleGlassTheme(shownRole.Value):GlassTheme.Neutral;
+			GlassTheme headerTheme=shownRole.HasValue?RoleGlassTheme(shownRole.Value):GlassTheme.Support;
 			DrawGlass(new Rect(0,0,824,205),GlassArt.HealerPanel,1,headerTheme);
 			GlassLabel(new Rect(25,9,200,37),"직업 선택",GlassKeyColor(headerTheme),24,TextAnchor.MiddleLeft,true,false,0,.15f);
 			var rule=GlassAccent(headerTheme); rule.a=.66f; FillRounded(new Rect(24,54,776,.9f),rule,0);

@@ -207,7 +207,7 @@ namespace RepoClassMod
             // Sends at most once every 0.25 s unless forced.
             if (pendingBarrierStamina <= 0f || !force && now < nextBarrierRecovery) return;
             var stamina = pendingBarrierStamina; pendingBarrierStamina = 0f; nextBarrierRecovery = now + .25;
-            SendAction("barrier-recovery", player, stamina: stamina);
+            SendAction("barrier-recovery", player, held: stamina);
         }
         private void RecoverBarrier(int actor, PlayerAvatar player, CombatState state, float stamina, double now)
         {
@@ -381,7 +381,7 @@ namespace RepoClassMod
             var chosenDistance = float.PositiveInfinity;
             foreach (var shieldTarget in ActiveBarriers())
             {
-                if (!TryBarrierAttackTrace(shieldTarget.state, enemy, out var trace) || trace.AttackPlayer != target || !RetainBarrierStrike(shieldTarget.state, enemy, trace, now)) continue;
+                if (!TryBarrierAttackTrace(shieldTarget.State, enemy, out var trace) || trace.AttackPlayer != target || !RetainBarrierStrike(shieldTarget.State, enemy, trace, now)) continue;
                 var distance = (trace.AttackPoint - enemyPoint).sqrMagnitude;
                 if (distance >= chosenDistance) continue;
                 chosenDistance = distance;
@@ -445,8 +445,8 @@ namespace RepoClassMod
             var chosenDistance = float.PositiveInfinity;
             foreach (var candidate in ActiveBarriers())
             {
-                var actor = candidate.actor;
-                var shield = candidate.state;
+                var actor = candidate.Actor;
+                var shield = candidate.State;
                 var runtime = shield.BarrierRuntime;
                 if (runtime == null) continue;
                 var walls = shield.BarrierWalls;

@@ -152,7 +152,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     {
         // A star whose plane could not be created is left out of the list, so drawing never sees
         // it.
-        MeshRenderer star = NewRunePlane(parent, "rune-star", sustaining: false);
+        MeshRenderer star = NewRunePlane(parent, "rune-star", alphaBlend: false);
         if (!star) return;
         star.transform.localPosition = point;
         stars.Add((star, size, phase));
@@ -279,7 +279,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private ParticleSystem NewMeleeBuffSparkEmitter(Transform root, string name, Material material,
         int count, bool needle = false, bool riseIn = false)
     {
-        ParticleSystem emitter = NewSlashEmitter(root, name, material, count, looping: false);
+        ParticleSystem emitter = NewSlashEmitter(root, name, material, count, gradual: false);
         if (!emitter) return null;
         ParticleSystem.MainModule main = emitter.main;
         // Unscaled time keeps the sparks moving while Time.timeScale is changed or zero.

@@ -301,7 +301,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         visual.SweepFilaments.Add((core, halo, points, from, to, gain));
     }
 
-    private static Vector3 SlashSweepPoint(float t, float offset, float height = 0f)
+    private static Vector3 SlashSweepPoint(float t, float offset = 0f, float height = 0f)
     {
         // Only radius and height use the clamped value; the angle still uses raw t, so values
         // outside 0..1 extend the sweep further around.
@@ -323,10 +323,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         List<Color32> colors = new List<Color32>(1900);
         List<Vector2> progress = new List<Vector2>(1900);
         List<int> indices = new List<int>(9900);
-        AddSlashCrescent(OpeningBladeBands, 0f, 1f, 0f, 1f, 0f, 0f, false, 96, positions, colors, progress, indices);
-        AddSlashCrescent(OpeningVeilBands, 0.01f, 0.59f, -0.58f, 0.27f, 0.16f, 1.1f, true, 43, positions, colors, progress, indices);
-        AddSlashCrescent(OpeningVeilBands, 0.2f, 0.93f, -0.71f, 0.32f, 0.21f, 3f, true, 46, positions, colors, progress, indices);
-        AddSlashCrescent(OpeningVeilBands, 0.53f, 1f, -0.38f, 0.30f, 0.27f, 4.5f, true, 32, positions, colors, progress, indices);
+        var scope = new s { positions = positions, colors = colors, progressUv = progress, indices = indices };
+        AddSlashBands(OpeningBladeBands, 0f, 1f, 0f, 1f, 0f, 0f, false, 96, ref scope);
+        AddSlashBands(OpeningVeilBands, 0.01f, 0.59f, -0.58f, 0.27f, 0.16f, 1.1f, true, 43, ref scope);
+        AddSlashBands(OpeningVeilBands, 0.2f, 0.93f, -0.71f, 0.32f, 0.21f, 3f, true, 46, ref scope);
+        AddSlashBands(OpeningVeilBands, 0.53f, 1f, -0.38f, 0.30f, 0.27f, 4.5f, true, 32, ref scope);
         Mesh mesh = new Mesh { name = "Swept red slash with a white blade and trailing veils" };
         mesh.SetVertices(positions);
         mesh.SetColors(colors);

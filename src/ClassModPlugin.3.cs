@@ -659,6 +659,48 @@ namespace RepoClassMod
                     }
                 }
             }
+
+            // One quad in the room's local space, corners in the order BuildBarrierWalls and the
+            // rise animation read: bottom start, bottom end, top end, top start. lift raises the
+            // bottom edge, at most to 90% of the panel height.
+            void AddBarrierWallQuad(Vector3 start, Vector3 extent, Vector3 vertical, Rect panel, float lift)
+            {
+                float height = vertical.magnitude;
+                Vector3 up = vertical / height;
+                float top = height * panel.yMax;
+                float bottom = height * panel.yMin + Mathf.Min(lift, height * panel.height * 0.9f);
+                Vector3 from = start + extent * panel.xMin, to = start + extent * panel.xMax;
+                Transform room = volume.transform;
+                int first = vertices.Count;
+                vertices.Add(room.InverseTransformPoint(from + up * bottom));
+                vertices.Add(room.InverseTransformPoint(to + up * bottom));
+                vertices.Add(room.InverseTransformPoint(to + up * top));
+                vertices.Add(room.InverseTransformPoint(from + up * top));
+                if (uv != null)
+                {
+                    // One lattice tile is 1.02 wide and tileHeight tall, so the hexagons keep
+                    // their shape on every wall and line up across lifted quads.
+                    float length = extent.magnitude / 1.02f;
+                    uv.Add(new Vector2(length * panel.xMin, bottom / tileHeight));
+                    uv.Add(new Vector2(length * panel.xMax, bottom / tileHeight));
+                    uv.Add(new Vector2(length * panel.xMax, top / tileHeight));
+                    uv.Add(new Vector2(length * panel.xMin, top / tileHeight));
+                }
+                indices?.AddRange(new[] { first, first + 2, first + 1, first, first + 3, first + 2 });
+            }
+
+            // Height of the floor above the wall's base under the middle of one segment, probed
+            // 12 cm inside the room. Misses and surfaces steeper than about 57 degrees give 0.
+            float BarrierWallVisualLift(int segment, Vector3 start, Vector3 extent, Rect panel,
+                int segments, Vector3 facingNormal)
+            {
+                Vector3 point = start + extent * Mathf.Lerp(panel.xMin, panel.xMax, (segment + 0.5f) / segments)
+                    - facingNormal * 0.12f;
+                if (!Physics.Raycast(point + Vector3.up * 1.2f, Vector3.down, out RaycastHit hit, 1.28f, floorMask,
+                        QueryTriggerInteraction.Ignore) || hit.normal.y < 0.55f)
+                    return 0f;
+                return Mathf.Max(0f, hit.point.y - point.y);
+            }
         }
 
 

@@ -473,7 +473,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 return;
             }
 
-            DrawGlass(new Rect(0, 0, width, height), GlassArt.HealerPanel, color: theme);
+            DrawGlass(new Rect(0, 0, width, height), GlassArt.HealerPanel, theme: theme);
             var assignedRect = new Rect(98f, 13f, width - 206f, 32f);
             if (assigned is { } badgeRole)
             {
@@ -489,7 +489,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 GlassLabel(new Rect(24f, 13f, width - 48f, 32f), "직업 선택", GlassKeyColor(theme), 24,
                     TextAnchor.MiddleLeft, true, false, 0, RoleNameSlant);
             }
-            DrawGlass(new Rect(23f, 58f, width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, color: theme);
+            DrawGlass(new Rect(23f, 58f, width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, theme: theme);
             // Each section below advances y by 83, matching the height computed above.
             var y = 64f;
 
@@ -520,7 +520,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             {
                 // Dividers go only between sections, so a lone section has just the header
                 // divider.
-                if (selectable) DrawGlass(new Rect(23f, y - 6f, width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, color: theme);
+                if (selectable) DrawGlass(new Rect(23f, y - 6f, width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, theme: theme);
                 DrawShopRoleRow(y, incomingRole, "받은 교환 요청");
                 DrawShopRoleShortcut(83f, y + 53f, acceptKey.Value, "수락", theme);
                 DrawShopRoleShortcut(229f, y + 53f, declineKey.Value, "거절", theme);
@@ -530,7 +530,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             if (showStatus)
             {
                 if (selectable || hasOffer) DrawGlass(new Rect(23f, y - 6f,
-                    width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, color: theme);
+                    width - 46f, RoleGuideDividerHeight), GlassArt.HealerDivider, theme: theme);
                 GlassLabel(new Rect(24f, y + 5f, width - 48f,
                         29f), status, GlassTextWhite, 16, TextAnchor.MiddleCenter, true, false, 0, RoleNameSlant);
             }

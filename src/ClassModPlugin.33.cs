@@ -329,7 +329,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             }
 
             yield return () => WarmSkillMaterial(FireballMaterial(dark));
-            yield return () => WarmSkillMaterial(FireMeteorMaterials(dark).flame);
+            yield return () => WarmSkillMaterial(FireMeteorMaterials(dark).Smoke);
             yield return () => PrepareMeteorReadyAura(dark);
             // The volume is read when the step runs, not when the sequence is built. The dark
             // stage cue is prepared even at zero volume.

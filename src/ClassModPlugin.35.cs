@@ -269,13 +269,15 @@ namespace RepoClassMod
             return false;
         }
 
-        private void RecordHeldObjectContact(Enemy enemy, Collision collision)
+        private void RecordHeldObjectContact(Enemy enemy, Collision collision) => RecordHeldObjectContact(enemy,
+            collision.gameObject, collision.thisRigidbody, collision.rigidbody, collision.thisCollider, collision.collider);
+
+        private void RecordHeldObjectContact(Enemy enemy, GameObject other, Rigidbody enemyBody, Rigidbody itemBody,
+            Collider enemyCollider, Collider itemCollider)
         {
-            if (!enemy || !collision.gameObject.CompareTag("Phys Grab Object")) return;
-            Rigidbody enemyBody = collision.thisRigidbody, itemBody = collision.rigidbody;
-            Collider enemyCollider = collision.thisCollider, itemCollider = collision.collider;
+            if (!enemy || !other || !other.CompareTag("Phys Grab Object")) return;
             if (!enemyBody || !itemBody || !enemyCollider || !itemCollider) return;
-            PhysGrabObject item = collision.gameObject.GetComponentInParent<PhysGrabObject>();
+            PhysGrabObject item = other.GetComponentInParent<PhysGrabObject>();
             // Tumbling players are grab objects too and are not counted as carried items.
             if (!item || item.GetComponent<PlayerTumble>()) return;
             heldObjectAggro.TryGetValue(enemy, out List<HeldObjectAggro> contacts);

@@ -70,7 +70,7 @@ namespace RepoClassMod
             // same pair is silent.
             if (!releasedStealthVictims.Remove((enemy, player)))
                 return;
-            SendStealthReleaseMessage("stealth-resume", enemy, player);
+            SendStealthReleaseMessage("stealth-resume", enemy, player, 0d);
         }
 
         private void SendStealthReleaseSnapshot(int actor)
@@ -393,10 +393,10 @@ namespace RepoClassMod
                 // the repeating texture keeps one scale on every wall.
                 int segments = Mathf.Clamp(Mathf.CeilToInt(length),
                     1, 24);
-                var previous = Floor(a, outward);
+                var previous = BarrierFloorBand(a, outward);
                 for (int previousStep = 1; previousStep <= segments; previousStep++)
                 {
-                    var current = Floor(Vector3.Lerp(a, b, previousStep / (float)segments), outward);
+                    var current = BarrierFloorBand(Vector3.Lerp(a, b, previousStep / (float)segments), outward);
                     // A quad is skipped if either end found no floor, or if an end jumps more than
                     // 0.24 in height. Steps and ledges leave gaps rather than stretched strips.
                     if (previous.valid && current.valid &&

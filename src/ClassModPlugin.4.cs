@@ -436,9 +436,9 @@ namespace RepoClassMod
             if (meteor) state.PenaltyUntil = now + 120d;
             // Synced only when this cast changed the curse or penalty timers.
             if (curse || meteor) SyncState(actor, state);
-            NotifyAbility(actor, stage == 8 ? AbilityHint.RuneSeal
-                                : stage == 4 ? AbilityHint.SpellBarrage
-                                : AbilityHint.Stay);
+            NotifyAbility(actor, stage == 8 ? AbilityHint.Meteor
+                                : stage == 4 ? AbilityHint.FireBurst
+                                : AbilityHint.Fire);
             return null;
         }
 

@@ -216,7 +216,7 @@ namespace RepoClassMod
     {
         var shadow = new Color(0.25f, 0.62f, 0.90f);
         var white = new Color(0.96f, 0.99f, 1f);
-        var shade = new Color(0.11f, 0.23f, 0.37f), mid = new Color(0.32f, 0.52f, 0.68f);
+        var shade = new Color(0.11f, 0.23f, 0.37f); var mid = new Color(0.32f, 0.52f, 0.68f);
         var light = new float[pixels.Length];
         for (int y = 0; y < height; y++)
         {

@@ -526,8 +526,9 @@ namespace RepoClassMod
                     // which forms a V pointing along +z. The end columns get alpha 0, so the arms
                     // fade at their ends.
                     float finalBack = tip - 0.244f * axisOutside;
-                    foreach ((float across, Color color) in stroke)
+                    foreach ((float across, Color tint) in stroke)
                     {
+                        Color color = tint;
                         if (x == 0 || x == inputs.Length - 1)
                         {
                             color.a = 0f;
@@ -554,8 +555,9 @@ namespace RepoClassMod
                 for (int x = 0; x < arm.Length; x++)
                 {
                     (float topdown, float along) = arm[x];
-                    foreach ((float outside, Color color) in stroke)
+                    foreach ((float outside, Color tint) in stroke)
                     {
+                        Color color = tint;
                         if (x == 0 || x == arm.Length - 1)
                         {
                             color.a = 0f;

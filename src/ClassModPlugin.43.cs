@@ -435,7 +435,7 @@ namespace RepoClassMod
                 // Glints at 1.18 or higher hang under `Air`, which rests at 1.18 once the chest
                 // ramp completes, so that height is subtracted.
                 bool high = glint.Height >= 1.18f; var parent = high ? visual.Air : visual.Floor;
-                var swell = NewRunePlane(parent, star, "Blue star glow"), core = NewRunePlane(parent, star, "White star core");
+                var swell = NewRunePlane(parent, star, "Blue star glow"); var core = NewRunePlane(parent, star, "White star core");
                 swell.transform.localPosition = core.transform.localPosition = UltimatePolar(glint.Angle, glint.Radius, high ? glint.Height - 1.18f : glint.Height);
                 visual.Stars.Add(new ValueTuple<TankUltimateLayout.Glint, MeshRenderer, MeshRenderer>(glint, swell, core));
             }

@@ -70,10 +70,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     void BuildUltimateRings(TankUltimateVisual visual, Transform parent, Material material,
         TankUltimateLayout.Ring[] rings, TankUltimateLayout.Arc[] details = null) {
         var ribbons = new UltimateRibbonMesh();
+        var scope = new bn { mesh = ribbons };
         foreach (var ring in rings)
-            ribbons.Arc(ring.Radius, ring.Height, 0, Mathf.PI * 2f, ring.Width, ring.Gain, ring.Gain >= .83f);
+            AddTankEnergyArc(ring.Radius, ring.Height, 0, Mathf.PI * 2f, ring.Width, ring.Gain, ref scope, ring.Gain >= .83f);
         if (details != null) foreach (var detail in details)
-            ribbons.Arc(detail.Radius, detail.Height, detail.Start, detail.Sweep, detail.Width, detail.Gain, false);
+            AddTankEnergyArc(detail.Radius, detail.Height, detail.Start, detail.Sweep, detail.Width, detail.Gain, ref scope);
         visual.Energy.Add(new TankFlowMesh(AddUltimateMesh(visual.Meshes, parent, material, ribbons)));
     }
     MeshRenderer BuildUltimateBeams(List<Mesh> meshes, Transform parent, Material material,
@@ -288,7 +289,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // For example, 25 damage becomes 20.
         case Role.Tank: if (attack.IsMeleeWeapon
                 || attack.Kind == AttackKind.Gun || attack.Kind == AttackKind.PhotonBeam
-                || attack.Kind == AttackKind.PhotonSword || attack.Kind == AttackKind.DashTaunt)
+                || attack.Kind == AttackKind.ShopWeapon || attack.Kind == AttackKind.CartCannon)
                 return Mathf.RoundToInt(damage * 0.8f); break;
         case Role.Healer: if (attack.Kind == AttackKind.Melee || attack.Kind == AttackKind.Valuable)
             return Mathf.RoundToInt(damage * 0.8f); break;
@@ -296,7 +297,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         case Role.Caster: if (attack.IsCasterWeapon) return Mathf.RoundToInt(damage * 0.6f); break;
         case Role.Melee:
             // These kinds return base damage with flat 0.
-            if (attack.Kind == AttackKind.PhotonSword || attack.Kind == AttackKind.DashTaunt)
+            if (attack.Kind == AttackKind.ShopWeapon || attack.Kind == AttackKind.CartCannon)
                 break;
             // For example, 10 damage becomes 4.
             if (attack.Kind == AttackKind.Gun || attack.Kind == AttackKind.PhotonBeam)

@@ -103,7 +103,7 @@ namespace RepoClassMod
                 }
             }
             state.NextHeal = now + 1.0;
-            NotifyAbility(actor, single ? AbilityHint.Special : AbilityHint.Skill);
+            NotifyAbility(actor, single ? AbilityHint.SingleHeal : AbilityHint.Skill);
             return null;
         }
         private static bool InAreaHealRange(Vector3 center, Vector3 position)

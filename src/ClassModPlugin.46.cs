@@ -16,7 +16,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// The key includes the lit flag, so one texture name can hold two cached materials, one lit
     /// and one unlit.
     /// </summary>
-    private readonly Dictionary<(string Name, bool Lit), (Texture2D Texture, Material Mat)> authoredVfx = new Dictionary<(string Name, bool Lit), (Texture2D Texture, Material Mat)>();
+    private readonly Dictionary<(string Name, bool Lit), (Texture2D Texture, Material Material)> authoredVfx = new Dictionary<(string Name, bool Lit), (Texture2D Texture, Material Mat)>();
     /// <summary>
     /// Keys are held weakly, so a destroyed HurtCollider does not stay alive because of an entry
     /// here. The field is not readonly, so the whole table can be replaced.
@@ -25,7 +25,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// <summary>
     /// This is a reused scratch list, so it holds no meaning between passes.
     /// </summary>
-    private readonly List<(int, CombatState, BarrierRuntime)> barrierSweep = new List<(int, CombatState, BarrierRuntime)>();
+    private readonly List<(int Actor, CombatState State, BarrierRuntime Runtime)> barrierSweep = new List<(int, CombatState, BarrierRuntime)>();
     private readonly List<BarrierMonsterTrace> barrierTraces = new List<BarrierMonsterTrace>();
     private readonly List<Enemy> staleBarrierMonsters = new List<Enemy>();
     /// <summary>
@@ -80,7 +80,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private readonly (Material, Texture2D)[] fireballPalettes = new (Material, Texture2D)[2];
     private readonly Dictionary<GameObject, FireImpactWisps> fireImpactVolumes = new Dictionary<GameObject, FireImpactWisps>();
     private readonly HashSet<FireMeteorVisual> fireMeteors = new HashSet<FireMeteorVisual>();
-    private readonly Dictionary<int, (GameObject, Mesh, ParticleSystem)> spellFlights = new Dictionary<int, (GameObject, Mesh, ParticleSystem)>();
+    private readonly Dictionary<int, (GameObject visual, Mesh Mesh, ParticleSystem Sparks)> spellFlights = new Dictionary<int, (GameObject, Mesh, ParticleSystem)>();
     private readonly Dictionary<(string, FloatingSigilShape), Mesh> floatingSigilMeshes = new Dictionary<(string, FloatingSigilShape), Mesh>();
     private readonly Dictionary<(GlassArt, GlassTheme), Texture2D> glassTextures = new Dictionary<(GlassArt, GlassTheme), Texture2D>();
     private readonly HashSet<GameObject> healerGlyphs = new HashSet<GameObject>();
@@ -116,7 +116,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// </summary>
     private readonly Dictionary<Enemy, double> meleeDashControlUntil = new Dictionary<Enemy, double>();
     private readonly Dictionary<Enemy, double> meleeDashRetiredControlUntil = new Dictionary<Enemy, double>();
-    private readonly Dictionary<Enemy, (DashRoute, double)> meleeDashPredictedControl = new Dictionary<Enemy, (DashRoute, double)>();
+    private readonly Dictionary<Enemy, (DashRoute Route, double Until)> meleeDashPredictedControl = new Dictionary<Enemy, (DashRoute, double)>();
     private readonly Dictionary<int, double> pendingMeleeDashControl = new Dictionary<int, double>();
     private readonly List<Enemy> meleeDashControlScratch = new List<Enemy>();
     private readonly List<int> meleeDashControlViewScratch = new List<int>();
@@ -162,7 +162,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// <summary>
     /// Capacity 4 is only a starting size. The list still grows if more patches are added.
     /// </summary>
-    private readonly List<(Rect, int)> spellFogPatches = new List<(Rect, int)>(4);
+    private readonly List<(Rect bounds, int offset)> spellFogPatches = new List<(Rect, int)>(4);
     /// <summary>
     /// A fixed buffer of 900 weights that is reused instead of being allocated again.
     /// </summary>

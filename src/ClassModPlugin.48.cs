@@ -26,7 +26,7 @@ namespace RepoClassMod
             return valid;
         }
 
-        static bool TryFloorBelow(Vector3 from, out float y, ref ak scope)
+        static bool TryFloorBelow(Vector3 from, out float y, ref BarrierFloorQuery scope)
         {
             // Misses, trigger colliders, and surfaces whose normal.y is below 0.55 (steeper than
             // about 57 degrees) all count as no floor. The ray reaches 2.95 units.
@@ -110,7 +110,7 @@ namespace RepoClassMod
             return gradient;
         }
 
-        internal static ValueTuple<bool, Vector3, Vector3> BarrierFloorBand(Vector3 edge, Vector3 outward)
+        internal static (bool valid, Vector3 position, Vector3 outer) BarrierFloorBand(Vector3 edge, Vector3 outward)
         {
             bool nearFound = TryBarrierFloor(edge + outward * BarrierBandNear, out Vector3 near);
             bool farFound = TryBarrierFloor(edge + outward * BarrierBandFar, out Vector3 far);
@@ -120,21 +120,21 @@ namespace RepoClassMod
             return new ValueTuple<bool, Vector3, Vector3>(nearFound && farFound && Mathf.Abs(near.y - far.y) <= 0.24f, near, far);
         }
 
-        static void AddGuardTick(float angle, float inner, float outer, float glowInner, float glowOuter, ref bh scope)
+        static void AddGuardBracket(float angle, float inner, float outer, float glowInner, float glowOuter, ref GuardCircleBuild scope)
         {
-            AddGuardLine(inner, outer, angle, 0.019f, 0.97f, 1f, ref scope, 0f, false, true);
-            AddGuardLine(glowInner, glowOuter, angle, 0.064f, 0.49f, 0.53f, ref scope, 0.5f, true, true);
+            AddGuardTick(inner, outer, angle, 0.019f, 0.97f, 1f, 0f, false, true, ref scope);
+            AddGuardTick(glowInner, glowOuter, angle, 0.064f, 0.49f, 0.53f, 0.5f, true, true, ref scope);
         }
 
-        static void AddGuardLine(float inner, float outer, float angle, float width, float mix, float opacity, ref bh scope, float feather = 0f, bool glow = false, bool constantWidth = false)
+        static void AddGuardTick(float inner, float outer, float angle, float width, float mix, float opacity, float feather, bool glow, bool constantWidth, ref GuardCircleBuild scope)
         {
             // Turns a linear width into degrees at the mean radius. For example, width 0.019 with
             // inner 0.9 and outer 1.1 gives 0.019 rad, about 1.09 degrees.
             float sweep = width / ((inner + outer) * 0.5f) * Mathf.Rad2Deg;
-            AddGuardArc(inner, outer, angle - sweep * 0.5f, sweep, mix, opacity, mix, opacity, ref scope, feather, glow, constantWidth ? width : 0f);
+            AddGuardBand(inner, outer, angle - sweep * 0.5f, sweep, mix, opacity, mix, opacity, feather, glow, constantWidth ? width : 0f, ref scope);
         }
 
-        static void AddGuardArc(float inner, float outer, float start, float sweep, float innerMix, float innerOpacity, float outerMix, float outerOpacity, ref bh scope, float feather = 0f, bool glow = false, float tickWidth = 0f)
+        static void AddGuardBand(float inner, float outer, float start, float sweep, float innerMix, float innerOpacity, float outerMix, float outerOpacity, float feather, bool glow, float tickWidth, ref GuardCircleBuild scope)
         {
             // One segment per 1.5 degrees, so 90 degrees gives 60 steps. A feathered arc gets at
             // least 8 segments so the fade has vertices to vary across.

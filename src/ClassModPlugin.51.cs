@@ -376,7 +376,7 @@ namespace RepoClassMod
                 return plugin.TryGetRetainedBarrierStrike(
                         snatcher.enemy, target, out var barrier, out var trace)
                     && Time.unscaledTime - trace.LastObstruction <= .8f
-                    && trace.Inside != InsideBarrier(barrier.Barrier, target.transform.position);
+                    && trace.Inside != InsideBarrier(barrier.state, target.transform.position);
             }
 
             private static Vector3 AimDuringCheck(Vector3 original, EnemySnatcher snatcher) {
@@ -494,7 +494,7 @@ namespace RepoClassMod
                         if (replacement == null) { yield return instruction; continue; }
                         yield return new CodeInstruction(OpCodes.Ldarg_0)
                             .MoveLabelsFrom(instruction).MoveBlocksFrom(instruction);
-                        yield return CodeInstruction.Call(typeof(SnatcherBarrierPunch), replacement);
+                        yield return CodeInstruction.Call(typeof(Contact), replacement);
                     }
                 }
 

@@ -642,7 +642,7 @@ namespace RepoClassMod
 
 			internal readonly List<(Transform Orbit, LineRenderer Line)> BurstOrbits = new List<(Transform, LineRenderer)>();
 
-			internal readonly List<(Transform Orbit, LineRenderer Line, Vector3 Axis)> Orbits = new List<(Transform, LineRenderer, Vector3)>();
+			internal readonly List<(Transform Transform, LineRenderer Ribbon, Vector3 Axis)> Orbits = new List<(Transform, LineRenderer, Vector3)>();
 
 			internal readonly List<(MeshRenderer Star, float Size, float Phase)> CrestStars = new List<(MeshRenderer, float, float)>();
 

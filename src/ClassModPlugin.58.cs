@@ -271,11 +271,11 @@ namespace RepoClassMod
 
         private sealed class MeteorReadyAccents
         {
-            internal readonly (LineRenderer Pair, LineRenderer Glow, LineRenderer Ink)[] Knots;
+            internal readonly (LineRenderer Hook, LineRenderer Spur, LineRenderer Halo)[] Knots;
             internal readonly Vector3[] FilamentPoints = new Vector3[17], SpurPoints = new Vector3[9];
             internal readonly MaterialPropertyBlock Tint = new MaterialPropertyBlock();
-            internal readonly (Gradient Color, Gradient Light) Flame = MeteorAccentPalette(false);
-            internal readonly (Gradient Color, Gradient Light) Violet = MeteorAccentPalette(true);
+            internal readonly (Gradient Flame, Gradient Violet) Flame = MeteorAccentPalette(false);
+            internal readonly (Gradient Flame, Gradient Violet) Violet = MeteorAccentPalette(true);
             internal bool? Dark;
 
             internal MeteorReadyAccents(int count) { Knots = new (LineRenderer, LineRenderer, LineRenderer)[count]; }

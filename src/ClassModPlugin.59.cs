@@ -515,12 +515,12 @@ namespace RepoClassMod
                 private static bool Prefix(EnemyTick __instance, Enemy ___enemy)
                 {
                     CheckEnemy(___enemy);
-                    // The original method runs only while the state is Tumble, TumbleFall or
-                    // TumbleEnd. In every other state it is skipped, after the release check has
-                    // run.
+                    // The original method runs only while the state is Tumble, TumbleFall,
+                    // TumbleEnd or Bite. In every other state it is skipped, after the release
+                    // check has run.
                     return __instance.currentState is
                         (EnemyTick.State.Tumble or EnemyTick.State.TumbleFall or
-                         EnemyTick.State.TumbleEnd);
+                         EnemyTick.State.TumbleEnd or EnemyTick.State.Bite);
                 }
             }
 

@@ -229,14 +229,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             if (GameManager.Multiplayer() && ValueView(valuable))
                 ValueView(valuable).RPC("DollarValueSetRPC", RpcTarget.All, remainder);
             else valuable.DollarValueSetRPC(remainder, default);
-            PublishClassEffect(ClassEffect.ValuableSizeChanged, point, default, default, Actor(player));
+            PublishClassEffect(ClassEffect.ValuableCrack, point, default, default, Actor(player));
         }
     }
     void ShatterCasterValuable(PhysGrabObject medium, int ownerActor) {
         // Marking it dead first makes ObserveValuableGrip and ApplyValuableCost ignore it while
         // destruction completes.
         medium.dead = true;
-        PublishClassEffect(ClassEffect.ValuableShattered, medium.centerPoint, default, default, ownerActor);
+        PublishClassEffect(ClassEffect.ValuableShatter, medium.centerPoint, default, default, ownerActor);
         medium.DestroyPhysGrabObject();
     }
     bool BreakDepletedCastMedium(PhysGrabObject medium, ValuableObject valuable, int ownerActor) {

@@ -290,7 +290,6 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	private static class StealthHeldObjectNoise
 	{
 		// playerGrabbing is empty for a thrown object; fall back to the last grabber.
-		private static readonly AccessTools.FieldRef<PhysGrabObject, PlayerAvatar> LastGrabber, PlayerAvatar;
 		private static bool Prefix(PhysGrabObject ___physGrabObject)
 		{
 			return !___physGrabObject || !NoiseBelongsToStealth(___physGrabObject);

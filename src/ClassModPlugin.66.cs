@@ -30,8 +30,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         internal MeshRenderer InteriorGlow;
         internal readonly List<BarrierRim> Rims = new List<BarrierRim>();
         internal readonly List<Light> FloorLights = new List<Light>();
-        internal readonly List<(Vector3 Surface, Vector3 Base)> FloorOrigins = new List<(Vector3 Surface, Vector3 Base)>();
-        internal readonly List<(MeshRenderer Renderer, int EdgeIndex)> FloorWisps = new List<(MeshRenderer Renderer, int EdgeIndex)>();
+        internal readonly List<(Vector3 floor, Vector3 outward)> FloorOrigins = new List<(Vector3 floor, Vector3 outward)>();
+        internal readonly List<(MeshRenderer mesh, int floor)> FloorWisps = new List<(MeshRenderer mesh, int floor)>();
         internal readonly List<Vector3> InteriorOrigins = new List<Vector3>();
         internal Vector3[] FullVertices;
         internal Vector3[] AnimatedVertices;
@@ -41,7 +41,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         internal Vector2[] LineUv;
         internal Color32[] Colors;
         internal Color32[] LineColors;
-        internal (int Vertex, Vector2 Uv)[] LineSamples;
+        internal (int panel, Vector2 uv)[] LineSamples;
         internal ParticleSystem Fragments;
         internal ParticleSystem WallMotes;
         internal ParticleSystem FloorSparks;

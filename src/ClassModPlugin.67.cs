@@ -1,4 +1,5 @@
 using BepInEx;
+using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using System;
@@ -49,10 +50,10 @@ namespace RepoClassMod
             internal AttackKind Kind;
             internal bool IsMeleeWeapon => Kind == AttackKind.Melee || Kind == AttackKind.Whip;
             /// <summary>
-            /// PhotonBeam and Headbutt are the only kinds outside this set.
+            /// PhotonBeam, Headbutt and CartCannon are the kinds outside this set.
             /// </summary>
             internal bool IsCasterWeapon => IsMeleeWeapon || Kind == AttackKind.Gun ||
-                Kind == AttackKind.Valuable || Kind == AttackKind.PaperAirplane || Kind == AttackKind.CasterWeapon;
+                Kind == AttackKind.Valuable || Kind == AttackKind.ShopWeapon || Kind == AttackKind.CasterWeapon;
         }
         [HarmonyLib.HarmonyPatch(typeof(ItemGun), "ShootRPC")]
         static class GunRangePatch
@@ -149,7 +150,7 @@ namespace RepoClassMod
                 if (Active?.CombatAvailable != true) return;
                 TagUnclassifiedCasterWeaponCollider(__instance);
                 if (!AttackTags.TryGetValue(__instance, out AttackTag tag)) return;
-                bool thrownOrCaster = tag.Kind == AttackKind.Valuable || tag.Kind == AttackKind.PaperAirplane || tag.Kind == AttackKind.CasterWeapon;
+                bool thrownOrCaster = tag.Kind == AttackKind.Valuable || tag.Kind == AttackKind.ShopWeapon || tag.Kind == AttackKind.CasterWeapon;
                 // Thrown and caster kinds always credit the tagged player. Other kinds prefer the
                 // collider's current damage player.
                 PlayerAvatar damagePlayer = thrownOrCaster ? tag.Player : DamagePlayerOverride(__instance);
@@ -217,7 +218,7 @@ namespace RepoClassMod
             static void Postfix(EnemyHealth __instance, (int Flat, int? Before, int Player) __state)
             {
                 // The effect shows only when HP actually dropped.
-                if (__state.Before.HasValue && MonsterHp(__instance) < __state.Before.Value) Active?.PublishClassEffect(ClassEffect.TaeyulDissolve, __instance.transform.position, actor: __state.Player);
+                if (__state.Before.HasValue && MonsterHp(__instance) < __state.Before.Value) Active?.PublishClassEffect(ClassEffect.MeleePowerHit, __instance.transform.position, ownerActor: __state.Player);
             }
             /// <summary>
             /// This expects healthCurrent to be stored as "healthCurrent - (int)damage", with

@@ -149,7 +149,7 @@ namespace RepoClassMod
             // At a shop each actor may change role once per shop window.
             return window > 0 && !roster.ChangedAt(actor, window);
         }
-        bool CanTakeRole(int actor, Role role, int window)
+        bool CanTakeRole(int actor, Role role, int window = 0)
         {
             if (!CanSelect(actor, window) || roster.RoleOf(actor) == role) return false;
             return roster.CanAssign(actor, role, AllowsDuplicateRoles) ||
@@ -450,13 +450,13 @@ namespace RepoClassMod
                     classCues.Add(effect, cue = LoadEmbeddedClassCue(effect));
                 return cue;
             }
-            if (effect is ClassEffect.ValuableAttract or ClassEffect.ValuableShatter)
+            if (effect is ClassEffect.ValuableCrack or ClassEffect.ValuableShatter)
             {
                 if (!classCues.TryGetValue(effect, out AudioClip cue)) classCues.Add(effect,
                     cue = MakeValuableCue(effect == ClassEffect.ValuableShatter));
                 return cue;
             }
-            if (effect is ClassEffect.MeleePullTease or ClassEffect.MeleePullThud)
+            if (effect is ClassEffect.MeleePullAir or ClassEffect.MeleePullThud)
             {
                 if (!classCues.TryGetValue(effect, out AudioClip cue)) classCues.Add(effect,
                     cue = MakeMeleePullCue(effect == ClassEffect.MeleePullThud));

@@ -450,7 +450,7 @@ namespace RepoClassMod
             GUI.Label(rect, text, hudLabel);
         }
 
-        private void DrawFramedHud(Rect rect, Color accent, float border, float radius)
+        private void DrawFramedHud(Rect rect, Color accent, float border = 2f, float radius = 10f)
         {
             if (Event.current.type != EventType.Repaint || rect.width <= 0f || rect.height <= 0f) return;
             // Opacity 0 gives .5 fill alpha. Opacity 1 would give .93 and is capped at .9.
@@ -465,7 +465,7 @@ namespace RepoClassMod
                 ScaleMode.StretchToFill, true);
         }
 
-        private static void FillRounded(Rect rect, Color fill, float radius) { GUI.DrawTexture(rect, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, fill, 0f, radius); }
+        private static void FillRounded(Rect rect, Color fill, float radius = 0f) { GUI.DrawTexture(rect, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, fill, 0f, radius); }
 
         private static void DrawHudInset(Rect rect, Color accent, float radius) { FillRounded(rect, new Color(accent.r, accent.g, accent.b, .095f), radius); }
 

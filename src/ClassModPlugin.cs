@@ -179,7 +179,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private static readonly Color DarkCastAccent;
     private static readonly Color DarkCastLight;
     private Color32[] castRingPixels;
-    private (int X, int Y, float Lateral, float HeightFade, float Red, float Green)[] castRingSamples;
+    private (int Pixel, int Bin, float Turn, float Along, float Across, float Halo)[] castRingSamples;
     private const int CastGlyphCell = 96;
     /// <summary>
     /// A char key is one UTF-16 code unit, so a character outside the Basic Multilingual Plane
@@ -487,7 +487,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private int meteorLightingScene;
     private Color meteorBaseAmbient;
     private float meteorBaseFogStart, meteorBaseFogEnd, meteorBaseFogDensity;
-    private static readonly (float Radius, float Height, float Turn, float Phase, float Drift, float Width)[] MeteorAccentOrbits;
+    private static readonly (float Start, float Lateral, float Vertical, float Radius, float Spin, float Arc)[] MeteorAccentOrbits;
     /// <summary>
     /// 22 sparks on each of the 11 ReadySparkOrbits plus 26 strays, 268 sparks in all.
     /// </summary>
@@ -496,9 +496,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// 2π as a float. TankGuardOrbitTurn holds the same value.
     /// </summary>
     private const float ReadySparkTau = 6.2831855f;
-    private static readonly (float Lift, float Turns, float Phase, float Overshoot, float Delta)[] ReadySparkOrbits;
-    private static readonly (float Phase, float Drift, float Youth, float Rim)[] ReadySparkRows;
-    private static readonly (float Close, float Far, float Shift)[] ReadySparkColumns;
+    private static readonly (float Start, float Lateral, float Vertical, float Radius, float Spin)[] ReadySparkOrbits;
+    private static readonly (float Offset, float Width, float Alpha, float Bloom)[] ReadySparkRows;
+    private static readonly (float Side, float Alpha, float Bloom)[] ReadySparkColumns;
     private static readonly Color DarkMeteorEdge, DarkMeteorViolet, DarkMeteorHighlight;
 
     private static readonly AccessTools.FieldRef<EnemyParent, float> MonsterValuableSpawnTimer;

@@ -37,7 +37,7 @@ internal static class FireImpactWispCurve
         var rise = 0.38f + jitter * 0.30f;
         var width = 0.13f + 0.13f * jitter;
         var life = 0.50f + 0.28f * jitter;
-        return (uniform, radius, drag, rise, width, life);
+        return (uniform, radius, width, rise, drag, life);
     }
 
     /// <summary>

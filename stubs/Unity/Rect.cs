@@ -20,10 +20,23 @@ namespace UnityEngine
         {
         }
 
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
+
         public Vector2 position => new(x, y);
         public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2f, y + height / 2f);
-        public float xMin => x;
+
+        // Moving the left edge keeps the right edge where it is.
+        public float xMin
+        {
+            get => x;
+            set
+            {
+                width += x - value;
+                x = value;
+            }
+        }
+
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
