@@ -5,6 +5,8 @@ using UnityEngine;
 
 public class EnemyHealth : MonoBehaviour
 {
+    // The monster's full health, which it starts with.
+    public int health = 100;
     private Enemy enemy;
     private int healthCurrent;
     private float damageResistance;
@@ -14,6 +16,7 @@ public class EnemyHealth : MonoBehaviour
     {
         enemy = GetComponent<Enemy>();
         if (enemy) enemy.Health = this;
+        healthCurrent = health;
     }
 
     public void Hurt(int _damage, Vector3 _hurtDirection)
