@@ -191,6 +191,7 @@ public static class Program
         string text => '"' + text + '"',
         float number => number.ToString("0.###", CultureInfo.InvariantCulture),
         double number => number.ToString("0.###", CultureInfo.InvariantCulture),
+        Vector3 v => FormattableString.Invariant($"({v.x:0.##}, {v.y:0.##}, {v.z:0.##})"),
         System.Collections.IEnumerable items => "[" + string.Join(", ", items.Cast<object>().Select(Format)) + "]",
         _ => value.ToString(),
     };
