@@ -21,6 +21,8 @@ public static class Program
     static World world;
     static readonly HarmonyLib.AccessTools.FieldRef<PlayerHealth, int> Health = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("health");
     static readonly HarmonyLib.AccessTools.FieldRef<PlayerHealth, int> MaxHealth = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("maxHealth");
+    static readonly HarmonyLib.AccessTools.FieldRef<EnemyHealth, int> MonsterHealth = HarmonyLib.AccessTools.FieldRefAccess<EnemyHealth, int>("healthCurrent");
+    static readonly HarmonyLib.AccessTools.FieldRef<ValuableObject, float> Worth = HarmonyLib.AccessTools.FieldRefAccess<ValuableObject, float>("dollarValueCurrent");
     static int sentShown;
     static string roomShown = "", vitalsShown = "", hudShown = "";
 
@@ -32,6 +34,7 @@ public static class Program
         world = new World(config, multiplayer);
         Console.WriteLine($"> world: {(multiplayer ? "multiplayer" : "solo")}, level lobby, config {config}");
         world.StartPlugin();
+        Console.WriteLine($"  combat patches on {HarmonyLib.Harmony.GetAllPatchedMethods().Count()} game methods");
         Report();
         var lines = files.Count > 0 ? files.SelectMany(File.ReadLines) : ReadStdin();
         foreach (string raw in lines)
@@ -90,15 +93,18 @@ public static class Program
                 Mouse.current.leftButton.Release();
                 Frames(1);
                 break;
+            case "menu": world.OpenMenu(Enum.Parse<MenuPageIndex>(w[1]), w.Length > 2 && w[2] == "top"); Frames(1); break;
             case "frames": Frames(w.Length > 1 ? int.Parse(w[1]) : 1); break;
             case "wait": Frames(Mathf.CeilToInt(Num(w[1]) * 60f)); break;
             case "move": world.Move(Avatar(w, 4), Vec(w, 1, 0f)); Frames(1); break;
             case "look": world.Look(Avatar(w, 3), Num(w[1]), Num(w[2])); Frames(1); break;
             case "stamina": PlayerController.instance.EnergyCurrent = Num(w[1]); Frames(1); break;
-            case "hurt": Avatar(w, 1).playerHealth.Hurt(int.Parse(w[2]), false); Frames(1); break;
+            case "hurt": world.Hurt(Avatar(w, 1), int.Parse(w[2])); Frames(1); break;
             case "enemy": Console.WriteLine($"  monster {world.Enemies.Count}: {world.AddEnemy(w[1], Vec(w, 2, 0f)).name}"); Frames(1); break;
             case "hurtenemy": world.Enemies[int.Parse(w[1])].GetComponent<EnemyHealth>().Hurt(int.Parse(w[2]), Vector3.forward); Frames(1); break;
-            case "valuable": Console.WriteLine($"  valuable {world.Valuables.Count}"); world.AddValuable(Vec(w, 1, 0f), Num(w[3])); Frames(1); break;
+            case "item": Console.WriteLine($"  item {world.AddItem(w[1], Vec(w, 2, 0f)).name}"); Frames(1); break;
+            case "upgrade": world.UpgradeStamina(Avatar(w, 2), int.Parse(w[1])); Frames(1); break;
+            case "valuable": Console.WriteLine($"  valuable {world.Valuables.Count}"); world.AddValuable(Vec(w[..^1], 1, 0f), Num(w[^1])); Frames(1); break;
             case "deliver": PhotonHost.Deliver(int.Parse(w[1]), 173, Payload(string.Join(' ', w.Skip(2)))); Frames(1); break;
             case "show": Show(); break;
             default: throw new ArgumentException("unknown command " + w[0]);
@@ -162,7 +168,11 @@ public static class Program
         foreach (var (actor, avatar) in world.Players)
             Console.WriteLine($"  player {actor}: health {Health(avatar.playerHealth)}/{MaxHealth(avatar.playerHealth)}{(avatar.isDisabled ? " (dead)" : "")}");
         for (int i = 0; i < world.Enemies.Count; i++)
-            Console.WriteLine($"  monster {i}: {world.Enemies[i].transform.parent.name}{(world.Enemies[i].gameObject.activeInHierarchy ? "" : " (despawned)")}");
+            Console.WriteLine($"  monster {i}: {world.Enemies[i].transform.parent.name}, health {MonsterHealth(world.Enemies[i].GetComponent<EnemyHealth>())}{(world.Enemies[i].gameObject.activeInHierarchy ? "" : " (despawned)")}");
+        int drops = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Length - world.Valuables.Count(item => item);
+        if (drops > 0) Console.WriteLine($"  valuables dropped by monsters: {drops}");
+        for (int i = 0; i < world.Valuables.Count; i++)
+            Console.WriteLine($"  valuable {i}: " + (world.Valuables[i] ? "worth " + Worth(world.Valuables[i].GetComponent<ValuableObject>()) : "shattered"));
     }
 
     static void Shown(ref string shown, string now, string label)

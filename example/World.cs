@@ -45,7 +45,7 @@ public sealed class World
         floor.transform.position = new Vector3(0f, -.5f, 0f);
         AddRoom("Truck", new Vector3(0f, 1.5f, -20f), new Vector3(8f, 3f, 8f), true);
         AddRoom("Hall", new Vector3(0f, 2f, 5f), new Vector3(40f, 4f, 30f), false);
-        Local = AddAvatar(1, Vector3.zero, true);
+        Local = AddAvatar(1, Vector3.zero);
         var camera = new GameObject("Main Camera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
         camera.transform.SetParent(Local.PlayerVisionTarget.transform, false);
@@ -54,8 +54,14 @@ public sealed class World
 
     public string Level { get; private set; }
 
-    // As BepInEx does: a manager object with the plug-in added, which runs Awake and OnEnable.
-    public ClassModPlugin StartPlugin() => Plugin = Make("BepInEx_Manager").AddComponent<ClassModPlugin>();
+    // As BepInEx does: a manager object with the plug-in added, which runs Awake and OnEnable. The
+    // game wakes the local player's controller later, when it lays a level, under the plug-in's patches.
+    public ClassModPlugin StartPlugin()
+    {
+        Plugin = Make("BepInEx_Manager").AddComponent<ClassModPlugin>();
+        if (!Local.GetComponent<PlayerController>()) Local.gameObject.AddComponent<PlayerController>();
+        return Plugin;
+    }
 
     public void SetLevel(string name, int completed)
     {
@@ -63,6 +69,7 @@ public sealed class World
         run.levelCurrent = level;
         run.levelsCompleted = completed;
         Level = name;
+        EngineLoop.LoadScene();
     }
 
     // The local player hosts a room (actor 1) or joins one under a master played by the host.
@@ -72,13 +79,13 @@ public sealed class World
         PhotonHost.JoinRoom(asMaster);
         Local.photonView.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
         Players[Local.photonView.OwnerActorNr] = Local;
-        if (!asMaster) AddAvatar(1, new Vector3(2f, 0f, 2f), false);
+        if (!asMaster) AddAvatar(1, new Vector3(2f, 0f, 2f));
     }
 
     public PlayerAvatar AddPlayer(Vector3 position)
     {
         Player player = PhotonHost.AddPlayer();
-        return AddAvatar(player.ActorNumber, position, false);
+        return AddAvatar(player.ActorNumber, position);
     }
 
     public void RemovePlayer(int actor)
@@ -88,7 +95,7 @@ public sealed class World
     }
 
     // A player's object: its PhotonView first, then the avatar, then the parts that look it up.
-    PlayerAvatar AddAvatar(int actor, Vector3 position, bool local)
+    PlayerAvatar AddAvatar(int actor, Vector3 position)
     {
         var root = new GameObject("Player " + actor) { layer = LayerMask.NameToLayer("Player") };
         root.transform.position = position;
@@ -104,14 +111,13 @@ public sealed class World
         avatar.steamID = "steam-" + actor;
         avatar.playerName = "Player " + actor;
         root.AddComponent<PlayerHealth>();
-        if (local) root.AddComponent<PlayerController>();
         root.AddComponent<PhysGrabber>();
         root.AddComponent<PlayerAvatarVisuals>();
         root.AddComponent<PlayerVoiceChat>();
         root.AddComponent<RoomVolumeCheck>();
         var eyes = Child(root, "Vision", new Vector3(0f, 1.6f, 0f));
         eyes.AddComponent<PlayerVisionTarget>();
-        var neck = Child(root, "Neck", new Vector3(0f, 1.4f, 0f));
+        var neck = Child(root, "Neck", new Vector3(0f, 1.4f, -.45f)); // the back of the neck, out of the body
         neck.AddComponent<SphereCollider>().radius = .2f;
         neck.AddComponent<StaticGrabObject>();
         neck.AddComponent<PlayerHealthGrab>();
@@ -120,7 +126,13 @@ public sealed class World
         tumble.AddComponent<Rigidbody>().isKinematic = true;
         tumble.AddComponent<PhysGrabObject>();
         tumble.AddComponent<PlayerTumble>();
-        Child(root, "Death Head", Vector3.zero).AddComponent<PlayerDeathHead>();
+        // The head left behind on death: a loose object others can grab.
+        var head = Child(root, "Death Head", Vector3.zero);
+        head.AddComponent<PhotonView>();
+        head.AddComponent<Rigidbody>();
+        head.AddComponent<SphereCollider>().radius = .25f;
+        head.AddComponent<PhysGrabObject>();
+        head.AddComponent<PlayerDeathHead>();
         Players[actor] = avatar;
         return avatar;
     }
@@ -136,15 +148,27 @@ public sealed class World
         host.AddComponent<PhotonView>().ViewID = nextViewId++;
         host.AddComponent<EnemyHealth>();
         var enemy = host.AddComponent<Enemy>();
+        enemy.CenterTransform = Child(host, "Center", new Vector3(0f, 1f, 0f)).transform;
         host.AddComponent<EnemyStateStunned>();
         host.AddComponent<EnemyVision>();
         host.AddComponent<EnemyOnScreen>();
         host.AddComponent<EnemyNavMeshAgent>();
-        var body = Child(host, "Rigidbody", new Vector3(0f, 1f, 0f));
+        // The body follows the monster's feet (EnemyRigidbody), so its box stands on them.
+        var body = Child(host, "Rigidbody", Vector3.zero);
         body.layer = LayerMask.NameToLayer("Enemy");
         body.AddComponent<Rigidbody>();
-        body.AddComponent<BoxCollider>().size = new Vector3(.8f, 1.6f, .8f);
+        var box = body.AddComponent<BoxCollider>();
+        box.size = new Vector3(.8f, 1.6f, .8f);
+        box.center = new Vector3(0f, 1f, 0f);
         body.AddComponent<EnemyRigidbody>();
+        // Its attack: the hurt collider its kind strikes with (kinds find it among their children).
+        var strike = Child(host, "Hurt Collider", new Vector3(0f, 1f, .8f));
+        var reach = strike.AddComponent<BoxCollider>();
+        reach.size = new Vector3(.8f, 1f, .8f);
+        reach.isTrigger = true;
+        var hurt = strike.AddComponent<HurtCollider>();
+        hurt.enemyHost = enemy;
+        hurt.playerDamage = 25;
         typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type).Invoke(host, null);
         root.AddComponent<EnemyParent>();
         host.SetActive(true);
@@ -165,6 +189,55 @@ public sealed class World
         item.AddComponent<ValuableObject>().dollarValueOriginal = value;
         Valuables.Add(grab);
         return grab;
+    }
+
+    // A loose item of the given kind (an Item* class name, e.g. ItemMelee), which players can grab.
+    public PhysGrabObject AddItem(string kind, Vector3 position)
+    {
+        Type type = typeof(ItemAttributes).Assembly.GetType(kind) ?? throw new ArgumentException("unknown item " + kind);
+        var item = new GameObject(kind) { tag = "Phys Grab Object", layer = LayerMask.NameToLayer("PhysGrabObject") };
+        item.transform.position = position;
+        item.AddComponent<PhotonView>().ViewID = nextViewId++;
+        item.AddComponent<Rigidbody>();
+        item.AddComponent<BoxCollider>().size = new Vector3(.3f, .3f, .8f);
+        var grab = item.AddComponent<PhysGrabObject>();
+        item.AddComponent<ItemAttributes>();
+        item.AddComponent<ItemToggle>();
+        if (kind is "ItemMelee" or "ItemGun") // the blade, or the bullet the gun moves to where its shot ends
+        {
+            var blade = Child(item, "Hurt Collider", new Vector3(0f, 0f, .5f)).AddComponent<HurtCollider>();
+            blade.enemyDamage = 10;
+            blade.playerDamageCooldown = .5f;
+        }
+        typeof(GameObject).GetMethod(nameof(GameObject.AddComponent)).MakeGenericMethod(type).Invoke(item, null);
+        return grab;
+    }
+
+    // Stamina upgrades as the upgrade item gives them: counted in the run's stats, +10 stamina each.
+    public void UpgradeStamina(PlayerAvatar player, int count)
+    {
+        var upgrades = StatsManager.instance.playerUpgradeStamina;
+        upgrades[player.steamID] = upgrades.GetValueOrDefault(player.steamID) + count;
+        if (player == Local) PlayerController.instance.EnergyStart += 10f * count;
+    }
+
+    // Shows a menu page as the game's MenuManager does: as the current page, or on top of it.
+    public MenuPage OpenMenu(MenuPageIndex index, bool onTop = false)
+    {
+        var page = Make(index + " page").AddComponent<MenuPage>();
+        page.menuPageIndex = index;
+        MenuManager.instance.PageOpen(page, onTop);
+        return page;
+    }
+
+    // The local player is hurt here; another player is hurt on its own machine, and its new
+    // health reaches this client as the game's health update.
+    public void Hurt(PlayerAvatar player, int damage)
+    {
+        if (player.photonView.IsMine) { player.playerHealth.Hurt(damage, false); return; }
+        var health = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("health")(player.playerHealth);
+        var max = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("maxHealth")(player.playerHealth);
+        PhotonHost.DeliverRpc(player.photonView.OwnerActorNr, player.photonView, "UpdateHealthRPC", Math.Max(0, health - damage), max, false, true);
     }
 
     public void Move(PlayerAvatar player, Vector3 position)
@@ -205,5 +278,9 @@ public sealed class World
         box.size = size;
         box.isTrigger = true;
         room.AddComponent<RoomVolume>().Truck = truck;
+        // The room's solid shell, off the RoomVolume layer: the ranged support's barrier raises its walls on its faces.
+        var shell = new GameObject(name + " shell") { layer = LayerMask.NameToLayer("Ignore Raycast") };
+        shell.transform.SetParent(room.transform, false);
+        shell.AddComponent<BoxCollider>().size = size;
     }
 }

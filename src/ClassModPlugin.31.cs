@@ -416,7 +416,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 
     // MenuManager.currentPage can retain the last MenuLobbyJoin after a screen is completely closed.
     private static bool IsBlockingRoleUiMenuPage(MenuPage page) =>
-        page && page.gameObject.activeInHierarchy && page.menuPageIndex != MenuPageIndex.Project &&
+        page && page.gameObject.activeInHierarchy && page.menuPageIndex != MenuPageIndex.Lobby &&
         NativeMenuPageState.Invoke(page) is MenuPage.PageState.Opening or MenuPage.PageState.Active or MenuPage.PageState.Activating;
 
     /// <summary>

@@ -177,6 +177,21 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     }
 
     /// <summary>
+    /// A monster's hit on a player behind an active barrier strikes the barrier instead.
+    /// </summary>
+    [HarmonyPatch(typeof(HurtCollider), "PlayerHurt")]
+    private static class BarrierColliderHit
+    {
+        private static bool Prefix(HurtCollider __instance, PlayerAvatar __0)
+        {
+            var plugin = Active;
+            if (plugin is not { CombatAvailable: true } || !plugin.BlocksMonsterCollider(__instance, __0)) return true;
+            plugin.CheckBarrierHit(__instance, __0);
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Sweeps a thrown bomb head against the barrier walls on each physics step.
     /// </summary>
     [HarmonyPatch(typeof(EnemyBombThrowerHead), "FixedUpdate")]

@@ -22,6 +22,7 @@ public class EnemyAnimal : MonoBehaviour
     void Update()
     {
         havocTimer -= Time.deltaTime;
+        if (currentState == State.Spawn) UpdateState(State.Idle);
         if (!playerTarget && enemy && enemy.TargetPlayerAvatar && currentState == State.Idle)
         {
             playerTarget = enemy.TargetPlayerAvatar;

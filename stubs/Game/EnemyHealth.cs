@@ -8,7 +8,7 @@ public class EnemyHealth : MonoBehaviour
     // The monster's full health, which it starts with.
     public int health = 100;
     private Enemy enemy;
-    private int healthCurrent;
+    internal int healthCurrent;
     private float damageResistance;
     private List<Material> instancedMaterials = new List<Material>();
 

@@ -23,7 +23,7 @@ public class EnemyHunter : MonoBehaviour
         enemy = GetComponent<Enemy>();
         photonView = GetComponent<PhotonView>();
         if (!hurtCollider) hurtCollider = GetComponentInChildren<HurtCollider>(true);
-        if (!gunAimTransform) gunAimTransform = transform;
+        if (!gunAimTransform) gunAimTransform = enemy ? enemy.CenterTransform : transform;
     }
 
     void Update()
@@ -72,7 +72,7 @@ public class EnemyHunter : MonoBehaviour
         Vector3 impact = origin + direction * ShotRange;
         float nearest = ShotRange;
         foreach (RaycastHit hit in Physics.SphereCastAll(origin, ShotRadius, direction, ShotRange, SemiFunc.LayerMaskGetShouldHits()))
-            if (hit.distance < nearest) (nearest, impact) = (hit.distance, hit.point);
+            if (hit.distance < nearest && hit.collider.GetComponentInParent<Enemy>() != enemy) (nearest, impact) = (hit.distance, hit.point);
         endPosition = impact - direction * HitboxOffset;
         if (SemiFunc.IsMultiplayer()) photonView.RPC(nameof(ShootRPC), RpcTarget.All, endPosition);
         else ShootRPC(endPosition);

@@ -22,6 +22,8 @@ public class EnemyThinMan : MonoBehaviour
     void Update()
     {
         stateTimer -= Time.deltaTime;
+        // It goes for the player its Enemy has noticed.
+        if (!playerTarget && enemy && enemy.TargetPlayerAvatar) SetTarget(enemy.TargetPlayerAvatar);
         if (playerTarget) LocalEffect();
         if (!playerTarget)
         {

@@ -4,7 +4,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum MenuPageIndex { MainMenu, Lobby, Escape, Settings, Project }
+public enum MenuPageIndex { MainMenu, Lobby, Escape, Settings }
 
 public class MenuManager : MonoBehaviour
 {

@@ -68,6 +68,10 @@ namespace Photon.Pun
             PhotonNetwork.Notify<IOnEventCallback>(target => target.OnEvent(photonEvent));
         }
 
+        // An RPC that the given actor called on a view reaches this client.
+        public static void DeliverRpc(int sender, PhotonView view, string method, params object[] parameters) =>
+            view.Receive(method, parameters, PhotonNetwork.CurrentRoom.GetPlayer(sender));
+
         private static Player Add(Room room)
         {
             var player = new Player(room.NextActor++);

@@ -38,8 +38,13 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             PhotonHost.SentRpcs.Add(new SentRpc(this, methodName, target, parameters));
-            if (target == RpcTarget.Others) return;
-            object[] withInfo = [.. parameters, new PhotonMessageInfo(PhotonNetwork.LocalPlayer)];
+            if (target != RpcTarget.Others) Receive(methodName, parameters, PhotonNetwork.LocalPlayer);
+        }
+
+        // An RPC from the sender arriving at this client.
+        internal void Receive(string methodName, object[] parameters, Player sender)
+        {
+            object[] withInfo = [.. parameters, new PhotonMessageInfo(sender)];
             bool found = false;
             foreach (MonoBehaviour behaviour in GetComponents<MonoBehaviour>())
                 foreach (MethodInfo method in behaviour.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))

@@ -70,10 +70,7 @@ namespace UnityEngine
         }
 
         public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator *(float d, Color a) => new(a.r * d, a.g * d, a.b * d, a.a * d);
         public static Color operator /(Color a, float d) => new(a.r / d, a.g / d, a.b / d, a.a / d);
     }
 }

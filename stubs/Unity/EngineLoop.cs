@@ -55,6 +55,9 @@ namespace UnityEngine
             Mouse.current.EndFrame();
         }
 
+        // A level load: a new scene (with its own handle) becomes the active one.
+        public static void LoadScene() => SceneManager.NewScene();
+
         // Destroys every object and resets time, input and the GUI record.
         public static void Reset()
         {

@@ -32,8 +32,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         public Vector3 eulerAngles
         {
             get
@@ -110,7 +108,7 @@ namespace UnityEngine
             return new(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
@@ -121,18 +119,16 @@ namespace UnityEngine
                 b = new(-b.x, -b.y, -b.z, -b.w);
                 d = -d;
             }
-            if (d > 0.9995f) return Lerp(a, b, t);
-            float angle = (float)Math.Acos(d);
-            float sin = (float)Math.Sin(angle);
-            float wa = (float)Math.Sin((1f - t) * angle) / sin, wb = (float)Math.Sin(t * angle) / sin;
-            return new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f) b = new(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+            float wa = 1f - t, wb = t;
+            // Nearly equal rotations blend linearly; the result is normalised either way.
+            if (d < 0.9995f)
+            {
+                float angle = (float)Math.Acos(d);
+                float sin = (float)Math.Sin(angle);
+                wa = (float)Math.Sin(wa * angle) / sin;
+                wb = (float)Math.Sin(t * angle) / sin;
+            }
+            return Normalize(new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
         }
 
         private static Quaternion Normalize(Quaternion q)

@@ -9,8 +9,8 @@ namespace UnityEngine
             this.direction = direction.normalized;
         }
 
-        public Vector3 origin { get; set; }
-        public Vector3 direction { get; set; }
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
 
         public Vector3 GetPoint(float distance) => origin + direction * distance;
     }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement (Unity engine host): one active scene identified by its
-// handle; EngineLoop.Reset starts a new one. The code reads the handle as an int and also compares
-// it through (SceneHandle) casts, so SceneHandle converts both ways.
+// handle; EngineLoop.Reset and LoadScene start a new one. The code reads the handle as an int and
+// also compares it through (SceneHandle) casts, so SceneHandle converts both ways.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
