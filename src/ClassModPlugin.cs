@@ -24,8 +24,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private Mesh runeQuad;
     private MaterialPropertyBlock runeTint;
     /// <summary>
-    /// Shader.PropertyToID returns the same ID for the same name, so this equals CasterCoreTint;
-    /// both refer to "_TintColor".
+    /// The "_TintColor" property. Shader.PropertyToID returns the same ID for the same name, so
+    /// VfxColor equals CasterCoreTint; both refer to "_Color".
     /// </summary>
     private static readonly int VfxTintColor;
     private static readonly int VfxColor;
@@ -78,7 +78,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private static readonly AccessTools.FieldRef<EnemyAttackStuckPhysObject, PhysGrabObject> HeadObstacleTarget;
     private static readonly AccessTools.FieldRef<EnemyHeadAnimationSystem, bool> HeadIdleBite;
     /// <summary>
-    /// Reaches the same EnemyTriggerAttack.triggered field as MeleeDashHeadAttackRequested.
+    /// Reaches the same EnemyTriggerAttack.Attack field as MeleeDashHeadAttackRequested.
     /// </summary>
     private static readonly AccessTools.FieldRef<EnemyTriggerAttack, bool> HeadChaseBite;
     private static readonly AccessTools.FieldRef<EnemyHeartHugger, Enemy> GasEnemy;
@@ -121,7 +121,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private CasterChargeVisualState activeCasterChargeVisuals;
 
     /// <summary>
-    /// Same ID as VfxTintColor, since both are looked up from "_TintColor".
+    /// Same ID as VfxColor, since both are looked up from "_Color".
     /// </summary>
     private static readonly int CasterCoreTint;
     private MaterialPropertyBlock casterCoreProperties;
@@ -139,8 +139,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private static readonly string[] FireChargeGroundAssets;
     private static readonly (bool Flame, float Top, float Outer, float Inner, float Width, float End, float Hot)[] FireChargeOrbitArt;
     /// <summary>
-    /// The opposite signs turn the two marks in opposite directions, at 1.8 and 2.65 per unit of
-    /// time.
+    /// Turning speeds of the four charge marks, in degrees per second.
     /// </summary>
     private static readonly float[] FireChargeMarkSpeeds;
     private const float FireChargeOrbitFeather = 6f;
@@ -289,8 +288,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private static readonly Color FireDartGold;
     private static readonly Color FireDartIvory;
     /// <summary>
-    /// Seven stops run from dark to pale. The last two drop alpha to 185 and then 0, so the hottest
-    /// end turns transparent.
+    /// Seven opaque stops run from dark red to pale yellow.
     /// </summary>
     private static readonly Color32[] FireHeatColors;
     private const int FireWakeCoils = 3;
@@ -404,8 +402,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 
     private static readonly AccessTools.FieldRef<Enemy, EnemyStateStunned> MonsterStunState;
     /// <summary>
-    /// MethodDelegate binds StunSet once as an open delegate: the first argument is the
-    /// EnemyStateStunned to act on and the second is the float StunSet takes. Calls then skip
+    /// MethodDelegate binds Set once as an open delegate: the first argument is the
+    /// EnemyStateStunned to act on and the second is the float Set takes. Calls then skip
     /// reflection.
     /// </summary>
     private static readonly Action<EnemyStateStunned, float> StartMonsterStun;
@@ -437,29 +435,20 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// </summary>
     private const float PullWaveRadius = 3.13f;
     private static readonly Color PullWaveRed;
-    /// <summary>
-    /// Five angles are multiples of 2π/5 (72 degrees), giving evenly spaced rays at 0, 72, 144, 216
-    /// and 288 degrees. The sixth, at 2.231 rad, falls between the 72- and 144-degree entries.
-    /// </summary>
     private static readonly (float Angle, float InnerEdge, float Streak, float Origin, float Travel)[] PullWaveProfile;
 
     private const float MeleePullDashTrailRelease = .2f;
     private const int MeleePullDashTrailSamples = 17;
     private static readonly Color MeleePullTrailRed, MeleePullTrailHotRed;
     /// <summary>
-    /// Length grows by about .87 per row, from 2.53 to 6.98. Height falls row by row, and only the
-    /// last row has End set.
+    /// Only the last two rows have End set.
     /// </summary>
     private static readonly (float Height, float Length, float Width, float Start, float Wobble, float Phase, bool End)[] MeleePullDashStreaks;
     private const int SlashBodyTrailSamples = 5;
     private const float SlashBodyTrailRelease = .18f, SlashBodyCoreFeatherScale = 1.48f;
-    /// <summary>
-    /// Only the last row has End = 1.
-    /// </summary>
     private static readonly (float Angle, float Length, float Width, float Start, float Wobble, float Phase, float End)[] SlashBodyStreaks;
     /// <summary>
-    /// Distances rise from 0 to .5. Alpha peaks at .91 at .045 and falls to .25 by .5, so the blade
-    /// edge fades with distance.
+    /// Distances rise from -.76 to .21, with zero alpha at both ends.
     /// </summary>
     private static readonly (float Distance, Color Color)[] OpeningBladeBands;
     /// <summary>
@@ -524,7 +513,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private Camera monsterReactionCamera;
     private bool monsterReactionPassActive;
     /// <summary>
-    /// Ordered from 6 down to .25.
+    /// Ordered from 2 up to 12 metres.
     /// </summary>
     private static readonly float[] RangeMarks;
     private const float RangePreviewHeaderY = 18, RangePreviewHeaderHeight = 52;
@@ -581,9 +570,6 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private GUIStyle guideTitle, supportGuideBody;
 
     private const string MeteorImpactGuide = "전방에 운석이 떨어져 벽을 무시하고 넓은 범위에 피해를 입힌다.";
-    /// <summary>
-    /// The expressions 10 * 5 and 20 * 5 evaluate to 50 and 100 while the string is built.
-    /// </summary>
     private static readonly string DarkLifeStealGuide;
     private static readonly AccessTools.FieldRef<MenuManager, MenuPage> VisibleNativeMenuPage;
     private static readonly AccessTools.FieldRef<MenuManager, List<MenuPage>> NativeMenuOverlays;
@@ -625,18 +611,17 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private int displayedSpellStage;
     private static readonly Color DarkSpellLight, DarkSpellCore;
     /// <summary>
-    /// Fractions climb from 0 to 1 in order, and the final stop has alpha 0.
+    /// Fractions climb from 0 to 1 in order.
     /// </summary>
     private static readonly (float Fraction, Color32 Color)[] DarkHeatColors;
     private static readonly (float Fraction, Color32 Color)[] DarkProjectileHeatColors;
     /// <summary>
-    /// Six stops; the last has alpha 0.
+    /// 256 entries, built from DarkHeatColors.
     /// </summary>
     private static readonly Color32[] DarkTextureRamp;
     private static readonly Color32[] DarkDartTextureRamp;
     /// <summary>
-    /// Reads the field "disabled". Disabled reads "isDisabled", a separate field, so the two can
-    /// disagree.
+    /// Reads "isDisabled", the same field as Disabled.
     /// </summary>
     private static readonly AccessTools.FieldRef<PlayerAvatar, bool> StealthPlayerDisabled;
     private static readonly AccessTools.FieldRef<Enemy, EnemyVision> StealthVision;
@@ -793,7 +778,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     [ThreadStatic] private static AttackTag currentAttack;
     [ThreadStatic] private static int flatDamage = -1;
     /// <summary>
-    /// "isDisabled", not the "disabled" field read through StealthPlayerDisabled.
+    /// "isDisabled", the same field StealthPlayerDisabled reads.
     /// </summary>
     private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Disabled;
     private static readonly AccessTools.FieldRef<PlayerAvatar, bool> Dead;
@@ -819,8 +804,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private static readonly AccessTools.FieldRef<EnemyRigidbody, Rigidbody> MonsterRigidbody;
     private static readonly AccessTools.FieldRef<PlayerController, Rigidbody> ControllerBody;
     /// <summary>
-    /// Same pattern for HurtEnd. The first argument is the EnemyHealth instance and the second is
-    /// the Vector3 HurtEnd takes.
+    /// Same pattern for Death. The first argument is the EnemyHealth instance and the second is
+    /// the Vector3 Death takes.
     /// </summary>
     private static readonly Action<EnemyHealth, Vector3> KillMonster;
     /// <summary>

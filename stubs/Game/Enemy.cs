@@ -43,6 +43,8 @@ public class Enemy : MonoBehaviour
         StateInvestigate = GetComponent<EnemyStateInvestigate>();
         AttackStuckPhysObject = GetComponent<EnemyAttackStuckPhysObject>();
         HasVision = Vision;
+        // A monster that sees players chases what it sees.
+        HasStateChase = HasVision;
     }
 
     public void Update()
