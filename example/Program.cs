@@ -106,6 +106,10 @@ public static class Program
             case "upgrade": world.UpgradeStamina(Avatar(w, 2), int.Parse(w[1])); Frames(1); break;
             case "valuable": Console.WriteLine($"  valuable {world.Valuables.Count}"); world.AddValuable(Vec(w[..^1], 1, 0f), Num(w[^1])); Frames(1); break;
             case "deliver": PhotonHost.Deliver(int.Parse(w[1]), 173, Payload(string.Join(' ', w.Skip(2)))); Frames(1); break;
+            case "property": // the master, played here, sets a room property
+                (PhotonNetwork.CurrentRoom ?? throw new ArgumentException("no room")).SetCustomProperties(new Hashtable { [w[1]] = Payload(string.Join(' ', w.Skip(2)))[0] });
+                Frames(1);
+                break;
             case "show": Show(); break;
             default: throw new ArgumentException("unknown command " + w[0]);
         }

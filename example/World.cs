@@ -187,6 +187,8 @@ public sealed class World
         var grab = item.AddComponent<PhysGrabObject>();
         item.AddComponent<PhysGrabObjectImpactDetector>();
         item.AddComponent<ValuableObject>().dollarValueOriginal = value;
+        if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient) // the master, played here, sets its value for everyone
+            PhotonHost.DeliverRpc(PhotonNetwork.CurrentRoom.MasterClientId, item.GetComponent<PhotonView>(), "DollarValueSetRPC", value);
         Valuables.Add(grab);
         return grab;
     }
@@ -231,13 +233,14 @@ public sealed class World
     }
 
     // The local player is hurt here; another player is hurt on its own machine, and its new
-    // health reaches this client as the game's health update.
+    // health reaches this client as the game's health update. At 0 it dies there, and every client sees it.
     public void Hurt(PlayerAvatar player, int damage)
     {
         if (player.photonView.IsMine) { player.playerHealth.Hurt(damage, false); return; }
-        var health = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("health")(player.playerHealth);
+        var health = Math.Max(0, HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("health")(player.playerHealth) - damage);
         var max = HarmonyLib.AccessTools.FieldRefAccess<PlayerHealth, int>("maxHealth")(player.playerHealth);
-        PhotonHost.DeliverRpc(player.photonView.OwnerActorNr, player.photonView, "UpdateHealthRPC", Math.Max(0, health - damage), max, false, true);
+        PhotonHost.DeliverRpc(player.photonView.OwnerActorNr, player.photonView, "UpdateHealthRPC", health, max, false, true);
+        if (health == 0) player.PlayerDeath(-1);
     }
 
     public void Move(PlayerAvatar player, Vector3 position)

@@ -73,12 +73,13 @@ public class PlayerAvatar : MonoBehaviour
         controller.EnergyCurrent = Mathf.Min(controller.EnergyCurrent + upgradeCrouchRest * Time.deltaTime, cap);
     }
 
-    // Dying: the avatar is switched off and its death head takes its place.
+    // Dying: the avatar is switched off (its body no longer collides) and its death head takes its place.
     public void PlayerDeath(int enemyIndex)
     {
         if (deadSet) return;
         deadSet = true;
         isDisabled = true;
+        if (TryGetComponent(out Collider body)) body.enabled = false;
         if (!playerDeathHead) return;
         playerDeathHead.transform.position = transform.position;
         playerDeathHead.gameObject.SetActive(true);
@@ -95,6 +96,7 @@ public class PlayerAvatar : MonoBehaviour
     {
         deadSet = false;
         isDisabled = false;
+        if (TryGetComponent(out Collider body)) body.enabled = true;
         if (playerDeathHead)
         {
             transform.position = playerDeathHead.transform.position;

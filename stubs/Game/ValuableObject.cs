@@ -1,5 +1,5 @@
 // Stand-in for the host game's ValuableObject (global namespace): a valuable's dollar value, set
-// once (from its starting value) and lowered by hard hits and by whoever the master tells.
+// once by the master (from its starting value) and lowered by hard hits and by whoever the master tells.
 using Photon.Pun;
 using UnityEngine;
 
@@ -12,9 +12,12 @@ public class ValuableObject : MonoBehaviour
 
     void Awake() => photonView = GetComponent<PhotonView>();
 
+    // The master sets the value for everyone.
     void Start()
     {
-        if (!dollarValueSet) DollarValueSetRPC(dollarValueOriginal, default);
+        if (dollarValueSet || !SemiFunc.IsMasterClientOrSingleplayer()) return;
+        if (GameManager.Multiplayer()) photonView.RPC(nameof(DollarValueSetRPC), RpcTarget.All, dollarValueOriginal);
+        else DollarValueSetRPC(dollarValueOriginal, default);
     }
 
     public void DollarValueSetRPC(float value, PhotonMessageInfo info)

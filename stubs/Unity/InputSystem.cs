@@ -9,27 +9,15 @@ namespace UnityEngine.InputSystem
 {
     public enum Key
     {
-        None,
-        A,
-        C,
-        D,
-        F,
-        R,
-        S,
-        W,
-        Z,
-        F2,
-        F4,
-        F5,
-        F6,
-        F7,
-        F8,
-        F9,
-        F10,
-        F11,
-        Home,
-        LeftShift,
-        LeftCtrl
+        None, Space, Enter, Tab, Backspace, Escape,
+        A, B, C, D, E, F, G, H, I, J, K, L, M,
+        N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit0, Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9,
+        F1, F2, F3, F4, F5, F6,
+        F7, F8, F9, F10, F11, F12,
+        LeftArrow, RightArrow, UpArrow, DownArrow,
+        Home, End, PageUp, PageDown, Insert, Delete,
+        LeftShift, RightShift, LeftCtrl, RightCtrl, LeftAlt, RightAlt, CapsLock
     }
 
     public class Keyboard
