@@ -114,7 +114,7 @@ namespace RepoClassMod
                 FillRounded(new Rect(guideLeft + 251f, footerTop + 9f, 1f, 13f), GlassAccent(tone), 0f);
                 GlassLabel(new Rect(guideLeft + 269f, footerTop + 3f, width - 298f, 24f), "발동·재사용 시간은 스킬 칸에 표시", guideKeyColor, 17, TextAnchor.MiddleLeft, false, false, 0f, 0.15f);
                 // Moves the hint card below the guide panel with a 21-unit gap.
-                top += guideHeight + 21f;
+                top += (guideHeight + 21f) * scale;
             }
             if (hint)
             {
@@ -144,7 +144,7 @@ namespace RepoClassMod
                 // hint units, so the card's right edge lines up with the guide's right edge even
                 // though the two use different scales.
                 float hintX = left * scale / hintScale - RoleGuideHintWidth;
-                float hintY = top * scale / hintScale;
+                float hintY = top / hintScale;
                 // If the card would pass the bottom inset, it moves to the left margin and sits
                 // with its bottom on the limit. While a local cast or a healer revive cast is
                 // running, the limit rises above the casting HUD so the card does not cover it.
