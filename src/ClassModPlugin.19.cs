@@ -43,12 +43,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	}
 	static float CursorPolygonDistance(Vector2 point, Vector2[] polygon) {
 		float closest = float.PositiveInfinity;
-		bool inside = true;
+		bool inside = false;
 		for (int i = 0; i < polygon.Length; i++) {
 			Vector2 a = polygon[i], edge = polygon[(i+1)%polygon.Length]-a, offset = point-a;
-			// A point counts as inside only when it lies left of, or on, every edge, taken in the
-			// listed order in y-up space; the sign of the result flips to negative only then.
-			inside &= edge.x*offset.y-edge.y*offset.x >= 0f;
+			// A point counts as inside when a ray towards +x crosses an odd number of edges, which
+			// also holds for the notched, concave outline; the sign of the result flips to negative only then.
+			if ((a.y > point.y) != (a.y+edge.y > point.y) && point.x < a.x+edge.x*(point.y-a.y)/edge.y) inside = !inside;
 			// Clamp01 limits the projection to the segment, so past an end the distance is
 			// measured to that end vertex.
 			closest = Mathf.Min(closest,(offset-edge*Mathf.Clamp01(Vector2.Dot(offset,edge)/edge.sqrMagnitude)).sqrMagnitude);
