@@ -212,7 +212,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 }
 
 /// <summary>
-/// The static members ClassModPlugin.10.cs imports with `using static`; none are read there yet.
+/// The static members ClassModPlugin.CombatLifecycle.cs imports with `using static`; none are read there yet.
 /// </summary>
 internal static class ClassModRuntime
 {

@@ -11,7 +11,7 @@ namespace RepoClassMod
 {
     public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks
     {
-        #region Scope structs of the 48.cs helpers
+        #region Scope structs of the BarrierAttackAimPatches helpers
         // The captured locals each helper reads, under the names its body uses.
         private struct s { internal List<Vector3> positions; internal List<Color32> colors; internal List<Vector2> progressUv; internal List<int> indices; }
         private struct BarrierFloorQuery
