@@ -17,7 +17,7 @@ namespace RepoClassMod
 {
     public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks
     {
-        private bool CombatStepStillValid(ref o scope)
+        private bool CombatStepStillValid(ref MeleePullScope scope)
         {
             bool valid = !scope.timing.Cancelled && CombatAvailable && IsAuthority && scope.scene == SceneManager.GetActiveScene().handle && scope.stamp == CombatStamp && GetState(scope.actor) == scope.state && Alive(scope.player);
             // Cancellation sticks: once any check fails, the flag stays set and every later call
@@ -36,7 +36,7 @@ namespace RepoClassMod
             return found;
         }
 
-        static void AddSlashBands(ValueTuple<float, Color>[] bands, float from, float to, float center, float width, float lift, float phase, bool veil, int steps, ref s scope)
+        static void AddSlashBands(ValueTuple<float, Color>[] bands, float from, float to, float center, float width, float lift, float phase, bool veil, int steps, ref SlashBandScope scope)
         {
             int first = scope.positions.Count;
             for (int i = 0; i <= steps; i++)
@@ -91,17 +91,17 @@ namespace RepoClassMod
             }
         }
 
-        private ValueTuple<LineRenderer, float> NewCirculationArc(float start, float span, float width, float gain, ref j scope)
+        private ValueTuple<LineRenderer, float> NewCirculationArc(float start, float span, float width, float gain, ref CirculationArcScope scope)
         {
             LineRenderer lr = NewBuffOrbit(scope.circulation, MeleeArc(0.92f, 0.006f, start, span, 0f), width);
             lr.sortingOrder = 2;
             return new ValueTuple<LineRenderer, float>(lr, gain);
         }
 
-        static Vector3 Mirrored(float x, float y, ref l scope) { return new Vector3(x * scope.sign, y, 0); }
-        static Vector2 MirroredUv(float x, float y, ref m scope) { return new Vector2(x * scope.side, y); }
+        static Vector3 Mirrored(float x, float y, ref MirrorScope scope) { return new Vector3(x * scope.sign, y, 0); }
+        static Vector2 MirroredUv(float x, float y, ref MirrorUvScope scope) { return new Vector2(x * scope.side, y); }
 
-        static Gradient BandGradient(Color peak, ref ac scope)
+        static Gradient BandGradient(Color peak, ref BandGradientScope scope)
         {
             Gradient gradient = new Gradient();
             gradient.SetKeys(scope.dark
@@ -177,7 +177,7 @@ namespace RepoClassMod
             }
         }
 
-        static void AddStrokeTriangles(int first, int sections, bool flip, ref bk scope)
+        static void AddStrokeTriangles(int first, int sections, bool flip, ref StrokeTriangleScope scope)
         {
             // Vertices are expected as rows of stroke.Length, one row per section boundary. flip
             // reverses the winding of both triangles.
@@ -198,9 +198,9 @@ namespace RepoClassMod
             }
         }
 
-        static void AddTankEnergyArc(float radius, float height, float start, float sweep, float width, float gain, ref bn scope, bool outerGlow = false)
+        static void AddTankEnergyArc(float radius, float height, float start, float sweep, float width, float gain, ref TankEnergyRibbonScope scope, bool outerGlow = false)
         {
-            bo arc = default;
+            TankEnergyArcShape arc = default;
             arc.start = start;
             arc.sweep = sweep;
             arc.radius = radius;
@@ -223,7 +223,7 @@ namespace RepoClassMod
             AddTankEnergyBand(width * 1f, core, ref scope, ref arc);
         }
 
-        static void AddTankEnergyBand(float bandWidth, Color color, ref bn scope, ref bo arc)
+        static void AddTankEnergyBand(float bandWidth, Color color, ref TankEnergyRibbonScope scope, ref TankEnergyArcShape arc)
         {
             // Each band starts its own strip with steps + 1 edges.
             scope.mesh.Begin();

@@ -13,19 +13,19 @@ namespace RepoClassMod
     {
         #region Scope structs of the BarrierAttackAimPatches helpers
         // The captured locals each helper reads, under the names its body uses.
-        private struct s { internal List<Vector3> positions; internal List<Color32> colors; internal List<Vector2> progressUv; internal List<int> indices; }
+        private struct SlashBandScope { internal List<Vector3> positions; internal List<Color32> colors; internal List<Vector2> progressUv; internal List<int> indices; }
         private struct BarrierFloorQuery
         {
             internal int mask;
             internal bool TryHit(Vector3 from, out float y) => TryFloorBelow(from, out y, ref this);
         }
-        private struct j { internal Transform circulation; }
-        private struct l { internal float sign; }
-        private struct m { internal float side; }
-        private struct ac { internal bool dark; internal Color tail, edge; internal GradientAlphaKey[] opacity; }
-        private struct bk { internal (float, Color)[] stroke; internal List<int> triangles; }
-        private struct bn { internal UltimateRibbonMesh mesh; }
-        private struct bo { internal float start, sweep, radius, height; internal int steps; }
+        private struct CirculationArcScope { internal Transform circulation; }
+        private struct MirrorScope { internal float sign; }
+        private struct MirrorUvScope { internal float side; }
+        private struct BandGradientScope { internal bool dark; internal Color tail, edge; internal GradientAlphaKey[] opacity; }
+        private struct StrokeTriangleScope { internal (float, Color)[] stroke; internal List<int> triangles; }
+        private struct TankEnergyRibbonScope { internal UltimateRibbonMesh mesh; }
+        private struct TankEnergyArcShape { internal float start, sweep, radius, height; internal int steps; }
 
         /// <summary>
         /// The growing lists of the tank guard circle: vertex positions with their styles, and

@@ -48,7 +48,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     /// Captured state of a melee pull; CombatStepStillValid compares it with the live state at
     /// every step.
     /// </summary>
-    private struct o
+    private struct MeleePullScope
     {
         internal MeleePullTiming timing;
         internal int scene;
@@ -96,7 +96,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private IEnumerator ResolveMeleePull(int actor, PlayerAvatar player, CombatState state,
         DashRoute route, int mapMask, MeleePullTiming timing)
     {
-        var scope = new o
+        var scope = new MeleePullScope
         {
             timing = timing, scene = SceneManager.GetActiveScene().handle, stamp = CombatStamp,
             actor = actor, state = state, player = player

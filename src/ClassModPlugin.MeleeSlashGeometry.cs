@@ -323,7 +323,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         List<Color32> colors = new List<Color32>(1900);
         List<Vector2> progress = new List<Vector2>(1900);
         List<int> indices = new List<int>(9900);
-        var scope = new s { positions = positions, colors = colors, progressUv = progress, indices = indices };
+        var scope = new SlashBandScope { positions = positions, colors = colors, progressUv = progress, indices = indices };
         AddSlashBands(OpeningBladeBands, 0f, 1f, 0f, 1f, 0f, 0f, false, 96, ref scope);
         AddSlashBands(OpeningVeilBands, 0.01f, 0.59f, -0.58f, 0.27f, 0.16f, 1.1f, true, 43, ref scope);
         AddSlashBands(OpeningVeilBands, 0.2f, 0.93f, -0.71f, 0.32f, 0.21f, 3f, true, 46, ref scope);

@@ -70,7 +70,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     void BuildUltimateRings(TankUltimateVisual visual, Transform parent, Material material,
         TankUltimateLayout.Ring[] rings, TankUltimateLayout.Arc[] details = null) {
         var ribbons = new UltimateRibbonMesh();
-        var scope = new bn { mesh = ribbons };
+        var scope = new TankEnergyRibbonScope { mesh = ribbons };
         foreach (var ring in rings)
             AddTankEnergyArc(ring.Radius, ring.Height, 0, Mathf.PI * 2f, ring.Width, ring.Gain, ref scope, ring.Gain >= .83f);
         if (details != null) foreach (var detail in details)
