@@ -514,7 +514,7 @@ namespace RepoClassMod
                 Vector3 delta = target - Origin;
                 float length = delta.magnitude;
                 // Guards the division below against a target at or almost at the origin.
-                if (length <= DashHeightEpsilon) return false;
+                if (length <= .0001f) return false;
                 delta /= length;
                 // Starting past the target by the skin lets a wall just beyond the target still
                 // stop the beam. Only the nearest hit is kept.

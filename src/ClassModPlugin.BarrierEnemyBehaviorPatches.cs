@@ -29,7 +29,7 @@ namespace RepoClassMod
             private static void Postfix(HurtCollider __instance, Enemy __0, bool __result)
             {
                 if (!__result || !__instance.enemyKill || !__0 || MonsterHealth(__0)
-                    || ChaseState(__0) != (EnemyState)FirstCasterIcon)
+                    || ChaseState(__0) != (EnemyState)11)
                 {
                     return;
                 }
@@ -92,7 +92,7 @@ namespace RepoClassMod
             /// current state while the barrier keeps it.
             /// </summary>
             private static bool Prefix(Enemy ___enemy, EnemyTricycle.State __0) =>
-                (__0 != (EnemyTricycle.State)SupportStealthIcon && __0 != (EnemyTricycle.State)HealerAreaIcon)
+                (__0 != (EnemyTricycle.State)18 && __0 != (EnemyTricycle.State)20)
                 || !BarrierKeepsEnemySpawned(___enemy);
         }
 
@@ -232,7 +232,7 @@ namespace RepoClassMod
             private static bool PursuingInBigForm(EnemyElsa elsa)
             {
                 EnemyElsa.State state = elsa.currentState;
-                return state == (EnemyElsa.State)SupportStealthIcon || state == (EnemyElsa.State)SupportStealthIcon + 1
+                return state == (EnemyElsa.State)18 || state == (EnemyElsa.State)18 + 1
                     || state == (EnemyElsa.State)21 || state == (EnemyElsa.State)22;
             }
 
@@ -607,7 +607,7 @@ namespace RepoClassMod
 
                 // Skips LookAt when the point is at or almost at the look transform's own
                 // position, where the direction would be close to zero.
-                if ((point - __instance.LookAtTransform.position).sqrMagnitude > DashHeightEpsilon)
+                if ((point - __instance.LookAtTransform.position).sqrMagnitude > .0001f)
                 {
                     __instance.LookAtTransform.LookAt(point);
                 }

@@ -35,7 +35,7 @@ namespace RepoClassMod
             float vertical = height / (apothem * 3f);
             Vector2[] corner = new Vector2[6];
             for (int i = 0; i < corner.Length; i++) {
-                float angle = (60f * i + OfferDuration) * Mathf.Deg2Rad;
+                float angle = (60f * i + 30) * Mathf.Deg2Rad;
                 corner[i] = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle) * vertical) * apothem;
             }
 
@@ -61,13 +61,13 @@ namespace RepoClassMod
                         // The box is padded so the falloff past the segment ends is sampled, then
                         // clamped to the texture.
                         int minY = Mathf.Max(0, Mathf.FloorToInt(
-                            Mathf.Min(start.y, end.y) - RangePreviewHeaderHeight));
+                            Mathf.Min(start.y, end.y) - 52));
                         int maxY = Mathf.Min(height, Mathf.CeilToInt(
-                            Mathf.Max(start.y, end.y) + RangePreviewHeaderHeight));
+                            Mathf.Max(start.y, end.y) + 52));
                         int minX = Mathf.Max(0, Mathf.FloorToInt(
-                            Mathf.Min(start.x, end.x) - RangePreviewHeaderHeight));
+                            Mathf.Min(start.x, end.x) - 52));
                         int maxX = Mathf.Min(width, Mathf.CeilToInt(
-                            Mathf.Max(start.x, end.x) + RangePreviewHeaderHeight));
+                            Mathf.Max(start.x, end.x) + 52));
                         for (int y = minY; y < maxY; y++) {
                             for (int x = minX; x < maxX; x++) {
                                 int index = y * width + x;
@@ -107,14 +107,14 @@ namespace RepoClassMod
                 // there.
                 inner[index] = new Color(1f, 1f, 1f, Mathf.Clamp01(
                     1.12f * line + 0.57f * rangeSurface + outerGlow));
-                float originHaze = FireChargeArcInnerRadius
-                    * Mathf.Exp(-innerDistance[index] / RoleGuideDividerHeight);
-                float bandNear = BarrierBandNear * Mathf.Exp(-innerDistance[index] / 125f);
+                float originHaze = .14f
+                    * Mathf.Exp(-innerDistance[index] / 12f);
+                float bandNear = .055f * Mathf.Exp(-innerDistance[index] / 125f);
                 float bandSurface = 0.53f * Mathf.Exp(-innerRange[index] / 25f)
                     + 0.11f * Mathf.Exp(-innerRange[index] / 104f);
-                Color color = Color.Lerp(new Color(0.24f, BuffFloorRadius, 1f),
+                Color color = Color.Lerp(new Color(0.24f, .92f, 1f),
                     BarrierWhiteCyan, rangeSurface);
-                color.a = Mathf.Clamp01((ReviveCastMoveTolerance + 0.03f * angleHint) * line
+                color.a = Mathf.Clamp01((.06f + 0.03f * angleHint) * line
                     + originHaze * 0.44f + bandNear * 0.55f + bandSurface);
                 outer[index] = color;
             }
@@ -171,11 +171,11 @@ namespace RepoClassMod
             // stays in local units.
             float length = box.transform.TransformVector(Vector3.right * box.size.x).magnitude;
             float width = box.transform.TransformVector(Vector3.forward * box.size.z).magnitude;
-            if (length < RoleNameSlant || width < RoleNameSlant || box.size.y < 0.12f) {
+            if (length < .1f || width < .1f || box.size.y < 0.12f) {
                 return;
             }
-            int columns = Mathf.Clamp(Mathf.CeilToInt(length / RoleGuideHudRatio), 2, SupportStealthIcon);
-            int rows = Mathf.Clamp(Mathf.CeilToInt(width / RoleGuideHudRatio), 2, SupportStealthIcon);
+            int columns = Mathf.Clamp(Mathf.CeilToInt(length / .95f), 2, 18);
+            int rows = Mathf.Clamp(Mathf.CeilToInt(width / .95f), 2, 18);
             int columnCount = columns + 1;
             int firstVertex = vertices.Count;
             bool[] projected = new bool[columnCount * (rows + 1)];
@@ -186,11 +186,11 @@ namespace RepoClassMod
                     float v = (float)row / rows;
                     Vector3 body = box.transform.TransformPoint(box.center
                         + new Vector3((2f * u - 1f) * half.x,
-                            -half.y + ReviveCastMoveTolerance, (2f * v - 1f) * half.z));
+                            -half.y + .06f, (2f * v - 1f) * half.z));
                     int index = row * columnCount + column;
                     Vector3 floor;
                     projected[index] = TryBarrierFloor(body, out floor)
-                        && floor.y >= body.y - MeleePullDashTrailRelease;
+                        && floor.y >= body.y - .2f;
                     // heights is filled even on a miss, but it is only read for cells whose four
                     // corners all projected.
                     heights[index] = floor.y;
@@ -201,9 +201,9 @@ namespace RepoClassMod
                         projected[index] ? floor : body));
                     float edgeDistance = Mathf.Min(Mathf.Min(u, 1f - u) * length,
                         Mathf.Min(v, 1f - v) * width);
-                    // Alpha is 0 at the box sides and full at BuffFloorRadius inward. Shimmer
+                    // Alpha is 0 at the box sides and full at 0.92 inward. Shimmer
                     // swings between 0.58 and 1.0, so alpha never exceeds 0.04.
-                    float edgeFade = Mathf.SmoothStep(0f, 1f, edgeDistance / BuffFloorRadius);
+                    float edgeFade = Mathf.SmoothStep(0f, 1f, edgeDistance / .92f);
                     float shimmer = 0.79f + 0.21f * Mathf.Sin(body.x * 0.86f + body.z * 1.13f);
                     colors.Add(new Color(1f, 1f, 1f, 0.04f * edgeFade * shimmer));
                 }
@@ -261,13 +261,13 @@ namespace RepoClassMod
             float strength = Mathf.SmoothStep(0f, 1f, progress)
                 * (1f - Mathf.SmoothStep(0f, 1f, exit));
             TintRune(visual.InteriorGlow, BarrierInteriorTeal,
-                strength * (RoleGuideHudRatio + 0.05f * Mathf.Sin(age * 1.35f)));
+                strength * (.95f + 0.05f * Mathf.Sin(age * 1.35f)));
             // Motes are created only after at least one cell has added an origin, and
             // ClearBarrierInterior drops both together, so Count is nonzero here.
             if (visual.EndedAt < 0f && progress >= 0.55f && visual.InteriorMotes
                 && age >= visual.NextInteriorMote) {
-                visual.NextInteriorMote = age + SlashBodyTrailRelease;
-                int particles = Mathf.Clamp(1 + visual.InteriorOrigins.Count / ReadyStraySparks, 1, 3);
+                visual.NextInteriorMote = age + .18f;
+                int particles = Mathf.Clamp(1 + visual.InteriorOrigins.Count / 26, 1, 3);
                 for (int particle = 0; particle < particles; particle++) {
                     int index = visual.InteriorMoteIndex++;
                     // Stepping by the golden-ratio fraction spreads successive motes over the
@@ -377,10 +377,10 @@ namespace RepoClassMod
                 float persist = 1f - Mathf.SmoothStep(0f, 1f, (age - openingSeconds) / 0.64f);
                 bool stealthSeal = visual.StealthSeal != null && visual.StealthFadeAt < 0f;
                 AnimateFlowingLights(ribbons, age, persist * exit * 1.19f, 0.91f, 0.21f, 0.41f);
-                TintSupportSigil(seal, open * exit * (0.91f + ReviveCastMoveTolerance * persist
+                TintSupportSigil(seal, open * exit * (0.91f + .06f * persist
                     + 0.03f * Mathf.Sin(age * 3.1f)));
                 lamp.intensity = open * exit * (0.23f + persist * (0.83f
-                    + RoleNameSlant * Mathf.Sin(age * GlassWordSpace)));
+                    + .1f * Mathf.Sin(age * 16)));
                 lamp.transform.localRotation = Quaternion.Euler(73f, 25f + age * 95f, 0f);
                 // No new particles are emitted once the ward has ended, but the fade keeps
                 // running.
@@ -394,13 +394,13 @@ namespace RepoClassMod
                     for (int index = 0; index < count; index++) {
                         int particle;
                         particle = particleIndex++;
-                        float angle = particle * BuffSparkAngle;
+                        float angle = particle * 2.399963f;
                         Vector3 direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                         float start = 0.02f + 0.023f * (particle % 7);
                         float radius = stealthSeal && index >= count - 2 ? 0.94f
                             : particle % 3 == 0 ? 0.74f : 1.15f;
                         Vector3 position = floor + direction * radius + Vector3.up * start;
-                        Vector3 velocity = Vector3.up * (0.72f + persist * FireChargeUpgradeDuration
+                        Vector3 velocity = Vector3.up * (0.72f + persist * .43f
                             + 0.21f * (particle % 6)) + direction * 0.07f;
                         // Every fifth particle is bright and goes to the gem system.
                         bool bright = particle % 5 == 0;
@@ -445,7 +445,7 @@ namespace RepoClassMod
             // and flow direction.
             bool ward = asset == "support-ward-sigil";
             MeshRenderer element = NewFloatingSigil(line.transform, asset,
-                (ward ? 0.085f : FireChargeArcInnerRadius) / SupportSigilSize,
+                (ward ? 0.085f : .14f) / SupportSigilSize,
                 FloatingSigilShape.Default, false);
             MeshRenderer halo = NewRunePlane(line.transform, asset + "-halo", false);
             if (halo) {
@@ -511,7 +511,7 @@ namespace RepoClassMod
             // 0.93.
             float flow = Time.unscaledTime * (sigil.Ward ? 1.15f : -0.93f);
             Color low = sigil.Ward ? new Color(0.24f, 0.83f, 0.66f)
-                : new Color(0.17f, 0.73f, HealingFieldAuraGlow);
+                : new Color(0.17f, 0.73f, .82f);
             Color high = sigil.Ward ? new Color(0.91f, 1f, 0.67f)
                 : new Color(0.72f, 1f, 0.88f);
             Color32[] ink = sigil.InkColors;
@@ -524,14 +524,14 @@ namespace RepoClassMod
                 float angle = Mathf.Atan2(y, x);
                 float gradient = 0.5f + 0.5f * Mathf.Cos(2f * angle - flow + radius * 9f);
                 float primary = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(angle - flow
-                    + radius * BarrierAttackWindupSeconds)), GlassWordSpace);
+                    + radius * 4.5f)), 16);
                 float secondary = Mathf.Pow(Mathf.Max(0f, Mathf.Cos(2f * angle
-                    + flow * 1.33f - radius * 9f)), RoleGuideDividerHeight);
+                    + flow * 1.33f - radius * 9f)), 12f);
                 float active = Mathf.Max(primary, secondary * 0.69f);
                 Color palette = Color.Lerp(low, high, Mathf.SmoothStep(0f, 1f, gradient));
                 palette = Color.Lerp(palette, new Color(0.94f, 1f, 0.85f), active * 0.5f);
                 if (ink != null) ink[index] = palette;
-                Color color = Color.Lerp(palette, Color.white, primary * FireChargeUpgradeDuration);
+                Color color = Color.Lerp(palette, Color.white, primary * .43f);
                 // With the line present, the glint stays faint on top of it. Without the line, the
                 // glint carries the sigil at 0.6 or more.
                 color.a = opacity * (sigil.Line
@@ -630,7 +630,7 @@ namespace RepoClassMod
                 // cue.
                 bool started = cloaked != wasCloaked;
                 bool active = started ? cloaked : localBarrier;
-                effectCueColor = !active ? new Color(SlashTraceHeight, HealingFieldAuraGlow, 0.74f)
+                effectCueColor = !active ? new Color(.62f, .82f, 0.74f)
                     : started ? SupportStealthJade : SupportWardMint;
                 effectCueUntil = Time.unscaledTime + 0.45f;
                 if (!active) {

@@ -20,7 +20,7 @@ namespace RepoClassMod
     {
         /// <summary>
         /// ClosestPoint returns the point itself when it is inside a collider, so a point counts as
-        /// inside when within the square root of DashHeightEpsilon of any enabled RoomVolume-layer
+        /// inside when within the square root of 0.0001 of any enabled RoomVolume-layer
         /// volume.
         /// </summary>
         static bool InsideBarrier(CombatState state, Vector3 point)
@@ -29,7 +29,7 @@ namespace RepoClassMod
             if (state.BarrierVolumes != null)
                 foreach (Collider volume in state.BarrierVolumes)
                     if (volume && volume.enabled && volume.gameObject.layer == layer &&
-                        (volume.ClosestPoint(point) - point).sqrMagnitude < DashHeightEpsilon)
+                        (volume.ClosestPoint(point) - point).sqrMagnitude < .0001f)
                         return true;
             return false;
         }
@@ -282,7 +282,7 @@ namespace RepoClassMod
             Vector3 delta = to - from;
             float length = delta.magnitude;
             // A zero-length segment has no direction and would divide by zero.
-            if (length < DashHeightEpsilon) return false;
+            if (length < .0001f) return false;
             Vector3 direction = delta / length;
             // Intersections up to BarrierStopSkin past the target still count. age is the distance
             // along the unit direction, and the nearest wall over all barriers wins.
@@ -579,10 +579,10 @@ namespace RepoClassMod
             foreach (BoxCollider collider in colliders)
             {
                 Vector3 half = collider.size * 0.5f;
-                // Both ends of the box are pulled in by ReviveCastMoveTolerance; boxes too short
+                // Both ends of the box are pulled in by 0.06; boxes too short
                 // to keep any height produce no walls.
-                float min = -half.y + ReviveCastMoveTolerance,
-                      max = half.y - ReviveCastMoveTolerance;
+                float min = -half.y + .06f,
+                      max = half.y - .06f;
                 if (max <= min) continue;
                 Vector3[] corners =
                 {
@@ -632,7 +632,7 @@ namespace RepoClassMod
                             continue;
                         }
                         int segments = Mathf.Clamp(
-                            Mathf.CeilToInt(extent.magnitude * panel.width / TrackingStepHeight), 1, 48);
+                            Mathf.CeilToInt(extent.magnitude * panel.width / .65f), 1, 48);
                         Vector3 facingNormal = collider.transform.TransformDirection(inwardLocal);
                         float uMin = panel.xMin;
                         float previousLift = BarrierWallVisualLift(0, start, extent, panel,

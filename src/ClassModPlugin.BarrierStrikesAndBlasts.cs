@@ -424,7 +424,7 @@ namespace RepoClassMod
             var direction = target - origin;
             var distance = direction.magnitude;
             // A target at the origin cannot have a wall between them.
-            if (distance < DashHeightEpsilon) return false;
+            if (distance < .0001f) return false;
             direction /= distance;
             foreach (var wall in walls)
                 if (wall.RayIntersection(origin, direction, out var hitDistance) && hitDistance <= distance + BarrierStopSkin) return true;
@@ -458,8 +458,8 @@ namespace RepoClassMod
                     var distance = (toward - point).sqrMagnitude;
                     if (distance >= chosenDistance) continue;
                     // Only walls the hitbox actually reaches count, compared as squared distance
-                    // against DashHeightEpsilon.
-                    if ((hitbox.ClosestPoint(toward) - toward).sqrMagnitude > DashHeightEpsilon) continue;
+                    // against 0.0001.
+                    if ((hitbox.ClosestPoint(toward) - toward).sqrMagnitude > .0001f) continue;
                     chosenShield = (actor, shield); chosenDistance = distance;
                     edge = toward;
                 }

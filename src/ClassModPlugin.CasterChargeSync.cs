@@ -36,7 +36,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // 0.57 up plays at full level.
             audio.PlayOneShot(clip, Mathf.Clamp01(cast * 1.75f));
             // The temporary object outlives the clip slightly so PlayOneShot is not cut short.
-            UnityEngine.Object.Destroy(gameObject, clip.length + RoleNameSlant);
+            UnityEngine.Object.Destroy(gameObject, clip.length + .1f);
         }
         PlayCastBreakSpark(center, aim, dark);
     }
@@ -99,7 +99,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             2 => new[] { 392f, 493.88f, 587.33f, 739.99f },       // G4 B4 D5 F#5
             _ => new[] { 49f, 65.41f, 98f, 130.81f },             // G1 C2 G2 C3
         };
-        float length = stage switch { 4 => 1.25f, 2 => BuffFloorRadius, _ => 2.15f };
+        float length = stage switch { 4 => 1.25f, 2 => .92f, _ => 2.15f };
         int count = (int)(22050 * length);
         float[] samples = new float[count];
         for (int i = 0; i < count; i++)
@@ -121,7 +121,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                     float env = Mathf.SmoothStep(0f, 1f, local / 0.16f) * Mathf.Exp(-0.85f * local);
                     float shake = 0.88f + 0.12f * Mathf.Sin(local * 21f);
                     samples[i] += (Mathf.Sin(phase) + 0.29f * Mathf.Sin(phase * 2f)
-                        + RoleNameSlant * Mathf.Sin(phase * 3f + 0.3f * Mathf.Sin(local * 32f)))
+                        + .1f * Mathf.Sin(phase * 3f + 0.3f * Mathf.Sin(local * 32f)))
                         * env * shake * envelope * 0.34f;
                 }
                 else
@@ -144,7 +144,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // them silent until their own start.
         if (time <= 0f) return 0f;
         float phase = 2f * Mathf.PI * note * time;
-        float strike = TrackingStepHeight * Mathf.Sin(phase) + SlashSweepFadeStart * Mathf.Sin(phase * 2.006f)
+        float strike = .65f * Mathf.Sin(phase) + .22f * Mathf.Sin(phase * 2.006f)
             + 0.13f * Mathf.Sin(phase * 2.51f) * Mathf.Exp(-4.3f * time);
         return strike * Mathf.SmoothStep(0f, 1f, time / 0.088f) * Mathf.Exp(-3.5f * time);
     }
@@ -189,8 +189,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // upper band, the airy part of the crack.
             float air = filtered - lowpass;
             float crack = (0.78f * air + 0.31f * (filtered - previous)) * Mathf.Exp(-143f * time);
-            float grit = FireChargeUpgradeDuration * lowpass * Mathf.Exp(-119f * time);
-            float tail = BarrierRiseDuration * air * Mathf.Exp(-66f * time);
+            float grit = .43f * lowpass * Mathf.Exp(-119f * time);
+            float tail = .28f * air * Mathf.Exp(-66f * time);
             float attack = Mathf.SmoothStep(0f, 1f, time / 0.0008f);
             // Fades from full at 70 ms to silence at 120 ms, the last sample, so the clip ends
             // without a click.
@@ -541,7 +541,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         if (casterCoreProperties == null)
             casterCoreProperties = new MaterialPropertyBlock();
         casterCoreProperties.SetColor(CasterCoreTint, dark
-            ? new Color(meteor ? 0.11f : 0.21f, 0.025f, meteor ? SlashBodyTrailRelease : 0.40f)
+            ? new Color(meteor ? 0.11f : 0.21f, 0.025f, meteor ? .18f : 0.40f)
             : new Color(meteor ? 0.24f : 1f, meteor ? 0.07f : 0.45f, meteor ? 0.04f : 0.12f));
         renderer.SetPropertyBlock(casterCoreProperties);
     }
@@ -555,7 +555,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             LineRenderer line = new GameObject("Plasma surface band")
                 .AddComponent<LineRenderer>();
             line.transform.SetParent(body, false);
-            line.transform.localRotation = Quaternion.Euler(35f + band * RangePreviewHeaderHeight, band * 117f, 0f);
+            line.transform.localRotation = Quaternion.Euler(35f + band * 52f, band * 117f, 0f);
             line.useWorldSpace = false;
             line.sharedMaterial = material;
             line.widthMultiplier = width * (band == 0 ? 2.1f : 1.35f);
@@ -608,7 +608,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             ring.sharedMaterial = material;
             ring.positionCount = 40;
             ring.loop = true;
-            ring.widthMultiplier = stage == 2 ? RoleNameSlant : stage == 4 ? 0.23f : 0.36f;
+            ring.widthMultiplier = stage == 2 ? .1f : stage == 4 ? 0.23f : 0.36f;
 
             // Each front gets its own orientation; travel lengths are measured
             // once up front.
@@ -629,29 +629,29 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         }
 
         float start = Time.unscaledTime;
-        float duration = stage == 2 ? SlashSweepFadeStart : stage == 4 ? TrackingNavSnapHeight : 0.67f;
+        float duration = stage == 2 ? .22f : stage == 4 ? .42f : 0.67f;
         // Stops once the root is gone, combat ends or the active scene changes. Unscaled time
         // keeps the animation independent of the time scale.
         while (root && CombatAvailable &&
                SceneManager.GetActiveScene().handle == sourceSceneHandle &&
-               Time.unscaledTime - start <= duration + (count - 1) * RoleNameSlant)
+               Time.unscaledTime - start <= duration + (count - 1) * .1f)
         {
             float elapsed = Time.unscaledTime - start;
             for (int band = 0; band < count; band++)
             {
                 // Each front starts one fixed offset later than the one before it, and it is drawn
                 // only while its progress is strictly between 0 and 1.
-                float normalized = (elapsed - band * RoleNameSlant) / duration;
+                float normalized = (elapsed - band * .1f) / duration;
                 LineRenderer line = rings[band];
                 line.enabled = normalized > 0f && normalized < 1f;
                 if (!line.enabled) continue;
-                float visibleRadius = radius * Mathf.SmoothStep(FireChargeArcInnerRadius, 1f, normalized);
+                float visibleRadius = radius * Mathf.SmoothStep(.14f, 1f, normalized);
                 for (int i = 0; i < 40; i++)
                     line.SetPosition(i, directions[band, i] *
                         Mathf.Min(visibleRadius, lengths[band, i]));
                 Color color = FireColor(dark, true);
                 // Alpha falls linearly to zero as the front reaches full size.
-                color.a = HealingFieldAuraGlow * (1f - normalized);
+                color.a = .82f * (1f - normalized);
                 line.startColor = line.endColor = color;
             }
             yield return null;
@@ -681,11 +681,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             Vector3 radial = lateral * Mathf.Cos(golden) + vertical * Mathf.Sin(golden);
             // (i % 3 - 1) cycles through -1, 0 and 1, sending sparks slightly backward, sideways
             // or forward along the aim.
-            Vector3 velocity = radial * (2.3f + TrackingNavSnapHeight * (i % 5))
-                + aim * ((i % 3 - 1) * RoleGuideHudRatio);
+            Vector3 velocity = radial * (2.3f + .42f * (i % 5))
+                + aim * ((i % 3 - 1) * .95f);
             Emit(spark, center + radial * 0.016f, velocity,
                 i % 3 == 0 ? hot : shocked,
-                0.019f + BarrierStopSkin * (i % 4), ReviveCastMoveTolerance + 0.013f * (i % 5));
+                0.019f + .006f * (i % 4), .06f + 0.013f * (i % 5));
         }
         UnityEngine.Object.Destroy(spark.gameObject, 0.16f);
     }

@@ -303,7 +303,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             Vector3[] rest = mesh.vertices;
             var baseColors = new Color32[rest.Length];
             var phase = new float[rest.Length];
-            Color heat = Color.Lerp(Color.white, SpellVfxColor(FireDartGold, dark), Mathf.Clamp01(art.Hot * FireChargeOrbitFeather));
+            Color heat = Color.Lerp(Color.white, SpellVfxColor(FireDartGold, dark), Mathf.Clamp01(art.Hot * 6f));
             for (int v = 0; v < rest.Length; v++)
             {
                 // Two vertices per sample; the arc's ends are feathered to nothing.

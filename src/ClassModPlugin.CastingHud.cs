@@ -81,7 +81,7 @@ namespace RepoClassMod
             }
             // Runs after the guide clamp, so keeping clear of the left edge wins when both limits
             // conflict.
-            x = Mathf.Max(114f * size + RoleGuideDividerHeight, x);
+            x = Mathf.Max(114f * size + 12f, x);
             return new Vector2(x, CastingHudCenterY(height));
         }
 
@@ -92,7 +92,7 @@ namespace RepoClassMod
             var center = DrawCastingRing(width, height,
                 1f - (float)(remaining / 3.5),
                 ReviveRingGold, ReviveTimerGold, ReviveTitle,
-                FormattableString.Invariant($"{Math.Ceiling(remaining * MeleeDashRepeatWindow) / MeleeDashRepeatWindow:0.0}초"));
+                FormattableString.Invariant($"{Math.Ceiling(remaining * 10) / 10:0.0}초"));
             DrawCenteredSkillIcon(center, 146 * CastingHudSize(height),
                 21, GlassTheme.Healer);
         }
@@ -113,7 +113,7 @@ namespace RepoClassMod
             string detail = FormattableString.Invariant($"{Mathf.Floor(elapsed * 10f) / 10f:0.0} / {cap:0.#}초");
             var glow = dark ? DarkCastAccent : FireCastAccent;
             var light = dark ? DarkCastLight : FireCastLight;
-            var shineTint = dark ? new Color(0.9f, 0.72f, 1f) : new Color(1f, 0.8f, FireChargeUpgradeDuration);
+            var shineTint = dark ? new Color(0.9f, 0.72f, 1f) : new Color(1f, 0.8f, .43f);
             var center = DrawCastingRing(width, height, elapsed / cap, glow, shineTint, word,
                 stage == 8 ? "8초 준비" : detail, light, dark);
             float hudSize = CastingHudSize(height) * 0.96f;
@@ -131,8 +131,8 @@ namespace RepoClassMod
             // ring.
             float turn = CastRules.ChargeSeconds(localCastSpellStage) / cap;
             var tint = Color.Lerp(accent, light, reached ? 0.76f : 0.46f);
-            tint.a = reached ? BuffFloorRadius : 0.68f;
-            DrawCastStar(CastRingPoint(center, size, turn, 86.5f), TankTrackingDuration * size, tint, true, true);
+            tint.a = reached ? .92f : 0.68f;
+            DrawCastStar(CastRingPoint(center, size, turn, 86.5f), 15f * size, tint, true, true);
         }
 
         Vector2 DrawCastingRing(float width, float height, float progress, Color accent, Color timerColor,
@@ -141,7 +141,7 @@ namespace RepoClassMod
             bool charging = chargeLight.HasValue;
             float size = CastingHudSize(height) * (charging ? 0.96f : 1f);
             var center = CastingHudCenter(width, height, size);
-            var spark = chargeLight ?? Color.Lerp(accent, Color.white, MeleeBuffBurstDuration);
+            var spark = chargeLight ?? Color.Lerp(accent, Color.white, .56f);
             var edge = CastGlassEdge(accent, chargeLight);
             // IMGUI draws in call order, so the glass goes first, then the ring and stars on top
             // of it.
@@ -165,7 +165,7 @@ namespace RepoClassMod
                 darkOrbit ? new Color(0.94f, 0.88f, 1f) : new Color(1f, 0.97f, 0.88f),
                 Mathf.RoundToInt(23f * size));
             DrawCastLabel(CastRect(center, size, -64f, 138f, 128f, 28f), detail, timerColor,
-                Mathf.RoundToInt(RoleGuideSectionInset * size));
+                Mathf.RoundToInt(22 * size));
             return center;
         }
 
@@ -177,8 +177,8 @@ namespace RepoClassMod
                 // Three speeds cycling by i % 3, plus a per-index offset, keep the eight sparks
                 // from pulsing in step. The sine alpha fades each spark in and out.
                 float phase = Mathf.Repeat(t * (0.55f + i % 3 * 0.13f) + i * 0.37f, 1f);
-                float angle = i * TrackingHeightRange + phase * 0.36f;
-                float distance = 35f + phase * (GlassWordSpace + i % 3 * 6f);
+                float angle = i * 2.4f + phase * 0.36f;
+                float distance = 35f + phase * (16 + i % 3 * 6f);
                 Vector2 p = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * (distance * size);
                 Color tint = Color.Lerp(accent, core, 1f - phase);
                 tint.a = Mathf.Sin(phase * Mathf.PI) * 0.88f;
@@ -213,9 +213,9 @@ namespace RepoClassMod
                 float flat = dial ? half : 30.5f;
                 float reach = width * 0.5f - 6f - flat;
                 var field = spell
-                    ? Color.Lerp(new Color(0.023f, 0.014f, TrackingArrowLift), edge, 0.09f)
-                    : dial ? new Color(0.075f, 0.069f, ReviveCastMoveTolerance) : new Color(0.008f, 0.008f, 0.008f);
-                var healthy = new Color(0.64f, SlashTraceHeight, 0.57f);
+                    ? Color.Lerp(new Color(0.023f, 0.014f, .027f), edge, 0.09f)
+                    : dial ? new Color(0.075f, 0.069f, .06f) : new Color(0.008f, 0.008f, 0.008f);
+                var healthy = new Color(0.64f, .62f, 0.57f);
                 for (int py = 0; py < height; py++)
                 {
                     float dy = py + 0.5f - height * 0.5f;
@@ -230,20 +230,20 @@ namespace RepoClassMod
                         // it.
                         float inner = half - Mathf.Sqrt(edgeSq * edgeSq + dy * dy);
                         float ground = Mathf.SmoothStep(0, 0.29f, (inner - 5f) / 6f)
-                            + Mathf.SmoothStep(0, MeleePullDashTrailRelease, (inner - 11f) / TankTrackingDuration);
+                            + Mathf.SmoothStep(0, .2f, (inner - 11f) / 15f);
                         if (!dial)
                         {
                             float tx = dx / 104.04f, ty = dy / 51.59f;
                             float shoulder = Mathf.Clamp01(1f - tx * tx - ty * ty);
                             float facet = 0.07f * shoulder * shoulder * shoulder;
-                            ground = SlashTraceHeight * shoulder * Mathf.Lerp(0.7f, 1f, shoulder)
+                            ground = .62f * shoulder * Mathf.Lerp(0.7f, 1f, shoulder)
                                 + facet;
                             ground *= Mathf.SmoothStep(0, 1, inner / 4f);
                         }
                         float axis = inner - (dial ? 0.5f : 0.15f);
-                        if (spell) ground = dial ? 0.88f * Mathf.SmoothStep(0, 1, inner / GlassWordSpace)
+                        if (spell) ground = dial ? 0.88f * Mathf.SmoothStep(0, 1, inner / 16)
                             : 0.76f * Mathf.SmoothStep(0, 1, inner / 5f);
-                        float hp = (spell ? 0.88f : dial ? GuardShellRadius : SlashTraceHeight) * Mathf.Exp(-axis * axis / (dial ? 1.35f : 0.4f));
+                        float hp = (spell ? 0.88f : dial ? .71f : .62f) * Mathf.Exp(-axis * axis / (dial ? 1.35f : 0.4f));
                         float hz = inner - 8f;
                         float band = dial ? 0.31f * Mathf.Exp(-hz * hz / 13f)
                             * Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(0.5f + (dy - dx) / (half * 2f))) : 0f;
@@ -252,12 +252,12 @@ namespace RepoClassMod
                             if (dial)
                             {
                                 float mer = Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy + 2f)) - 49f;
-                                float snap = TrackingNavSnapHeight * Mathf.Exp(-mer * mer / 60f);
+                                float snap = .42f * Mathf.Exp(-mer * mer / 60f);
                                 float tufts = 0.37f * Mathf.Exp(-mer * mer / 1.6f);
                                 float bias = Mathf.Lerp(0.38f, 1f, Mathf.Clamp01(0.5f - dy / 98f));
                                 band = 0.36f * Mathf.Exp(-(dy * dy + dx * dx) / 2400f) + (snap + tufts) * bias;
                             }
-                            else band = 0.34f * Mathf.Exp(-inner * inner / TankTrackingDuration);
+                            else band = 0.34f * Mathf.Exp(-inner * inner / 15f);
                         }
                         // Layers stack as ground, then band over it, then the hp line over both.
                         // coverage is their combined alpha.
@@ -309,9 +309,9 @@ namespace RepoClassMod
 
         static float CaptionStarRay(float along, float across)
         {
-            float axial = Mathf.Clamp01(1f - Mathf.Abs(along) / FireChargeUpgradeDuration);
+            float axial = Mathf.Clamp01(1f - Mathf.Abs(along) / .43f);
             // The ray half-width narrows along the axis. The x100 gives an edge about 0.01 wide,
-            // and the ray reaches 0 where |along| hits FireChargeUpgradeDuration.
+            // and the ray reaches 0 where |along| hits 0.43.
             return Mathf.Clamp01((0.024f * Mathf.Sqrt(axial)
                 + 0.07f * axial * axial * axial * axial - Mathf.Abs(across)) * 100f)
                 * Mathf.Sqrt(Mathf.Sqrt(axial));
@@ -378,7 +378,7 @@ namespace RepoClassMod
                     // turn and then tails off. The front runs backward for darkOrbit.
                     float ahead = Mathf.Repeat(glowFront - turn, 1f);
                     castRingGlow[i] = Mathf.SmoothStep(0, 1, ahead / 0.014f)
-                        * (1 - Mathf.SmoothStep(0, 1, (ahead - RoleNameSlant) / 0.19f))
+                        * (1 - Mathf.SmoothStep(0, 1, (ahead - .1f) / 0.19f))
                         * (0.76f + 0.24f * fill);
                 }
                 else
@@ -407,7 +407,7 @@ namespace RepoClassMod
                     float glow = castRingGlow[sample.Bin];
                     float edge = Mathf.Abs(sample.Along);
                     float under = Mathf.Clamp01(1.05f - edge) * 0.55f;
-                    float head = Mathf.Clamp01(1.65f - edge) * spread * RoleGuideHintHudRatio;
+                    float head = Mathf.Clamp01(1.65f - edge) * spread * .84f;
                     float peak = Mathf.Clamp01(1f + 2.2f * glow - edge) * glow;
                     float halo = sample.Halo * (0.21f + 0.72f * bright + 1.4f * glow);
                     coverage = Mathf.Max(Mathf.Max(under, head), Mathf.Max(peak, halo));
@@ -444,8 +444,8 @@ namespace RepoClassMod
             float y = rect.center.y - 50f * scale;
             var oldColor = GUI.color;
             // Both passes multiply by the outer GUI alpha so a faded HUD fades its text too.
-            GUI.color = new Color(0.01f, 0.05f, BarrierBandNear, 0.26f * oldColor.a);   // a thin navy under-ink
-            DrawCastGlyphs(type, text, x + TrackingStepHeight, y + 1.35f, scale);
+            GUI.color = new Color(0.01f, 0.05f, .055f, 0.26f * oldColor.a);   // a thin navy under-ink
+            DrawCastGlyphs(type, text, x + .65f, y + 1.35f, scale);
             GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * oldColor.a);
             DrawCastGlyphs(type, text, x, y, scale);
             GUI.color = oldColor;

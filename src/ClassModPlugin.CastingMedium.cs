@@ -25,7 +25,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 // inside the outline and one just outside.
                 Vector3 start = center + outward * outline * (ring == 0 ? 0.88f : 1.12f);
                 Emit(mediumAura, start,
-                     outward * (ring == 0 ? 1.8f : TrackingMinimumVisibleSpacing) + Vector3.up * BarrierRiseDuration,
+                     outward * (ring == 0 ? 1.8f : 1.24f) + Vector3.up * .28f,
                      i % 4 == 0 ? core : glow,
                      i % 4 == 0 ? 0.23f : 0.15f,
                      Random.Range(0.38f, 0.64f));
@@ -131,21 +131,21 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 // Downward pitch sweep: the phase term (465 - 480t)·t gives an instantaneous
                 // frequency of 465 - 960t Hz, so it falls about 96 Hz in the first 0.1 s. The
                 // Exp(-28t) decay stops it before the sweep matters.
-                mineral += BarrierRiseDuration * Mathf.Sin(2 * Mathf.PI * (465f - 480f * time) * time) * Mathf.Exp(-time * 28f);
+                mineral += .28f * Mathf.Sin(2 * Mathf.PI * (465f - 480f * time) * time) * Mathf.Exp(-time * 28f);
             } else {
-                mineral += CrackBurst(time - 0.018f, 0.41f, SlashBodyCoreFeatherScale, filtered);
+                mineral += CrackBurst(time - 0.018f, 0.41f, 1.48f, filtered);
                 mineral += CrackBurst(time - 0.032f, 0.24f, 1.19f, filtered);
             }
             audio[i] = mineral;
         }
         if (shatter) {
-            for (int chip = 0; chip < SupportStealthIcon; chip++) {
+            for (int chip = 0; chip < 18; chip++) {
                 // The power curve crowds chips toward the start. The latest possible start is
                 // 0.355 s (sample 7827), still inside the 10804-sample shatter.
                 float delay = 0.025f + 0.33f * Mathf.Pow((float)random.NextDouble(), 1.56f);
                 int start = (int)(delay * Rate);
                 float pitch = 1.05f + (float)random.NextDouble() * 1.9f;
-                float chipGain = (0.08f + (float)random.NextDouble() * 0.25f) * Mathf.Exp(-delay * ReviveCastSeconds);
+                float chipGain = (0.08f + (float)random.NextDouble() * 0.25f) * Mathf.Exp(-delay * 3.5f);
                 // Each chip rings for at most 1378 samples (about 62 ms), clamped to the buffer
                 // end.
                 int end = Math.Min(start + 1378, audio.Length);
@@ -157,7 +157,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // boost to 1/0.01 of the target peak.
         float loudest = 0.01f;
         foreach (float sample in audio) loudest = Mathf.Max(loudest, Mathf.Abs(sample));
-        float scale = (shatter ? BuffFloorRadius : 0.78f) / loudest;
+        float scale = (shatter ? .92f : 0.78f) / loudest;
         for (int i = 0; i < audio.Length; i++)
             audio[i] *= scale * Mathf.Min(1f, (audio.Length - 1 - i) / 352.80002f);
         return audio;
@@ -296,7 +296,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // exponential adds a quick extra turn that settles with a 0.23 s time constant. Every term
         // is zero at its phase start, so rotation never jumps.
         return 120f * hold + 19.5f * hold * hold + 32f * upgrade + 38.18f * (1f - Mathf.Exp(-upgrade / 0.23f)) +
-               RoleGuideDividerHeight * upgradeVisual + 4.6f * (1f - Mathf.Exp(-upgradeVisual / 0.23f));
+               12f * upgradeVisual + 4.6f * (1f - Mathf.Exp(-upgradeVisual / 0.23f));
     }
     void DrawFireChargeDesign((MeshRenderer designs, MeshRenderer mark) design, int stage,
                               Quaternion rotation, float size, float height, float clarity, float glow) {
@@ -355,7 +355,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             running.enabled = strength > 0.01f;
             running.gameObject.SetActive(running.enabled);
             if (!running.enabled) continue;
-            float wordOffset = (i - GlassGlyphTracking) * GlassWordSpace;
+            float wordOffset = (i - 1.5f) * 16;
             running.transform.SetLocalPositionAndRotation(
                 Vector3.up * 0.063f,
                 Quaternion.Euler(0, Mathf.Repeat(time * FireChargeMarkSpeeds[i] + wordOffset, 360f), 0));
@@ -408,10 +408,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // Put one vertical stack of immediate eruptions up to the measured
         // ceiling.
         for (int level = 1; level <= 12 && ceiling > 0.15f; level++) {
-            float lift = ceiling * level / RoleGuideDividerHeight;
+            float lift = ceiling * level / 12f;
             Emit(bursts, center + Vector3.up * lift, Vector3.up * 0.4f,
-                 FireColor(dark, level < 6), Mathf.Lerp(1.55f, 0.48f, level / RoleGuideDividerHeight),
-                 Mathf.Lerp(0.47f, 0.27f, level / RoleGuideDividerHeight));
+                 FireColor(dark, level < 6), Mathf.Lerp(1.55f, 0.48f, level / 12f),
+                 Mathf.Lerp(0.47f, 0.27f, level / 12f));
         }
         // The effect stops if either emitter is destroyed, combat ends, or the scene handle
         // captured at start changes.
@@ -424,29 +424,29 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 for (int burst = 0; burst < 3; burst++) {
                     // Three bursts 120° apart, turned further on each beat so successive rings do
                     // not line up.
-                    float angle = TrackingHeightRange * beat + burst * Mathf.PI * 2 / 3;
+                    float angle = 2.4f * beat + burst * Mathf.PI * 2 / 3;
                     var direction = Mathf.Cos(angle) * forward + Mathf.Sin(angle) * right;
                     float distance = SpellVisualTravel(center, direction,
-                        radius * (burst == 0 ? 1f : TrackingStepHeight), mask, origin, forward);
+                        radius * (burst == 0 ? 1f : .65f), mask, origin, forward);
                     // Bursts blocked within 0.4 m are skipped rather than drawn inside a wall.
                     if (distance < 0.4f) continue;
                     var target = center + direction * distance;
                     if (MeteorTerrain.TryGroundEffectFloor(target, out var aftershockGround))
                         target = aftershockGround.point + Vector3.up * 0.08f;
-                    for (int ray = 0; ray < FirstCasterIcon; ray++) {
+                    for (int ray = 0; ray < 11; ray++) {
                         float around = ray * 2 * Mathf.PI / 11;
                         var outward = new Vector3(Mathf.Cos(around), 0, Mathf.Sin(around));
                         float burstSpeed = 1.8f + 0.25f * (ray % 4);
-                        Emit(bursts, target, outward * burstSpeed + Vector3.up * (GlassGlyphTracking + ray % 4),
-                             FireColor(dark, ray % 3 != 0), TrackingStepHeight + (ray % 4) * 0.27f, 0.29f + (ray % 3) * 0.11f);
+                        Emit(bursts, target, outward * burstSpeed + Vector3.up * (1.5f + ray % 4),
+                             FireColor(dark, ray % 3 != 0), .65f + (ray % 4) * 0.27f, 0.29f + (ray % 3) * 0.11f);
                         Emit(sparks, target, outward * burstSpeed * 2.5f + Vector3.up * (3f + ray % 5),
-                             FireColor(dark, true), 0.12f, 0.26f + (ray % 4) * BarrierBandNear);
+                             FireColor(dark, true), 0.12f, 0.26f + (ray % 4) * .055f);
                     }
                 }
                 beat++;
             }
             // Ends a fixed time after the last beat. The schedule must not be empty.
-            if (time > MeteorAftershockBeats[MeteorAftershockBeats.Length - 1] + SlashTraceHeight) break;
+            if (time > MeteorAftershockBeats[MeteorAftershockBeats.Length - 1] + .62f) break;
             yield return null;
         }
         if (bursts) Destroy(bursts.gameObject);

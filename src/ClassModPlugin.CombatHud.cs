@@ -207,7 +207,7 @@ namespace RepoClassMod
                 bool reflecting = Time.unscaledTime < localBarrierHitUntil;
                 if (toEgg && (reflecting || Time.unscaledTime < localBarrierContactUntil))
                 {
-                    Rect tip = new Rect(hudRight - AbilityTileStep - RoleGuideDividerHeight, abilityTop - 36f,
+                    Rect tip = new Rect(hudRight - AbilityTileStep - 12f, abilityTop - 36f,
                         114f, 28f);
                     DrawCombatFrame(tip, 5f, reflecting, theme, default);
                     GlassLabel(tip, reflecting ? "방어막 피격" : "몬스터 접촉",
@@ -224,7 +224,7 @@ namespace RepoClassMod
 
             if (showStatus)
             {
-                Rect statusRect = new Rect(w * .15f, h * .70f - AbilityTileKeyHeight, w * .7f, 34f);
+                Rect statusRect = new Rect(w * .15f, h * .70f - 17, w * .7f, 34f);
                 GlassLabel(statusRect, status, GlassTextWhite, 23, TextAnchor.MiddleCenter, true, false, 0f, .15f);
             }
             GUI.matrix = initialMatrix;
@@ -239,7 +239,7 @@ namespace RepoClassMod
             // Places the glyph so its point at (.494, .498) of the 67-unit square lands on the
             // badge anchor shifted by the marker offset.
             Vector2 center = new Vector2(x + 40.5f, y + 35f) +
-                (new Vector2(TrackingMarkerFront, .483f) - Vector2.one * .5f) * 68f - zero * 67f;
+                (new Vector2(.497f, .483f) - Vector2.one * .5f) * 68f - zero * 67f;
             DrawHudGlyph(new Rect(center.x, center.y, 67f, 67f), HudRoleGlyph(role));
         }
 
@@ -249,7 +249,7 @@ namespace RepoClassMod
             Rect body = new Rect(x, y, AbilityTileWidth, AbilityTileHeight);
             DrawCombatFrame(body, 15f, active, theme);
             float keyY = body.yMax - 3f - AbilityTileKeyHeight;
-            DrawFittedSkillIcon(new Rect(x + 4f, y + 1f, AbilityTileHeight, keyY - y - 2f),
+            DrawFittedSkillIcon(new Rect(x + 4f, y + 1f, 82, keyY - y - 2f),
                 50f, icon, theme);
             Rect keyBadge = new Rect(body.center.x - 25f, keyY, 50f, AbilityTileKeyHeight);
             DrawCombatFrame(keyBadge, 6f, false, theme, theme == GlassTheme.Melee ? (float?)(158f / 255f) : null);
@@ -372,9 +372,9 @@ namespace RepoClassMod
             Color accent = CompactPenaltyAccent(theme);
             DrawCompactPenaltyMark(new Vector2(-114f, y + 17f), theme, accent);
             GlassLabel(new Rect(-98f, y, 164f, 34f), text,
-                new Color32(222, 225, 226, 230), 16, TextAnchor.MiddleLeft, true, false, 0f, RoleNameSlant);
+                new Color32(222, 225, 226, 230), 16, TextAnchor.MiddleLeft, true, false, 0f, .1f);
             GlassLabel(new Rect(72f, y, 50f, 34f),
-                HudTime(seconds), accent, 17, TextAnchor.MiddleRight, true, false, 0f, RoleNameSlant);
+                HudTime(seconds), accent, 17, TextAnchor.MiddleRight, true, false, 0f, .1f);
         }
 
         private static Color CompactPenaltyAccent(GlassTheme theme)
@@ -399,12 +399,12 @@ namespace RepoClassMod
             // Multiplying by .88 also scaled alpha, so it is set again.
             accent.a = 84f / 255f;
             return HudFrameTexture(new Rect(0f, 0f, PenaltyBodyWidth, 34f), 1f, 7f,
-                new Color32(SpellFogGrid, 17, 21, 115), accent);
+                new Color32(14, 17, 21, 115), accent);
         }
 
         private Texture2D CompactPenaltyDiamond(GlassTheme theme)
         {
-            return HudFrameTexture(new Rect(0f, 0f, PenaltyDiamondSide, PenaltyDiamondSide), ReviveChargeRadius, .25f,
+            return HudFrameTexture(new Rect(0f, 0f, PenaltyDiamondSide, PenaltyDiamondSide), 1.1f, .25f,
                 Color.clear, CompactPenaltyAccent(theme));
         }
 

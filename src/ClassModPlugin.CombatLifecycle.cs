@@ -121,12 +121,12 @@ namespace RepoClassMod
 
             // The procedural path maps each pixel into a 64-unit design grid through the 64/96
             // scale. All shape constants below are in that grid.
-            var pixels = new Color32[CastGlyphCell * CastGlyphCell];
+            var pixels = new Color32[96 * 96];
             // Ids below 5 are Role values and draw a mascot. Id 5 draws a gold star and everything
             // else the cup shape.
-            var accent = id < 5 ? RoleColor((Role)id) : id == 5 ? HudGold : new Color(0.9f, TrackingStepHeight, 1f);
-            for (int y = 0; y < CastGlyphCell; y++)
-                for (int x = 0; x < CastGlyphCell; x++)
+            var accent = id < 5 ? RoleColor((Role)id) : id == 5 ? HudGold : new Color(0.9f, .65f, 1f);
+            for (int y = 0; y < 96; y++)
+                for (int x = 0; x < 96; x++)
                 {
                     Color pixel = Color.clear;
                     if (id < 5)
@@ -135,14 +135,14 @@ namespace RepoClassMod
                         // An ellipse test: values at or below 1 are inside the body.
                         float bubble = Mathf.Pow((px - 32f) / 24f, 2f) + Mathf.Pow((py - 25f) / 26f, 2f);
                         if (bubble <= 1f && py >= 7f)
-                            pixel = bubble > HealingFieldAuraGlow || py < 10f ? HudInk : Color.Lerp(HudInk, accent, 0.57f + py / 115f);
-                        for (int eye = HealerRoleIcon; eye <= 42; eye += HealerSingleIcon)
+                            pixel = bubble > .82f || py < 10f ? HudInk : Color.Lerp(HudInk, accent, 0.57f + py / 115f);
+                        for (int eye = 23; eye <= 42; eye += 19)
                         {
-                            float distance = (px - eye) * (px - eye) + (py - OfferDuration) * (py - OfferDuration);
+                            float distance = (px - eye) * (px - eye) + (py - 30) * (py - 30);
                             if (distance < 86f) pixel = HudInk;
                             if (distance < 62f) pixel = new Color(1f, 0.98f, 0.88f);
-                            if ((px - eye - 2f) * (px - eye - 2f) + (py - OfferDuration) * (py - OfferDuration) < 13f) pixel = HudInk;
-                            if ((px - eye - 3f) * (px - eye - 3f) + (py - 31f) * (py - 31f) < GlassGlyphTracking) pixel = Color.white;
+                            if ((px - eye - 2f) * (px - eye - 2f) + (py - 30) * (py - 30) < 13f) pixel = HudInk;
+                            if ((px - eye - 3f) * (px - eye - 3f) + (py - 31f) * (py - 31f) < 1.5f) pixel = Color.white;
                         }
                         pixel = MascotAccessory((Role)id, px, py, pixel, accent);
                     }
@@ -153,22 +153,22 @@ namespace RepoClassMod
                         {
                             float angle = Mathf.Atan2(cell.y, cell.x);
                             // |cos(4θ)|^7 peaks every 45°, giving an eight-pointed star whose
-                            // radius ranges from GlassWordSpace to GlassWordSpace + 13. The outer
+                            // radius ranges from 16 to 16 + 13. The outer
                             // 2 units are drawn as the ink outline.
-                            float size = GlassWordSpace + Mathf.Pow(Mathf.Abs(Mathf.Cos(angle * 4f)), 7f) * 13f;
+                            float size = 16 + Mathf.Pow(Mathf.Abs(Mathf.Cos(angle * 4f)), 7f) * 13f;
                             if (cell.magnitude < size)
                                 pixel = cell.magnitude < size - 2f ? Color.Lerp(accent, Color.white, Mathf.Clamp01(cell.y / 37f)) : HudInk;
                         }
                         else
                         {
-                            float rim = 7f + Mathf.Abs(Mathf.Cos(cell.x * 0.16f)) * GlassWordSpace;
+                            float rim = 7f + Mathf.Abs(Mathf.Cos(cell.x * 0.16f)) * 16;
                             if (Mathf.Abs(cell.x) <= 24f && cell.y >= -17f && cell.y < rim)
-                                pixel = cell.y < -14f || Mathf.Abs(cell.x) > RoleGuideSectionInset || cell.y > rim - 2f ? HudInk : cell.y < -8f ? HudGold : Color.Lerp(accent, Color.white, Mathf.Clamp01(cell.y / 36f));
+                                pixel = cell.y < -14f || Mathf.Abs(cell.x) > 22 || cell.y > rim - 2f ? HudInk : cell.y < -8f ? HudGold : Color.Lerp(accent, Color.white, Mathf.Clamp01(cell.y / 36f));
                         }
                     }
-                    pixels[y * CastGlyphCell + x] = pixel;
+                    pixels[y * 96 + x] = pixel;
                 }
-            var icon = new Texture2D(CastGlyphCell, CastGlyphCell, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
+            var icon = new Texture2D(96, 96, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
             icon.SetPixels32(pixels);
             // Only the generic skill and ultimate glyphs record bounds. Mascots do not.
             if (id >= 5 && id <= 6) CacheAbilityIconBounds(icon);
@@ -188,13 +188,13 @@ namespace RepoClassMod
             switch (role)
             {
                 case Role.Healer:
-                    float torus = Mathf.Pow((x - 32f) / RangePreviewHeaderY, 2f) + Mathf.Pow((y - 48f) / RoleGuideDividerHeight, 2f);
-                    if (torus <= 1f && y >= AbilityTileRightInset)
+                    float torus = Mathf.Pow((x - 32f) / 18, 2f) + Mathf.Pow((y - 48f) / 12f, 2f);
+                    if (torus <= 1f && y >= 43)
                     {
                         // Two bars, 4×12 and 12×4 units, centred at (32, 51), form the green
                         // cross.
                         if (Mathf.Abs(x - 32f) < 2f && Mathf.Abs(y - 51f) < 6f || Mathf.Abs(x - 32f) < 6f && Mathf.Abs(y - 51f) < 2f) return new Color(0.26f, 0.64f, 0.46f);
-                        if (torus <= 0.74f && y >= 45f) return new Color(1f, 0.97f, RoleGuideHintHudRatio);
+                        if (torus <= 0.74f && y >= 45f) return new Color(1f, 0.97f, .84f);
                         return HudInk;
                     }
                     break;
@@ -211,7 +211,7 @@ namespace RepoClassMod
                 default:
                     // Every role other than Healer and Caster shares this band and diamond. Only
                     // the band colour differs for Tank.
-                    if (y >= AbilityTileRightInset && y <= 48f && Mathf.Abs(x - 32f) <= 21f)
+                    if (y >= 43 && y <= 48f && Mathf.Abs(x - 32f) <= 21f)
                         return y >= 47f ? HudInk : role == Role.Tank ? accent : HudGold;
                     if (Mathf.Abs(x - 33f) + Mathf.Abs(y - 47f) < 6f) return HudInk;
                     break;
@@ -348,7 +348,7 @@ namespace RepoClassMod
         {
             if (!InGame) return 1f;
             if (LocalRole == Role.Caster)
-                return 0.8f * (localCastStarted >= 0 && CombatAvailable ? MeleePullDashTrailRelease : 1f);
+                return 0.8f * (localCastStarted >= 0 && CombatAvailable ? .2f : 1f);
             if (LocalRole != Role.RangedSupport) return 1f;
             PlayerAvatar local = PlayerController.instance ? PlayerController.instance.playerAvatarScript : null;
             float cloaked = local && Cloaked(local) ? 1.2f : 1f;

@@ -192,7 +192,7 @@ namespace RepoClassMod
             }
 
             if (action == "class-effect" && payload.Length is 6 or 7 or 8 && payload[2] is int kind
-                && kind is >= 0 and <= SpellFogGrid && payload[3] is Vector3 origin
+                && kind is >= 0 and <= 14 && payload[3] is Vector3 origin
                 && payload[4] is Vector3 destination && payload[5] is string effectStamp
                 && effectStamp == CombatStamp)
             {
@@ -261,7 +261,7 @@ namespace RepoClassMod
                 && payload[4] is bool toggle && payload[5] is double skillUntil && payload[6] is double skillReady
                 && payload[7] is double ultimateUntil && payload[8] is double ultimateReady
                 && payload[9] is double penaltyUntil && payload[10] is double curseUntil
-                && payload[FirstCasterIcon] is string icons && icons == CombatStamp
+                && payload[11] is string icons && icons == CombatStamp
                 && payload[12] is double lease && payload[13] is float barrierHealth
                 && payload[14] is bool hasBarrierHealth && payload[15] is Vector3 barrierAnchor)
             {

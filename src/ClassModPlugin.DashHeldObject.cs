@@ -236,7 +236,7 @@ namespace RepoClassMod {
         private static void PauseDashGrabForces(DashHeldState held, float duration) => held.Grabber.OverridePhysGrabForcesDisable(Mathf.Max(held.Grabber.physGrabForcesDisabledTimer, duration));
 
         private static void GuardDashHeldAcceleration(DashHeldState held) {
-            if (held.Impact) held.Impact.ImpactDisable(Mathf.Max(DashHeldImpactTimer(held.Impact), ReviveCastMoveTolerance));
+            if (held.Impact) held.Impact.ImpactDisable(Mathf.Max(DashHeldImpactTimer(held.Impact), .06f));
         }
 
         private void PrepareDashHeldObject(MeleeDashRun run) {
@@ -269,7 +269,7 @@ namespace RepoClassMod {
             }
             dashHeldSpeeds[held.Object] = held;
             PrepareDashCartMotion(held);
-            PauseDashGrabForces(held, ReviveCastMoveTolerance);
+            PauseDashGrabForces(held, .06f);
         }
 
         private void UpdateDashHeldSpeed(MeleeDashRun run, float progress) {
@@ -277,7 +277,7 @@ namespace RepoClassMod {
             if (!DashHeldSpeedValid(held)) { StopDashHeldSpeed(held, DashHeldInvalidReason(held.Object, held.Grabber)); return; }
             // Skips steps whose progress went backwards, and a repeat of the same progress within
             // the same fixed step.
-            if (progress < held.Progress || progress == held.Progress && Time.fixedTime <= held.LastStepAt + DashHeightEpsilon) return;
+            if (progress < held.Progress || progress == held.Progress && Time.fixedTime <= held.LastStepAt + .0001f) return;
             Vector3 position = run.Route.Position(progress);
             if (held.CartMotion is not null) SetDashCartTarget(held, position);
             else SetDashHeldTransportVelocity(held, DashHeldSpeedMath.Velocity(held.LastPlayerPosition, position, Time.fixedDeltaTime));
@@ -307,7 +307,7 @@ namespace RepoClassMod {
             float dt = Time.fixedDeltaTime;
             Vector3 desired = held.TransportVelocity;
             float desiredSpeed = desired.magnitude;
-            if (!float.IsFinite(dt) || dt <= 0 || !float.IsFinite(desiredSpeed) || desiredSpeed <= DashHeightEpsilon) return Vector3.zero;
+            if (!float.IsFinite(dt) || dt <= 0 || !float.IsFinite(desiredSpeed) || desiredSpeed <= .0001f) return Vector3.zero;
             float desiredDistance = desiredSpeed * dt;
             float distance = desiredDistance;
             Vector3 direction = desired / desiredSpeed;
@@ -340,7 +340,7 @@ namespace RepoClassMod {
             RecalculateDashCartVelocity(held);
             // Grab forces are paused again on every step so the grabber does not pull against the
             // transport velocity.
-            PauseDashGrabForces(held, ReviveCastMoveTolerance);
+            PauseDashGrabForces(held, .06f);
             if (held.TransportVelocity.sqrMagnitude <= 1e-6f) return;
             Vector3 velocity = LimitDashHeldVelocity(held);
             // A step that a sweep blocks ends the transport. An ending cart run is then cleared
@@ -349,7 +349,7 @@ namespace RepoClassMod {
             GuardDashHeldAcceleration(held);
             held.Body.linearVelocity = velocity;
             held.AppliedTransport = velocity;
-            held.Object.NetworkTrackerOverride(RoleNameSlant);
+            held.Object.NetworkTrackerOverride(.1f);
         }
 
         private void StopDashHeldSpeed(DashHeldState held, string reason = null) {

@@ -31,8 +31,8 @@ namespace RepoClassMod
                 float birth = Smooth(progress / 0.15f);
                 // Birth ramps in over progress 0 to 0.15. The fade starts at 0.36 and reaches zero
                 // at 0.85. For example, at progress 0.6 the fade term is Smooth(0.49), about 0.48.
-                float intensity = (0.35f + TrackingStepHeight * birth) * (1f - Smooth((progress - 0.36f) / 0.49f));
-                float scale = Mathf.Min(3.7f, height * SlashTraceHeight) * (0.72f + BarrierRiseDuration * birth);
+                float intensity = (0.35f + .65f * birth) * (1f - Smooth((progress - 0.36f) / 0.49f));
+                float scale = Mathf.Min(3.7f, height * .62f) * (0.72f + .28f * birth);
                 // The sigil hangs slightly below the top: 13% of the height, capped at 0.4. Height
                 // 2 gives 0.26 and height 5 gives 0.4.
                 Vector3 ceiling = center + Vector3.up * (height - Mathf.Min(0.4f, height * 0.13f));
@@ -46,17 +46,17 @@ namespace RepoClassMod
                 }
                 // Rings were already disabled one by one inside Circle. Below the threshold the
                 // axis strokes are hidden and no fog or glow sprites are queued.
-                if (intensity <= BarrierStopSkin) { Hide(axis); return; }
+                if (intensity <= .006f) { Hide(axis); return; }
                 // Spell-shaped fog lobes form its heat field; the glow shrinks
                 // into the mark instead of blinking off underneath the descent.
-                for (int i = 0; i < SpellFogGrid; i++)
+                for (int i = 0; i < 14; i++)
                 {
                     float a = i * Mathf.PI / 7f - 0.6f * progress;
                     float size = scale * (i % 4 == 1 ? 0.67f : 0.98f);
                     Vector3 lobe = ceiling + (right * Mathf.Cos(a) + forward * Mathf.Sin(a)) * size;
-                    float soft = scale * (i % 3 == 0 ? 0.33f : FireChargeArcInnerRadius);
+                    float soft = scale * (i % 3 == 0 ? 0.33f : .14f);
                     glow.Add(9, lobe, soft, soft, i * 0.21f, Gold, intensity * 0.9f);
-                    glow.Add(HealerCasterStaminaPerUpgrade, lobe, soft * SlashTraceHeight, soft * 0.66f, 0f, Ivory, intensity);
+                    glow.Add(15, lobe, soft * .62f, soft * 0.66f, 0f, Ivory, intensity);
                 }
                 // The axis core fades faster than the sigil, between progress 0.15 and 0.40.
                 float core = intensity * (1f - Smooth((progress - 0.15f) / 0.25f));
@@ -69,7 +69,7 @@ namespace RepoClassMod
                     axisPoints[1] = ceiling + lateral - Vector3.up * (height * (i == 1 ? 0.78f : 0.37f));
                     Stroke(axis[i], axisPoints, scale * (i == 1 ? 0.04f : 0.014f), core * (i == 1 ? 0.98f : 0.44f), i == 1);
                 }
-                glow.Add(9, ceiling - Vector3.up * (height * 0.19f), scale * 0.19f, height * 0.44f, 0f, Gold, core * RoleGuideHudRatio);
+                glow.Add(9, ceiling - Vector3.up * (height * 0.19f), scale * 0.19f, height * 0.44f, 0f, Gold, core * .95f);
                 glow.Add(8, ceiling, scale * 2.6f, scale * 0.83f, 0f, Amber, intensity * 0.23f);
             }
 
@@ -102,8 +102,8 @@ namespace RepoClassMod
 
             private void DrawShockArcs(float age, float rim)
             {
-                float strength = Smooth(age / BarrierBandNear) * (1f - Smooth((age - SlashBodyTrailRelease) / 0.52f));
-                float grow = Mathf.Lerp(MeleeBuffBurstDuration, 1f, Smooth(age / 0.33f));
+                float strength = Smooth(age / .055f) * (1f - Smooth((age - .18f) / 0.52f));
+                float grow = Mathf.Lerp(.56f, 1f, Smooth(age / 0.33f));
                 for (int i = 0; i < shockArcs.Length; i++)
                 {
                     // 3.4915926 is pi + 0.35, so the first two arcs point roughly opposite ways.
@@ -129,7 +129,7 @@ namespace RepoClassMod
 
             private void DrawFragments(float age)
             {
-                float t = Mathf.Clamp01(age / BuffFloorRadius);
+                float t = Mathf.Clamp01(age / .92f);
                 // Ease-out travel. lifting = sin(pi * sqrt t) peaks at t = 0.25 and returns to
                 // zero at t = 1, so pieces rise then land.
                 float travel = 1f - Mathf.Pow(1f - t, 2.25f);
@@ -148,7 +148,7 @@ namespace RepoClassMod
                     // goes to 1.
                     float outward = ringRadius * (0.33f + 0.07f * (i % 6));
                     float climb = Mathf.Max(0.02f, lifting * (0.88f + 0.26f * (i % 6)) * radius);
-                    piece.SetPositionAndRotation(center + direction * (outward * (0.12f + travel * 0.88f)) + Vector3.up * (climb + 0.24f), Quaternion.Euler(37f * i + t * 154f, 49f * i - t * 146f, i * AbilityTileKeyHeight));
+                    piece.SetPositionAndRotation(center + direction * (outward * (0.12f + travel * 0.88f)) + Vector3.up * (climb + 0.24f), Quaternion.Euler(37f * i + t * 154f, 49f * i - t * 146f, i * 17f));
                     // Pieces shrink to zero between t = 0.67 and 1, so they vanish before being
                     // deactivated.
                     float scale = radius * (0.11f + 0.044f * (i % 5)) * (1f - Smooth((t - 0.67f) / 0.33f));
@@ -158,7 +158,7 @@ namespace RepoClassMod
 
             private void Circle(LineRenderer line, Vector3 position, float size, float start, float span, float width, float alpha)
             {
-                if (alpha <= BarrierStopSkin) { line.enabled = false; return; }
+                if (alpha <= .006f) { line.enabled = false; return; }
                 for (int i = 0; i < ringPoints.Length; i++)
                 {
                     float t = i / (ringPoints.Length - 1f);
@@ -190,11 +190,11 @@ namespace RepoClassMod
             {
                 // A hidden line returns before its points are touched, so it keeps its previous
                 // positions until re-enabled.
-                line.enabled = alpha > BarrierStopSkin;
+                line.enabled = alpha > .006f;
                 if (!line.enabled) return;
                 line.widthMultiplier = width;
-                line.startColor = SpellVfxColor(new Color(1f, hot ? 0.78f : 0.61f, hot ? 0.37f : MeleePullDashTrailRelease, Mathf.Clamp01(alpha)), Dark);
-                line.endColor = SpellVfxColor(new Color(1f, hot ? MeleeBuffBurstDuration : 0.36f, hot ? 0.16f : 0.09f, Mathf.Clamp01(alpha * 0.85f)), Dark);
+                line.startColor = SpellVfxColor(new Color(1f, hot ? 0.78f : 0.61f, hot ? 0.37f : .2f, Mathf.Clamp01(alpha)), Dark);
+                line.endColor = SpellVfxColor(new Color(1f, hot ? .56f : 0.36f, hot ? 0.16f : 0.09f, Mathf.Clamp01(alpha * 0.85f)), Dark);
                 line.positionCount = points.Length;
                 line.SetPositions(points);
             }
@@ -355,11 +355,11 @@ namespace RepoClassMod
                 Vector3 bitangent = Vector3.Cross(normal, tangent);
                 // Most of the lacing sways with time alone.  Only the phase offset
                 // moves it sideways across the floor, keeping the ball rooted.
-                float drift = Mathf.PerlinNoise(TankTrackingDuration + patch.Phase, time * 1.61f);
-                float drifted = patch.Angle + (drift - 0.5f) * 1.6f + Mathf.Sin(time * 3.2f + patch.Phase) * SlashBodyTrailRelease;
+                float drift = Mathf.PerlinNoise(15f + patch.Phase, time * 1.61f);
+                float drifted = patch.Angle + (drift - 0.5f) * 1.6f + Mathf.Sin(time * 3.2f + patch.Phase) * .18f;
                 Vector3 wind = tangent * Mathf.Cos(drifted) + bitangent * Mathf.Sin(drifted);
                 Vector3 particleWind = Vector3.Cross(normal, wind);
-                Vector3 up = (Vector3.up * GuardShellHeight + normal * 0.23f).normalized;
+                Vector3 up = (Vector3.up * .77f + normal * 0.23f).normalized;
                 Vector3 centerPoint = patch.Position - origin;
                 Vector3 mortarAcross = tangent * Mathf.Cos(patch.Angle) + bitangent * Mathf.Sin(patch.Angle);
                 Vector3 mortarAhead = Vector3.Cross(normal, mortarAcross);
@@ -383,7 +383,7 @@ namespace RepoClassMod
                     Vector3 outward = particleWind * Mathf.Cos(yaw) + wind * Mathf.Sin(yaw);
                     Vector3 across = Vector3.Cross(up, outward).normalized;
                     Fold(first + sheet * SheetVertices, rootPoint, up, wind, outward, across,
-                        size * ((edge ? 0.24f : SlashBodyTrailRelease) + visible * 0.08f), sheetHeight, time, phase,
+                        size * ((edge ? 0.24f : .18f) + visible * 0.08f), sheetHeight, time, phase,
                         opacity * (0.38f + visible * 0.5f), sheet % 2);
                 }
 
@@ -395,9 +395,9 @@ namespace RepoClassMod
                 if (error.sqrMagnitude < 0.01f) error = wind;
                 Vector3 facing = Vector3.Cross(normal, error);
                 int glowStart = first + Sheets * SheetVertices;
-                FloorGlow(glowStart, centerPoint + error * (size * 0.17f), facing * (size * 0.48f), error * (size * 0.63f), opacity * (0.52f + crest * FireChargeArcInnerRadius));
+                FloorGlow(glowStart, centerPoint + error * (size * 0.17f), facing * (size * 0.48f), error * (size * 0.63f), opacity * (0.52f + crest * .14f));
                 // Lifted 0.004 along the normal so the floor quad sits just above the surface.
-                FloorGlow(glowStart + 4, centerPoint + normal * 0.004f, mortarAcross * (size * FireChargeUpgradeDuration), mortarAhead * (size * 0.39f), opacity * 0.4f);
+                FloorGlow(glowStart + 4, centerPoint + normal * 0.004f, mortarAcross * (size * .43f), mortarAhead * (size * 0.39f), opacity * 0.4f);
             }
 
             private void Fold(int start, Vector3 root, Vector3 up, Vector3 wind, Vector3 across, Vector3 forward,
@@ -411,16 +411,16 @@ namespace RepoClassMod
                     // Two independent bands of lacing keep a smooth hem without a robotic sideways sweep.
                     float fold = Mathf.Sin(t * 9.2f - time * 11.8f + phase),
                         lace = Mathf.Sin(t * 21.6f - time * 16.3f + phase * 2.9f);
-                    float rise = t * (0.35f + TrackingStepHeight * t);
+                    float rise = t * (0.35f + .65f * t);
                     Vector3 center = root + up * (height * t) + wind * (height * rise * (0.29f + 0.24f * breeze + 0.15f * fold))
-                        + across * (width * (fold * 1.22f + lace * 0.46f) * t) + forward * (width * rise * lace * MeleeBuffBurstDuration);
+                        + across * (width * (fold * 1.22f + lace * 0.46f) * t) + forward * (width * rise * lace * .56f);
                     // Width narrows with (1 - t)^0.59 to 3.3% of the base at the tip row.
                     float lobe = Mathf.Pow(1f - t, 0.59f), halfWidth = width * (0.033f + lobe * (0.86f + 0.23f * fold + 0.12f * lace));
-                    float angle = t * (BuffFloorRadius + 1.14f * breeze) + 0.52f * fold * t;
+                    float angle = t * (.92f + 1.14f * breeze) + 0.52f * fold * t;
                     Vector3 direction = across * Mathf.Cos(angle) + forward * Mathf.Sin(angle);
                     // The swept side banks into the air so column cross-sections move smoothly.
                     Vector3 lift = Vector3.Cross(up, direction);
-                    float alpha0 = alpha * (1f - t * 0.32f) * (0.78f + SlashSweepFadeStart * Mathf.Sin(t * 13.6f - time * 14.7f + phase));
+                    float alpha0 = alpha * (1f - t * 0.32f) * (0.78f + .22f * Mathf.Sin(t * 13.6f - time * 14.7f + phase));
                     // The middle ridge vertex gets full alpha and the two sides 75%, so each row
                     // is brightest along its spine.
                     Color32 edge = new Color(1f, 1f, 1f, alpha0), mid = new Color(1f, 1f, 1f, alpha0 * 0.75f);
@@ -431,7 +431,7 @@ namespace RepoClassMod
                     colors[v] = colors[v + 2] = mid;
                     colors[v + 1] = edge;
                     // Longitude remains constant toward the bottom edge, preventing the burred, rotating-looking texture.
-                    float patch = t + t * (1f - t) * (SlashSweepFadeStart * fold + 0.16f * lace);
+                    float patch = t + t * (1f - t) * (.22f * fold + 0.16f * lace);
                     uv[v] = TileUv(tile, 0f, patch); uv[v + 1] = TileUv(tile, 0.5f + 0.13f * t * fold, patch); uv[v + 2] = TileUv(tile, 1f, patch);
                 }
             }
@@ -530,7 +530,7 @@ namespace RepoClassMod
             {
                 // Sprites with near-zero alpha, or any beyond capacity, are dropped silently.
                 if (alpha <= 0.008f || count == sprites.Length) return;
-                if (dark && tile >= 8 && (tile <= FirstCasterIcon || tile == HealerCasterStaminaPerUpgrade))
+                if (dark && tile >= 8 && (tile <= 11 || tile == 15))
                 {
                     tint = SpellVfxColor(tint, true);
                     // Alpha is scaled here before the clamp below. The tint's own alpha is always
@@ -538,7 +538,7 @@ namespace RepoClassMod
                     if (tile == 8) alpha *= 0.55f;
                     else if (tile == 9) alpha *= 0.8f;
                 }
-                else if (dark && tile >= 4 && tile <= 7) { tint = new Color(0.73f, 0.55f, BuffFloorRadius); alpha *= 0.59f; }
+                else if (dark && tile >= 4 && tile <= 7) { tint = new Color(0.73f, 0.55f, .92f); alpha *= 0.59f; }
                 else if (dark) tint = Color.white;
                 tint.a = Mathf.Clamp01(alpha);
                 sprites[count++] = new Sprite { Position = position, Width = width, Height = height, Roll = roll, Tile = tile, Tint = tint, SurfaceNormal = surfaceNormal };

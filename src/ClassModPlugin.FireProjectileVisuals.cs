@@ -89,15 +89,15 @@ namespace RepoClassMod
                     // closed.
                     float ring = Sqrt(Max(0f, 1f - normal.z * normal.z));
                     float shrinkingBack = Sin(angle * 2f - normal.z * 10.8f + time * 10.5f);
-                    float lickingBack = Sin(angle * 4f + normal.z * 8.9f + time * AbilityTileKeyHeight + shrinkingBack * .81f);
-                    float rollingBack = Sin(angle * 7f - normal.z * 16.8f - time * RoleGuideSectionInset);
+                    float lickingBack = Sin(angle * 4f + normal.z * 8.9f + time * 17 + shrinkingBack * .81f);
+                    float rollingBack = Sin(angle * 7f - normal.z * 16.8f - time * 22);
                     float sphericalExpansion = .98f + ring * (.096f * lickingBack + .038f * rollingBack);
                     // Only the rear half (z < 0) is pulled back, growing with the square of depth.
                     float recedingContraction = Max(0f, -normal.z);
                     float backwardRelease = recedingContraction * recedingContraction
                         * (.13f + .08f * shrinkingBack * ring);
                     surface[i] = new Vector3(
-                        normal.x * sphericalExpansion * BuffFloorRadius,
+                        normal.x * sphericalExpansion * .92f,
                         normal.y * sphericalExpansion * .89f,
                         normal.z * sphericalExpansion * 1.06f - backwardRelease);
 
@@ -106,9 +106,9 @@ namespace RepoClassMod
                     float churn = Sin(angle * 3f + normal.z * 11f - time * 11f + shrinkingBack * .85f);
                     float tongue = 1f - Abs(lickingBack * .76f + churn * .24f);
                     float hotSide = .5f + .5f * Dot(normal, HotSide);
-                    float crown = SmoothStep(0f, 1f, (normal.z - .35f) / TrackingStepHeight);
-                    float blaze = .24f + hotSide * MeleePullDashTrailRelease + normal.z * .065f
-                        + ring * (.51f * Pow(tongue, BarrierAttackWindupSeconds) + rollingBack * .085f + shrinkingBack * .072f)
+                    float crown = SmoothStep(0f, 1f, (normal.z - .35f) / .65f);
+                    float blaze = .24f + hotSide * .2f + normal.z * .065f
+                        + ring * (.51f * Pow(tongue, 4.5f) + rollingBack * .085f + shrinkingBack * .072f)
                         + .48f * crown;
                     // Only u carries heat. v stays at .5, so the material samples a single row.
                     heat[i] = new Vector2(Clamp01(blaze), .5f);
@@ -126,7 +126,7 @@ namespace RepoClassMod
                 if (bodyRadius <= 0f) return 0f;
                 // For example, behind equal to .98 * bodyRadius gives normalized 0 and the widest
                 // radius, 1.08 * bodyRadius. Once |normalized| reaches 1 the result is 0.
-                float normalized = (behind - bodyRadius * .98f) / (bodyRadius * TrackingMinimumVisibleSpacing);
+                float normalized = (behind - bodyRadius * .98f) / (bodyRadius * 1.24f);
                 return bodyRadius * 1.08f * Sqrt(Max(0f, 1f - normalized * normalized));
             }
 
@@ -243,7 +243,7 @@ namespace RepoClassMod
                 Mesh.SetTriangles(Geometry.frontTriangles, 0, false);
                 Mesh.SetTriangles(Geometry.backTriangles, 1, false);
                 Mesh.bounds = new Bounds(new Vector3(0f, 0f, -1.2f),
-                    new Vector3(GlassGlyphTracking, GlassGlyphTracking, 2.65f));
+                    new Vector3(1.5f, 1.5f, 2.65f));
                 root.AddComponent<MeshFilter>().sharedMesh = Mesh;
                 MeshRenderer renderer = root.AddComponent<MeshRenderer>();
                 renderer.sharedMaterials = new[] { artwork, glow };
@@ -269,7 +269,7 @@ namespace RepoClassMod
                     // The twist grows toward the tail and is applied as a rotation about z, so it
                     // turns each cross-section without changing its shape. The pulse then scales
                     // it.
-                    float spin = -normal.z * (MeteorEmberFadeStart + .38f * Sin(time * 13f)) + time * RoleGuideSectionInset;
+                    float spin = -normal.z * (2.35f + .38f * Sin(time * 13f)) + time * 22;
                     float sin = Sin(spin), cos = Cos(spin);
                     float pulse = height * (1f + .11f * Sin(time * 34f + normal.z * 8.2f));
                     output[i] = new Vector3((normal.x * cos - normal.y * sin) * pulse,
@@ -327,7 +327,7 @@ namespace RepoClassMod
                     var tail = new Color32(255, 156, 72, alpha);
                     Color32 tip = shell == 0 ? new Color32(255, 255, 255, 255) : FireHeatColor(.89f, false);
                     tip.a = alpha;
-                    float depthScale = shell == 0 ? HealingFieldAuraGlow : SlashTraceHeight;
+                    float depthScale = shell == 0 ? .82f : .62f;
                     vertices[first] = Pole(Profile[0].x - .5f, -1f);
                     vertices[last] = Pole(Profile[Profile.Length - 1].x - .5f, 0f);
                     uvs[first] = new Vector2(.04f, Profile[0].x);
@@ -352,7 +352,7 @@ namespace RepoClassMod
                             vertices[index] = shell == 0 ? new Vector3(y, offset, progress - 1f)
                                 : new Vector3(-offset * .83f, y, progress - 1f);
                             uvs[index] = new Vector2(Lerp(.04f, .965f, progress), x);
-                            float heat = SmoothStep(0f, 1f, progress) * HealingFieldAuraGlow + Max(0f, Cos(angle * 2f + progress * 3f)) * SlashBodyTrailRelease;
+                            float heat = SmoothStep(0f, 1f, progress) * .82f + Max(0f, Cos(angle * 2f + progress * 3f)) * .18f;
                             colors[index] = Color32.Lerp(tail, tip, heat);
                         }
                     }
@@ -452,7 +452,7 @@ namespace RepoClassMod
                 Vector3 travel=velocity*particleLife;
                 // Sparks whose whole travel is shorter than about .44 units (.19 squared) in large
                 // bursts leave no wisp.
-                if (travel.sqrMagnitude < (large?.19f:TrackingArrowLift)) return;
+                if (travel.sqrMagnitude < (large?.19f:.027f)) return;
                 wisps.Add(new FireImpactWisp(start, travel, FireImpactWispCurve.Start(burstAge, particleLife),
                     FireImpactWispCurve.Lifetime(large, index), phase, FireImpactWispCurve.Width(large, index),
                     FireImpactWispCurve.HasFork(large, index)));
@@ -472,7 +472,7 @@ namespace RepoClassMod
                     float t = (age - wisp.EmittedAt) / wisp.Lifetime;
                     // Wisps below the opacity threshold take no strip, so the drawn strips stay
                     // packed from index 0.
-                    if (FireImpactWispCurve.Opacity(t) <= BarrierStopSkin)
+                    if (FireImpactWispCurve.Opacity(t) <= .006f)
                         continue;
 
                     DrawStrip(wisp, t, towardEye, normal, onSurface, radius, false, count++);
@@ -526,7 +526,7 @@ namespace RepoClassMod
 
             private MeteorGroundPatch[] SampleGroundPatches()
             {
-                float halfDepth = RoleGuideIntroPadding, halfWidth = RoleGuideIntroPadding;
+                float halfDepth = 12.5f, halfWidth = 12.5f;
                 // Capacity is the most patches possible: 48 ring, 49 lattice and 40 edge patches.
                 // Failed raycasts and lattice points inside the ring lower the count.
                 var patches = new List<MeteorGroundPatch>(48 + 49 + 40);
@@ -540,7 +540,7 @@ namespace RepoClassMod
                     // each side of the field is at 1. The delay grows outward with it.
                     float blastDepth = Max(Abs(depth - halfDepth) / halfDepth,
                         Abs(lateral) / halfWidth);
-                    float delay = .11f + FireChargeUpgradeDuration * blastDepth + .073f * Rand(seed, 61);
+                    float delay = .11f + .43f * blastDepth + .073f * Rand(seed, 61);
                     float size = Lerp(edge ? .54f : .38f, edge ? .86f : .74f, Rand(seed, 64));
                     // Lerp clamps here too, so only patches within 4 units of depth 0 shrink: to
                     // .59 at depth 0 and about .80 at depth 2.
@@ -565,7 +565,7 @@ namespace RepoClassMod
                 // same seed.
                 for (int i = 0; i < 48; i++)
                 {
-                    float angle = i * BuffSparkAngle + Rand(i, 51) * .16f;
+                    float angle = i * 2.399963f + Rand(i, 51) * .16f;
                     Vector3 horizontal = right * Cos(angle) + forward * Sin(angle);
                     // Every third ring patch falls inside the ring (.46 to .83 of ringRadius), and
                     // the rest near or just beyond its edge (.83 to 1.03). Ring patches have zero
@@ -594,7 +594,7 @@ namespace RepoClassMod
                 for (int i = 0; i < 10; i++)
                 {
                     int seed = 97 + 4 * i;
-                    float start = (i + Lerp(RoleNameSlant, .9f, Rand(seed, 91))) / 10f;
+                    float start = (i + Lerp(.1f, .9f, Rand(seed, 91))) / 10f;
                     float depth = Lerp(.23f, 25f - .23f, start);
                     float lateral = Lerp(-halfWidth + .23f, halfWidth - .23f, start);
                     // Each step adds four patches, one per side of the field, .23 to 1.13 inside

@@ -21,7 +21,7 @@ namespace RepoClassMod
             var paths = new (Vector3, float)[count, ImpactArcSamples];
             for (int tip = 0; tip < count; tip++)
             {
-                float phase = tip * BuffSparkAngle;
+                float phase = tip * 2.399963f;
                 Vector3 planar = right * Mathf.Cos(phase) + up * Mathf.Sin(phase);
                 Vector3 bending = Vector3.Cross(normal, planar);
                 for (int i = 0; i < ImpactArcSamples; i++)
@@ -29,7 +29,7 @@ namespace RepoClassMod
                     // The angular spread widens with the tip index. Tip 0 spans 1.08 radians of
                     // samples, and tip 2 spans 1.58.
                     float along = (i / 32f - 0.5f) * (1.08f + 0.25f * tip)
-                        + SlashBodyTrailRelease;
+                        + .18f;
                     // Even and odd tips fold to opposite sides with unequal strength, so
                     // neighbouring arcs do not mirror each other.
                     float folding = Mathf.Cos(along) * (tip % 2 == 0
@@ -58,16 +58,16 @@ namespace RepoClassMod
             for (int tip = 0; tip < count; tip++)
             {
                 // Each tip starts 0.021 later than the previous one, tip 0 at 0.028 and tip 2 at
-                // 0.07. This needs duration above RoleNameSlant.
+                // 0.07. This needs duration above 0.1.
                 float local = Mathf.Clamp01(
-                    (age - (0.028f + 0.021f * tip)) / (duration - RoleNameSlant));
+                    (age - (0.028f + 0.021f * tip)) / (duration - .1f));
                 // Burst striking at the point and rapidly releasing into a long arc.
                 float head = radius * Mathf.Lerp(0.32f, 0.98f,
                     1f - Mathf.Pow(1f - local, 4f));
                 for (int i = 0; i < points.Length; i++)
                     points[i] = paths[tip, i].Direction * Mathf.Min(head, paths[tip, i].Distance);
                 float envelope = Mathf.SmoothStep(0f, 1f, local / 0.24f)
-                    * (1f - Mathf.SmoothStep(0f, 1f, (local - TrackingNavSnapHeight) / 0.58f));
+                    * (1f - Mathf.SmoothStep(0f, 1f, (local - .42f) / 0.58f));
                 DrawFireDartStrand(
                     arcs, tip, points, envelope * (tip == 0 ? 0.4f : 0.3f));
             }
@@ -87,13 +87,13 @@ namespace RepoClassMod
                 float d = SpellVisualTravel(
                     origin, v, radius * UnityEngine.Random.Range(
                         large ? 0.39f : 0.29f, large ? 0.94f : 0.87f), mask, default, default);
-                if (d < BarrierBandNear) continue;
+                if (d < .055f) continue;
                 float life = large ? UnityEngine.Random.Range(0.19f, 0.55f)
                     : UnityEngine.Random.Range(0.13f, 0.41f);
                 float size = large ? UnityEngine.Random.Range(0.032f, 0.096f)
                     : UnityEngine.Random.Range(0.02f, 0.049f);
                 Color color = FireHeatColor(
-                    i % 9 == 0 ? (dark ? 1f : 0.91f) : UnityEngine.Random.Range(FireChargeUpgradeDuration, 0.69f),
+                    i % 9 == 0 ? (dark ? 1f : 0.91f) : UnityEngine.Random.Range(.43f, 0.69f),
                     dark);
                 // The speed d/life makes each ember reach its clear distance as it dies. For
                 // example, d = 0.6 with life 0.3 gives 2 units per second.
@@ -268,7 +268,7 @@ namespace RepoClassMod
             }
             Vector3 displayAim = distance > 0.01f ? (target - start) / distance : aim;
             float lead = Mathf.Min(
-                stage == 2 ? 1.18f : 1.43f, distance * MeleeBuffBurstDuration);
+                stage == 2 ? 1.18f : 1.43f, distance * .56f);
             return (start, displayAim, distance, lead);
         }
 
@@ -455,9 +455,9 @@ namespace RepoClassMod
             if (finishSparks && flight.Sparks)
             {
                 // The sparks are detached in world space, so their live particles outlast the
-                // destroyed flight root for BarrierRiseDuration seconds.
+                // destroyed flight root for 0.28 seconds.
                 flight.Sparks.transform.SetParent(null, true);
-                Destroy(flight.Sparks.gameObject, BarrierRiseDuration);
+                Destroy(flight.Sparks.gameObject, .28f);
             }
             DestroyFireFlight(flight);
         }
@@ -526,13 +526,13 @@ namespace RepoClassMod
                     ?? SpellFlameMaterial());
             AudioSource descent = Now < impact
                 ? StartMeteorDescent(tail.gameObject, impact, dark, ownerActor) : null;
-            float scale = Mathf.Clamp(height * BarrierRiseDuration, BarrierRiseDuration, 2.1f);
+            float scale = Mathf.Clamp(height * .28f, .28f, 2.1f);
             if (rock)
             {
                 rock.transform.localScale *= scale;
                 TintCasterCore(rock, dark, true);
                 AttachPlasmaBands(
-                    rock.transform, dark, 1.72f, SlashBodyTrailRelease);
+                    rock.transform, dark, 1.72f, .18f);
             }
             double nextEmber = Now;
             while (Now < impact && CombatAvailable
@@ -564,11 +564,11 @@ namespace RepoClassMod
                     nextEmber = Now + 0.035;
                     for (int i = 0; i < 6; i++)
                     {
-                        var offset = UnityEngine.Random.insideUnitSphere * scale * SlashTraceHeight;
+                        var offset = UnityEngine.Random.insideUnitSphere * scale * .62f;
                         Emit(tail, position + offset,
                             path * UnityEngine.Random.Range(0.6f, 3.2f) + offset,
                             FireColor(dark, i < 2), scale * UnityEngine.Random.Range(0.68f, 1.8f),
-                            UnityEngine.Random.Range(SlashSweepFadeStart, 0.58f));
+                            UnityEngine.Random.Range(.22f, 0.58f));
                         Emit(fire, position + offset,
                             path * UnityEngine.Random.Range(1f, 4f) + offset,
                             FireColor(dark, i == 0), scale * UnityEngine.Random.Range(0.08f, 0.24f),
@@ -580,15 +580,15 @@ namespace RepoClassMod
             if (rock) Destroy(rock);
             if (descent) descent.Stop();
             // The delayed destroy lets emitted particles finish fading.
-            if (tail) Destroy(tail.gameObject, TrackingStepHeight);
+            if (tail) Destroy(tail.gameObject, .65f);
             // The ground effects start only if the fall completed in the same scene. Otherwise the
             // emitter is removed at once.
             if (fire && CombatAvailable
                 && SceneManager.GetActiveScene().handle == (SceneHandle)scene)
             {
                 PlaySpellExplosion(center, 6f, dark, 8, origin, forward, ownerActor);
-                PlayNativeSpellParticles(center, ReviveCastSeconds, dark, origin, forward);
-                Destroy(fire.gameObject, TrackingStepHeight);
+                PlayNativeSpellParticles(center, 3.5f, dark, origin, forward);
+                Destroy(fire.gameObject, .65f);
                 ParticleSystem ground = NewFireEmitter(
                     "Meteor ground fire", center, SpellFlameMaterial());
                 StartCoroutine(PlayFireField(ground, dark, origin, center,
@@ -607,8 +607,8 @@ namespace RepoClassMod
             source.spatialBlend = 1f;
             source.minDistance = stage == 8 ? 23f : stage == 4 ? 9f : 3f;
             source.maxDistance = stage == 8 ? 60f : stage == 4 ? 42f : 32f;
-            SetSkillAudioVolume(source, stage == 8 ? 1f : stage == 4 ? SlashTraceHeight : 0.21f, false, ownerActor);
-            source.pitch = stage == 2 && !dark ? ReviveChargeRadius : 1f;
+            SetSkillAudioVolume(source, stage == 8 ? 1f : stage == 4 ? .62f : 0.21f, false, ownerActor);
+            source.pitch = stage == 2 && !dark ? 1.1f : 1f;
             source.clip = clip;
             source.Play();
             // Pitch changes playback time, so a 2-second clip at pitch 1.25 lasts 1.6 seconds.
@@ -625,7 +625,7 @@ namespace RepoClassMod
             AudioClip clip = MeteorDescentCue(dark);
             var source = root.AddComponent<AudioSource>();
             source.spatialBlend = 1f;
-            source.minDistance = RoleGuideDividerHeight;
+            source.minDistance = 12f;
             source.maxDistance = 55f;
             // The source starts silent, and the caller raises its volume each frame.
             SetSkillAudioVolume(source, 0f, false, ownerActor);

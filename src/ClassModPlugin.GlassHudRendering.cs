@@ -21,7 +21,7 @@ namespace RepoClassMod
             switch (theme)
             {
                 case GlassTheme.Healer: return HealerTitleGold;
-                case GlassTheme.Tank: return new Color(GuardShellHeight, 0.91f, 1f);
+                case GlassTheme.Tank: return new Color(.77f, 0.91f, 1f);
                 case GlassTheme.Melee: return MeleeHudAccent;
                 case GlassTheme.Fire: return new Color(1f, 0.74f, 0.45f);
                 case GlassTheme.Dark: return new Color(0.85f, 0.67f, 1f);
@@ -132,11 +132,11 @@ namespace RepoClassMod
                 if (theme == GlassTheme.Tank)
                 {
                     // For Tank, dark pixels drop to 73% of their value with saturation ×1.14. This
-                    // eases to the unchanged value and RoleGuideHintHudRatio saturation at value
+                    // eases to the unchanged value and 0.84 saturation at value
                     // 0.72 and above.
-                    float brightness = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(SlashBodyTrailRelease, 0.72f, value));
+                    float brightness = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.18f, 0.72f, value));
                     value *= Mathf.Lerp(0.73f, 1f, brightness);
-                    saturation = Mathf.Clamp01(saturation * Mathf.Lerp(1.14f, RoleGuideHintHudRatio, brightness));
+                    saturation = Mathf.Clamp01(saturation * Mathf.Lerp(1.14f, .84f, brightness));
                 }
                 Color32 recolored = (Color32)Color.HSVToRGB(mappedHue, saturation, value);
                 // HSVToRGB returns an opaque color, so the source alpha is put back.
@@ -161,8 +161,8 @@ namespace RepoClassMod
             Color original = GUI.color;
             bool combatPanel = art is GlassArt.HealerHint or GlassArt.HealerDivider or GlassArt.HealerAssignment or GlassArt.RoleAssignment;
             // Combat panels always draw at full alpha. Other art fades with the opacity setting,
-            // clamped to 0..1, down to BuffFloorRadius at zero.
-            float artAlpha = combatPanel ? 1f : Mathf.Lerp(BuffFloorRadius, 1f, Mathf.Clamp01(opacity.Value));
+            // clamped to 0..1, down to 0.92 at zero.
+            float artAlpha = combatPanel ? 1f : Mathf.Lerp(.92f, 1f, Mathf.Clamp01(opacity.Value));
             GUI.color = new Color(original.r, original.g, original.b, original.a * gain * artAlpha);
             if (art == GlassArt.PenaltyFrame)
                 GUI.DrawTexture(rect, texture, ScaleMode.StretchToFill, true);
@@ -201,8 +201,8 @@ namespace RepoClassMod
             float width = glassLabel.CalcSize(content).x;
             if (width > rect.width && width > 0f)
                 glassLabel.fontSize = Mathf.Max(9, Mathf.FloorToInt(size * rect.width / (width + 1f)));
-            glassLabel.normal.textColor = new Color(0.01f, 0.05f, BarrierBandNear, 0.69f);
-            GUI.Label(new Rect(rect.x + TrackingStepHeight, rect.y + 1.35f, rect.width, rect.height), content, glassLabel);
+            glassLabel.normal.textColor = new Color(0.01f, 0.05f, .055f, 0.69f);
+            GUI.Label(new Rect(rect.x + .65f, rect.y + 1.35f, rect.width, rect.height), content, glassLabel);
             glassLabel.normal.textColor = color;
             GUI.Label(rect, content, glassLabel);
         }
@@ -261,10 +261,10 @@ namespace RepoClassMod
             Color accent = GlassAccent(theme);
             Color titleInk = accent;
             Color keyInk = theme == GlassTheme.Melee ? MeleeHudKey : accent;
-            FillRounded(new Rect(x + 81f, y + RangePreviewHeaderY, 1.25f, 35f), new Color(accent.r, accent.g, accent.b, 0.68f));
+            FillRounded(new Rect(x + 81f, y + 18, 1.25f, 35f), new Color(accent.r, accent.g, accent.b, 0.68f));
             DrawBadgeRoleName(new Rect(x + 103f, y + 8f, 110f, 34f), role, titleInk);
-            GlassLabel(new Rect(x + AbilityTileStep, y + AbilityTileRightInset, 28f, 20f), guideKey.Value.ToString(), keyInk, HealerCasterStaminaPerUpgrade, TextAnchor.MiddleCenter, slant: RoleNameSlant);
-            GlassLabel(new Rect(x + 143f, y + 40f, AbilityTileRightInset, 25f), "안내", GlassTextWhite, SpellFogGrid, TextAnchor.MiddleLeft, italic: false);
+            GlassLabel(new Rect(x + 106, y + 43, 28f, 20f), guideKey.Value.ToString(), keyInk, 15, TextAnchor.MiddleCenter, slant: .1f);
+            GlassLabel(new Rect(x + 143f, y + 40f, 43, 25f), "안내", GlassTextWhite, 14, TextAnchor.MiddleLeft, italic: false);
         }
 
         private void DrawBadgeRoleName(Rect rect, Role role, Color title, int size = 24, TextAnchor align = TextAnchor.MiddleLeft)
@@ -280,16 +280,16 @@ namespace RepoClassMod
             // Active frames use a fixed alpha. Idle frames use idleAlpha if given, otherwise the
             // melee or healer-gold default.
             accent.a = active ? 0.94f : idleAlpha ?? (meleeTheme ? 0.69411767f : HealerCombatGold.a);
-            Color hueInk = healerTheme ? new Color(0.08f, 0.072f, BarrierBandNear, 0.79f) : Color.Lerp(HudInk, accent, 0.035f);
+            Color hueInk = healerTheme ? new Color(0.08f, 0.072f, .055f, 0.79f) : Color.Lerp(HudInk, accent, 0.035f);
             hueInk.a = 0.79f;
-            FillRounded(new Rect(rect.x - 2f, rect.y - 2f, rect.width + 4f, rect.height + 4f), new Color(accent.r, accent.g, accent.b, active ? FireChargeArcInnerRadius : 0.08f), radius + 2f);
-            GUI.DrawTexture(rect, HudFrameTexture(rect, ReviveChargeRadius, radius, hueInk, accent));
+            FillRounded(new Rect(rect.x - 2f, rect.y - 2f, rect.width + 4f, rect.height + 4f), new Color(accent.r, accent.g, accent.b, active ? .14f : 0.08f), radius + 2f);
+            GUI.DrawTexture(rect, HudFrameTexture(rect, 1.1f, radius, hueInk, accent));
         }
 
         private void DrawCombatKey(Rect rect, string key, GlassTheme theme)
         {
             DrawCombatFrame(rect, 5f, false, theme, theme == GlassTheme.Melee ? 0.61960787f : null);
-            GlassLabel(rect, key, GlassKeyColor(theme), SpellFogGrid, TextAnchor.MiddleCenter, italic: false);
+            GlassLabel(rect, key, GlassKeyColor(theme), 14, TextAnchor.MiddleCenter, italic: false);
         }
 
         private void DrawCenteredSkillIcon(Vector2 center, float size, int icon, GlassTheme theme)
@@ -409,7 +409,7 @@ namespace RepoClassMod
                 DrawHudGlyph(new Rect(x + 37f, y - 25f, 70f, 70f), HudRoleGlyph(drawnRole), theme == GlassTheme.Support);
             }
             GlassLabel(new Rect(x + 130f, y + 2f, width - 150f, 36f), heading, GlassKeyColor(theme), 24, TextAnchor.MiddleLeft);
-            FillRounded(new Rect(x + 29f, y + RoleGuideHeaderRuleY, width - RangePreviewHeaderHeight, 0.9f), accent);
+            FillRounded(new Rect(x + 29f, y + RoleGuideHeaderRuleY, width - 52, 0.9f), accent);
         }
 
         private void DrawCrestGuideKey(Rect rect, string key, float size, GlassTheme theme)

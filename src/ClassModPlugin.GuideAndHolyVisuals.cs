@@ -105,8 +105,8 @@ namespace RepoClassMod
                     ? new Color(0.12f, 0.105f, 0.073f)
                     : Color.Lerp(HudInk, GlassAccent(tone), 0.045f);
                 footerFill.a = 0.7f;
-                FillRounded(new Rect(guideLeft + OfferDuration, footerTop, width - 56f, 31f), footerFill, 5f);
-                var keyArea = new Rect(guideLeft + RangePreviewHeaderHeight, footerTop + 6f,
+                FillRounded(new Rect(guideLeft + 30, footerTop, width - 56f, 31f), footerFill, 5f);
+                var keyArea = new Rect(guideLeft + 52, footerTop + 6f,
                     32f, 20f);
                 DrawCrestGuideKey(keyArea, guideKey.Value.ToString(), 15f, tone);
                 GlassLabel(new Rect(guideLeft + 93f, footerTop + 3f, 150f, 24f), "안내 열기 / 닫기",
@@ -155,7 +155,7 @@ namespace RepoClassMod
                     if ((caster && localCastStarted >= 0d)
                         || (role == Role.Healer && Now < localReviveCastUntil))
                         limit = Mathf.Min(limit, (CastingHudTop(Screen.height / uiScale)
-                            - RoleGuideDividerHeight) * uiScale);
+                            - 12f) * uiScale);
                     hintY = limit / hintScale - hintHeight;
                 }
                 // The matrix is replaced, not multiplied. Both matrix and color are restored after
@@ -188,7 +188,7 @@ namespace RepoClassMod
                 float keyWidth = Mathf.Clamp(30f + key.Length * 10f, 40f, 145f)
                     * 25f / 30f;
                 DrawCrestGuideKey(new Rect(bodyEdge, y + 3.25f, keyWidth, 22.5f), key,
-                    key.Length > 4 ? 12.5f : TankTrackingDuration, theme);
+                    key.Length > 4 ? 12.5f : 15f, theme);
                 // Pushes the title right, past the key chip.
                 heading.xMin += keyWidth * 1.15f + 5.833333f;
             }
@@ -234,10 +234,10 @@ namespace RepoClassMod
         private void DrawRoleReveal(Role role, GlassTheme theme, float? guideLeft)
         {
             float age = Time.unscaledTime - revealStarted;
-            // Eases from 0 to 1 over the first 0.24 s. The banner grows from RoleGuideHudRatio to
+            // Eases from 0 to 1 over the first 0.24 s. The banner grows from 0.95 to
             // full size as it does.
             float release = Mathf.SmoothStep(0f, 1f, age / 0.24f);
-            float scale = GlassHudScale() * Mathf.Lerp(RoleGuideHudRatio, 1f, release);
+            float scale = GlassHudScale() * Mathf.Lerp(.95f, 1f, release);
             float centerX = Screen.width * 0.5f;
             if (guideLeft.HasValue)
                 centerX = Mathf.Max(212f * scale, Mathf.Min(centerX, guideLeft.Value - 212f * scale));
@@ -249,7 +249,7 @@ namespace RepoClassMod
             // clamps at 0 afterwards.
             GUI.color = new Color(1f, 1f, 1f, release * Mathf.Clamp01((RevealDuration - age) / 0.34f));
             bool healer = role == Role.Healer;
-            DrawGlass(new Rect(-195f, -73f, 390f, AbilityTileTopInset),
+            DrawGlass(new Rect(-195f, -73f, 390f, 124),
                 healer ? GlassArt.HealerAssignment : GlassArt.RoleAssignment, 1f, theme);
             var roleColor = healer ? new Color(1f, 0.979f, 0.911f) : GlassKeyColor(theme);
             DrawHudGlyph(new Rect(-107f, -33f, 70f, 70f), HudRoleGlyph(role),
@@ -258,9 +258,9 @@ namespace RepoClassMod
             if (!healer)
                 GlassLabel(new Rect(0f, -39f, 155f, 53f), RoleName(role), roleColor, 38,
                     TextAnchor.MiddleLeft, true, false, 0f, RoleNameSlant);
-            GlassLabel(new Rect(-25f, AbilityTileKeyHeight, 31f, RangePreviewHeaderY), guideKey.Value.ToString(),
-                roleColor, SpellFogGrid, TextAnchor.MiddleCenter, true, false, 0f, 0.15f);
-            GlassLabel(new Rect(13f, 15f, 97f, RoleGuideSectionInset), "직업 안내", roleColor, 16, TextAnchor.MiddleLeft, false, false, 0f, 0.15f);
+            GlassLabel(new Rect(-25f, 17, 31f, 18), guideKey.Value.ToString(),
+                roleColor, 14, TextAnchor.MiddleCenter, true, false, 0f, 0.15f);
+            GlassLabel(new Rect(13f, 15f, 97f, 22), "직업 안내", roleColor, 16, TextAnchor.MiddleLeft, false, false, 0f, 0.15f);
             GUI.matrix = oldMatrix;
             GUI.color = oldColor;
         }
@@ -406,7 +406,7 @@ namespace RepoClassMod
                     new Color(1f, 1f, 0.98f, particles.SparkleOpacity * HolyRange(0.78f, 1f)),
                     HolyRange(0.038f, 0.079f), HolyRange(0.49f, 0.96f));
             if (particles.Dust)
-                Emit(particles.Dust, point - flat * FireChargeArcInnerRadius, Vector3.up * (lift * 0.76f)
+                Emit(particles.Dust, point - flat * .14f, Vector3.up * (lift * 0.76f)
                     - flat * HolyRange(0.01f, 0.13f), new Color(
                     1f, 0.87f, 0.62f, particles.SparkleOpacity * HolyRange(0.59f, 0.96f)),
                     HolyRange(0.012f, 0.033f), HolyRange(0.49f, 1.1f));
@@ -438,10 +438,10 @@ namespace RepoClassMod
                 aura.Bloom = HolyDisk(t, "healer-floor-light", radius * 1.1f, 0.005f);
             }
             aura.Cross = HolyUpright(t, "healer-cross", crossSize, crossSize);
-            if (halo) aura.Halo = HolyDisk(t, "healer-halo", TrackingNavSnapHeight, 0f);
+            if (halo) aura.Halo = HolyDisk(t, "healer-halo", .42f, 0f);
             aura.Shafts = new MeshRenderer[shafts];
             for (int i = 0; i < shafts; i++)
-                aura.Shafts[i] = HolyUpright(t, "healer-shaft", 0.35f + i * 0.1f, 1.65f + i * BarrierRiseDuration);
+                aura.Shafts[i] = HolyUpright(t, "healer-shaft", 0.35f + i * 0.1f, 1.65f + i * .28f);
             return aura;
         }
 
@@ -462,7 +462,7 @@ namespace RepoClassMod
             aura.Root.transform.position = ground;
             float age = now - aura.Began;
             float enter = opacity
-                * Mathf.SmoothStep(0f, 1f, age / SlashSweepFadeStart);
+                * Mathf.SmoothStep(0f, 1f, age / .22f);
             // Height above the floor is clamped to 0.80 to 1.78. A neck 1.05 above the floor gives
             // 1.5.
             float top = Mathf.Clamp(neckY - ground.y + 0.45f, 0.80f, 1.78f);

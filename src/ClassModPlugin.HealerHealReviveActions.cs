@@ -76,7 +76,7 @@ namespace RepoClassMod
                 // A target already at full health costs no energy and does not start the cooldown.
                 if (Health(target.playerHealth) >= MaxHealth(target.playerHealth)) return null;
                 OwnerEffect(actor, "single-heal-energy", 20.0f);
-                target.playerHealth.HealOther(HealerAreaIcon, true);
+                target.playerHealth.HealOther(20, true);
                 PublishSingleHealVisual(actor, Actor(target));
             }
             else
@@ -127,8 +127,8 @@ namespace RepoClassMod
         private string ReviveParty(int actor, PlayerAvatar player)
         {
             int currentHealth = Health(player.playerHealth);
-            // A healer with less than HealerAreaIcon health cannot revive.
-            if (currentHealth < HealerAreaIcon) return "부활에 체력 20 이상 필요";
+            // A healer with less than 20 health cannot revive.
+            if (currentHealth < 20) return "부활에 체력 20 이상 필요";
             List<PlayerAvatar> fallen = SemiFunc.PlayerGetList().FindAll(
                 target => FallenReviveTarget(player, target));
             if (fallen.Count == 0) return "쓰러진 동료 없음";

@@ -31,7 +31,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// Queues 2999, 3000 and 3001 fix the draw order of interior, glow and seal within the
 			// transparent range.
 			holyField.Seal.sharedMaterial.renderQueue = 3001;
-			healingSealTint ??= new HealingSigilTint(BuildSigilColorGrid("Healing seal color gradient", ImpactArcSamples));
+			healingSealTint ??= new HealingSigilTint(BuildSigilColorGrid("Healing seal color gradient", 33));
 			// The shared tint is built once, then cloned so each field animates its own mesh.
 			// DropHealingField destroys these cloned meshes.
 			holyField.SealTint = healingSealTint.Clone();
@@ -63,7 +63,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			holyField.RimGlints[j] = meshRenderer2;
 			TintRune(meshRenderer2, Color.white, 0f);
 		}
-		holyField.InteriorLight = HolyDisk(transform, "healer-field-interior", 3f, BarrierStopSkin, alphaBlend: false);
+		holyField.InteriorLight = HolyDisk(transform, "healer-field-interior", 3f, .006f, alphaBlend: false);
 		if ((bool)holyField.InteriorLight)
 		{
 			holyField.InteriorLight.sharedMaterial.renderQueue = 2999;
@@ -75,7 +75,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		holyField.Light.transform.localPosition = Vector3.up * 0.94f;
 		for (int k = 0; k < holyField.Columns.Length; k++)
 		{
-			holyField.Columns[k] = HolyUpright(transform, "healer-shaft", 0.4f + FireChargeArcInnerRadius * (float)(k % 3), TrackingMinimumVisibleSpacing + 0.31f * (float)(k % 4), alphaBlend: false);
+			holyField.Columns[k] = HolyUpright(transform, "healer-shaft", 0.4f + .14f * (float)(k % 3), 1.24f + 0.31f * (float)(k % 4), alphaBlend: false);
 		}
 		return holyField;
 	}
@@ -198,7 +198,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		float emission = num2 * 1.15f;
 		field.SealTint?.Animate(emission);
 		TintRune(field.Seal, Color.white, num);
-		TintRune(field.SealGlow, HealingGold, num * (FireChargeUpgradeDuration + 0.12f * num5));
+		TintRune(field.SealGlow, HealingGold, num * (.43f + 0.12f * num5));
 		for (int i = 0; i < field.Floating.Length; i++)
 		{
 			var (shape, radiusOffset, strengthScale, color) = HealingFloatingParts[i];
@@ -215,11 +215,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// Columns are spread evenly around the circle, shifted 0.31 rad. Every third one sits
 			// at 0.66 of the radius.
 			float f = (float)j * MathF.PI * 2f / (float)field.Columns.Length + 0.31f;
-			Vector3 direction = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * (num4 * ((j % 3 == 0) ? 0.66f : BuffFloorRadius));
-			Vector3 position = vector + direction + Vector3.up * (0.6f + FireChargeArcInnerRadius * (float)(j % 4));
+			Vector3 direction = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * (num4 * ((j % 3 == 0) ? 0.66f : .92f));
+			Vector3 position = vector + direction + Vector3.up * (0.6f + .14f * (float)(j % 4));
 			AimHolyUpright(field.Columns[j], position, quaternion);
 			MeshRenderer renderer2 = field.Columns[j];
-			float value = 0.5f + 0.5f * Mathf.Sin(num2 * (TrackingHeightRange + SlashBodyTrailRelease * (float)j) + (float)j * 1.61f);
+			float value = 0.5f + 0.5f * Mathf.Sin(num2 * (2.4f + .18f * (float)j) + (float)j * 1.61f);
 			TintRune(renderer2, Color.white, num * num3 * (0.07f + value * 0.12f));
 		}
 		if (flag)
@@ -240,7 +240,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				{
 					if (!field.Allies.TryGetValue(val, out var value2))
 					{
-						value2 = (field.Allies[val] = NewHolyAura(field.Root.transform, val.transform.position, SlashTraceHeight, halo: false, 2, ground: true, SlashTraceHeight, HealingFieldAuraGlow));
+						value2 = (field.Allies[val] = NewHolyAura(field.Root.transform, val.transform.position, .62f, halo: false, 2, ground: true, .62f, HealingFieldAuraGlow));
 					}
 					UpdateHolyAura(value2, val, field.Particles, main, now, num, castFocus: false);
 				}
@@ -317,8 +317,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			}
 			int num = i % 6;
 			bool flag = i >= 6;
-			float num2 = (float)num * 0.79f + (flag ? (0.3f + (float)(num % 3) * 0.08f) : (ReviveCastMoveTolerance * (float)(num % 2)));
-			float num3 = 1.53f + (float)(i % 3) * FireChargeArcInnerRadius;
+			float num2 = (float)num * 0.79f + (flag ? (0.3f + (float)(num % 3) * 0.08f) : (.06f * (float)(num % 2)));
+			float num3 = 1.53f + (float)(i % 3) * .14f;
 			// Each glint repeats every 4.86 s and shows only for its first num3 seconds, from 1.53
 			// s upward. The offset num2 staggers the glints.
 			float num4 = Mathf.Repeat(age - num2, 4.86f);
@@ -332,7 +332,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				float diagnosticNudgeDegrees = HealingRimAngleNudges[num];
 				// Slots sit 60 degrees apart starting at -90. Glints from index 6 onward form a
 				// second set, turned 40 degrees.
-				float num6 = (-90f + (float)num * 60f + (flag ? 40f : GlassWordSpace) + diagnosticNudgeDegrees) * (MathF.PI / 180f);
+				float num6 = (-90f + (float)num * 60f + (flag ? 40f : 16) + diagnosticNudgeDegrees) * (MathF.PI / 180f);
 				Vector3 vector = new Vector3(Mathf.Cos(num6), 0f, 0f - Mathf.Sin(num6));
 				float num7 = (((i % 2 == 0) ? 6.5f : HealingRimLongGlint) * (0.89f + 0.11f * num5));
 				// Positions are authored in art units and scaled to the current field radius.
@@ -367,7 +367,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		if (now >= field.NextCross)
 		{
 			field.NextCross = now + HolyRange(0.11f, 0.23f);
-			EmitHolyCross(field.Particles, center, radius * HolyRange(0.33f, 0.96f), HolyRange(0.09f, MeleeBuffBurstDuration), HolyRange(0.23f, 0.41f));
+			EmitHolyCross(field.Particles, center, radius * HolyRange(0.33f, 0.96f), HolyRange(0.09f, .56f), HolyRange(0.23f, 0.41f));
 		}
 	}
 
@@ -454,7 +454,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			break;
 		}
 		float x2 = x;
-		float num4 = rect.center.y - RoleGuideSectionInset * num2;
+		float num4 = rect.center.y - 22 * num2;
 		Matrix4x4 matrix = GUI.matrix;
 		Color color = GUI.color;
 		Matrix4x4 matrix4x = Matrix4x4.identity;
@@ -466,7 +466,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		if (shadow)
 		{
 			float num5 = Mathf.Clamp((float)size * 0.025f, 0.55f, 1.65f);
-			GUI.color = new Color(HudInk.r, HudInk.g, HudInk.b, color.a * BuffFloorRadius);
+			GUI.color = new Color(HudInk.r, HudInk.g, HudInk.b, color.a * .92f);
 			DrawHudGlyphs(text, x2 + num5 * 0.35f, num4 + num5, num2);
 		}
 		GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * color.a);
@@ -499,8 +499,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		// example, a 150x40 rect becomes 300x80.
 		int num = Mathf.Clamp(Mathf.RoundToInt(rect.width * 2f), 2, 2048);
 		int num2 = Mathf.Clamp(Mathf.RoundToInt(rect.height * 2f), 2, 2048);
-		int num3 = Mathf.RoundToInt(border * GlassWordSpace);
-		int num4 = Mathf.RoundToInt(radius * GlassWordSpace);
+		int num3 = Mathf.RoundToInt(border * 16);
+		int num4 = Mathf.RoundToInt(radius * 16);
 		var key = (num, num2, num3, num4, fill, edge);
 		if (hudFrames.TryGetValue(key, out (Texture2D, int) value))
 		{
@@ -643,7 +643,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	private void PlayImmunityPing()
 	{
 		float num = Time.unscaledTime;
-		if (num - lastPlayedImmunityPing < RoleNameSlant)
+		if (num - lastPlayedImmunityPing < .1f)
 		{
 			return;
 		}
@@ -655,7 +655,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			immunityAudio.spatialBlend = 0f;
 		}
 		SetSkillAudioVolume(immunityAudio, 1f, meleeDash: false, LocalActor);
-		immunityAudio.PlayOneShot(ImmunityPing(), SlashTraceHeight);
+		immunityAudio.PlayOneShot(ImmunityPing(), .62f);
 	}
 
 	private AudioClip ImmunityPing()

@@ -9,14 +9,14 @@ namespace RepoClassMod {
 public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, IInRoomCallbacks {
 	static Texture2D CreateLobbyCursorTexture() {
 		Vector2[] pointer = {new Vector2(3,2), new Vector2(29,13), new Vector2(17,17), new Vector2(11,29)};
-		Color32[] pixels = new Color32[CastGlyphCell * CastGlyphCell];
+		Color32[] pixels = new Color32[96 * 96];
 		var outline = new Color(.26f,.083f,.025f);
-		for (int y = 0; y < CastGlyphCell; y++) {
+		for (int y = 0; y < 96; y++) {
 			// Texture rows run bottom-up, so y is flipped into the 32-unit y-up space of the
 			// pointer polygon; the +.5 samples each pixel at its centre.
-			float sy = 32f - (y + .5f) * 32f / CastGlyphCell;
-			for (int x = 0; x < CastGlyphCell; x++) {
-				float sx = (x + .5f) * 32f / CastGlyphCell;
+			float sy = 32f - (y + .5f) * 32f / 96;
+			for (int x = 0; x < 96; x++) {
+				float sx = (x + .5f) * 32f / 96;
 				float distance = CursorPolygonDistance(new Vector2(sx,sy),pointer);
 				// The shadow is sampled offset by (-.7,-.9), so the halo falls down and to the
 				// right of the pointer.
@@ -26,13 +26,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				// transparency.
 				float fill = Mathf.Clamp01(.5f-distance*2.3f), line = Mathf.Clamp01(.5f-(distance-.76f)*2.3f);
 				float halo = Mathf.Clamp01(.5f-(shadow-1.1f)*.85f)*.55f;
-				Color color = Color.Lerp(new Color(1,RoleGuideHintHudRatio,.36f),new Color(1,.36f,.045f),(sx+sy)/53f);
+				Color color = Color.Lerp(new Color(1,.84f,.36f),new Color(1,.36f,.045f),(sx+sy)/53f);
 				color = Color.Lerp(outline,color,fill);
 				color.a = Mathf.Max(line,halo);
-				pixels[y*CastGlyphCell+x] = color;
+				pixels[y*96+x] = color;
 			}
 		}
-		var texture = new Texture2D(CastGlyphCell,CastGlyphCell,TextureFormat.RGBA32,false);
+		var texture = new Texture2D(96,96,TextureFormat.RGBA32,false);
 		texture.name = "Lobby cursor overlay";
 		texture.filterMode = FilterMode.Bilinear;
 		texture.wrapMode = TextureWrapMode.Clamp;
@@ -94,7 +94,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			var rule=GlassAccent(headerTheme); rule.a=.66f; FillRounded(new Rect(24,54,776,.9f),rule,0);
 			string inroomDuplicates = AllowsDuplicateRoles ? "중복 직업 선택 가능" : "직업을 고르고 선택 확정";
 			GlassLabel(new Rect(222,9,310,37), own==null ? inroomDuplicates : "내 직업 · "+RoleName(own.Value),
-				GlassKeyColor(headerTheme),16,TextAnchor.MiddleLeft,true,false,0,RoleNameSlant);
+				GlassKeyColor(headerTheme),16,TextAnchor.MiddleLeft,true,false,0,.1f);
 			for(int i=0;i<=5;i++){
 				// Six tiles 121.33 wide with a 10-unit gap end at x=801, matching the rule under
 				// the header.
@@ -121,21 +121,21 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				else DrawBadgeRoleName(name,role,color,20,TextAnchor.MiddleCenter);
 				string badge=random?free?"가능한 직업 중 랜덤":"선택할 직업 없음":mine?"내 직업":candidate==i&&!passive?"선택 중":owners>0?free?$"중복 가능 · {owners}명":"배정됨":"선택 가능";
 				GlassLabel(new Rect(tile.x+3,tile.y+79,tile.width-6,19),badge,mine||(!passive&&candidate==i)?color:new Color(.78f,.84f,.91f),14,
-					TextAnchor.MiddleCenter,true,false,0,RoleNameSlant);
+					TextAnchor.MiddleCenter,true,false,0,.1f);
 			}
 			bool canConfirmCandidate=canConfirm&&(candidate==5?freeRole:CanTakeRole(local,(Role)candidate));
-			var confirmButton=new Rect(669,11,AbilityTileTopInset,34);
+			var confirmButton=new Rect(669,11,124,34);
 			if(canConfirmCandidate&&GUI.Button(confirmButton,GUIContent.none,GUIStyle.none))ConfirmRoleCandidate(0);
 			float keyFade=canConfirmCandidate?confirmButton.Contains(Event.current.mousePosition)?1.18f:1:.46f;
 			DrawGlass(confirmButton,GlassArt.HealerKey,keyFade,headerTheme);
 			string action=own==null?"선택 확정":candidate==(int)own.Value?"배정 완료":"선택 확정";
 			GlassLabel(confirmButton,action,canConfirmCandidate?GlassKeyColor(headerTheme):new Color(.74f,.81f,.88f),17,TextAnchor.MiddleCenter,true,false,0,
-				RoleNameSlant);
+				.1f);
 			// Status text is timed on unscaled time, so a paused timeScale does not hold it on
 			// screen.
 			string guide=status.Length>0&&Time.unscaledTime<statusUntil?status:own==null?
 				$"{cycleKey.Value} 후보 변경   {confirmKey.Value} 선택":"출발 전까지 변경 가능";
-			GlassLabel(new Rect(24,178,776,19),guide,GlassKeyColor(headerTheme),13,TextAnchor.MiddleLeft,true,false,0,RoleNameSlant);
+			GlassLabel(new Rect(24,178,776,19),guide,GlassKeyColor(headerTheme),13,TextAnchor.MiddleLeft,true,false,0,.1f);
 			// Drawn last so the cursor stays above every tile and label.
 			DrawLobbyCursor(new Rect(0,0,824,205),ratio);
 		} finally { GUI.depth=previousDepth; GUI.color=previousColor; GUI.matrix=previousMatrix; }
@@ -160,7 +160,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			Color color;
 			if (x<64) {
-				float half=x/63f;color=Color.Lerp(new Color(.32f,.96f,.68f,HealingFieldAuraGlow),SupportSparkMint,half);
+				float half=x/63f;color=Color.Lerp(new Color(.32f,.96f,.68f,.82f),SupportSparkMint,half);
 			} else {
 				float u = (x - 95.5f) / 30f, v = (y - 31.5f) / 30f;
 				float radius = u * u + v * v, core = .31f * Mathf.Exp(-radius*7f) + .11f * Mathf.Exp(-radius*2.7f);
@@ -207,7 +207,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		for (int i = 0; i < 8; i++) {
 			// Even rim points reach .49 and odd ones .14, which gives four long points.
 			float angle = i * Mathf.PI * .25f;float r = i % 2 == 0 ? .49f : .14f;
-			vertices.Add(new Vector3(Mathf.Cos(angle) * r * HealingFieldAuraGlow,
+			vertices.Add(new Vector3(Mathf.Cos(angle) * r * .82f,
 				Mathf.Sin(angle) * r, 0));
 			uv.Add(GlintCoreUv(i%2==0?.88f:1));
 			int a=2+i,b=2+(i+1)%8;
@@ -312,7 +312,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		// both ends.
 		colors.SetKeys(new[] {new GradientColorKey(tail,0),new GradientColorKey(peak,.74f),new GradientColorKey(tail,1)},
 			new[] {new GradientAlphaKey(0,0),new GradientAlphaKey(.17f,.2f),new GradientAlphaKey(
-				FireChargeUpgradeDuration,.53f),new GradientAlphaKey(1,.76f),new GradientAlphaKey(0,1)});
+				.43f,.53f),new GradientAlphaKey(1,.76f),new GradientAlphaKey(0,1)});
 		line.colorGradient=colors;
 	}
 	void AnimateFlowingLights(FlowingLight[] trails,float time,

@@ -21,9 +21,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         AddBuffLine(visual.CrestLines, parent, 0.012f, 0.76f, soft: true, CrestArc(0.83f, 0f, 360f, 110));
         AddBuffLine(visual.CrestLines, parent, 0.014f, 0.91f, false, CrestArc(0.83f, -54f, 109f, 44));
         AddBuffLine(visual.CrestLines, parent, 0.014f, 0.91f, false, CrestArc(0.83f, 125f, 109f, 44));
-        AddBuffLine(visual.CrestLines, parent, BarrierStopSkin, 0.48f, soft: true, CrestArc(0.93f, -31f, 88f, 35));
-        AddBuffLine(visual.CrestLines, parent, BarrierStopSkin, 0.48f, soft: true, CrestArc(0.93f, 128f, 88f, 35));
-        AddBuffLine(visual.CrestLines, parent, 0.005f, 0.37f, soft: true, CrestArc(BuffFloorRadius, 244f, 50f, 22));
+        AddBuffLine(visual.CrestLines, parent, .006f, 0.48f, soft: true, CrestArc(0.93f, -31f, 88f, 35));
+        AddBuffLine(visual.CrestLines, parent, .006f, 0.48f, soft: true, CrestArc(0.93f, 128f, 88f, 35));
+        AddBuffLine(visual.CrestLines, parent, 0.005f, 0.37f, soft: true, CrestArc(.92f, 244f, 50f, 22));
         // All three blade strokes start at this point so they meet at one tip.
         Vector3 hilt = new Vector3(0f, 0.89f, 0f);
         // Separate booster and cutting volumes share one pommel and split edge.
@@ -31,8 +31,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             new Vector3(-0.048f, 0.59f, 0f),
             new Vector3(-0.042f, -0.34f, 0f),
             new Vector3(-0.072f, -0.44f, 0f));
-        AddBuffLine(visual.CrestLines, parent, 0.012f, HealingFieldAuraGlow, false, hilt,
-            new Vector3(BarrierBandNear, 0.6f, 0f),
+        AddBuffLine(visual.CrestLines, parent, 0.012f, .82f, false, hilt,
+            new Vector3(.055f, 0.6f, 0f),
             new Vector3(0.042f, -0.33f, 0f),
             new Vector3(0.072f, -0.44f, 0f));
         AddBuffLine(visual.CrestLines, parent, 0.009f, 0.93f, false, hilt,
@@ -90,7 +90,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         Color hotCore = new Color(1f, 0.93f, 0.87f, 0.99f);
         Color boosterEdge = new Color(1f, 0.67f, 0.58f, 0.83f);
         Facet(new Color(1f, 0.3f, 0.26f, 0.69f),
-            new Vector2(0f, 0.89f), new Vector2(BarrierBandNear, 0.6f),
+            new Vector2(0f, 0.89f), new Vector2(.055f, 0.6f),
             new Vector2(0.042f, -0.34f), new Vector2(0f, -0.45f), new Vector2(0.009f, 0.55f));
         Facet(hotCore, new Vector2(0f, 0.89f), new Vector2(0.009f, 0.55f),
             new Vector2(0f, -0.45f), new Vector2(-0.042f, -0.34f), new Vector2(-0.048f, 0.59f));
@@ -187,7 +187,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // At age 0 the input is 0.275, so reveal starts near 0.19 rather than 0. It reaches 1 at
         // about 0.066 s.
         float reveal = Mathf.SmoothStep(0f, 1f, (age + 0.025f) / 0.091f);
-        float trigger = 1f - Mathf.SmoothStep(0f, 1f, (age - SlashSweepFadeStart) / 0.34f);
+        float trigger = 1f - Mathf.SmoothStep(0f, 1f, (age - .22f) / 0.34f);
         // trail stays at 1 until 0.155 s and reaches 0 at 0.53 s.
         float trail = 1f - Mathf.SmoothStep(0f, 1f, (age - 0.155f) / 0.375f);
         float amount = fade * reveal;
@@ -236,7 +236,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // an unstable direction, so -forward is used instead.
         away = away.sqrMagnitude > 0.002f ? away.normalized : -forward;
         visual.Crest.SetPositionAndRotation(
-            feet + Vector3.up * height * (isLocal ? ReviveSealRadius : 1.39f) - away * (isLocal ? 1.85f : 0.48f),
+            feet + Vector3.up * height * (isLocal ? 1.67f : 1.39f) - away * (isLocal ? 1.85f : 0.48f),
             Quaternion.LookRotation(away));
         visual.Crest.localScale = Vector3.one * Mathf.Lerp(0.73f, 1.02f, spread) * (isLocal ? 0.69f : 1f);
         if (visual.CrestChevrons)
@@ -272,7 +272,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 
         particles.Ignition = NewMeleeBuffSparkEmitter(root, "Melee ignition needles", meleeBuffNeedleInk, 32, needle: true);
         particles.Rising = NewMeleeBuffSparkEmitter(root, "Melee rising sparks", meleeBuffNeedleInk, 12, needle: true, riseIn: true);
-        particles.Embers = NewMeleeBuffSparkEmitter(root, "Melee scarlet embers", meleeBuffEmberInk, HealerAreaIcon, riseIn: true);
+        particles.Embers = NewMeleeBuffSparkEmitter(root, "Melee scarlet embers", meleeBuffEmberInk, 20, riseIn: true);
         particles.Flares = NewMeleeBuffSparkEmitter(root, "Melee pin glints", meleeBuffFlareInk, 8);
         return particles;
     }
@@ -344,10 +344,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         for (int u = 0; u < height; u++)
         {
             float along = (u + 0.5f) / height;
-            float headLocal = (along - 0.71f) / MeleePullDashTrailRelease;
+            float headLocal = (along - 0.71f) / .2f;
             // This is a Gaussian bump that peaks at 71% of the way along, forming the spark head.
             float head = Mathf.Exp(-headLocal * headLocal);
-            float fade = 1f - Mathf.SmoothStep(0f, 1f, (along - 0.79f) / SlashBodyTrailRelease);
+            float fade = 1f - Mathf.SmoothStep(0f, 1f, (along - 0.79f) / .18f);
             float extent = Mathf.SmoothStep(0f, 1f, (along - 0.016f) / 0.27f);
             float thickness = (0.11f + 0.7f * head) * extent * fade;
             for (int x = 0; x < width; x++)

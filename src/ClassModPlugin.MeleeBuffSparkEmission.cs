@@ -64,9 +64,9 @@ namespace RepoClassMod {
                         MeleeVisualRange(0.054f, 0.073f), 0.12f);
             }
             if (slice == 0 && particles.Flares && BuffSparkKeepsViewClear(view, grip,
-                Vector3.up, FireChargeArcInnerRadius))
+                Vector3.up, .14f))
                 Emit(particles.Flares, grip, Vector3.up * 0.6f, Color.white,
-                    RoleNameSlant, 0.13f);
+                    .1f, 0.13f);
         }
 
         private void EmitMeleeBuffRisingSparks(
@@ -157,7 +157,7 @@ namespace RepoClassMod {
                         : (extents.y > extents.z ? Vector3.up : Vector3.forward);
                     var candidate = renderer.transform.TransformPoint(
                         bounds.center + Vector3.Scale(axis, extents)
-                        * MeleeVisualRange(-0.82f, BuffFloorRadius));
+                        * MeleeVisualRange(-0.82f, .92f));
                     if ((candidate - center).sqrMagnitude < 1.8f * 1.8f)
                         position = candidate + radial * 0.072f;
                 }
@@ -192,7 +192,7 @@ namespace RepoClassMod {
 
         private static Color BuffSparkTint(int i)
         {
-            return i % FirstCasterIcon == 0 ? Color.white
+            return i % 11 == 0 ? Color.white
                 : (i % 4 == 0 ? new Color(1, 0.84f, 0.6f) : new Color(1, 0.57f, 0.4f));
         }
 
@@ -332,7 +332,7 @@ namespace RepoClassMod {
                 && source.gameObject.activeInHierarchy
                 && source.shadowCastingMode != ShadowCastingMode.ShadowsOnly
                 && (camera.cullingMask & (1 << source.gameObject.layer)) != 0
-                && strength >= BarrierStopSkin;
+                && strength >= .006f;
         }
 
         private void UpdateBuffRim(MeleeBuffSurfaceSet surfaces, Camera camera,

@@ -42,10 +42,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             age, fade, isLocal);
         DrawMeleeBuffFloor(visual, feet, age, fade, isLocal);
 
-        // Orbits start revealing at SlashSweepFadeStart and reach full strength .31 s later.
-        var revealAge = (age - SlashSweepFadeStart) / .31f;
+        // Orbits start revealing at 0.22 and reach full strength .31 s later.
+        var revealAge = (age - .22f) / .31f;
         var reveal = Mathf.SmoothStep(0f, 1f, revealAge) * fade *
-            (isLocal ? HealingFieldAuraGlow : 1f);
+            (isLocal ? .82f : 1f);
         for (var index = 0;index < visual.Orbits.Count;index++)
         {
             var item = visual.Orbits[index];
@@ -59,7 +59,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // Shimmer stays between .66 and 1.
             var shimmer = .83f + .17f * Mathf.Sin(age * (4.4f + index) + index * 2.05f);
             TintBuffRibbon(ribbon, reveal * shimmer *
-                (index == 2 ? .8f : RoleGuideHudRatio));
+                (index == 2 ? .8f : .95f));
         }
     }
 
@@ -346,7 +346,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         route.PullTiming = timing;
         var start = route.Points[0];
         var surfaceY = start.y;
-        DashGround(start, start.y + MeleePullDashTrailRelease, mapMask, out surfaceY);
+        DashGround(start, start.y + .2f, mapMask, out surfaceY);
         var run = new MeleeDashRun(actor, player, state, route,
             DashBodyFor(player, start, start.y - surfaceY), CombatStamp)
         {

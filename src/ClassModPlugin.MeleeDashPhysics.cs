@@ -80,7 +80,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             var time = i / 22050f;
             var normalized = time / seconds;
             if (cue == DarkCue.Charge) {
-                samples[i] = 0.29f * Tone(47f, time) + FireChargeArcInnerRadius * Tone(71.5f, time) + 0.11f * Tone(99f, time) * (0.65f + 0.35f * Tone(1.5f, time)) + 0.09f * Tone(142.5f, time);
+                samples[i] = 0.29f * Tone(47f, time) + .14f * Tone(71.5f, time) + 0.11f * Tone(99f, time) * (0.65f + 0.35f * Tone(1.5f, time)) + 0.09f * Tone(142.5f, time);
             } else {
                 var raw = SpellNoise(ref seed);
                 // Two one-pole low-pass filters on the same noise. Diffusion (0.018) is smoother;
@@ -90,11 +90,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 // clip and then holds.
                 var frequency = cue == DarkCue.Impact ? Mathf.Lerp(stage == 2 ? 76f : 62f, 37f, normalized * 3f) :
                     cue == DarkCue.Descent ? Mathf.Lerp(35f, 70f, normalized * normalized) :
-                    Mathf.Lerp(stage == 8 ? CastLabelHeight : 122f, stage == 8 ? 38f : 59f, normalized);
+                    Mathf.Lerp(stage == 8 ? 67f : 122f, stage == 8 ? 38f : 59f, normalized);
                 // Accumulating phase keeps the waveform continuous while the frequency sweeps.
                 // Multiplying a changing frequency by time would make the pitch jump.
                 phase += Mathf.PI * 2f * frequency / 22050f;
-                var modulation = FireChargeUpgradeDuration * Mathf.Sin(phase) + 0.22f * Mathf.Sin(phase * 1.47f + roughness) + 0.12f * Mathf.Sin(phase * 2.09f + diffusion * 2f);
+                var modulation = .43f * Mathf.Sin(phase) + 0.22f * Mathf.Sin(phase * 1.47f + roughness) + 0.12f * Mathf.Sin(phase * 2.09f + diffusion * 2f);
                 // Unity's SmoothStep clamps its input, so decay stays 1 for the first 60% of the
                 // clip and fades to 0 at the end.
                 var decay = 1f - Mathf.SmoothStep(0f, 1f, (normalized - 0.6f) / 0.4f);

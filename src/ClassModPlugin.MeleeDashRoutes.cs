@@ -19,7 +19,7 @@ namespace RepoClassMod
         {
             // The start must stand within 1.2 of the ground. That gap becomes the eye clearance
             // kept along the whole route.
-            if (!DashGround(start, start.y + MeleePullDashTrailRelease, mask, out float startGround) ||
+            if (!DashGround(start, start.y + .2f, mask, out float startGround) ||
                 Mathf.Abs(start.y - startGround) > 1.2f) return null;
             float eyeClearance = start.y - startGround;
             DashBody body = DashBodyFor(player, start, eyeClearance);
@@ -59,11 +59,11 @@ namespace RepoClassMod
                     if (blocked || !DashGround(edge, maximumGround, mask, out float edgeGround))
                     {
                         // Only an unblocked edge with nothing below becomes a fatal fall, ending
-                        // on a point TrackingHeightRange below the lip.
+                        // on a point 2.4 below the lip.
                         if (!blocked && DashFallsIntoVoid(edge, maximumGround, mask))
                         {
                             points.Add(edge);
-                            points.Add(edge + Vector3.down * TrackingHeightRange);
+                            points.Add(edge + Vector3.down * 2.4f);
                             return new DashRoute(points.ToArray(), true);
                         }
                         float clippedAt = Mathf.Min(blockedAt, safe - traveled);
@@ -210,7 +210,7 @@ namespace RepoClassMod
                 {
                     PlayerAvatar player = PlayerController.instance.playerAvatarScript;
                     Vector3 position = player.transform.position;
-                    DashGround(position, position.y + MeleePullDashTrailRelease, DashMapMask(), out float ground);
+                    DashGround(position, position.y + .2f, DashMapMask(), out float ground);
                     // The body is measured where this player stands now rather than at the route's
                     // first point.
                     localDashBody = DashBodyFor(player, position, position.y - ground);
@@ -266,7 +266,7 @@ namespace RepoClassMod
                     localDashContactFraction = contact;
                 fraction = Mathf.Min(fraction, localDashContactFraction);
                 if (localDashContactFraction < 1f)
-                    dashTimer = Mathf.Max(DashHeightEpsilon, dashTimer);
+                    dashTimer = Mathf.Max(.0001f, dashTimer);
             }
             Vector3 pose = route.Position(fraction);
             Rigidbody body = ControllerBody(controller);
@@ -325,7 +325,7 @@ namespace RepoClassMod
             float age = Mathf.Max(0f, (float)(Now - started));
             // The sigil appears only for a fresh cast with a long enough lead, placed at 86 % of
             // that lead.
-            if (age < MeleeBuffBurstDuration && lead > 0.4f)
+            if (age < .56f && lead > 0.4f)
                 StartCoroutine(ShowFireDartSigil(start + axis * (lead * 0.86f), -direction,
                     age, lead * 0.38f, false, dark));
             FireDartAxes(direction, out Vector3 _, out Vector3 up);
@@ -479,9 +479,9 @@ namespace RepoClassMod
                     // Local -z is behind the dart, whose root faces along the flight direction.
                     points[i] = new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, -percent);
                 }
-                float alpha = (trailing ? 0.74f : RoleGuideHudRatio) + 0.12f * Mathf.Sin(age * 24f + offset);
+                float alpha = (trailing ? 0.74f : .95f) + 0.12f * Mathf.Sin(age * 24f + offset);
                 (LineRenderer crest, LineRenderer ridge, LineRenderer core) = wake[lane];
-                UpdateEnergyLine(crest, points, alpha, TankGuardCircleRadius);
+                UpdateEnergyLine(crest, points, alpha, 1.38f);
                 UpdateEnergyLine(ridge, points, alpha * (dark ? 0.38f : 0.72f), 1.16f);
                 UpdateEnergyLine(core, points, alpha * (dark ? 0.12f : 0.22f), 1f);
             }
@@ -511,7 +511,7 @@ namespace RepoClassMod
             int count = large ? 4 : 2;
             for (int s = 0; s < count; s++)
             {
-                float angle = age * 31f + s * BuffSparkAngle;
+                float angle = age * 31f + s * 2.399963f;
                 Vector3 radial = root.right * Mathf.Cos(angle) + root.up * Mathf.Sin(angle);
                 Vector3 point = root.position - root.forward * (behind * (0.61f + s * 0.15f)) +
                                 radial * (radius * (0.67f + s * 0.11f));
@@ -532,9 +532,9 @@ namespace RepoClassMod
             // With no surface hit, the impact faces back along the aim.
             Vector3 outward = hit ? wall.normal : -aim;
             PlayFireImpactVolume(center, outward, hit, 2, mask, dark, ownerActor);
-            // The sigil radius is twice the cast radius, scaled by BuffFloorRadius.
+            // The sigil radius is twice the cast radius, scaled by 0.92.
             float secret = 2f * CastRules.Radius(2, false);
-            const float finalRing = BuffFloorRadius;
+            const float finalRing = .92f;
             StartCoroutine(ShowFireDartSigil(center - aim * 0.035f, -aim, 0f, secret * finalRing, true, dark));
             return true;
         }

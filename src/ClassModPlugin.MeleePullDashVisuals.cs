@@ -54,11 +54,11 @@ namespace RepoClassMod
         private static Vector3 MeleeDashDirection(PlayerController player)
         {
             Vector3 input = new Vector3(SemiFunc.InputMovementX(), 0f, SemiFunc.InputMovementY());
-            if (input.sqrMagnitude >= DashHeightEpsilon)
+            if (input.sqrMagnitude >= .0001f)
                 return player.transform.TransformDirection(input);
             Vector3 aim = LocalAim(player.playerAvatarScript);
             aim.y = 0f;
-            return aim.sqrMagnitude >= DashHeightEpsilon ? aim : player.transform.forward;
+            return aim.sqrMagnitude >= .0001f ? aim : player.transform.forward;
         }
 
         private string UseMeleeDash(int actor, PlayerAvatar player, CombatState state, double now, float energy, Vector3 aim)
@@ -117,7 +117,7 @@ namespace RepoClassMod
                 float roughness = 0.045f * Mathf.Sin(angle * 5f + 0.9f)
                     + 0.036f * Mathf.Sin(angle * 11f - 0.75f) + 0.025f * Mathf.Sin(angle * 26f);
                 float lift = Mathf.Max(0f, Mathf.Sin(angle * 5f + 1.36f)) *
-                    (0.52f + 0.48f * Mathf.Sin(angle * 13f + TrackingStepHeight));
+                    (0.52f + 0.48f * Mathf.Sin(angle * 13f + .65f));
                 float energy = Mathf.Clamp01(0.77f + 0.23f * Mathf.Cos(angle * 3f - 0.9f) +
                     0.11f * Mathf.Sin(angle * 19f));
                 // Each sector's reach is cut short at the first map hit within 3.48.
@@ -185,7 +185,7 @@ namespace RepoClassMod
             // of the expansion happens early.
             float fast = 1f - Mathf.Pow(1f - Mathf.Clamp01(age / 0.29f), 3f);
             float radius = Mathf.Lerp(0.28f, PullWaveRadius, fast);
-            float fade = 1f - Mathf.SmoothStep(0f, 1f, (age - BarrierBandNear) / 0.31f);
+            float fade = 1f - Mathf.SmoothStep(0f, 1f, (age - .055f) / 0.31f);
             // The ripple layer starts 0.068 s behind the front, then fades in over 0.048 s.
             float trailAge = Mathf.Max(0f, age - 0.068f);
             float shearProgress = 1f - Mathf.Pow(1f - Mathf.Clamp01(trailAge / 0.36f), 2f);
@@ -194,13 +194,13 @@ namespace RepoClassMod
                 (1f - Mathf.SmoothStep(0f, 1f, (trailAge - 0.085f) / 0.32f));
             WriteMeleePullDashWave(impact, 0, radius, Mathf.Lerp(0.59f, 1.12f, fast), 1f, fade);
             WriteMeleePullDashWave(impact, PullWaveSegments * PullWaveProfile.Length, shearRadius,
-                0.55f, MeleePullDashTrailRelease, trailFade * 0.21f);
+                0.55f, .2f, trailFade * 0.21f);
             impact.Mesh.vertices = impact.Vertices;
             impact.Mesh.colors32 = impact.Colors;
             impact.Flash.color = PullWaveRed;
             // Quadratic falloff that reaches zero at age 0.26 and stays there, because of the
             // clamp.
-            impact.Flash.intensity = RevealDuration * Mathf.Pow(1f - Mathf.Clamp01(age / 0.26f), 2f);
+            impact.Flash.intensity = 2.8f * Mathf.Pow(1f - Mathf.Clamp01(age / 0.26f), 2f);
         }
 
         private static void WriteMeleePullDashWave(MeleePullDashImpact impact, int vertex,
@@ -247,7 +247,7 @@ namespace RepoClassMod
                 if (impact.Sparks && sector.ClearDistance > 0.38f)
                 {
                     float emitter = MeleeVisualRange(0.15f, 0.27f);
-                    float start = MeleeVisualRange(SlashSweepFadeStart, 0.36f);
+                    float start = MeleeVisualRange(.22f, 0.36f);
                     // Caps the outward speed so that speed times the emitter value does not exceed
                     // the clear distance beyond the start point, which keeps sparks short of the
                     // obstacle.
@@ -261,13 +261,13 @@ namespace RepoClassMod
                 if (impact.Dust && segment % 6 == 0 && sector.ClearDistance >= 0.7f)
                 {
                     Vector3 point = floor.position + direction * MeleeVisualRange(0.35f,
-                        Mathf.Min(ReviveChargeRadius, sector.ClearDistance - 0.16f));
+                        Mathf.Min(1.1f, sector.ClearDistance - 0.16f));
                     // Dust is skipped when no floor is found or the floor is too far above or
                     // below the sample point, for example past a ledge.
                     if (!MeteorTerrain.TryGroundEffectFloor(point, out var floorHit) ||
-                        Mathf.Abs(floorHit.point.y - point.y) > SlashSweepFadeStart) continue;
-                    Vector3 velocity = direction * MeleeVisualRange(0.9f, 1.8f) + floorHit.normal * MeleeVisualRange(SlashSweepFadeStart, 0.52f);
-                    Emit(impact.Dust, floorHit.point + floorHit.normal * BarrierBandNear, velocity,
+                        Mathf.Abs(floorHit.point.y - point.y) > .22f) continue;
+                    Vector3 velocity = direction * MeleeVisualRange(0.9f, 1.8f) + floorHit.normal * MeleeVisualRange(.22f, 0.52f);
+                    Emit(impact.Dust, floorHit.point + floorHit.normal * .055f, velocity,
                         new Color(0.59f, 0.25f, 0.2f, 0.34f), MeleeVisualRange(0.3f, 0.58f), MeleeVisualRange(0.29f, 0.48f));
                 }
             }
@@ -289,7 +289,7 @@ namespace RepoClassMod
             // is zero, and every streak collapses onto the route line.
             Vector3 side = Vector3.Cross(Vector3.up, forward.normalized);
             float? footOffset;
-            if (!DashGround(landing, landing.y + MeleePullDashTrailRelease, DashMapMask(), out float floorY))
+            if (!DashGround(landing, landing.y + .2f, DashMapMask(), out float floorY))
                 footOffset = null;
             else
                 footOffset = landing.y - floorY;
@@ -310,7 +310,7 @@ namespace RepoClassMod
                 {
                     core = NewEnergyLine(root, coreMaterial, streak.Item5);
                     core.sortingOrder = 2;
-                    var shearColor = Color.Lerp(MeleePullTrailRed, MeleePullTrailHotRed, i < 2 ? 1f : MeleeBuffBurstDuration);
+                    var shearColor = Color.Lerp(MeleePullTrailRed, MeleePullTrailHotRed, i < 2 ? 1f : .56f);
                     SetEnergyGradient(core, ascend, MeleePullTrailRed, shearColor);
                 }
                 if (haloMaterial)
@@ -400,7 +400,7 @@ namespace RepoClassMod
         {
             DashRoute route = visual.Route;
             Vector3 landing = route.Points[route.Points.Length - 1];
-            if (DashGround(landing, landing.y + MeleePullDashTrailRelease, DashMapMask(),
+            if (DashGround(landing, landing.y + .2f, DashMapMask(),
                 out float floorY) && Math.Abs(landing.y - floorY) <= 1.2f)
                 landing.y = floorY;
             Vector3 normal = Vector3.up;
@@ -536,7 +536,7 @@ namespace RepoClassMod
             // With no usable material, the vortex has no strokes and draws nothing.
             if (!coreMaterial && !flowMaterial && !haloMaterial) return new MeleePullDashVortex(Array.Empty<PullVortexStroke>());
             var meleeActivation = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.2f, 0.23f),
-                new Keyframe(0.63f, BuffFloorRadius), new Keyframe(0.81f, 1f),
+                new Keyframe(0.63f, .92f), new Keyframe(0.81f, 1f),
                 new Keyframe(1f, 0f));
             var meleeRed = new Color(1f, 0.025f, 0.065f);
             var meleeTip = new Color(1f, 0.245f, 0.205f);
@@ -561,16 +561,16 @@ namespace RepoClassMod
             }
             var heatStart = new Color(1f, 0.69f, 0.61f);
             var strokes = new[] {
-                Stroke(0.34f, 2.61f, 0.98f, SlashSweepFadeStart, 0f, 0.095f, 1f, heatStart),
+                Stroke(0.34f, 2.61f, 0.98f, .22f, 0f, 0.095f, 1f, heatStart),
                 Stroke(2.76f, 2.3f, 0.85f, 0.54f, 0.025f, 0.075f, 0.93f, heatStart),
                 Stroke(4.36f, 1.98f, 0.96f, 1.07f, 0.085f, 0.069f, 0.93f, meleeTip),
                 Stroke(1.87f, 2.04f, 0.8f, 0.89f, 0.062f, 0.047f, 0.85f, meleeTip),
                 Stroke(5.05f, 1.77f, 0.83f, 0.34f, 0.04f, 0.043f, 0.8f, meleeTip),
-                Stroke(3.61f, 1.83f, 1.02f, TrackingStepHeight, 0.115f, 0.036f, 0.7f, meleeTip),
+                Stroke(3.61f, 1.83f, 1.02f, .65f, 0.115f, 0.036f, 0.7f, meleeTip),
                 Stroke(0.07f, 1.4f, 0.93f, 0.51f, 0.107f, 0.025f, 0.73f, heatStart),
                 Stroke(2.25f, 1.69f, 0.93f, 1.18f, 0.139f, 0.023f, 0.72f, meleeTip),
-                Stroke(5.83f, 1.29f, 1.02f, SlashBodyTrailRelease, 0.129f,
-                    0.022f, TrackingStepHeight, meleeTip),
+                Stroke(5.83f, 1.29f, 1.02f, .18f, 0.129f,
+                    0.022f, .65f, meleeTip),
             };
             return new MeleePullDashVortex(strokes);
         }

@@ -145,7 +145,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             var away = body.position - landing;
             away.y = 0f;
             body.AddTorque(Vector3.Cross(Vector3.up, away.sqrMagnitude > .0001f ? away.normalized : Vector3.forward)
-                * ReviveCastSeconds, ForceMode.VelocityChange);
+                * 3.5f, ForceMode.VelocityChange);
         }
     }
 

@@ -227,7 +227,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 mesh.Drawn = progress;
             }
             TintRune(visual.Crescent, Color.white, alpha);
-            TintRune(mesh.Glow, new Color(1f, 0.31f, SlashSweepFadeStart), alpha * 0.29f);
+            TintRune(mesh.Glow, new Color(1f, 0.31f, .22f), alpha * 0.29f);
         }
 
         foreach ((LineRenderer core, LineRenderer halo, Vector3[] points, float from, float to, float gain) in visual.SweepFilaments)
@@ -290,7 +290,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             float envelope = Mathf.Sin(progress * Mathf.PI);
             points[point] = SlashSweepPoint(time,
                 offset + 0.09f * envelope * Mathf.Sin(progress * 5.8f),
-                lift * envelope + 0.046f * Mathf.Sin(time * GlassWordSpace));
+                lift * envelope + 0.046f * Mathf.Sin(time * 16));
         }
         LineRenderer core = MeleeLine(visual.Sweep, width, points);
         core.shadowCastingMode = ShadowCastingMode.Off;
@@ -308,13 +308,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         float eased = Mathf.Clamp01(t);
         // About 251 degrees: a nearly full low circle in the work/action plane.
         float angle = Mathf.LerpUnclamped(-126f, 125f, t) * Mathf.Deg2Rad;
-        float radius = 1.98f + 0.29f * eased + RoleNameSlant * Mathf.Sin(2.2f * eased) + offset;
+        float radius = 1.98f + 0.29f * eased + .1f * Mathf.Sin(2.2f * eased) + offset;
         float pinchSpan = Mathf.Sin(eased * Mathf.PI);
         // Starts at the player, clears the floor early, then rises into a broad end.
         float height101 = 0.091f + 0.13f * Mathf.Pow(1f - eased, 3f) + 0.12f * eased + 1.58f * Mathf.Pow(eased, 2.46f) - 0.154f * pinchSpan * pinchSpan;
         // Same single line, pinched in the middle rather than repositioned into another band.
         float pinch = -offset * Mathf.Lerp(0.24f, 0.58f, eased);
-        return new Vector3(radius * Mathf.Sin(angle), Mathf.Max(0.036f, height101 + pinch + height), radius * Mathf.Cos(angle) * 0.89f + SlashSweepFadeStart);
+        return new Vector3(radius * Mathf.Sin(angle), Mathf.Max(0.036f, height101 + pinch + height), radius * Mathf.Cos(angle) * 0.89f + .22f);
     }
 
     private static Mesh BuildSlashCrescent()
@@ -513,7 +513,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         particles.Embers = NewSlashEmitter(parent, "Red slash embers", sparkMaterial, 560, false);
         particles.Streaks = NewSlashStreaks(parent, "Red slash speed sparks", pulsedStarMaterial, 300);
         particles.Stars = NewSlashEmitter(parent, "Cut contact flares", pulsedStarMaterial, 48, false);
-        if (dust) particles.Dust = NewSlashEmitter(parent, "Slash floor dust", AuthoredVfxMaterial("meteor-ground-smoke", true), PullWaveSegments, true);
+        if (dust) particles.Dust = NewSlashEmitter(parent, "Slash floor dust", AuthoredVfxMaterial("meteor-ground-smoke", true), 80, true);
         return particles;
     }
 
@@ -545,7 +545,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         Gradient history = new Gradient();
         history.SetKeys(
             new[] { new GradientColorKey(SlashCoral, 0f), new GradientColorKey(SlashSparkRed, 1f) },
-            new[] { new GradientAlphaKey(0.94f, 0f), new GradientAlphaKey(MeleeBuffBurstDuration, 0.32f), new GradientAlphaKey(0f, 1f) });
+            new[] { new GradientAlphaKey(0.94f, 0f), new GradientAlphaKey(.56f, 0.32f), new GradientAlphaKey(0f, 1f) });
         trail.colorOverTrail = history;
         return streaks;
     }

@@ -193,7 +193,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                         velocity,
                         color,
                         MeleeVisualRange(.026f, .052f),
-                        MeleeVisualRange(FireChargeArcInnerRadius, SlashSweepFadeStart));
+                        MeleeVisualRange(.14f, .22f));
                 }
             }
 
@@ -405,7 +405,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         flash.transform.position = contactHold > movingEmber
             ? visual.LastContact
             : visual.Route.Position(progress) + Vector3.up * SlashTraceHeight;
-        flash.color = Color.Lerp(SlashRed, SlashCoral, Mathf.Clamp01(contactHold * SlashBodyTrailRelease));
+        flash.color = Color.Lerp(SlashRed, SlashCoral, Mathf.Clamp01(contactHold * .18f));
         flash.intensity = power * Mathf.Max(movingEmber, contactHold);
     }
 
@@ -532,7 +532,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 velocity,
                 index % 4 == 0 ? MeleeHot : index % 2 == 0 ? MeleeRed : MeleeOrange,
                 MeleeVisualRange(.035f, .16f),
-                MeleeVisualRange(SlashBodyTrailRelease, FireChargeUpgradeDuration));
+                MeleeVisualRange(.18f, .43f));
         }
     }
 

@@ -49,9 +49,9 @@ namespace RepoClassMod
             while (start < 5.54f)
             {
                 // Raising the 0..1 weight to 1.8 biases bursts toward the quieter end.
-                float strength = Mathf.Lerp(SlashBodyTrailRelease, 0.78f, Mathf.Pow(Next(), 1.8f));
-                float decay = Mathf.Lerp(BarrierStopSkin, 0.025f, Next());
-                float cutoff = Mathf.Lerp(0.23f, GuardShellRadius, Next());
+                float strength = Mathf.Lerp(.18f, 0.78f, Mathf.Pow(Next(), 1.8f));
+                float decay = Mathf.Lerp(.006f, 0.025f, Next());
+                float cutoff = Mathf.Lerp(0.23f, .71f, Next());
                 int begin = (int)(start * 22050f);
                 // A burst lasts five decay constants, where exp(-5) is under 0.7%. It is clamped
                 // so the last burst never writes past the buffer. Start stays under 5.54 s, that
@@ -75,7 +75,7 @@ namespace RepoClassMod
             for (int i = 0; i < result.Length; i++)
             {
                 float time = i / 22050f;
-                float fade = Mathf.SmoothStep(0f, 1f, time / RoleNameSlant);
+                float fade = Mathf.SmoothStep(0f, 1f, time / .1f);
                 // The strength curve is read 0.3 s ahead of the sample time.
                 float ember = MeteorEmberStrength(time + 0.3f);
                 result[i] *= fade * ember;
@@ -192,7 +192,7 @@ namespace RepoClassMod
             var accents = new MeteorReadyAccents(material ? MeteorAccentOrbits.Length : 0);
             AnimationCurve taper = new AnimationCurve(
                 new Keyframe(0f, 0.02f),
-                new Keyframe(0.34f, SlashSweepFadeStart),
+                new Keyframe(0.34f, .22f),
                 new Keyframe(0.69f, 1f),
                 new Keyframe(0.85f, 0.74f),
                 new Keyframe(1f, 0.04f));
@@ -223,14 +223,14 @@ namespace RepoClassMod
 
         private static (Gradient Flame, Gradient Violet) MeteorAccentPalette(bool dark)
         {
-            Color tail = dark ? DarkMeteorEdge : new Color(BuffFloorRadius, 0.07f, 0.012f);
+            Color tail = dark ? DarkMeteorEdge : new Color(.92f, 0.07f, 0.012f);
             Color edge = dark ? DarkMeteorViolet : new Color(1f, 0.33f, 0.048f);
-            Color core = dark ? DarkMeteorHighlight : new Color(1f, 0.965f, GuardShellRadius);
+            Color core = dark ? DarkMeteorHighlight : new Color(1f, 0.965f, .71f);
             GradientAlphaKey[] opacity = {
                 new GradientAlphaKey(0f, 0f),
-                new GradientAlphaKey(BarrierRiseDuration, 0.34f),
+                new GradientAlphaKey(.28f, 0.34f),
                 new GradientAlphaKey(1f, 0.72f),
-                new GradientAlphaKey(GuardShellRadius, 0.86f),
+                new GradientAlphaKey(.71f, 0.86f),
                 new GradientAlphaKey(0f, 1f)
             };
             // Both gradients share the tail, edge and alpha keys and differ only at the 0.73 key.
@@ -321,7 +321,7 @@ namespace RepoClassMod
                 for (int point = 0; point < accents.SpurPoints.Length; point++)
                 {
                     float direct = point / (accents.SpurPoints.Length - 1f);
-                    float theta = meet + arc * (MeleeBuffBurstDuration * direct + 0.15f * direct * direct);
+                    float theta = meet + arc * (.56f * direct + 0.15f * direct * direct);
                     float bow = Mathf.Sin(direct * 1.77f) *
                                 (0.049f + shimmer * 0.031f);
                     float lift = 0.013f + sign * direct * (0.014f + shimmer * 0.009f);
@@ -330,10 +330,10 @@ namespace RepoClassMod
                 }
                 float marine = size * Mathf.Lerp(0.026f, 0.042f, shimmer);
                 Draw(hook, accents.FilamentPoints, marine, opacity);
-                Draw(spur, accents.SpurPoints, marine * SlashTraceHeight, opacity * 0.69f);
+                Draw(spur, accents.SpurPoints, marine * .62f, opacity * 0.69f);
                 if (halo)
                 {
-                    Draw(halo, accents.FilamentPoints, marine * (dark ? 1.7f : MeteorEmberFadeStart),
+                    Draw(halo, accents.FilamentPoints, marine * (dark ? 1.7f : 2.35f),
                         opacity * (dark ? 0.26f : 0.37f));
                 }
             }
@@ -343,7 +343,7 @@ namespace RepoClassMod
             float angle, float radius, float height)
         {
             return tilt * new Vector3(Mathf.Cos(angle) * radius, height,
-                Mathf.Sin(angle) * radius * RoleGuideHudRatio) * size;
+                Mathf.Sin(angle) * radius * .95f) * size;
         }
 
         private MeteorReadyParticles CreateMeteorReadyParticles(Transform parent, bool dark)
@@ -431,7 +431,7 @@ namespace RepoClassMod
                 Quaternion tilt = locally * Quaternion.Euler(
                     orbit.Start + Mathf.Sin(age * 1.7f + wave) * 9f,
                     orbit.Lateral + age * (wave % 2 == 0 ? 25f : -18f),
-                    orbit.Vertical + 11f * Mathf.Sin(age * GlassGlyphTracking + wave * 1.6f));
+                    orbit.Vertical + 11f * Mathf.Sin(age * 1.5f + wave * 1.6f));
                 float phase = age * orbit.Spin + wave * BuffSparkAngle;
                 float sign = Mathf.Sign(orbit.Spin);
                 for (int spark = 0; spark < 22; spark++)
@@ -479,12 +479,12 @@ namespace RepoClassMod
                 Quaternion tilt = locally *
                                   Quaternion.Euler(Mathf.Lerp(21f, 76f, heat), stray * 137.50777f, 0f);
                 float straySign = stray % 2 == 0 ? 1f : -1f;
-                float phase = startedAt * (8.7f + life * ReviveCastSeconds) * straySign +
+                float phase = startedAt * (8.7f + life * 3.5f) * straySign +
                               Mathf.PI * 2f * offset;
                 MeteorSparkAxes(tilt, phase, straySign, out Vector3 radial, out Vector3 tangent);
                 float displacement = size * (0.19f + offset * 0.34f);
-                Vector3 point = radial * displacement + tangent * (size * (SlashBodyTrailRelease +
-                        life * SlashBodyTrailRelease)) +
+                Vector3 point = radial * displacement + tangent * (size * (.18f +
+                        life * .18f)) +
                                 axis * (size * (heat - 0.44f) * 0.23f);
                 Vector3 end = radial * (size * (0.93f + side * 0.16f)) + point * travel;
                 float tailLength = size * Mathf.Lerp(0.068f, 0.254f, life) * (1f - 0.29f * travel);
@@ -535,7 +535,7 @@ namespace RepoClassMod
                 {
                     particles.Vertices[vertex] = center + normal * (width * row.Width *
                                                                     column.Side);
-                    Color edge = Color.Lerp(particles.Rim, body, Mathf.Lerp(SlashBodyTrailRelease, 1f, column.Bloom));
+                    Color edge = Color.Lerp(particles.Rim, body, Mathf.Lerp(.18f, 1f, column.Bloom));
                     edge = Color.Lerp(edge, particles.Head, row.Bloom * column.Bloom * bloom);
                     edge.a = row.Alpha * column.Alpha * opacity;
                     particles.Colors[vertex++] = edge;
@@ -556,7 +556,7 @@ namespace RepoClassMod
             // A deterministic hash with unchecked wrapping, so the same seed gives the same value
             // every frame.
             uint x = (uint)(seed * 747796405 + 2891336453);
-            uint n = ((x >> (int)((x >> MeleeDashIcon) + 4)) ^ x) * 277803737U;
+            uint n = ((x >> (int)((x >> 28) + 4)) ^ x) * 277803737U;
             // & binds tighter than ^, and n >> 22 has only 10 bits, so the result stays within
             // 0..65535 and the return value within 0..1.
             return ((n >> 22) ^ n & 65535U) / 65535f;
@@ -616,7 +616,7 @@ namespace RepoClassMod
                     up = Quaternion.LookRotation(travel) * Vector3.up;
                 }
                 Vector3 impact = AimPoint(origin,
-                    (travel + up * ReviveCastMoveTolerance).normalized,
+                    (travel + up * .06f).normalized,
                     2.95f,
                     (int)SemiFunc.LayerMaskGetVisionObstruct(), avatar, medium);
                 float reach = Vector3.Distance(impact, origin);
@@ -627,7 +627,7 @@ namespace RepoClassMod
                 }
                 // Uses unscaled time so time-scale changes do not freeze the aura.
                 aura.Begin(impact, Quaternion.LookRotation(ground, Vector3.up),
-                    Mathf.Clamp(reach * FireChargeUpgradeDuration, ReviveCastMoveTolerance, 1.27f),
+                    Mathf.Clamp(reach * .43f, .06f, 1.27f),
                     Time.unscaledTime);
             }
             aura.Draw(Time.unscaledTime, eye.position);

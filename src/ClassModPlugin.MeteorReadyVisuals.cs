@@ -237,7 +237,7 @@ namespace RepoClassMod
                 // At age 0 the aftermath intensity is 3.65 + 4.3 + 8.05 = 16. The last term decays
                 // with a 0.125 s time constant.
                 return age < 0f
-                    ? Mathf.Lerp(TrackingNavSnapHeight, 7.8f, Descent(progress))
+                    ? Mathf.Lerp(.42f, 7.8f, Descent(progress))
                     : 3.65f * Tail(age) + 4.3f * Flash(age) + 8.05f * Mathf.Exp(-age * 8f);
             }
 
@@ -248,16 +248,16 @@ namespace RepoClassMod
             {
                 return Color.Lerp(dark ? DarkSpellLight : new Color(1f, 0.34f, 0.085f),
                     dark ? DarkMeteorViolet : new Color(1f, 0.79f, 0.52f),
-                    age < 0f ? Descent(progress) * FireChargeUpgradeDuration : AftermathReveal(age) * 0.81f);
+                    age < 0f ? Descent(progress) * .43f : AftermathReveal(age) * 0.81f);
             }
 
             public static float AtCamera(float reveal, float distance)
-            { return reveal * Mathf.SmoothStep(0f, 1f, (OfferDuration - distance) / RoleGuideDividerHeight); }
+            { return reveal * Mathf.SmoothStep(0f, 1f, (30 - distance) / 12f); }
 
             public static Color Ambient(Color original, float reveal, float darkShare)
             {
                 Color fire = new Color(0.79f, 0.64f, 0.46f, original.a);
-                Color dark = new Color(0.48f, BarrierRiseDuration, 0.78f, original.a);
+                Color dark = new Color(0.48f, .28f, 0.78f, original.a);
                 Color tint = Color.Lerp(fire, dark, darkShare);
                 // The per-channel max means the tint can only raise the ambient colour. Alpha is
                 // kept, and the weight falls from 0.78 for fire to 0.48 when fully dark.
@@ -299,7 +299,7 @@ namespace RepoClassMod
                 Dark = dark;
                 Vertices = new Vector3[count];
                 Colors = new Color32[count];
-                Rim = dark ? DarkMeteorEdge : new Color(0.94f, BarrierBandNear, 0.008f);
+                Rim = dark ? DarkMeteorEdge : new Color(0.94f, .055f, 0.008f);
                 Flame = dark ? DarkMeteorViolet : new Color(1f, 0.36f, 0.039f);
                 Head = dark ? DarkMeteorHighlight : new Color(1f, 0.94f, 0.72f);
             }
@@ -345,7 +345,7 @@ namespace RepoClassMod
                     return result;
                 }
                 this.dark = dark;
-                edge = dark ? DarkMeteorEdge : new Color(BuffFloorRadius, 0.065f, BarrierStopSkin);
+                edge = dark ? DarkMeteorEdge : new Color(.92f, 0.065f, .006f);
                 energy = dark ? DarkMeteorViolet : new Color(1f, 0.38f, 0.023f);
                 hot = dark ? DarkMeteorHighlight : new Color(1f, 0.96f, 0.72f);
                 root = new GameObject("Meteor ready orbits");
@@ -360,7 +360,7 @@ namespace RepoClassMod
                 // Width is zero at both ends and peaks at 0.9, so the glow thickens toward the
                 // head of each line.
                 AnimationCurve glowProfile = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.26f, 0.52f),
-                    new Keyframe(0.72f, BuffFloorRadius), new Keyframe(0.9f, 1), new Keyframe(1, 0));
+                    new Keyframe(0.72f, .92f), new Keyframe(0.9f, 1), new Keyframe(1, 0));
                 for (int i = 0; i < Orbits.Length; i++)
                 {
                     guides[i] = Line("Fine orbital filament", filament);
@@ -386,7 +386,7 @@ namespace RepoClassMod
                 GameObject lamp = new GameObject("Meteor charge light");
                 lamp.transform.SetParent(root.transform, false);
                 (light = NewFireDartLight(lamp, 3.6f, dark)).renderMode = LightRenderMode.ForcePixel;
-                light.color = dark ? new Color(0.55f, 0.025f, 1f) : new Color(1f, SlashSweepFadeStart, 0.032f);
+                light.color = dark ? new Color(0.55f, 0.025f, 1f) : new Color(1f, .22f, 0.032f);
             }
 
             public bool Visible { get { return root.activeSelf; } }
@@ -419,7 +419,7 @@ namespace RepoClassMod
                     float precession = tiltOffset + 9f * Mathf.Sin(age * (1.7f + i * 0.08f) + i);
                     float rotation = phase + age * (i % 2 == 0 ? 39f : -51f);
                     Quaternion tilt = frame * Quaternion.AngleAxis(rotation, Vector3.up) * Quaternion.AngleAxis(precession, Vector3.right);
-                    float rotorAngle = age * spin + i * BuffSparkAngle;
+                    float rotorAngle = age * spin + i * 2.399963f;
                     // Tail length in radians, signed with spin so the tail trails the head: 2.6,
                     // 2.97, 3.34 and 3.71 for i % 4 = 0..3.
                     float reach = Mathf.Sign(spin) * (2.6f + i % 4 * 0.37f);
@@ -438,7 +438,7 @@ namespace RepoClassMod
                     WriteRibbon(i, 0, tilt, up, radius, rotorAngle, reach, age, size, gain, eye);
                     // The second layer leads the first by sign(spin) times an offset, with 48% of
                     // the reach and 75% of the gain.
-                    WriteRibbon(i, 1, tilt, up, radius, rotorAngle + Mathf.Sign(spin) * (1.42f + FireChargeArcInnerRadius * (i % 3)),
+                    WriteRibbon(i, 1, tilt, up, radius, rotorAngle + Mathf.Sign(spin) * (1.42f + .14f * (i % 3)),
                         reach * 0.48f, age, size, gain * 0.75f, eye);
 
                     // The light reads orbit 1's arc while the shared buffer still holds it, since
@@ -447,8 +447,8 @@ namespace RepoClassMod
                     if (i == 1)
                     {
                         ((Component)light).transform.position = Vector3.Lerp(center, arc[arc.Length - 1], 0.45f);
-                        light.intensity = ignition * (RevealDuration + TrackingNavSnapHeight * Mathf.Sin(age * TankTrackingDuration)) * (dark ? SlashTraceHeight : 1f);
-                        light.range = (2.2f + size * 1.42f) * (dark ? RoleGuideHintHudRatio : 1f);
+                        light.intensity = ignition * (2.8f + .42f * Mathf.Sin(age * 15f)) * (dark ? .62f : 1f);
+                        light.range = (2.2f + size * 1.42f) * (dark ? .84f : 1f);
                     }
                 }
 
@@ -478,7 +478,7 @@ namespace RepoClassMod
                         // Outer ring radius is 0.46 size and inner is 0.386 size.
                         float radius = size * (0.46f - ring * 0.074f);
                         for (int point = 0; point < full.Length; point++) full[point] = capPoint(Tau * point / (full.Length - 1f), radius);
-                        Stroke(caps[cap, ring], full, size * (ring == 0 ? 0.022f : 0.01f), ring == 0 ? energy : edge, gain * (RoleGuideHintHudRatio - 0.36f * ring));
+                        Stroke(caps[cap, ring], full, size * (ring == 0 ? 0.022f : 0.01f), ring == 0 ? energy : edge, gain * (.84f - 0.36f * ring));
                     }
                     // The arc covers 2.37 rad and turns at 7.4 rad/s, in opposite directions on
                     // the two seals.
@@ -495,7 +495,7 @@ namespace RepoClassMod
                     diamond[1] = apex + right * (size * 0.042f);
                     diamond[2] = apex - up * (size * 0.075f);
                     diamond[3] = apex - right * (size * 0.042f);
-                    Stroke(caps[cap, 3], diamond, size * 0.019f, hot, gain * (GuardShellHeight + 0.23f * Mathf.Sin(age * 9f + cap)));
+                    Stroke(caps[cap, 3], diamond, size * 0.019f, hot, gain * (.77f + 0.23f * Mathf.Sin(age * 9f + cap)));
                 }
                 // The seal loop's local center is out of scope here, so the shaft hangs on the
                 // field center.
@@ -510,7 +510,7 @@ namespace RepoClassMod
                 int profile = RibbonProfile.Length;
                 int stream = (orbit * RibbonsPerOrbit + layer) * RibbonSamples * profile;
                 float spread = layer == 0 ? 0f : 0.046f;
-                float width = size * (layer == 1 ? 0.025f : orbit < 6 ? BarrierBandNear : 0.039f);
+                float width = size * (layer == 1 ? 0.025f : orbit < 6 ? .055f : 0.039f);
                 for (int point = 0; point < RibbonSamples; point++)
                 {
                     float t = point / (RibbonSamples - 1f);
@@ -523,7 +523,7 @@ namespace RepoClassMod
                     // and up is used instead.
                     Vector3 side = Vector3.Cross(tangent, eye - position);
                     if (!ClassModPlugin.TryNormalize(ref side)) side = Vector3.Cross(tangent, up).normalized;
-                    float emergence = Mathf.SmoothStep(0f, 1f, t / BarrierRiseDuration);
+                    float emergence = Mathf.SmoothStep(0f, 1f, t / .28f);
                     // dissolve stays 1 up to t = 0.915 and falls to 0 at the head, while emergence
                     // fades the tail, so both ends soften.
                     float dissolve = Mathf.SmoothStep(0f, 1f, (1f - t) / 0.085f);
@@ -532,7 +532,7 @@ namespace RepoClassMod
                     // 0.5 = 0.62 before fading.
                     float taper = width * (0.24f + 0.76f * Mathf.Sqrt(t)) * Mathf.Sqrt(dissolve) * guttering;
                     float glow = strength * emergence * dissolve;
-                    Color filament = Color.Lerp(edge, energy, BarrierRiseDuration + t * TrackingStepHeight);
+                    Color filament = Color.Lerp(edge, energy, .28f + t * .65f);
                     // Dark ribbons heat only near the head. At t = 0.5 heat is 0.19 + 0.81 × 0.125
                     // ≈ 0.29, against 0.8 for fire.
                     float heat = dark ? 0.19f + 0.81f * t * t * t : 0.6f + t * 0.4f;
@@ -586,7 +586,7 @@ namespace RepoClassMod
                 // The bounds are set once because Draw uploads vertices with
                 // DontRecalculateBounds. Vertices are relative to center, so the box sits on the
                 // local origin and culling uses this box alone.
-                mesh.bounds = new Bounds(Vector3.zero, Vector3.one * BarrierAttackWindupSeconds);
+                mesh.bounds = new Bounds(Vector3.zero, Vector3.one * 4.5f);
                 return mesh;
             }
 

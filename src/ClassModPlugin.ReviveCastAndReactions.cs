@@ -291,7 +291,7 @@ namespace RepoClassMod
                     HudText(labelRect, distance + "미터", Color.white, 14, TextAnchor.MiddleCenter, true);
                 }
             }
-            DrawWorldLine(camera, ground, ground + rangeDirection * RoleGuideDividerHeight, new Color(0.75f, RoleGuideHudRatio, 1f));
+            DrawWorldLine(camera, ground, ground + rangeDirection * 12f, new Color(0.75f, .95f, 1f));
             DrawWorldLine(camera, ground - side * 0.5f, ground + side * 0.5f, Color.yellow);
             GUI.color = color;
         }

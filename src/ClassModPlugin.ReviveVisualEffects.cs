@@ -27,7 +27,7 @@ namespace RepoClassMod
             MeshRenderer seal = NewReviveSeal(
                 anchor, ReviveChargeRadius, 0.017f);
             MeshRenderer floorLight = HolyDisk(anchor,
-                "healer-floor-light", ReviveChargeRadius, BarrierStopSkin, false);
+                "healer-floor-light", ReviveChargeRadius, .006f, false);
             Quaternion heading = ReviveSealHeading(healer);
             if (seal) seal.transform.localRotation = heading;
             var display = new ReviveChargeDisplay(actor, token, deadline,
@@ -94,7 +94,7 @@ namespace RepoClassMod
                 // After release only the hold timer ends the loop. Before release it also ends
                 // when a newer display has replaced this one for the actor, three seconds past the
                 // deadline, or once the charge is no longer visible.
-                if (hold >= SlashTraceHeight ||
+                if (hold >= .62f ||
                     (!holding && (!reviveChargeDisplays.TryGetValue(
                             actor, out ReviveChargeDisplay live) ||
                         !ReferenceEquals(live, display) ||
@@ -122,7 +122,7 @@ namespace RepoClassMod
                 // While charging, hold is 0 and fade stays 1. After release the ribbons are
                 // switched off once fade reaches 0.
                 float fade = 1f - Mathf.SmoothStep(0f, 1f,
-                    hold / SlashSweepFadeStart);
+                    hold / .22f);
                 if (!holding)
                 {
                     // Only an unreleased charge follows the caster and resizes its disks. Once
@@ -135,14 +135,14 @@ namespace RepoClassMod
                     TintRune(seal, Color.white,
                         rim * (0.32f + 0.3f * progress));
                     TintRune(floorLight, Color.white,
-                        rim * (FireChargeArcInnerRadius + 0.12f * progress));
+                        rim * (.14f + 0.12f * progress));
                 }
                 if (floating)
                 {
                     floating.enabled = fade > 0f;
                     if (floating.enabled)
                     {
-                        SetReviveArc(points, field * FireChargeUpgradeDuration, 0.12f, 0f,
+                        SetReviveArc(points, field * .43f, 0.12f, 0f,
                             6.2831855f);
                         UpdateEnergyLine(floating, points,
                             fade * rim * (0.36f + progress * 0.12f));
@@ -164,7 +164,7 @@ namespace RepoClassMod
                         SetReviveArc(points, field * 0.7f, 0.029f,
                             start, step - gap);
                         UpdateEnergyLine(arcs[i], points,
-                            fade * rim * (GuardShellRadius + 0.29f * progress));
+                            fade * rim * (.71f + 0.29f * progress));
                         UpdateEnergyLine(halos[i], points,
                             fade * rim * (0.31f + 0.19f * progress));
                     }
@@ -179,7 +179,7 @@ namespace RepoClassMod
                 {
                     float angle = elapsed * 11f;
                     EmitReviveSpiral(motes.Stars, angle, true);
-                    EmitReviveSpiral(motes.Dust, angle + TrackingHeightRange, false);
+                    EmitReviveSpiral(motes.Dust, angle + 2.4f, false);
                     nextMote = elapsed + Mathf.Lerp(0.042f, 0.023f,
                         progress);
                 }
@@ -250,7 +250,7 @@ namespace RepoClassMod
             float angle, bool star)
         {
             if (!particles) return;
-            float radius = HolyRange(FireChargeUpgradeDuration, 0.64f);
+            float radius = HolyRange(.43f, 0.64f);
             Vector3 position = new Vector3(
                 Mathf.Cos(angle) * radius,
                 HolyRange(0.05f, 0.32f),
@@ -388,11 +388,11 @@ namespace RepoClassMod
                 sheen.sharedMaterial.mainTexture.anisoLevel = 16;
             MeshRenderer bloom = display?.FloorLight
                 ?? HolyDisk(anchor, "healer-floor-light", radius * 1.11f,
-                    BarrierStopSkin, false);
+                    .006f, false);
             MeshRenderer crown = HolyDisk(anchor, "healer-revive-halo",
-                caster ? 0.57f : FireChargeUpgradeDuration, 0f, true);
+                caster ? 0.57f : .43f, 0f, true);
             MeshRenderer secondCrown = HolyDisk(anchor, "healer-revive-halo",
-                caster ? HealingFieldAuraGlow : 0.53f, 0f, true);
+                caster ? .82f : 0.53f, 0f, true);
             MeshRenderer glyph = HolyUpright(anchor,
                 caster ? "healer-revive-cross" : "healer-rise",
                 caster ? 0.55f : 0.47f, caster ? 1.01f : 0.5f, true);
@@ -447,12 +447,12 @@ namespace RepoClassMod
                 Camera camera = Camera.main;
                 Quaternion facing = HolyFacing(floor, camera);
                 float openingProgress = Mathf.SmoothStep(0f, 1f,
-                    elapsed / FireChargeUpgradeDuration);
+                    elapsed / .43f);
                 // The fade begins at 57% of the duration. For the caster's 2.75 seconds that is
                 // about 1.57 seconds.
                 float fade = 1f - Mathf.SmoothStep(0f, 1f,
-                    (elapsed - duration * 0.57f) / (duration * FireChargeUpgradeDuration));
-                float alpha = Mathf.Lerp(caster ? SlashTraceHeight : 0.24f,
+                    (elapsed - duration * 0.57f) / (duration * .43f));
+                float alpha = Mathf.Lerp(caster ? .62f : 0.24f,
                     1f, openingProgress) * fade;
                 // Opening peaks at 1 at 0.46 seconds and falls off on both sides. 0.2 seconds
                 // either way it is about 0.33.
@@ -463,8 +463,8 @@ namespace RepoClassMod
                     : Mathf.Lerp(radius * 0.24f, radius,
                         openingProgress);
                 float rimAlpha = caster
-                    ? Mathf.Lerp(SlashTraceHeight, 1f, rimOpening) * fade : alpha;
-                float wash = rimAlpha * (SlashSweepFadeStart + opening * 0.16f);
+                    ? Mathf.Lerp(.62f, 1f, rimOpening) * fade : alpha;
+                float wash = rimAlpha * (.22f + opening * 0.16f);
                 SizeHolyDisk(seal, ringRadius);
                 SizeHolyDisk(sheen, ringRadius);
                 SizeHolyDisk(bloom, ringRadius * Mathf.Lerp(1f, 1.12f,
@@ -480,7 +480,7 @@ namespace RepoClassMod
                     ? 0.74f + opening * 0.89f : 0.34f + opening * 0.47f);
 
                 float life = Mathf.SmoothStep(0f, 1f,
-                    (elapsed - 0.12f) / TrackingStepHeight);
+                    (elapsed - 0.12f) / .65f);
                 float crownHeight = caster
                     ? 1.72f + 0.26f * life : 0.48f + 1.17f * life;
                 if (crown) crown.transform.localPosition = Vector3.up * crownHeight;
@@ -492,8 +492,8 @@ namespace RepoClassMod
                 // For others the glyph climbs and restarts about every 1.1 seconds, which is 1 /
                 // 0.91.
                 float glyphClimb = caster
-                    ? 1.55f + GuardShellRadius * life
-                    : SlashBodyTrailRelease + 1.37f *
+                    ? 1.55f + .71f * life
+                    : .18f + 1.37f *
                         Mathf.Repeat(elapsed * 0.91f, 1f);
                 AimHolyUpright(glyph, floor + Vector3.up * glyphClimb, facing);
                 TintRune(glyph, Color.white, alpha * life * (caster
@@ -513,11 +513,11 @@ namespace RepoClassMod
                     {
                         wingCenter = ReviveTorso(healer, wingCenter);
                         wingHeading = ReviveSealHeading(healer);
-                        // The frame sits BarrierRiseDuration behind the torso along the healer's
+                        // The frame sits 0.28 behind the torso along the healer's
                         // heading.
                         wingFrame.SetPositionAndRotation(
                             wingCenter - wingHeading * Vector3.forward *
-                                BarrierRiseDuration, wingHeading);
+                                .28f, wingHeading);
                         float spread = Mathf.Lerp(0.46f, 1.71f,
                             wingProgress);
                         for (int i = 0; i < wings.Length; i++)
@@ -528,12 +528,12 @@ namespace RepoClassMod
                             // The negative x scale on the right-hand leaf mirrors it against the
                             // left. Spread grows from 0.46 to 1.71.
                             panel.localScale = new Vector3(-side * spread,
-                                1f, Mathf.Lerp(MeleeBuffBurstDuration,
-                                    TrackingMinimumVisibleSpacing,
+                                1f, Mathf.Lerp(.56f,
+                                    1.24f,
                                     wingProgress));
                             panel.localPosition = new Vector3(
                                 side * (0.16f + spread * 0.41f),
-                                RoleNameSlant + 0.04f * Mathf.Sin(elapsed * 4f),
+                                .1f + 0.04f * Mathf.Sin(elapsed * 4f),
                                 -0.18f);
                             // One upright leaf per side, toed outward and
                             // banked as it opens.
@@ -541,12 +541,12 @@ namespace RepoClassMod
                                 Quaternion.Euler(0f,
                                     side * Mathf.Lerp(-46f, -7f,
                                         wingProgress),
-                                    side * Mathf.Lerp(GlassWordSpace, 2f,
+                                    side * Mathf.Lerp(16, 2f,
                                         wingProgress)) *
                                 Quaternion.Euler(-90f, 0f, 0f);
                             TintRune(wings[i], Color.white,
                                 alpha * wingProgress * (0.8f +
-                                    MeleePullDashTrailRelease * opening));
+                                    .2f * opening));
                         }
                     }
                     AimHolyUpright(crest, wingCenter + wingHeading *
@@ -556,7 +556,7 @@ namespace RepoClassMod
                 }
                 for (int i = 0; i < pillars.Length; i++)
                 {
-                    float angle = i * BuffSparkAngle;
+                    float angle = i * 2.399963f;
                     Vector3 side = i < 2 ? Vector3.zero : new Vector3(
                         Mathf.Cos(angle), 0f, Mathf.Sin(angle)) *
                         (ringRadius * (0.7f + 0.09f * (i % 3)));
@@ -566,10 +566,10 @@ namespace RepoClassMod
                         i < 2 ? 1.62f : 0.94f + 0.16f * (i % 3)), facing
                         * Quaternion.Euler(0f, i == 1 ? 70f : 0f, 0f));
                     float shaftAlpha = i < 2
-                        ? 0.29f + opening * MeleePullDashTrailRelease
-                        : FireChargeArcInnerRadius +
-                            opening * FireChargeArcInnerRadius +
-                            ReviveCastMoveTolerance * Mathf.Sin(elapsed * 8f + i);
+                        ? 0.29f + opening * .2f
+                        : .14f +
+                            opening * .14f +
+                            .06f * Mathf.Sin(elapsed * 8f + i);
                     TintRune(pillars[i], Color.white, alpha * openingProgress
                         * shaftAlpha);
                 }
@@ -579,7 +579,7 @@ namespace RepoClassMod
                 {
                     EmitHolyMotes(particles, floor, ringRadius,
                         HolyRange(0.05f, 1.41f),
-                        HolyRange(0.49f, ReviveSealRadius), true);
+                        HolyRange(0.49f, 1.67f), true);
                     // Motes for others come 1.55 times less often than for the caster.
                     nextMote += HolyRange(0.018f, 0.042f)
                         * (caster ? 1f : 1.55f);
@@ -587,10 +587,10 @@ namespace RepoClassMod
                 // At most one cross is emitted per frame, and none in the last 0.8 seconds.
                 if (elapsed >= nextCross && elapsed < duration - 0.8f)
                 {
-                    nextCross = elapsed + HolyRange(RoleNameSlant, 0.21f);
+                    nextCross = elapsed + HolyRange(.1f, 0.21f);
                     EmitHolyCross(particles, floor, radius *
                         HolyRange(0.32f, 0.91f),
-                        HolyRange(ReviveCastMoveTolerance, 1.08f),
+                        HolyRange(.06f, 1.08f),
                         HolyRange(0.17f, caster ? 0.39f : 0.29f));
                 }
                 yield return null;
@@ -610,12 +610,12 @@ namespace RepoClassMod
             MeshRenderer[] marks = new MeshRenderer[8];
             LineRenderer[] cores = new LineRenderer[4];
             LineRenderer[] glows = new LineRenderer[4];
-            // ImpactArcSamples must be at least two for SetReviveArc.
-            Vector3[] points = new Vector3[ImpactArcSamples];
+            // 33 must be at least two for SetReviveArc.
+            Vector3[] points = new Vector3[33];
             Material energy = EffectHaloMaterial();
             var energyCurve = new AnimationCurve(
-                new Keyframe(0f, 0f), new Keyframe(0.11f, RoleGuideHudRatio),
-                new Keyframe(0.5f, 1f), new Keyframe(0.89f, RoleGuideHudRatio),
+                new Keyframe(0f, 0f), new Keyframe(0.11f, .95f),
+                new Keyframe(0.5f, 1f), new Keyframe(0.89f, .95f),
                 new Keyframe(1f, 0f));
             // There are two marks per compass point, one along the outward direction and one along
             // the tangent.
@@ -636,7 +636,7 @@ namespace RepoClassMod
                         mark.transform.localRotation = Quaternion.LookRotation(
                             along, Vector3.up);
                         mark.transform.localScale = end == 0
-                            ? new Vector3(FireChargeArcInnerRadius, 1f, 0.37f)
+                            ? new Vector3(.14f, 1f, 0.37f)
                             : new Vector3(0.07f, 1f, 0.19f);
                     }
                 }
@@ -658,14 +658,14 @@ namespace RepoClassMod
                     heading * outward, ReviveChargeRadius);
             }
             bool joined = false;
-            // The rim ends when its parent root is dropped or after BuffFloorRadius seconds.
+            // The rim ends when its parent root is dropped or after 0.92 seconds.
             while (rim && rim.activeInHierarchy)
             {
                 float elapsed = Time.unscaledTime - start;
-                if (elapsed >= BuffFloorRadius) break;
+                if (elapsed >= .92f) break;
                 float opening = OpeningReviveRimRadius(finalRadius,
                     elapsed);
-                float alpha = Mathf.SmoothStep(TrackingNavSnapHeight, 1f,
+                float alpha = Mathf.SmoothStep(.42f, 1f,
                     elapsed / 0.036f)
                     * (1f - Mathf.SmoothStep(0f, 1f,
                         (elapsed - 0.12f) / 0.8f));
@@ -706,7 +706,7 @@ namespace RepoClassMod
                                 angle - length * 0.5f, length);
                             UpdateEnergyLine(core, points, coreAlpha, 1.12f);
                             UpdateEnergyLine(glow, points,
-                                coreAlpha * MeleeBuffBurstDuration);
+                                coreAlpha * .56f);
                         }
                     }
                 }
@@ -721,7 +721,7 @@ namespace RepoClassMod
                         Vector3 at = rim.transform.TransformPoint(
                             new Vector3(Mathf.Cos(angle) * opening,
                                 0.05f, Mathf.Sin(angle) * opening));
-                        EmitHolyMotes(particles, at, BarrierBandNear, 0f,
+                        EmitHolyMotes(particles, at, .055f, 0f,
                             1.2f, true);
                     }
                 }
@@ -743,8 +743,8 @@ namespace RepoClassMod
                     // Stars spread within 0.09 of the compass point along the tangent.
                     Vector3 origin = at + ring * HolyRange(-0.09f, 0.09f);
                     Vector3 velocity = Vector3.up *
-                            HolyRange(2.3f, ReviveCastSeconds) +
-                        outward * HolyRange(0.24f, RoleGuideHudRatio) +
+                            HolyRange(2.3f, 3.5f) +
+                        outward * HolyRange(0.24f, .95f) +
                         ring * HolyRange(-0.85f, 0.85f);
                     Emit(particles.Stars, origin, velocity,
                         new Color(1f, 0.96f, 0.78f),
@@ -761,8 +761,8 @@ namespace RepoClassMod
                     Vector3 origin = at + ring * (side *
                         HolyRange(0.02f, 0.17f));
                     Vector3 velocity = ring * (side * HolyRange(0.74f, 1.8f))
-                        + outward * HolyRange(SlashBodyTrailRelease, 0.7f)
-                        + Vector3.up * HolyRange(0.34f, ReviveChargeRadius);
+                        + outward * HolyRange(.18f, 0.7f)
+                        + Vector3.up * HolyRange(0.34f, 1.1f);
                     Emit(particles.Dust, origin, velocity,
                         new Color(1f, 0.76f, 0.4f, 0.85f),
                         HolyRange(0.016f, 0.034f), HolyRange(0.3f, 0.58f));

@@ -348,10 +348,10 @@ namespace RepoClassMod
                 // damage at 0.7 becomes 4 (from 3.5) and 15 becomes 10 (from 10.5).
                 if (role == Role.Tank)
                     __0 = Mathf.Max(1, Mathf.RoundToInt(__0 *
-                        (state != null && state.Toggle && !plugin.stopRequested ? MeleePullDashTrailRelease : 0.7f)));
+                        (state != null && state.Toggle && !plugin.stopRequested ? .2f : 0.7f)));
                 // Unlike the tank path there is no floor here, so a small hit can round to 0 and
                 // is then dropped by the return below.
-                if (role == Role.Caster && state != null && now < state.CurseUntil) __0 = Mathf.RoundToInt(__0 * GlassGlyphTracking);
+                if (role == Role.Caster && state != null && now < state.CurseUntil) __0 = Mathf.RoundToInt(__0 * 1.5f);
                 return __0 > 0;
             }
 
@@ -568,10 +568,10 @@ namespace RepoClassMod
                     var delta = points[i] - points[i - 1];
                     var horizontal = new Vector2(delta.x, delta.z).magnitude;
                     // Travel holds the cumulative horizontal distance. A near-vertical segment
-                    // counts only its height, capped at 0.23, or at TrackingNavSnapHeight for the
+                    // counts only its height, capped at 0.23, or at 0.42 for the
                     // last segment of a fatal fall. Points (0,0,0), (3,0,4), (3,2,4) give 0, 5,
                     // 5.23.
-                    var allowedHeight = fatalFall && i == points.Length - 1 ? TrackingNavSnapHeight : 0.23f;
+                    var allowedHeight = fatalFall && i == points.Length - 1 ? .42f : 0.23f;
                     Travel[i] = Travel[i - 1] + (horizontal < DashHeightEpsilon ? Mathf.Min(allowedHeight, Mathf.Abs(delta.y)) : horizontal);
                 }
             }

@@ -93,9 +93,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             {
                 lastGuideScene = scene;
                 lastGuideRole = role;
-                // The guide stays open until the reveal finishes, then for RoleGuideDividerHeight
+                // The guide stays open until the reveal finishes, then for 12
                 // more seconds. Clearing currentHint stops an older hint from sharing the card.
-                guideUntil = Mathf.Max(now, revealStarted + RevealDuration) + RoleGuideDividerHeight;
+                guideUntil = Mathf.Max(now, revealStarted + RevealDuration) + 12f;
                 currentHint = null;
             }
         }
@@ -324,7 +324,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // read inside OnGUI, which is why this runs lazily from the draw paths.
         if (guideTitle != null) return;
         guideFont = Font.CreateDynamicFontFromOSFont(["Malgun Gothic", "맑은 고딕", "Noto Sans CJK KR"],
-            HealerCasterStaminaPerUpgrade);
+            15);
         var label = new GUIStyle(GUI.skin.label) { font = guideFont, fontSize = 22, wordWrap = false, richText = true };
         guideTitle = new GUIStyle(label) { fontSize = 25, fontStyle = FontStyle.Bold };
         var bodyFont = Font.CreateDynamicFontFromOSFont(["Noto Sans KR", "Malgun Gothic", "맑은 고딕"], 16);
@@ -332,7 +332,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         supportGuideBody = new GUIStyle(label)
         {
             font = bodyFont ? bodyFont : guideFont,
-            fontSize = SpellFogGrid,
+            fontSize = 14,
             richText = false,
             wordWrap = true,
             padding = new RectOffset(),
@@ -447,7 +447,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                      (hasOffer ? 83f : 0f) + (showStatus ? 36f : 0f);
         // The config scale is held to 0.6..2 and then shrunk so the panel plus a margin fits the
         // screen width and 80% of its height.
-        var roleScale = Mathf.Min(Mathf.Clamp(scale.Value, .6f, 2f), Screen.width / (width + RoleGuideDividerHeight), Screen.height * .8f / (height + RoleGuideDividerHeight));
+        var roleScale = Mathf.Min(Mathf.Clamp(scale.Value, .6f, 2f), Screen.width / (width + 12f), Screen.height * .8f / (height + 12f));
         // Max(0, …) keeps the clamp range valid when the scaled panel is wider than the screen.
         var left = Mathf.Clamp(offsetX.Value, 0, Mathf.Max(0, Screen.width - width * roleScale));
         var top = HudPanelTop(height * roleScale);
@@ -480,7 +480,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 DrawHudGlyph(new Rect(20f, 3f, 54f, 54f), HudRoleGlyph(badgeRole), false);
                 var line = GlassAccent(theme);
                 line.a = .68f;
-                FillRounded(new Rect(83f, TankTrackingDuration, 1.15f, OfferDuration), line, 0);
+                FillRounded(new Rect(83f, 15f, 1.15f, 30), line, 0);
                 DrawBadgeRoleName(assignedRect, badgeRole, GlassAccent(theme), 24, TextAnchor.MiddleLeft);
                 DrawShopRoleShortcut(width - 102f, 19f, guideKey.Value, "안내", theme);
             }
@@ -546,8 +546,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     {
         var accent = RoleGlassTheme(role);
         DrawHudGlyph(new Rect(23f, y + 4f, 49f, 49f), HudRoleGlyph(role), false);
-        DrawBadgeRoleName(new Rect(83f, y + RoleGuideDividerHeight,
-            103f, OfferDuration), role, GlassAccent(accent), 24, TextAnchor.MiddleLeft);
+        DrawBadgeRoleName(new Rect(83f, y + 12f,
+            103f, 30), role, GlassAccent(accent), 24, TextAnchor.MiddleLeft);
         GlassLabel(new Rect(188f, y + 13f, 188f, 28f), detail,
             GlassKeyColor(accent), 16, TextAnchor.MiddleLeft, true, false, 0, RoleNameSlant);
     }

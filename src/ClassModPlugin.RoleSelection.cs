@@ -396,7 +396,7 @@ namespace RepoClassMod
         static UnityEngine.Color RoleColor(Role role) => role switch
         {
             Role.Tank => new(.48f, .75f, 1f), Role.Healer => new(.54f, .94f, .60f), Role.Melee => MeleeHudAccent,
-            Role.Caster => new(HealingFieldAuraGlow, TrackingStepHeight, 1f), _ => new(1f, .86f, .46f)
+            Role.Caster => new(.82f, .65f, 1f), _ => new(1f, .86f, .46f)
         };
         void PublishClassEffect(ClassEffect effect, Vector3 origin, Vector3 end = default,
             float? dashProgress = null, int ownerActor = 0)
@@ -468,9 +468,9 @@ namespace RepoClassMod
                     float modulationDepth) = effect switch
                 {
                     ClassEffect.Taunt => (1.42f, 108f, 48f, .16f, .38f),
-                    ClassEffect.Dash => (FireChargeUpgradeDuration, 184f, 62f, .12f, .34f),
-                    ClassEffect.Barrier => (.94f, 320f, 480f, BarrierRiseDuration, ReviveCastMoveTolerance),
-                    ClassEffect.BarrierImpact => (.74f, 112f, 66f, RoleNameSlant, .36f),
+                    ClassEffect.Dash => (.43f, 184f, 62f, .12f, .34f),
+                    ClassEffect.Barrier => (.94f, 320f, 480f, .28f, .06f),
+                    ClassEffect.BarrierImpact => (.74f, 112f, 66f, .1f, .36f),
                     ClassEffect.BarrierContact => (.24f, 238f, 164f, .05f, .04f),
                     _ => (.85f, 495f, 205f, .15f, .05f)
                 };
@@ -499,7 +499,7 @@ namespace RepoClassMod
                         phase += 6.2831855f * Mathf.Lerp(startFrequency, endFrequency,
                             Mathf.Sqrt(normalTime)) / 24000f;
                         filteredNoise = Mathf.Lerp(filteredNoise,
-                            (float)random.NextDouble() * 2f - 1f, BarrierBandNear);
+                            (float)random.NextDouble() * 2f - 1f, .055f);
                         float body = Mathf.Sin(phase) * .38f +
                             Mathf.Sin(phase * .5f) * modulationDepth;
                         float shimmer = (Mathf.Sin(phase * 2.39f) +

@@ -565,7 +565,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 start + axis * (lead * 0.85f),
                 -forward,
                 up,
-                lead * MeleeBuffBurstDuration,
+                lead * .56f,
                 age,
                 dark));
         }
@@ -838,7 +838,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // After compression the light jumps to 4.6 + 2.8 = 7.4 (4.44 dark). The 2.8 flash is
             // gone by 0.12 s and the 4.6 part by 0.48 s.
             light.intensity = (age < compression
-                ? Mathf.Lerp(SlashSweepFadeStart, 0.78f, age / compression)
+                ? Mathf.Lerp(.22f, 0.78f, age / compression)
                 : (4.6f * (1f - Mathf.SmoothStep(0f, 1f, localAge / 0.48f))) +
                   (2.8f * (1f - Mathf.SmoothStep(0f, 1f, localAge / 0.12f)))) *
                 (dark ? 0.6f : 1f);

@@ -155,7 +155,7 @@ namespace RepoClassMod
         {
             // The setting is limited to 0..1. A value of 0 silences all charge audio, both local
             // and remote.
-            castCueVolume = Config.Bind("HUD", "CastCueVolume", MeleePullDashTrailRelease,
+            castCueVolume = Config.Bind("HUD", "CastCueVolume", .2f,
                 new ConfigDescription("캐스터 충전 알림음의 크기를 조절합니다.", new AcceptableValueRange<float>(0f, 1f)));
         }
 
@@ -454,7 +454,7 @@ namespace RepoClassMod
                 Vector3 casterFloor = MeteorTerrain.CasterFloor(player.transform.position);
                 // The meteor centre follows the floor forward from the caster's feet.
                 Vector3 center = MeteorTerrain.FollowFloor(casterFloor,
-                    casterFloor + forward * RoleGuideIntroPadding);
+                    casterFloor + forward * 12.5f);
                 double impact = Now + MeteorFallSeconds;
                 StartCoroutine(ResolveMeteor(player, casterFloor, center, forward, damage, dark, impact));
                 // Published at once with the impact time, while the strike itself waits in
@@ -567,12 +567,12 @@ namespace RepoClassMod
                 body.DisableFollowPosition(knockdownSeconds, 2f);
                 body.DisableFollowRotation(knockdownSeconds, 2f);
                 physics.AddTorque(Vector3.Cross(Vector3.up, forward)
-                    * ReviveCastSeconds, ForceMode.VelocityChange);
+                    * 3.5f, ForceMode.VelocityChange);
             }
             // Pushed forward and slightly upward, at a speed of 3 + 0.015 × damage with a cap. For
             // example, damage 100 gives 4.5 before the cap.
             physics.AddForce((forward + Vector3.up * 0.16f).normalized
-                * Mathf.Min(RoleGuideDividerHeight, 3f
+                * Mathf.Min(12f, 3f
                     + damage * 0.015f), ForceMode.VelocityChange);
         }
 
@@ -675,7 +675,7 @@ namespace RepoClassMod
             AudioClip clip = ChargeHum(dark);
             // Pitch rises with charge progress.
             source.pitch = dark
-                ? Mathf.Lerp(BuffFloorRadius, 1.12f, progress)
+                ? Mathf.Lerp(.92f, 1.12f, progress)
                 : Mathf.Lerp(0.81f, 1.32f, progress);
             // Fades in over 0.35 seconds to twice the volume × 0.58, clamped to 1. For example,
             // volume 0.5 gives 0.58.
@@ -700,7 +700,7 @@ namespace RepoClassMod
             source.spatialBlend = 1f;
             source.dopplerLevel = 0f;
             source.rolloffMode = AudioRolloffMode.Linear;
-            source.minDistance = ReviveCastSeconds;
+            source.minDistance = 3.5f;
             source.maxDistance = 24f;
             SetSkillAudioVolume(source, 1f, false, ownerActor);
             return source;
@@ -740,7 +740,7 @@ namespace RepoClassMod
             AudioClip clip = CastStageCue(stage, visual.Dark);
             AudioSource source = CreateSpatialCastSource(avatar.gameObject, Actor(avatar));
             source.PlayOneShot(clip, CastStageVolume(stage, volume));
-            Destroy(source, clip.length + RoleNameSlant);
+            Destroy(source, clip.length + .1f);
             visual.ReadySource = source;
         }
     }

@@ -31,25 +31,25 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 Material SpellFlameMaterial() {
 if (spellFlameMaterial) return spellFlameMaterial;
 
-Texture2D texture = new Texture2D(CastGlyphCell, CastGlyphCell, TextureFormat.RGBA32, true) {
+Texture2D texture = new Texture2D(96, 96, TextureFormat.RGBA32, true) {
 wrapMode = TextureWrapMode.Clamp,
 filterMode = FilterMode.Trilinear
 };
-Color32[] pixels = new Color32[CastGlyphCell * CastGlyphCell];
-for (int y = 0; y < CastGlyphCell; y++) {
-for (int x = 0; x < CastGlyphCell; x++) {
-float fx = (x + 0.5f) / CastGlyphCell * 2f - 1f;
-float fy = (y + 0.5f) / CastGlyphCell * 2f - 1f;
+Color32[] pixels = new Color32[96 * 96];
+for (int y = 0; y < 96; y++) {
+for (int x = 0; x < 96; x++) {
+float fx = (x + 0.5f) / 96 * 2f - 1f;
+float fy = (y + 0.5f) / 96 * 2f - 1f;
 float sphere = Mathf.PerlinNoise(5.4f + fx * 3.6f, 8.2f + fy * 3.6f);
 float detail = Mathf.PerlinNoise(12.3f + fx * 11f, 3.8f + fy * 11f);
 // Noise bends the disc edge by up to ±0.235 so the fireball is not a perfect circle.
 float radius = Mathf.Sqrt(fx * fx + fy * fy) + (sphere - 0.5f) * 0.47f;
-float body = Mathf.Clamp01((0.96f - radius) * MeteorEmberFadeStart) * Mathf.SmoothStep(0f, 1f, (0.99f - radius) * 10f);
+float body = Mathf.Clamp01((0.96f - radius) * 2.35f) * Mathf.SmoothStep(0f, 1f, (0.99f - radius) * 10f);
 byte ember = (byte)Mathf.Lerp(110f, 255f, Mathf.Clamp01(sphere * 0.7f + detail * 0.42f));
-pixels[y * CastGlyphCell + x] = new Color32(ember, ember, ember, (byte)(body * 255f));
+pixels[y * 96 + x] = new Color32(ember, ember, ember, (byte)(body * 255f));
 }
 }
-FadeVfxTextureBorder(pixels, CastGlyphCell, CastGlyphCell, 2);
+FadeVfxTextureBorder(pixels, 96, 96, 2);
 texture.SetPixels32(pixels);
 // Builds mipmaps from the final pixels and makes the texture non-readable, so later pixel edits
 // fail.

@@ -79,20 +79,20 @@ namespace RepoClassMod
             // the first twelve rows and nonzero in the last eight.
             FireChargeOrbitArt = new (bool, float, float, float, float, float, float)[] {
                 (false, 350f, 46f, 845f, 2.37f, 0.26f, 0f), (false, 36f, 71f, 570f, 1.82f, 0.74f, 0f), (false, 107f, 45f, 398f, 1.53f, 0.16f, 0f), (false, 152f, 73f, 224f, 1.08f, 0.50f, 0f),
-                (false, 225f, 46f, 620f, 2.02f, 0.90f, 0f), (false, 271f, 79f, 302f, 1.19f, 0.34f, 0f), (true, 340f, 47f, 1008f, 2.72f, 0.13f, 0f), (true, 27f, CastLabelHeight, 355f, 1.32f, SlashTraceHeight, 0f),
-                (true, 94f, CastLabelHeight, 492f, 1.64f, 0.31f, 0f), (true, 161f, AbilityTileRightInset, 760f, 2.25f, 0.86f, 0f), (true, CastLabelWidth, 63f, 910f, 2.57f, 0.46f, 0f), (true, 267f, 73f, 685f, 2.12f, 0.03f, 0f),
-                (false, TankTrackingDuration, 66f, 528f, 1.44f, 0.59f, 0.053f), (false, AbilityTileStep, 78f, 361f, 1.20f, SlashSweepFadeStart, 0.065f), (false, 202f, 53f, 817f, 2.08f, HealingFieldAuraGlow, ReviveCastMoveTolerance), (false, 289f, 72f, 643f, 1.73f, 0.38f, 0.057f),
-                (true, AbilityTileRightInset, RangePreviewHeaderHeight, 931f, 2.48f, ReviveCastMoveTolerance, 0.108f), (true, 138f, 75f, 467f, 1.36f, 0.69f, 0.119f), (true, 230f, 63f, 701f, 1.94f, 0.47f, 0.105f), (true, 319f, 47f, 1090f, 2.68f, 0.94f, 0.116f)
+                (false, 225f, 46f, 620f, 2.02f, 0.90f, 0f), (false, 271f, 79f, 302f, 1.19f, 0.34f, 0f), (true, 340f, 47f, 1008f, 2.72f, 0.13f, 0f), (true, 27f, 67f, 355f, 1.32f, .62f, 0f),
+                (true, 94f, 67f, 492f, 1.64f, 0.31f, 0f), (true, 161f, 43, 760f, 2.25f, 0.86f, 0f), (true, 204f, 63f, 910f, 2.57f, 0.46f, 0f), (true, 267f, 73f, 685f, 2.12f, 0.03f, 0f),
+                (false, 15f, 66f, 528f, 1.44f, 0.59f, 0.053f), (false, 106, 78f, 361f, 1.20f, .22f, 0.065f), (false, 202f, 53f, 817f, 2.08f, .82f, .06f), (false, 289f, 72f, 643f, 1.73f, 0.38f, 0.057f),
+                (true, 43, 52, 931f, 2.48f, .06f, 0.108f), (true, 138f, 75f, 467f, 1.36f, 0.69f, 0.119f), (true, 230f, 63f, 701f, 1.94f, 0.47f, 0.105f), (true, 319f, 47f, 1090f, 2.68f, 0.94f, 0.116f)
             };
             // Four speeds, each lower than the one before.
             FireChargeMarkSpeeds = new[] { 93f, 76f, 58f, 42f };
-            MeteorAftershockBeats = new[] { 0.19f, FireChargeUpgradeDuration, 0.72f, 1.04f, 1.39f };
+            MeteorAftershockBeats = new[] { 0.19f, .43f, 0.72f, 1.04f, 1.39f };
             CasterExplosionPlayer = AccessTools.FieldRefAccess<ParticlePrefabExplosion, PlayerAvatar>("playerCausingHurt");
             CasterPhysicalItemType = AccessTools.FieldRefAccess<ItemAttributes, SemiFunc.itemType>("itemType");
             // Each channel is an exact byte fraction, 250/255, 209/255 and 97/255. This is the
             // same color as Color32(250, 209, 97, 255).
             ReviveRingGold = new Color(0.98039216f, 0.81960785f, 0.38039216f, 1f);
-            ReviveTimerGold = new Color(1f, GuardShellHeight, 0.02f, 1f);
+            ReviveTimerGold = new Color(1f, .77f, 0.02f, 1f);
             FireCastAccent = new Color(1f, .53f, .09f);
             FireCastLight = new Color(1f, .94f, .58f);
             DarkCastAccent = new Color(.72f, .27f, .99f);
@@ -123,45 +123,45 @@ namespace RepoClassMod
             // Seven stops, from darkest to brightest. The (byte) casts of borrowed constants drop
             // any fraction before the value becomes a channel.
             FireHeatColors = new[] {
-                new Color32(103, (byte)SpellFogGrid, 3, 255), new Color32(195, 32, 3, 255), new Color32(249, 62, 3, 255), new Color32(255, 115, 8, 255),
-                new Color32(255, 173, (byte)MeleeDashIcon, 255), new Color32(255, 223, 100, 255), new Color32(255, 249, 212, 255)
+                new Color32(103, (byte)14, 3, 255), new Color32(195, 32, 3, 255), new Color32(249, 62, 3, 255), new Color32(255, 115, 8, 255),
+                new Color32(255, 173, (byte)28, 255), new Color32(255, 223, 100, 255), new Color32(255, 249, 212, 255)
             };
-            ImpactRingTint = new Color(1f, .44f, MeleePullDashTrailRelease, 1f);
+            ImpactRingTint = new Color(1f, .44f, .2f, 1f);
 
             GlassMint = new Color(.83f, 1f, .89f, 1f);
             GlassTextWhite = new Color(.96f, 1f, .99f, 1f);
 
-            GlassPenalty = new Color(.98f, GuardShellHeight, 1f, 1f);
+            GlassPenalty = new Color(.98f, .77f, 1f, 1f);
             MeleeHudAccent = new Color32(255, 122, 116, 255);
             MeleeHudKey = new Color32(255, 170, 164, 255);
             MeleeHudEdge = new Color32(242, 90, 85, 255);
-            HealerCombatGold = new Color(BuffFloorRadius, GuardShellRadius, .36f, .76f);
+            HealerCombatGold = new Color(.92f, .71f, .36f, .76f);
             HealerTitleGold = new Color(1f, .88f, .57f, 1f);
-            HealerFooterGold = new Color(.96f, .89f, GuardShellRadius, 1f);
+            HealerFooterGold = new Color(.96f, .89f, .71f, 1f);
             HealingRimAngleNudges = new[] { 2f, -2f, 1f, -4f, 3f, -1f };
             HealingCenterLight = new Color32(255, 239, 194, 255);
             HealingChampagne = new Color32(255, 214, 111, 255);
             HealingGold = new Color32(255, 178, 32, 255);
             HealingLeafGold = new Color32(255, 202, 73, 255);
-            HealingRimGlintTint = new Color(1f, RoleGuideHudRatio, .73f, 1f);
+            HealingRimGlintTint = new Color(1f, .95f, .73f, 1f);
             // Color is a struct, so this table copies the four healing colors assigned just above.
             // It must stay after them, or it would copy default colors, which are fully
             // transparent black.
             HealingFloatingParts = new (FloatingSigilShape, float, float, Color)[] {
                 (FloatingSigilShape.Default, .38f, .63f, HealingLeafGold),
                 (FloatingSigilShape.OuterRing, .16f, .74f, HealingGold),
-                (FloatingSigilShape.Cross, .26f, BuffFloorRadius, HealingChampagne),
+                (FloatingSigilShape.Cross, .26f, .92f, HealingChampagne),
                 (FloatingSigilShape.HealerTickRing, .27f, .48f, HealingLeafGold),
                 (FloatingSigilShape.HealerAccentArcs, .46f, .66f, HealingChampagne),
-                (FloatingSigilShape.HealerLeafRingArcs, SlashSweepFadeStart, .81f, HealingLeafGold),
-                (FloatingSigilShape.HealerOuterFlourishes, .52f, HealingFieldAuraGlow, HealingGold)
+                (FloatingSigilShape.HealerLeafRingArcs, .22f, .81f, HealingLeafGold),
+                (FloatingSigilShape.HealerOuterFlourishes, .52f, .82f, HealingGold)
             };
             NativeCursorMesh = AccessTools.FieldRefAccess<MenuCursor, GameObject>("mesh");
             CurrentMenuPageIndex = AccessTools.FieldRefAccess<MenuManager, MenuPageIndex>("currentMenuPageIndex");
             BuffVividRed = new Color(1f, .038f, .058f, 1f);
             BuffHotEdge = new Color(1f, .91f, .83f, 1f);
             BuffScarlet = new Color(1f, .045f, .021f, 1f);
-            BuffCoral = new Color(1f, .31f, SlashBodyTrailRelease, 1f);
+            BuffCoral = new Color(1f, .31f, .18f, 1f);
             BuffWhite = new Color(1f, .94f, .86f, 1f);
             MeleeThrownValuables = new ConditionalWeakTable<PhysGrabObject, MeleeThrownValuableSource>();
             MeleeDashAttackSnapshots = new ConditionalWeakTable<HurtCollider, MeleeDashAttackDamageSnapshot>();
@@ -192,24 +192,24 @@ namespace RepoClassMod
             // Rows are ordered by their first value, which rises from -.63 to .195. The last row
             // is zero in its other four values.
             PullWaveProfile = new (float, float, float, float, float)[] {
-                (-.63f, .012f, .12f, 0, 0), (-.42f, .028f, .85f, .16f, 0), (-.21f, .039f, 1f, .34f, ReviveCastMoveTolerance),
-                (-.08f, .036f, .44f, .67f, .19f), (-.023f, .031f, .15f, .98f, .88f), (.015f, .022f, .03f, HealingFieldAuraGlow, .44f),
+                (-.63f, .012f, .12f, 0, 0), (-.42f, .028f, .85f, .16f, 0), (-.21f, .039f, 1f, .34f, .06f),
+                (-.08f, .036f, .44f, .67f, .19f), (-.023f, .031f, .15f, .98f, .88f), (.015f, .022f, .03f, .82f, .44f),
                 (.082f, .014f, 0, .31f, .04f), (.195f, .009f, 0, 0, 0)
             };
 
             MeleePullTrailRed = new Color(1f, .035f, .065f, 1f);
-            MeleePullTrailHotRed = new Color(1f, BarrierRiseDuration, .29f, 1f);
+            MeleePullTrailHotRed = new Color(1f, .28f, .29f, 1f);
             MeleePullDashStreaks = new (float, float, float, float, float, float, bool)[] {
-                (.24f, -.24f, .15f, 4.05f, .047f, RoleGuideHudRatio, false), (.30f, .26f, .08f, 3.35f, .043f, BuffFloorRadius, false),
-                (.41f, -.07f, .27f, 2.65f, .024f, .72f, false), (.47f, .33f, .31f, 2.75f, .029f, GuardShellHeight, false),
-                (SlashTraceHeight, -.36f, .21f, 2.49f, TrackingArrowLift, .69f, false), (GuardShellHeight, .16f, .32f, 1.83f, .022f, MeleeBuffBurstDuration, false),
-                (.07f, -.21f, .21f, 4.45f, .23f, FireChargeUpgradeDuration, true), (.09f, .25f, .15f, 3.72f, .17f, .35f, true)
+                (.24f, -.24f, .15f, 4.05f, .047f, .95f, false), (.30f, .26f, .08f, 3.35f, .043f, .92f, false),
+                (.41f, -.07f, .27f, 2.65f, .024f, .72f, false), (.47f, .33f, .31f, 2.75f, .029f, .77f, false),
+                (.62f, -.36f, .21f, 2.49f, .027f, .69f, false), (.77f, .16f, .32f, 1.83f, .022f, .56f, false),
+                (.07f, -.21f, .21f, 4.45f, .23f, .43f, true), (.09f, .25f, .15f, 3.72f, .17f, .35f, true)
             };
 
             SlashBodyStreaks = new (float, float, float, float, float, float, float)[] {
-                (.34f, -.18f, .07f, .99f, .019f, .74f, RoleNameSlant), (.44f, .25f, SlashBodyTrailRelease, 1.25f, .015f, MeleeBuffBurstDuration, .03f), (.53f, -.11f, .05f, 1.65f, .028f, .98f, RoleGuideHintHudRatio),
-                (.59f, MeleePullDashTrailRelease, RoleNameSlant, 1.34f, .021f, HealingFieldAuraGlow, .32f), (.70f, -.26f, .15f, .98f, .012f, .57f, ReviveCastMoveTolerance), (.79f, .08f, ReviveCastMoveTolerance, 1.26f, .020f, .87f, .67f),
-                (.93f, SlashSweepFadeStart, .12f, .85f, .014f, .66f, FireChargeArcInnerRadius), (1.05f, -.14f, .19f, .68f, .011f, .49f, .44f)
+                (.34f, -.18f, .07f, .99f, .019f, .74f, .1f), (.44f, .25f, .18f, 1.25f, .015f, .56f, .03f), (.53f, -.11f, .05f, 1.65f, .028f, .98f, .84f),
+                (.59f, .2f, .1f, 1.34f, .021f, .82f, .32f), (.70f, -.26f, .15f, .98f, .012f, .57f, .06f), (.79f, .08f, .06f, 1.26f, .020f, .87f, .67f),
+                (.93f, .22f, .12f, .85f, .014f, .66f, .14f), (1.05f, -.14f, .19f, .68f, .011f, .49f, .44f)
             };
 
             // Band positions rise from -.76 to .21. Alpha is zero at both ends, so the blade fades
@@ -217,42 +217,42 @@ namespace RepoClassMod
             OpeningBladeBands = new (float, Color)[] {
                 (-.76f, new Color(.76f, .015f, .014f, 0)), (-.59f, new Color(.91f, .022f, .016f, .17f)), (-.42f, new Color(1f, .035f, .020f, .36f)),
                 (-.28f, new Color(1f, .061f, .035f, .58f)), (-.17f, new Color(1f, .110f, .061f, .73f)), (-.10f, new Color(1f, .26f, .15f, .89f)),
-                (-.051f, new Color(1f, .73f, .67f, .98f)), (-.024f, new Color(1f, .98f, RoleGuideHudRatio, 1f)), (.015f, new Color(1f, 1f, .98f, 1f)),
-                (.045f, new Color(1f, BuffFloorRadius, .87f, .97f)), (.077f, new Color(1f, .38f, .27f, .61f)), (.13f, new Color(1f, RoleNameSlant, .067f, .25f)),
-                (.21f, new Color(RoleGuideHintHudRatio, .02f, .018f, 0))
+                (-.051f, new Color(1f, .73f, .67f, .98f)), (-.024f, new Color(1f, .98f, .95f, 1f)), (.015f, new Color(1f, 1f, .98f, 1f)),
+                (.045f, new Color(1f, .92f, .87f, .97f)), (.077f, new Color(1f, .38f, .27f, .61f)), (.13f, new Color(1f, .1f, .067f, .25f)),
+                (.21f, new Color(.84f, .02f, .018f, 0))
             };
 
             // Same layout as the blade bands, spanning -1 to 1 with zero alpha at both ends.
             OpeningVeilBands = new (float, Color)[] {
-                (-1f, new Color(.76f, .025f, .022f, 0)), (-.46f, new Color(1f, .05f, .038f, .15f)), (FireChargeArcInnerRadius, new Color(1f, .105f, .076f, SlashSweepFadeStart)),
+                (-1f, new Color(.76f, .025f, .022f, 0)), (-.46f, new Color(1f, .05f, .038f, .15f)), (.14f, new Color(1f, .105f, .076f, .22f)),
                 (.68f, new Color(1f, .26f, .19f, .35f)), (1f, new Color(1f, .12f, .076f, 0))
             };
 
             SlashSparkRed = new Color(1f, .095f, .038f, 1f);
 
             SlashRed = new Color(1f, .03f, .021f, 1f);
-            SlashCoral = new Color(1f, .27f, SlashBodyTrailRelease, 1f);
+            SlashCoral = new Color(1f, .27f, .18f, 1f);
             SlashWhite = new Color(1f, .98f, .96f, 1f);
             MeleeRed = new Color(1f, .13f, .21f, 1f);
             MeleeOrange = new Color(1f, .53f, .15f, 1f);
-            MeleeHot = new Color(1f, .81f, MeleeBuffBurstDuration, 1f);
+            MeleeHot = new Color(1f, .81f, .56f, 1f);
 
             MeteorAccentOrbits = new (float, float, float, float, float, float)[] {
-                (23f, 48f, -28f, 1.065f, -11.7f, .46f), (63f, -37f, 27f, 1.026f, 13.4f, .55f), (AbilityTileHeight, RoleGuideSectionInset, -17f, 1.076f, -9.6f, TrackingNavSnapHeight)
+                (23f, 48f, -28f, 1.065f, -11.7f, .46f), (63f, -37f, 27f, 1.026f, 13.4f, .55f), (82, 22, -17f, 1.076f, -9.6f, .42f)
             };
 
             ReadySparkOrbits = new (float, float, float, float, float)[] {
-                (25f, RoleGuideDividerHeight, 27f, .91f, -11.4f), (57f, -31f, -14f, .98f, 13.7f), (75f, 39f, 31f, 1.07f, -10.8f),
-                (31f, 83f, -43f, 1.13f, RoleGuideIntroPadding), (44f, 153f, AbilityTileKeyHeight, .93f, -9.6f), (CastLabelHeight, 139f, -27f, 1.16f, 11.9f), (AbilityTileHeight, -66f, RoleGuideDividerHeight, 1.01f, -13.2f)
+                (25f, 12f, 27f, .91f, -11.4f), (57f, -31f, -14f, .98f, 13.7f), (75f, 39f, 31f, 1.07f, -10.8f),
+                (31f, 83f, -43f, 1.13f, 12.5f), (44f, 153f, 17, .93f, -9.6f), (67f, 139f, -27f, 1.16f, 11.9f), (82, -66f, 12f, 1.01f, -13.2f)
             };
 
             ReadySparkRows = new (float, float, float, float)[] {
-                (1f, 0f, 0f, 0f), (.64f, .33f, .53f, .03f), (.29f, .69f, .86f, .29f), (ReviveCastMoveTolerance, 1f, .98f, BuffFloorRadius), (-.09f, .68f, .83f, .70f), (-.22f, 0f, 0f, 0f)
+                (1f, 0f, 0f, 0f), (.64f, .33f, .53f, .03f), (.29f, .69f, .86f, .29f), (.06f, 1f, .98f, .92f), (-.09f, .68f, .83f, .70f), (-.22f, 0f, 0f, 0f)
             };
 
             // The columns are mirror-symmetric about the middle one at x = 0.
             ReadySparkColumns = new (float, float, float)[] {
-                (-1f, 0f, 0f), (-.51f, .87f, SlashBodyTrailRelease), (0f, 1f, 1f), (.51f, .87f, SlashBodyTrailRelease), (1f, 0f, 0f)
+                (-1f, 0f, 0f), (-.51f, .87f, .18f), (0f, 1f, 1f), (.51f, .87f, .18f), (1f, 0f, 0f)
             };
 
             DarkMeteorEdge = new Color(.4f, .025f, .98f, 1f);
@@ -264,9 +264,9 @@ namespace RepoClassMod
             MonsterOverlayColor = Shader.PropertyToID("_ColorOverlay");
             MonsterOverlayAmount = Shader.PropertyToID("_ColorOverlayAmount");
             MonsterReactionMaterials = AccessTools.FieldRefAccess<EnemyHealth, List<Material>>("instancedMaterials");
-            RangeMarks = new[] { 2f, 4f, 8f, RoleGuideDividerHeight };
+            RangeMarks = new[] { 2f, 4f, 8f, 12f };
             ReviveChargeGold = new Color(.98f, .74f, .17f, 1f);
-            ReviveChargeIvory = new Color(.97f, .91f, TrackingStepHeight, 1f);
+            ReviveChargeIvory = new Color(.97f, .91f, .65f, 1f);
             // Invariant formatting with "0" gives "30" in every locale.
             DarkLifeStealGuide = FormattableString.Invariant($"\n실제로 준 피해의 {30f:0}%만큼 체력을 회복.");
             VisibleNativeMenuPage = AccessTools.FieldRefAccess<MenuManager, MenuPage>("currentMenuPage");
@@ -275,18 +275,18 @@ namespace RepoClassMod
             // Maps each projectile to the player who cast it. The PlayerAvatar value is kept alive
             // only as long as its projectile key is.
             VoidStaffCasters = new ConditionalWeakTable<SlowProjectile, PlayerAvatar>();
-            DarkSpellLight = new Color(MeleeBuffBurstDuration, .026f, 1f, 1f);
-            DarkSpellCore = new Color(.81f, SlashSweepFadeStart, 1f, 1f);
+            DarkSpellLight = new Color(.56f, .026f, 1f, 1f);
+            DarkSpellCore = new Color(.81f, .22f, 1f, 1f);
 
             // Each entry is a ramp position and its color. The literal positions rise from 0 at
             // the darkest stop to 1 at the near-white one.
             DarkHeatColors = new (float, Color32)[] {
-                (0f, new Color32((byte)HealerSingleIcon, 3, 40, 255)), (.15f, new Color32(59, 8, 127, 255)), (.32f, new Color32(112, (byte)HealerCasterStaminaPerUpgrade, 211, 255)), (.49f, new Color32(145, 24, 255, 255)),
-                (.68f, new Color32(185, 39, 255, 255)), (RoleGuideHintHudRatio, new Color32(216, 66, 255, 255)), (.93f, new Color32(239, 124, 255, 255)), (1f, new Color32(251, 237, 255, 255))
+                (0f, new Color32((byte)19, 3, 40, 255)), (.15f, new Color32(59, 8, 127, 255)), (.32f, new Color32(112, (byte)15, 211, 255)), (.49f, new Color32(145, 24, 255, 255)),
+                (.68f, new Color32(185, 39, 255, 255)), (.84f, new Color32(216, 66, 255, 255)), (.93f, new Color32(239, 124, 255, 255)), (1f, new Color32(251, 237, 255, 255))
             };
 
             DarkProjectileHeatColors = new (float, Color32)[] {
-                (0f, new Color32((byte)HealerAreaIcon, 3, 40, 255)), (.27f, new Color32((byte)PullWaveSegments, 9, 166, 255)), (.60f, new Color32(136, 16, 242, 255)), (.83f, new Color32(184, 34, 255, 255)),
+                (0f, new Color32((byte)20, 3, 40, 255)), (.27f, new Color32((byte)80, 9, 166, 255)), (.60f, new Color32(136, 16, 242, 255)), (.83f, new Color32(184, 34, 255, 255)),
                 (.94f, new Color32(219, 66, 255, 255)), (1f, new Color32(251, 237, 255, 255))
             };
 
@@ -312,26 +312,26 @@ namespace RepoClassMod
             BarrierIvoryLight = new Color(1f, 1f, .85f, 1f);
             BarrierWhiteCyan = new Color(.91f, 1f, 1f, 1f);
             BarrierInteriorTeal = new Color(.27f, .89f, .81f, 1f);
-            SupportWardMint = new Color(SlashTraceHeight, 1f, .91f, 1f);
+            SupportWardMint = new Color(.62f, 1f, .91f, 1f);
             SupportSparkMint = new Color(.89f, 1f, .98f, 1f);
             SupportStealthJade = new Color(.37f, 1f, .86f, 1f);
             SupportMeshParent = AccessTools.FieldRefAccess<PlayerAvatarVisuals, GameObject>("meshParent");
 
             TankEnergyBlue = new Color(.02f, .21f, 1f, 1f);
-            TankEnergyCyan = new Color(SlashSweepFadeStart, HealingFieldAuraGlow, 1f, 1f);
+            TankEnergyCyan = new Color(.22f, .82f, 1f, 1f);
             TankEnergyWhite = new Color(.85f, .98f, 1f, 1f);
 
             TankGuardActivationPaths = new (float, float, float, float, float)[] {
                 (-151f, 19f, 29f, 13f, .01f), (-93f, -26f, 24f, -15f, .034f), (-47f, 37f, 32f, 9f, 0f),
-                (11f, -5f, 21f, 21f, .023f), (66f, 25f, 34f, -17f, .016f), (112f, -36f, 28f, RoleGuideDividerHeight, .041f),
+                (11f, -5f, 21f, 21f, .023f), (66f, 25f, 34f, -17f, .016f), (112f, -36f, 28f, 12f, .041f),
                 (153f, 3f, 20f, -13f, .028f)
             };
 
             TankGuardMoteBlue = new Color(.30f, .37f, .69f, 1f);
-            TankGuardMoteReflection = new Color(GuardShellRadius, .81f, 1f, 1f);
+            TankGuardMoteReflection = new Color(.71f, .81f, 1f, 1f);
             // normalized keeps only the direction, so the literal components need not form a unit
             // vector.
-            TankGuardMoteLight = new Vector3(-.42f, HealingFieldAuraGlow, -.39f).normalized;
+            TankGuardMoteLight = new Vector3(-.42f, .82f, -.39f).normalized;
 
             // Nine points in the z = 0 plane, listed clockwise with y pointing up. The outline
             // closes from the last point back to the first.
@@ -341,9 +341,9 @@ namespace RepoClassMod
             };
 
             TankGuardMotePaths = new (float, float, float, float, float, Vector3, float)[] {
-                (24f, .96f, 1.02f, .74f, 5.6f, new Vector3(-29f, 64f, -32f), 13f), (103f, .45f, 1.08f, .61f, -4.3f, new Vector3(35f, -42f, RangePreviewHeaderY), -16f),
-                (169f, 1.02f, .54f, .70f, 3.8f, new Vector3(-18f, 123f, RoleGuideHeaderRuleY), 9f), (242f, .90f, 1.23f, .48f, -6.1f, new Vector3(54f, TankTrackingDuration, -28f), 21f),
-                (311f, .46f, .51f, MeleeBuffBurstDuration, 4.7f, new Vector3(14f, -142f, -51f), -11f)
+                (24f, .96f, 1.02f, .74f, 5.6f, new Vector3(-29f, 64f, -32f), 13f), (103f, .45f, 1.08f, .61f, -4.3f, new Vector3(35f, -42f, 18), -16f),
+                (169f, 1.02f, .54f, .70f, 3.8f, new Vector3(-18f, 123f, 41), 9f), (242f, .90f, 1.23f, .48f, -6.1f, new Vector3(54f, 15f, -28f), 21f),
+                (311f, .46f, .51f, .56f, 4.7f, new Vector3(14f, -142f, -51f), -11f)
             };
 
             GnomeChaseTarget = AccessTools.FieldRefAccess<EnemyGnomeDirector, PlayerAvatar>("playerTarget");
@@ -383,13 +383,13 @@ namespace RepoClassMod
             };
 
             TankGuardOrbitBlue = new Color(.30f, .51f, 1f, 1f);
-            TankGuardOrbitWhite = new Color(.70f, RoleGuideHintHudRatio, 1f, 1f);
-            TankGuardOrbitLilac = new Color(.64f, TrackingStepHeight, 1f, 1f);
+            TankGuardOrbitWhite = new Color(.70f, .84f, 1f, 1f);
+            TankGuardOrbitLilac = new Color(.64f, .65f, 1f, 1f);
             TankGuardOrbitHighlight = new Color(.91f, .97f, 1f, 1f);
 
-            GuardShellBlue = new Color(MeleePullDashTrailRelease, .44f, .87f, 1f);
+            GuardShellBlue = new Color(.2f, .44f, .87f, 1f);
             GuardShellLilac = new Color(.30f, .45f, .91f, 1f);
-            GuardShellReflection = new Color(GuardShellHeight, .90f, 1f, 1f);
+            GuardShellReflection = new Color(.77f, .90f, 1f, 1f);
 
             // Five cuts from -1 to 1 mark out four facet bands across the shell.
             GuardShellFacetCuts = new[] { -1f, -.41f, .12f, .61f, 1f };
@@ -405,8 +405,8 @@ namespace RepoClassMod
             DisabledHeadPosition = AccessTools.FieldRefAccess<AssetManager, Vector3>("physDisabledPosition");
 
             TrackingArrowFootprint = new[] {
-                new Vector2(0f, TrackingMarkerFront), new Vector2(0f, -.496f), new Vector2(-.256f, MeleePullDashTrailRelease),
-                new Vector2(TrackingMarkerHalfWidth, MeleePullDashTrailRelease), new Vector2(-.256f, -.12f), new Vector2(TrackingMarkerHalfWidth, -.12f)
+                new Vector2(0f, TrackingMarkerFront), new Vector2(0f, -.496f), new Vector2(-.256f, .2f),
+                new Vector2(TrackingMarkerHalfWidth, .2f), new Vector2(-.256f, -.12f), new Vector2(TrackingMarkerHalfWidth, -.12f)
             };
 
             TankUltimateGlowBlue = new Color(.26f, .54f, 1f, 1f);

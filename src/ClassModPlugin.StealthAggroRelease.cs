@@ -23,19 +23,19 @@ namespace RepoClassMod
             float radius = outer * 0.5f;
             // Reached milestones flash from 1 to 0, over 0.85 s for the meteor step. Squaring
             // makes the fade front-loaded: halfway through, flash is 0.25.
-            float flash = reached ? 1f - Mathf.Clamp01(age / (meteor ? 0.85f : TrackingNavSnapHeight)) : 0f;
+            float flash = reached ? 1f - Mathf.Clamp01(age / (meteor ? 0.85f : .42f)) : 0f;
             flash *= flash;
             Rect halo = new Rect(center.x - radius, center.y - radius, outer, outer);
             Color frame = reached ? accent : new Color(0.44f, 0.46f, 0.49f);
-            frame.a = reached ? HealingFieldAuraGlow : 0.53f;
+            frame.a = reached ? .82f : 0.53f;
             if (ready || flash > 0f)
             {
                 Color burst = Color.Lerp(accent, core, flash);
-                burst.a = 0.23f + TrackingStepHeight * flash;
+                burst.a = 0.23f + .65f * flash;
                 DrawCastStar(center, outer * (1.45f + 0.35f * flash), burst, false, true);
             }
-            GUI.DrawTexture(halo, HudFrameTexture(halo, ReviveChargeRadius, radius,
-                new Color(0.034f, TrackingArrowLift, 0.046f, GuardShellHeight), frame));
+            GUI.DrawTexture(halo, HudFrameTexture(halo, 1.1f, radius,
+                new Color(0.034f, .027f, 0.046f, .77f), frame));
             int icon = CasterIcon(step, dark);
             (Vector2 focus, float scale) = (step, dark) switch
             {
@@ -71,7 +71,7 @@ namespace RepoClassMod
                 pulse.a = flash * 0.86f;
                 DrawCastStar(center, outer * (1.15f + (1f - flash) * 0.5f), pulse, false, true);
             }
-            if (ready) DrawSpellReadySparks(center, size * (meteor ? 0.6f : TrackingNavSnapHeight), accent, core, meteor);
+            if (ready) DrawSpellReadySparks(center, size * (meteor ? 0.6f : .42f), accent, core, meteor);
         }
 
         private void DrawSpellReadySparks(Vector2 center, float size,
@@ -82,15 +82,15 @@ namespace RepoClassMod
             for (int n = 0; n < count; n++)
             {
                 // Repeat wraps progress into 0..1, and the n*0.37 offset staggers the sparks.
-                float progress = Mathf.Repeat(now * (meteor ? TrackingMinimumVisibleSpacing : 0.94f) + n * 0.37f, 1f);
-                float angle = n * TrackingHeightRange + progress * 0.59f;
-                float distance = (46f + progress * RangePreviewHeaderY) * size;
+                float progress = Mathf.Repeat(now * (meteor ? 1.24f : 0.94f) + n * 0.37f, 1f);
+                float angle = n * 2.4f + progress * 0.59f;
+                float distance = (46f + progress * 18) * size;
                 Vector2 point = center + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * distance;
                 Color color = Color.Lerp(core, accent, progress);
                 // Alpha is 0 at both ends of the cycle, so the wrap back to the start is
                 // invisible.
                 color.a = Mathf.Sin(progress * Mathf.PI);
-                DrawCastStar(point, (meteor ? 26f : RoleGuideSectionInset) * size, color, true, true);
+                DrawCastStar(point, (meteor ? 26f : 22) * size, color, true, true);
             }
         }
 
@@ -107,7 +107,7 @@ namespace RepoClassMod
                     // The half-pixel offset samples texel centres; x = 0 reads u = 0.0039.
                     Color color = source.GetPixelBilinear((x + 0.5f) / size, (y + 0.5f) / size, mip);
                     // The grey floor of 0.3 keeps dark strokes visible, and alpha is cut to 78%.
-                    float value = 0.3f + color.grayscale * FireChargeUpgradeDuration;
+                    float value = 0.3f + color.grayscale * .43f;
                     pixels[y * size + x] = new Color(value, value, value, color.a * 0.78f);
                 }
             Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, true)
@@ -132,7 +132,7 @@ namespace RepoClassMod
             if (!dark) return fire;
             // Collapses the fire colour into one heat value for the dark palette and keeps the
             // source alpha.
-            Color color = DarkHeatColor(fire.r * 0.27f + fire.g * SlashTraceHeight + fire.b * 0.11f);
+            Color color = DarkHeatColor(fire.r * 0.27f + fire.g * .62f + fire.b * 0.11f);
             color.a = fire.a;
             return color;
         }
@@ -140,7 +140,7 @@ namespace RepoClassMod
         private static Color SpellTextureTint(Color fire, bool dark)
         {
             return dark
-                ? new Color(0.86f + FireChargeArcInnerRadius * fire.r, TrackingStepHeight + 0.35f * fire.g, 1f, fire.a)
+                ? new Color(0.86f + .14f * fire.r, .65f + 0.35f * fire.g, 1f, fire.a)
                 : fire;
         }
 

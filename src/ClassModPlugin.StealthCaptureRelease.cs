@@ -406,11 +406,11 @@ namespace RepoClassMod
                 return enemy.TryGetComponent(out EnemySnatcher snatcher) &&
                     snatcher.currentState is
                         (EnemySnatcher.State.TongueGrab or
-                         (EnemySnatcher.State)FirstCasterIcon or
+                         (EnemySnatcher.State)11 or
                          (EnemySnatcher.State)13 or (EnemySnatcher.State)14 or
-                         (EnemySnatcher.State)TankTrackingIcon or
-                         (EnemySnatcher.State)ImpactArcSamples or
-                         (EnemySnatcher.State)(ImpactArcSamples + 1));
+                         (EnemySnatcher.State)27 or
+                         (EnemySnatcher.State)33 or
+                         (EnemySnatcher.State)(33 + 1));
             }
             [HarmonyPatch]
             private static class ControllerTracking

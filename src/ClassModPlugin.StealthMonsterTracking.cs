@@ -512,7 +512,7 @@ namespace RepoClassMod
                 {
                     EnemyRunner runner => runner.currentState is
                         EnemyRunner.State.NavToAttack or EnemyRunner.State.Attacking,
-                    EnemyRobe robe => robe.currentState == (EnemyRobe.State)FirstCasterIcon,
+                    EnemyRobe robe => robe.currentState == (EnemyRobe.State)11,
                     EnemySlowWalker walker => walker.currentState == EnemySlowWalker.State.Attack,
                     _ => false
                 };
@@ -564,7 +564,7 @@ namespace RepoClassMod
                             else if (runner.currentState is EnemyRunner.State.StuckAttack or
                                 EnemyRunner.State.StuckAttackOver)
                             {
-                                RunnerState(runner, (EnemyRunner.State)SpellFogGrid);
+                                RunnerState(runner, (EnemyRunner.State)14);
                             }
                             else if (runner.currentState is EnemyRunner.State.Notice or
                                 EnemyRunner.State.GoToPlayer or EnemyRunner.State.Sneak or
@@ -624,7 +624,7 @@ namespace RepoClassMod
                                 EnemyTricycle.State.WaitAction or EnemyTricycle.State.Charging or
                                 EnemyTricycle.State.Release or EnemyTricycle.State.Post)
                             {
-                                BellaState(bella, (EnemyTricycle.State)SpellFogGrid);
+                                BellaState(bella, (EnemyTricycle.State)14);
                             }
                             else if (bella.currentState is EnemyTricycle.State.Notice or
                                 EnemyTricycle.State.GoToPlayer or EnemyTricycle.State.Chase or

@@ -105,15 +105,15 @@ namespace RepoClassMod
             source.playOnAwake = false;
             source.spatialBlend = 1f;
             source.rolloffMode = AudioRolloffMode.Linear;
-            source.minDistance = ReviveCastSeconds;
+            source.minDistance = 3.5f;
             source.maxDistance = 24f;
-            SetSkillAudioVolume(source, SlashTraceHeight, false, healer);
+            SetSkillAudioVolume(source, .62f, false, healer);
             source.clip = clip;
             // Joins the cue mid-way: 0.3 s late on a 22050 Hz clip starts at sample 6615. Early
             // offsets clamp to sample 0 and play at once.
             source.timeSamples = Mathf.Clamp((int)(offset * clip.frequency), 0, clip.samples - 1);
             source.Play();
-            Destroy(voice, clip.length + MeleePullDashTrailRelease);
+            Destroy(voice, clip.length + .2f);
         }
 
         private void PlaySacredCue(Vector3 position, bool resurrection, int ownerActor)
@@ -136,7 +136,7 @@ namespace RepoClassMod
             }
             else
             {
-                PlayLocalSkillCue(clip, SlashTraceHeight);
+                PlayLocalSkillCue(clip, .62f);
             }
         }
 
@@ -157,7 +157,7 @@ namespace RepoClassMod
             // Bells enter at 0, 0.34, 0.68, 0.94 and 1.29 s; each is silent before its own start.
             float bell = 0.120f * SacredBell(293.66f, time)
                 + 0.088f * SacredBell(440f, time - 0.34f)
-                + RoleNameSlant * SacredBell(587.33f, time - 0.68f)
+                + .1f * SacredBell(587.33f, time - 0.68f)
                 + 0.066f * SacredBell(880f, time - 0.94f)
                 + 0.058f * SacredBell(987.77f, time - 1.29f);
             float chime = time - 1.66f;
@@ -332,7 +332,7 @@ namespace RepoClassMod
                 // Row 0 gives weight 1 and row 127 about 0.003, so alpha falls from 0.093 to about
                 // 0.007 along the quad.
                 float top = Mathf.Exp(-(row / 127f) * 5.8f);
-                Color color = Color.Lerp(new Color(0.08f, 0.57f, 0.57f), new Color(0.24f, BuffFloorRadius, 0.86f), top);
+                Color color = Color.Lerp(new Color(0.08f, 0.57f, 0.57f), new Color(0.24f, .92f, 0.86f), top);
                 color.a = Mathf.Lerp(0.007f, 0.093f, top);
                 pixels[row] = color;
             }
@@ -399,13 +399,13 @@ namespace RepoClassMod
                 CombatState own = GetState(LocalActor);
                 // The cloak tint stays brighter while more than 27 s of it remain.
                 bool freshCloak = own != null && own.UltimateUntil - Now > 27d;
-                DrawScreenEdges(new Color(0.35f, BuffFloorRadius, 0.68f, freshCloak ? 0.24f : 0.095f), 0.066f);
+                DrawScreenEdges(new Color(0.35f, .92f, 0.68f, freshCloak ? 0.24f : 0.095f), 0.066f);
             }
             if (remaining > 0f)
             {
                 Color pulse = effectCueColor;
                 pulse.a = remaining * 0.36f;
-                DrawScreenEdges(pulse, BarrierBandNear);
+                DrawScreenEdges(pulse, .055f);
             }
         }
 
@@ -574,7 +574,7 @@ namespace RepoClassMod
             // The dark shadow is drawn first and offset, then the tinted pass on top; both scale
             // with the incoming GUI alpha.
             GUI.color = new Color(0.014f, 0.051f, 0.054f, baseColor.a * 0.7f);
-            DrawGlassTypeLine(atlas, text, x + TrackingStepHeight, y + 1.3f, scale, tracking);
+            DrawGlassTypeLine(atlas, text, x + .65f, y + 1.3f, scale, tracking);
             GUI.color = new Color(tint.r, tint.g, tint.b, baseColor.a * tint.a);
             DrawGlassTypeLine(atlas, text, x, y, scale, tracking);
             GUI.color = baseColor;
@@ -591,7 +591,7 @@ namespace RepoClassMod
                 else
                 {
                     float side = GlassGlyphCell * scale;
-                    GUI.DrawTextureWithTexCoords(new Rect(x - RoleGuideDividerHeight * scale, y, side, side),
+                    GUI.DrawTextureWithTexCoords(new Rect(x - 12f * scale, y, side, side),
                         atlas, source, true);
                     x += (width - GlassGlyphTracking + tracking) * scale;
                 }

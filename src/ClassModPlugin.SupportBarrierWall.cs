@@ -270,7 +270,7 @@ namespace RepoClassMod
                         Vector2.Lerp(panelUv[wall + 3], panelUv[wall + 2], coordinate.x), coordinate.y);
                 }
                 Vector3 world = point[i];
-                float phase = world.x * RevealDuration - world.z * 2.45f + world.y * 3.7f - age * 2.45f;
+                float phase = world.x * 2.8f - world.z * 2.45f + world.y * 3.7f - age * 2.45f;
                 float blend = Mathf.SmoothStep(0f, 1f, 0.5f + 0.5f * Mathf.Cos(phase));
                 // A narrow highlight just ahead of the colour wave. At a cosine of 0.9 the seventh
                 // power gives about 0.48.
@@ -388,8 +388,8 @@ namespace RepoClassMod
                 Vector3 a = root.TransformPoint(wall[i]);
                 Vector3 b = root.TransformPoint(wall[i + 1]);
                 Vector3 outward = BarrierFloorOutward(b - a);
-                float length = Vector3.Distance(a, b) / RoleGuideHudRatio;
-                // Length is measured in RoleGuideHudRatio units. U runs over that same length, so
+                float length = Vector3.Distance(a, b) / .95f;
+                // Length is measured in 0.95 units. U runs over that same length, so
                 // the repeating texture keeps one scale on every wall.
                 int segments = Mathf.Clamp(Mathf.CeilToInt(length),
                     1, 24);
@@ -443,7 +443,7 @@ namespace RepoClassMod
             var center = NewEnergyLine(root, material, floor ? 0.078f : 0.043f);
             var liquid = NewEnergyLine(root, material, floor ? 0.23f : 0.13f);
             outer.startColor = outer.endColor = floor ? BarrierLineMint :
-                Color.Lerp(BarrierLineMint, Color.white, TrackingNavSnapHeight);
+                Color.Lerp(BarrierLineMint, Color.white, .42f);
             center.startColor = center.endColor = floor ? BarrierLineMint : BarrierLineTeal;
             liquid.startColor = liquid.endColor = BarrierFloorMint;
             visual.Rims.Add(new BarrierRim(outer, center, liquid, left, right, floor));
@@ -454,9 +454,9 @@ namespace RepoClassMod
             // Rims reach full strength once height passes about 0.26.
             float boundaryAlpha = Mathf.SmoothStep(0f, 1f, height * 3.8f);
             float releaseAge = Time.unscaledTime - visual.RippleAt;
-            // A ripple lasts SlashTraceHeight seconds. Its front travels 7 units a second from the
+            // A ripple lasts 0.62 seconds. Its front travels 7 units a second from the
             // ripple point and falls off by e^-1.8, about 0.17, for each unit away.
-            float mark = Mathf.Clamp01(1f - releaseAge / SlashTraceHeight);
+            float mark = Mathf.Clamp01(1f - releaseAge / .62f);
             Vector3 markOrigin = mark <= 0f ? default : visual.Display.transform
                 .InverseTransformPoint(visual.RippleOrigin);
             for (int i = 0; i < visual.Rims.Count; i++)
@@ -492,7 +492,7 @@ namespace RepoClassMod
             // The single entrance flash fades quickly and is not a repeated border flash.
             float entryFlash = progress * Mathf.Exp(-Mathf.Max(0f, age - BarrierRiseDuration) * 4.4f);
             TintRune(visual.GroundBand, Color.white,
-                (0.78f + SlashBodyTrailRelease * entryFlash) * boundaryAlpha);
+                (0.78f + .18f * entryFlash) * boundaryAlpha);
             for (int i = 0; i < visual.FloorLights.Count; i++)
             {
                 float pulse = 0.5f + 0.5f * Mathf.Sin(age * 2.15f + i * 2.1f);
@@ -514,14 +514,14 @@ namespace RepoClassMod
                 // turn. Fractional multiples of 0.618034 and 0.414214 spread successive motes
                 // without a short repeat.
                 int series = visual.MoteIndex++, wall = series % cells * 4;
-                float along = Mathf.Lerp(0.08f, BuffFloorRadius,
+                float along = Mathf.Lerp(0.08f, .92f,
                     Mathf.Repeat(series * 0.618034f, 1f));
                 Vector3 floor = Vector3.Lerp(vertices[wall], vertices[wall + 1], along);
                 Vector3 top = Vector3.Lerp(vertices[wall + 3], vertices[wall + 2], along);
-                Vector3 at = moteRoot.TransformPoint(Vector3.Lerp(floor, top, RoleNameSlant + 0.73f *
+                Vector3 at = moteRoot.TransformPoint(Vector3.Lerp(floor, top, .1f + 0.73f *
                     Mathf.Repeat(series * 0.414214f, 1f)));
                 Emit(visual.WallMotes, at, Vector3.up * (0.31f + 0.08f * (series % 4)), BarrierWhiteCyan,
-                    0.01f + 0.003f * (series % 3), GuardShellHeight + 0.1f * (series % 3));
+                    0.01f + 0.003f * (series % 3), .77f + 0.1f * (series % 3));
             }
         }
 
@@ -540,7 +540,7 @@ namespace RepoClassMod
                 // Each wisp loops with its own period, offset by 0.37 so the beams do not rise
                 // together.
                 float life = Mathf.Repeat(age * (1.02f + 0.11f * (i % 3)) + i * 0.37f, 1f);
-                float height = life * (0.95f + FireChargeUpgradeDuration * entryFlash);
+                float height = life * (0.95f + .43f * entryFlash);
                 Vector3 at = origin.floor + Vector3.up * (0.12f + height), to =
                     observer ? observer.transform.position - at : origin.outward;
                 to.y = 0f;
@@ -570,12 +570,12 @@ namespace RepoClassMod
                 Vector3 across = Vector3.Cross(Vector3.up, origin.outward),
                     at = origin.floor + across * (Mathf.Repeat(series * 0.618034f, 1f) - 0.5f) * 0.48f;
                 Vector3 direction = Vector3.up * (0.87f + 0.23f * (series % 5) +
-                    BuffFloorRadius * entryFlash);
+                    .92f * entryFlash);
                 bool mote = series % 4 == 0;
                 ParticleSystem system = mote ? visual.FloorSparks : visual.FloorDust;
                 if (system)
                     Emit(system, at, direction, BarrierWhiteCyan, mote ? 0.016f :
-                        BarrierStopSkin + series % 3 * 0.0015f, SlashTraceHeight + 0.12f * (series % 4));
+                        .006f + series % 3 * 0.0015f, .62f + 0.12f * (series % 4));
             }
         }
 

@@ -20,7 +20,7 @@ namespace RepoClassMod
     {
     private void UpdateTankGuardContour(TankGuardVisual guard, Transform body, Vector3 eye, float time, float opacity, float phase)
     {
-        if (body && opacity > BarrierStopSkin && time >= guard.NextContourScan)
+        if (body && opacity > .006f && time >= guard.NextContourScan)
         {
             // Renderers are rescanned every 0.8 s to pick up new or removed body parts.
             guard.NextContourScan = time + 0.8f;
@@ -52,7 +52,7 @@ namespace RepoClassMod
         {
             var source = surface.Source;
             var glow = surface.Glow;
-            glow.enabled = opacity > BarrierStopSkin && source && source.enabled
+            glow.enabled = opacity > .006f && source && source.enabled
                 && !source.forceRenderingOff && source.gameObject.activeInHierarchy;
             if (!glow.enabled) continue;
             bool repaint = refresh || surface.Colors.Count == 0;
@@ -461,7 +461,7 @@ namespace RepoClassMod
                 body.DisableFollowPosition(remaining, 2f);
                 body.DisableFollowRotation(remaining, 2f);
                 // A torque about up × direction tips the body over along the reflection direction.
-                rb.AddTorque(Vector3.Cross(Vector3.up, direction) * ReviveCastSeconds,
+                rb.AddTorque(Vector3.Cross(Vector3.up, direction) * 3.5f,
                     ForceMode.VelocityChange);
                 yield break;
             }

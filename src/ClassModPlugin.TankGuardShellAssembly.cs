@@ -44,8 +44,8 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             float drift = age * (positive ? 1.4f : 1.13f) +
                 u * 2.13f;
             float tilt = (positive ? -1.2f : 1.4f) +
-                (positive ? ReviveCastSeconds : 4.2f)
-                * Mathf.Sin(drift + MeleeBuffBurstDuration);
+                (positive ? 3.5f : 4.2f)
+                * Mathf.Sin(drift + .56f);
             float yaw = (positive ? 0.9f : -1.3f) +
                 (positive ? 5.8f : 5f) * Mathf.Sin(drift);
             Quaternion tilting = Quaternion.Euler(tilt, 0f, yaw);
@@ -54,7 +54,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // turn the tilt itself around the vertical axis.
             Quaternion facing = tilting * spinning;
             float height = ring.Height - (1f - outside) *
-                (positive ? 0.13f : SlashBodyTrailRelease);
+                (positive ? 0.13f : .18f);
             Vector3 ringPosition = Vector3.up * (height +
                 0.01f * Mathf.Sin(age * 1.85f + u * 1.9f));
             ring.Pivot.localRotation = facing;
@@ -75,7 +75,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             for (int glint = 0; glint < locks; glint++)
             {
                 float offset = glint * 6.2831855f / locks +
-                    FireChargeArcInnerRadius *
+                    .14f *
                     Mathf.Sin(glint * 4.8f) +
                     -age * direction * 0.075f;
                 // Glint 1 sits on the same angle as the ring highlight.
@@ -90,14 +90,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 bool metallic = glint % 4 == 1;
                 float pulseSize = (metallic ? 0.057f : 0.035f) * (0.83f + 0.17f * pulse);
                 Color tint = Color.Lerp(TankGuardOrbitWhite, TankGuardOrbitHighlight,
-                    metallic ? BuffFloorRadius : 0.58f);
+                    metallic ? .92f : 0.58f);
                 tint.a = alpha * pulse * (positive ? 1f : 0.85f);
                 Vector3 destination = ringPosition + facing * (
                     TankGuardRingPoint(offset, ring.Radius) * scale);
                 // The particle buffer needs 7 slots for the first ring, 6 for each other ring and
                 // 4 for the floating points below.
                 particles[marks++] = TankGuardLightPoint(destination, tint, pulseSize,
-                    TankTrackingDuration + glint * 24f);
+                    15f + glint * 24f);
             }
         }
 
@@ -119,7 +119,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             float pulse = Mathf.Sin(breath * Mathf.PI);
             float theta = u * 2.39996f + age *
                 (u % 2 == 0
-                    ? SlashBodyTrailRelease : -0.23f);
+                    ? .18f : -0.23f);
             float radius = 0.72f + u % 3 *
                 0.105f + breath * 0.052f;
             float height = 0.21f + u *
@@ -128,7 +128,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 Mathf.Cos(theta) * radius, height, Mathf.Sin(theta) * radius);
             Color color = TankGuardOrbitWhite;
             color.a = alpha * pulse * pulse * (u % 3 == 0
-                ? GuardShellHeight
+                ? .77f
                 : 0.51f);
             particles[marks++] = TankGuardLightPoint(point, color,
                 (u % 3 == 0
@@ -168,7 +168,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 ? 0.13f : -0.16f) +
                 0.13f * Mathf.Sin(period);
             float shell = 0.48f + u % 5 *
-                0.077f + 0.038f * Mathf.Sin(period * GuardShellRadius);
+                0.077f + 0.038f * Mathf.Sin(period * .71f);
             float height = major ? 0.64f + u * 0.034f :
                 0.34f + (u - 5) *
                 0.147f;
@@ -179,28 +179,28 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 Mathf.Cos(offset) * shell, height, Mathf.Sin(offset) * shell);
 
             float lifetime = 1.55f +
-                u % 6 * SlashBodyTrailRelease;
+                u % 6 * .18f;
             float cycle = Mathf.Repeat(age + lifetime *
                 Mathf.Repeat(u * 0.38197f, 1f), lifetime);
-            // Each spark fades in over BarrierBandNear and out over the next 0.19 s of its
+            // Each spark fades in over 0.055 and out over the next 0.19 s of its
             // staggered cycle.
-            float fade = Mathf.SmoothStep(0f, 1f, cycle / BarrierBandNear) *
+            float fade = Mathf.SmoothStep(0f, 1f, cycle / .055f) *
                 (1f - Mathf.SmoothStep(0f, 1f,
-                    (cycle - BarrierBandNear) / 0.19f));
+                    (cycle - .055f) / 0.19f));
             // Sparks within 0.19 units of the camera are hidden and are fully shown from 0.44
             // units.
             float visibility = camera
                 ? Mathf.SmoothStep(0f, 1f, ((point - toward).magnitude - 0.19f) / 0.25f)
                 : 1f;
             float pulse = 0.11f +
-                ReviveCastMoveTolerance * (0.5f + 0.5f *
+                .06f * (0.5f + 0.5f *
                     Mathf.Sin(period));
             Color color = Color.Lerp(TankGuardOrbitBlue, TankGuardOrbitHighlight,
-                0.38f + SlashTraceHeight * fade);
+                0.38f + .62f * fade);
             color.a = alpha * visibility * (pulse + 0.78f * fade);
             float size = (0.045f +
                 u % 3 * 0.009f) *
-                (HealingFieldAuraGlow + 0.36f * fade);
+                (.82f + 0.36f * fade);
             available[u] = TankGuardLightPoint(point, color, size,
                 u * 37f);
         }
@@ -294,7 +294,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         // the radii and distances below are in scaled units.
         Vector3 viewer = surface.transform.InverseTransformPoint(cameraPosition);
         float roam = inside ? 0f : Mathf.SmoothStep(0f, 1f,
-            (viewer.magnitude - GuardShellRadius - 0.035f) / SlashBodyTrailRelease);
+            (viewer.magnitude - GuardShellRadius - 0.035f) / .18f);
         // At roam 1 the sideways term has no effect, so the camera lookup is skipped there.
         Camera camera = roam < 1f ? Camera.main : null;
         Vector3 toward = camera
@@ -319,7 +319,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             // Vertices close to the centre of the camera's view score near 1, and with a close
             // viewer they are dimmed by up to 88%.
             float sideways = Mathf.SmoothStep(0f, 1f,
-                (-Vector3.Dot(toViewer, toward) - 0.78f) / MeleePullDashTrailRelease);
+                (-Vector3.Dot(toViewer, toward) - 0.78f) / .2f);
             float facing = 1f - 0.88f *
                 (1f - roam) * sideways;
             // This is 0 where the viewer looks straight at a facet and nears 1 at the silhouette,
@@ -390,12 +390,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                             Mathf.Sin(normalizedHeight),
                             cos * Mathf.Cos(normalizedAzimuth));
                         float emphasis = Mathf.SmoothStep(0f, 1f,
-                            (1f - Mathf.Abs(radialRatio)) / BarrierRiseDuration);
+                            (1f - Mathf.Abs(radialRatio)) / .28f);
                         float lineLight = Mathf.SmoothStep(0f, 1f,
                             (1f - Mathf.Abs(across)) / 0.36f);
                         float phaseDistance = radialRatio - feature.x;
                         float longitudeDistance = across - feature.y -
-                            ReviveChargeRadius * phaseDistance;
+                            1.1f * phaseDistance;
                         float featureWeight = Mathf.Exp(-(
                             phaseDistance * phaseDistance * 11f +
                             longitudeDistance * longitudeDistance * 32f)) * (alternate ? 1f : 0.74f);
@@ -504,7 +504,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         float reveal = Mathf.SmoothStep(
             0f, 1f, age / 0.16f) * (1f -
             Mathf.SmoothStep(0f, 1f,
-                (age - MeleePullDashTrailRelease) / 0.53f));
+                (age - .2f) / 0.53f));
         float sustain = Mathf.SmoothStep(
             0f, 1f,
             (age - 0.23f) / 0.39f);
@@ -513,7 +513,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             ? 1f - Mathf.SmoothStep(0f,
                 1f, (time - guard.HitAt) / 0.23f)
             : 0f;
-        float colorAge = age * RevealDuration;
+        float colorAge = age * 2.8f;
         Vector3 origin = avatar.transform.position;
         Transform body = TankBodyMesh(avatar);
         Vector3 eyes = TankEyes(avatar, origin);
@@ -527,7 +527,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             Quaternion.FromToRotation(Vector3.up, normal));
         UpdateGuardCircle(guard.Circle, guard.CircleMesh, age,
             opacity * (1f - sustain) *
-            (HealingFieldAuraGlow + reveal * SlashBodyTrailRelease),
+            (.82f + reveal * .18f),
             colorAge);
         // The shell is lifted to a floor above the avatar's origin but never lowered below it.
         guard.Sustain.localPosition = Vector3.up * Mathf.Max(
@@ -554,14 +554,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             TankFlowColor(guardWave, 0f),
             TankGuardSustainBlue, sustain);
         TintRune(guard.FootGlow, blue, opacity * (0.026f +
-            reveal * RoleNameSlant + hit * 0.05f));
+            reveal * .1f + hit * 0.05f));
         if (guard.FootRing)
         {
             guard.FootRing.transform.localScale =
                 Vector3.one * (1.62f * height);
             TintRune(guard.FootRing, Color.white, shellOpacity *
-                (TrackingNavSnapHeight + ReviveCastMoveTolerance *
-                    Mathf.Sin(age * 2.2f) + SlashSweepFadeStart * hit));
+                (.42f + .06f *
+                    Mathf.Sin(age * 2.2f) + .22f * hit));
         }
         if (guard.Lamp)
         {
@@ -604,7 +604,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         {
             visual.FootRing = NewRunePlane(
                 visual.Floor, floorRing, "Blue ring at the tanker's feet");
-            visual.FootRing.transform.localPosition = Vector3.up * BarrierStopSkin;
+            visual.FootRing.transform.localPosition = Vector3.up * .006f;
         }
         Material streakMaterial = TankGuardStreakMaterial();
         (MeshRenderer circle, Mesh circleMesh) = NewGuardCircle(visual.Floor, streakMaterial);
@@ -613,12 +613,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         Material particleMaterial = TankGuardParticleMaterial();
         visual.Rise = NewGuardEmitter(
             root, "Blue activation streaks", particleMaterial,
-            DashRoutePointLimit, false);
+            160, false);
         visual.Lamp = TankVisualNode(root, "Blue guard light").gameObject.AddComponent<Light>();
         visual.Lamp.transform.localPosition = Vector3.up * 0.32f;
         visual.Lamp.type = LightType.Point;
         visual.Lamp.color = TankEnergyBlue;
-        visual.Lamp.range = MeteorEmberFadeStart;
+        visual.Lamp.range = 2.35f;
         visual.Lamp.intensity = 0f;
         visual.Lamp.shadows = UnityEngine.LightShadows.None;
         return visual;
@@ -713,9 +713,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         }
         // The 9216 entries and the 96 divisors assume CastGlyphCell is 96.
         Color32[] pixels = new Color32[9216];
-        for (int u = 0; u < CastGlyphCell; u++)
+        for (int u = 0; u < 96; u++)
         {
-            for (int v = 0; v < CastGlyphCell; v++)
+            for (int v = 0; v < 96; v++)
             {
                 Vector2 offset = new Vector2(
                     (2f * v + 1f) / 96f - 1f,
@@ -723,13 +723,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 // Alpha is (1 − r²)³: zero at and beyond the unit circle so the corners stay
                 // clear, and about 107 of 255 at r = 0.5.
                 float radial = 1f - Mathf.Clamp01(offset.sqrMagnitude);
-                pixels[u * CastGlyphCell + v] = new Color32(
+                pixels[u * 96 + v] = new Color32(
                     byte.MaxValue, byte.MaxValue, byte.MaxValue,
                     (byte)(byte.MaxValue * radial * radial * radial));
             }
         }
         ClassModPlugin plugin = this;
-        Texture2D texture = new Texture2D(CastGlyphCell, CastGlyphCell, TextureFormat.RGBA32, true);
+        Texture2D texture = new Texture2D(96, 96, TextureFormat.RGBA32, true);
         texture.name = "Tank guard floor light";
         texture.wrapMode = TextureWrapMode.Clamp;
         texture.filterMode = FilterMode.Trilinear;
@@ -773,7 +773,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                     0.16f * Mathf.Cos(around * 5f - 0.8f) +
                     0.12f * Mathf.Sin(around * 13f);
                 Color color = Color.Lerp(TankGuardSustainBlue,
-                    new Color(RoleGuideHintHudRatio, 0.91f, 1f), core * 0.68f);
+                    new Color(.84f, 0.91f, 1f), core * 0.68f);
                 color.a = Mathf.Clamp01(notches *
                     (0.67f * core +
                     0.32f * rim + 0.15f * trail));

@@ -101,10 +101,10 @@ namespace RepoClassMod
             {
                 viewForward = Vector3.forward;
             }
-            // The teammate is snapped to their floor only when within RoleGuideHudRatio of it.
+            // The teammate is snapped to their floor only when within 0.95 of it.
             // Otherwise the raw height is kept.
             if (MeteorTerrain.TryGroundEffectFloor(targetPosition, out RaycastHit allyFeet)
-                && Mathf.Abs(targetPosition.y - allyFeet.point.y) <= RoleGuideHudRatio)
+                && Mathf.Abs(targetPosition.y - allyFeet.point.y) <= .95f)
             {
                 targetPosition.y = allyFeet.point.y;
             }
@@ -351,9 +351,9 @@ namespace RepoClassMod
             }
             float localDistanceSqr = (destination - floor.point).sqrMagnitude;
             // This fallback applies only to a teammate within 0.7 horizontally. It places the
-            // marker ReviveChargeRadius ahead in the view direction.
+            // marker 1.1 ahead in the view direction.
             return localDistanceSqr <= 0.7f * 0.7f && TryFaceTrackingHeight(camera, floor.point,
-                floor.point + forward * ReviveChargeRadius, height, mask, out position,
+                floor.point + forward * 1.1f, height, mask, out position,
                 out rotation);
         }
 
@@ -506,11 +506,11 @@ namespace RepoClassMod
             var colors = new List<Color32>();
             var triangles = new List<int>();
             Color low = new Color(0.89f, 0.97f, 1f, 1f);
-            Color side = new Color(SlashBodyTrailRelease, 0.69f, 1f, GuardShellHeight);
+            Color side = new Color(.18f, 0.69f, 1f, .77f);
             Color core = new Color(0.13f, 0.57f, 1f, 0f);
             (float, Color)[] stroke =
             {
-                (0f, core), (0.115f, side), (0.23f, low), (GuardShellHeight, low),
+                (0f, core), (0.115f, side), (0.23f, low), (.77f, low),
                 (0.885f, side), (1f, core)
             };
 
@@ -545,7 +545,7 @@ namespace RepoClassMod
                 (float across, float high)[] arm =
                 {
                     (-0.105f, 0.019f),
-                    (-0.118f, TrackingArrowLift),
+                    (-0.118f, .027f),
                     (-0.149f, 0.026f),
                     (-0.310f, 0.014f),
                     (-0.461f, 0.0035f),
@@ -630,9 +630,9 @@ namespace RepoClassMod
                 float routed = TraceTrackingTrail(startFloor, targetFloor, corners, mask, firstDistance,
                     output, out Vector3 routedFirst);
                 // A routed trail is kept when it walked more than 0.02 and at least the smaller of
-                // TrackingStepHeight and the straight distance less 0.35. Otherwise it is dropped
+                // 0.65 and the straight distance less 0.35. Otherwise it is dropped
                 // and a straight-line trace is used instead.
-                if (routed >= Mathf.Min(TrackingStepHeight, crowFlight - 0.35f) && routed > 0.02f)
+                if (routed >= Mathf.Min(.65f, crowFlight - 0.35f) && routed > 0.02f)
                 {
                     initialBearing = routedFirst;
                     return;
@@ -766,7 +766,7 @@ namespace RepoClassMod
             // A blue point light glows from the armor; observers see a wider one.
             Light light = TankVisualNode(parent, "Blue light from tank armor").gameObject.AddComponent<Light>();
             body.Light = light;
-            light.transform.localPosition = Vector3.up * (isLocal ? 0.7f : HealingFieldAuraGlow);
+            light.transform.localPosition = Vector3.up * (isLocal ? 0.7f : .82f);
             light.type = LightType.Point;
             light.color = TankUltimateGlowBlue;
             light.range = isLocal ? 2.85f : 5.15f;
@@ -805,7 +805,7 @@ namespace RepoClassMod
             ParticleSystem.ColorOverLifetimeModule orbitFade = orbitSparks.colorOverLifetime;
             orbitFade.enabled = false;
             visual.BodyStreaks = NewGuardEmitter(parent, "Fine ascending tank ultimate streaks",
-                TankGuardParticleMaterial(), CastGlyphCell, true);
+                TankGuardParticleMaterial(), 96, true);
             Material star = AuthoredVfxMaterial("rune-star", false);
             // This checks both for a null reference and for a destroyed Unity material.
             if (star != null && star)

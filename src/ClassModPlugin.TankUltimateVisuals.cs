@@ -32,9 +32,9 @@ namespace RepoClassMod
             visual.Body.localScale = new Vector3(Mathf.Lerp(0.87f, 1f, stature), stature, Mathf.Lerp(0.87f, 1f, stature));
             float energyOpacity = fade * TankUltimateLayout.TankBodyBrightness(age);
             body.Light.intensity = fade * TankUltimateLayout.TankBodyLightPower(age, firstPerson);
-            float phase = age * RevealDuration;
+            float phase = age * 2.8f;
             UpdateTankEmissionSurfaces(visual, body, TankBodyMesh(avatar), camera, time, energyOpacity, phase);
-            float unlockAge = age - BuffFloorRadius;
+            float unlockAge = age - .92f;
             // Belt and orbit rings are drawn at 46% opacity in first person.
             float wearOpacity = fade * (firstPerson ? 0.46f : 1f);
             UpdateTankUltimateBelt(body.Belt, unlockAge, wearOpacity, phase);
@@ -55,8 +55,8 @@ namespace RepoClassMod
             if (unlockAge <= 0f) return;
             UpdateTankOrbitSparks(body, unlockAge, energyOpacity * chest * (firstPerson ? 0.74f : 1f), phase);
             // Body particles come in bursts every 0.052 s, only while the ability is still active
-            // and the chest ramp has passed `MeleePullDashTrailRelease`.
-            if (active && chest > MeleePullDashTrailRelease && time >= visual.NextBodyParticle)
+            // and the chest ramp has passed 0.2.
+            if (active && chest > .2f && time >= visual.NextBodyParticle)
             {
                 visual.NextBodyParticle = time + 0.052f;
                 EmitTankUltimateBodyParticles(visual, wearOpacity * chest, phase);
@@ -105,7 +105,7 @@ namespace RepoClassMod
                     armor.OrbitParticles[n++] = new ParticleSystem.Particle
                     {
                         position = plane * UltimatePolar(azimuth, x, y), startColor = color,
-                        startSize = (i % 3 == 0 ? 0.09f : 0.052f) * (0.58f + TrackingNavSnapHeight * fade),
+                        startSize = (i % 3 == 0 ? 0.09f : 0.052f) * (0.58f + .42f * fade),
                         startLifetime = 1f, remainingLifetime = 1f, rotation = (i % 2) * 23f
                     };
                 }
@@ -125,7 +125,7 @@ namespace RepoClassMod
                 {
                     float length = i == 0 ? TankVisualRange(0.13f, 0.29f) : TankVisualRange(0.045f, 0.12f);
                     EmitGuardParticle(visual.BodyStreaks, UltimatePolar(azimuth, height, TankVisualRange(0.15f, 0.96f)), outward,
-                        TankVisualRange(BarrierStopSkin, 0.012f), length, TankVisualRange(0.23f, 0.65f), color);
+                        TankVisualRange(.006f, 0.012f), length, TankVisualRange(0.23f, 0.65f), color);
                 }
                 if (i == 0 && visual.BodyMotes)
                 {
@@ -170,13 +170,13 @@ namespace RepoClassMod
                 core.a = accent ? 0.41f : 0.28f;
                 AddBeltFace(mesh, azimuth, core, shape[0], shape[1], shape[2], shape[3]);
                 AddBeltOutline(mesh, shape, bevels, azimuth, 0f, 0.016f, TankEnergyBlue, 0.29f);
-                AddBeltOutline(mesh, shape, bevels, azimuth, 0f, accent ? 0.0072f : BarrierStopSkin, TankEnergyCyan, accent ? 0.88f : 0.69f);
+                AddBeltOutline(mesh, shape, bevels, azimuth, 0f, accent ? 0.0072f : .006f, TankEnergyCyan, accent ? 0.88f : 0.69f);
                 AddBeltOutline(mesh, shape, bevels, azimuth, 0.0105f, 0.0033f, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.45f), accent ? 0.67f : 0.54f);
                 AddBeltOutline(mesh, shape, bevels, azimuth, -0.015f, 0.0048f, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.62f), accent ? 1f : 0.9f);
                 // Angular width, ≈ 0.413 rad, for the inner line of each panel.
                 float innerWidth = r * 1.9f / 0.59f;
                 AddTankBodyArc(mesh, new TankUltimateLayout.Arc(0.589f, 0f, azimuth - innerWidth * 0.5f, innerWidth, 0.0022f, 0.30f), true);
-                var top = new TankUltimateLayout.Arc(0.589f - 0.002f, accent ? 0.002f : -0.021f, azimuth - step * 0.24f, step * 0.48f, accent ? 0.011f : BarrierStopSkin, accent ? 1f : MeleeBuffBurstDuration);
+                var top = new TankUltimateLayout.Arc(0.589f - 0.002f, accent ? 0.002f : -0.021f, azimuth - step * 0.24f, step * 0.48f, accent ? 0.011f : .006f, accent ? 1f : .56f);
                 // Records the cumulative vertex count after panel i. Panel i's vertices therefore
                 // run from `panelEnds[i-1]` (0 for the first) up to `panelEnds[i]`, and every
                 // `mesh` call for a panel must come before this line.
@@ -328,8 +328,8 @@ namespace RepoClassMod
                 {
                     // Lets faces turned slightly away (dot down to −0.025) still show a faint
                     // fill, instead of a hard cutoff at the silhouette.
-                    float visibleBack = Mathf.SmoothStep(0f, 1f, (dot + 0.025f) / SlashBodyTrailRelease);
-                    var bodyColor = Color.Lerp(TankUltimateGlowBlue, TankEnergyWhite, facing * MeleeBuffBurstDuration);
+                    float visibleBack = Mathf.SmoothStep(0f, 1f, (dot + 0.025f) / .18f);
+                    var bodyColor = Color.Lerp(TankUltimateGlowBlue, TankEnergyWhite, facing * .56f);
                     bodyColor.a = visibleBack * (0.27f + facing * 0.37f);
                     surface.Colors.Add(bodyColor);
                     continue;
@@ -353,38 +353,38 @@ namespace RepoClassMod
             // `StopEmitting` only halts new particles; ones already alive finish their lifetime
             // during the fade.
             if (!active && visual.Ending < 0f) { visual.Ending = time; if (visual.Sparks) visual.Sparks.Stop(true, ParticleSystemStopBehavior.StopEmitting); if (visual.BodyStreaks) visual.BodyStreaks.Stop(true, ParticleSystemStopBehavior.StopEmitting); if (visual.BodyMotes) visual.BodyMotes.Stop(true, ParticleSystemStopBehavior.StopEmitting); }
-            // Ends over `TrackingNavSnapHeight` seconds of unscaled time from the moment the
+            // Ends over 0.42 seconds of unscaled time from the moment the
             // ability stopped.
-            float fade = visual.Ending < 0f ? 1f : 1f - Mathf.SmoothStep(0f, 1f, (time - visual.Ending) / TrackingNavSnapHeight);
+            float fade = visual.Ending < 0f ? 1f : 1f - Mathf.SmoothStep(0f, 1f, (time - visual.Ending) / .42f);
             if (fade <= 0f) { ClearTankUltimate(owner); return; }
             float age = TankUltimateAge(visual.Until, now);
-            if (active) age = visual.Opening.Advance(age, BuffFloorRadius);
+            if (active) age = visual.Opening.Advance(age, .92f);
             var camera = Camera.main; UpdateTankUltimatePulse(visual, camera, time, age, fade); UpdateTankUltimateBody(visual, avatar, camera, isLocal, active, time, age, fade); UpdateTankTauntMarkers(visual, avatar, camera, time, age, fade, active);
         }
         /// <summary>
-        /// Age counts up from 0 as time runs out. When `until - now` equals `TankTrackingDuration`,
-        /// age is 0. At `until` it reaches `TankTrackingDuration`, and it stays clamped there
+        /// Age counts up from 0 as time runs out. When `until - now` equals 15,
+        /// age is 0. At `until` it reaches 15, and it stays clamped there
         /// afterwards.
         /// </summary>
-        private static float TankUltimateAge(double until, double now) => Mathf.Clamp(TankTrackingDuration - (float)(until - now), 0f, TankTrackingDuration);
+        private static float TankUltimateAge(double until, double now) => Mathf.Clamp(15f - (float)(until - now), 0f, 15f);
         private void UpdateTankUltimatePulse(TankUltimateVisual visual, Camera camera, float time, float age, float fade)
         {
             if (!visual.Pulse) return;
             // The pulse is removed at the same age at which the belt and orbits unlock
             // (`unlockAge` in the body update), so one hands over to the other.
-            if (age >= BuffFloorRadius) { ClearTankUltimatePulse(visual); return; }
+            if (age >= .92f) { ClearTankUltimatePulse(visual); return; }
             float floor = Mathf.SmoothStep(0f, 1f, age / 0.14f), chest = Mathf.SmoothStep(0f, 1f, (age - 0.035f) / 0.24f);
             // Cubic ease-out over 0.52. At age 0.26 the ring has reached 87.5% of its final
             // radius.
             float grow = 1f - Mathf.Pow(1f - Mathf.Clamp01(age / 0.52f), 3f), fadeOut = 1f - Mathf.SmoothStep(0f, 1f, (age - 0.29f) / 0.63f);
-            float radius = Mathf.Lerp(0.16f, ReviveChargeRadius, grow), alpha = floor * fade * fadeOut;
+            float radius = Mathf.Lerp(0.16f, 1.1f, grow), alpha = floor * fade * fadeOut;
             visual.Floor.localScale = new Vector3(radius, 1f, radius);
             visual.Pillars.localScale = new Vector3(radius, Mathf.Lerp(0.07f, 1f, chest), radius);
             visual.Air.localScale = new Vector3(radius, 1f, radius);
             visual.Air.localPosition = Vector3.up * (1.18f * Mathf.Lerp(0.24f, 1f, chest));
             visual.Air.localRotation = Quaternion.Euler(6.5f, age * 6f, 0f);
             visual.AirDetail.localRotation = Quaternion.Euler(0f, age * 83f, 0f);
-            float colorPhase = age * ReviveCueDuration;
+            float colorPhase = age * 4.1f;
             foreach (var flow in visual.Energy) { flow.Update(colorPhase); TintRune(flow.Renderer, Color.white, alpha); }
             var roll = camera ? camera.transform.rotation * Quaternion.Euler(-90f, 0f, 0f) : Quaternion.identity;
             foreach (var item in visual.Stars)
@@ -394,7 +394,7 @@ namespace RepoClassMod
                 cert.transform.rotation = halo.transform.rotation = roll;
                 cert.transform.localScale = Vector3.one * (size * 1.85f); halo.transform.localScale = Vector3.one * size;
                 var color = TankColorWave(star.Angle + star.Height * 0.75f + star.Radius * 0.19f, colorPhase);
-                TintRune(cert, TankFlowColor(color, 0f), alpha * (0.67f + pulse * 0.4f)); TintRune(halo, TankFlowColor(color, 0.85f), alpha * (HealingFieldAuraGlow + pulse * 0.32f));
+                TintRune(cert, TankFlowColor(color, 0f), alpha * (0.67f + pulse * 0.4f)); TintRune(halo, TankFlowColor(color, 0.85f), alpha * (.82f + pulse * 0.32f));
             }
             // Rising sparks come only in the first 0.49, nine every 0.045 s.
             if (age < 0.49f && visual.Sparks && time >= visual.NextSpark)
@@ -417,7 +417,7 @@ namespace RepoClassMod
             var visual = new TankUltimateVisual(until, age);
             CreateTankUltimateBody(visual, additive, isLocal);
             // A late start past the pulse window builds only the body effect.
-            if (age >= BuffFloorRadius) return visual;
+            if (age >= .92f) return visual;
             visual.Pulse = TankVisualNode(visual.Root.transform, "Tank ultimate activation pulse");
             visual.Pulse.position = floor;
             visual.Floor = TankVisualNode(visual.Pulse, "Ground rings");
@@ -458,10 +458,10 @@ namespace RepoClassMod
                 // Pixel centres map onto −1..1. Column 0 becomes −0.992 and column 127 becomes
                 // 0.992.
                 float x = (column + 0.5f) * 2f / 128f - 1f, y = (row + 0.5f) * 2f / 128f - 1f, radius2 = x * x + y * y;
-                float core = BuffFloorRadius * Mathf.Exp(-radius2 * 72f), horizontal = 0.57f * Mathf.Exp(-x * x * 475f - y * y * 5f), vertical = 0.51f * Mathf.Exp(-y * y * 475f - x * x * 8f);
+                float core = .92f * Mathf.Exp(-radius2 * 72f), horizontal = 0.57f * Mathf.Exp(-x * x * 475f - y * y * 5f), vertical = 0.51f * Mathf.Exp(-y * y * 475f - x * x * 8f);
                 // Alpha drops to zero outside the unit circle and is full inside radius² 0.8, so
                 // corners stay clear.
-                float swell = MeleePullDashTrailRelease * Mathf.Exp(-radius2 * 10f), edge = Mathf.Clamp01((1f - radius2) * 5f);
+                float swell = .2f * Mathf.Exp(-radius2 * 10f), edge = Mathf.Clamp01((1f - radius2) * 5f);
                 byte alpha = (byte)Mathf.RoundToInt(255f * Mathf.Clamp01(core + horizontal + vertical + swell) * edge);
                 pixels[row * 128 + column] = new Color32(255, 255, 255, alpha);
             }

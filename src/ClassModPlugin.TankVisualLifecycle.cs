@@ -41,7 +41,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 bool accent = visual.Markers.Count % 2 != 0;
                 bool inward = visual.Markers.Count % 4 >= 2;
                 var marker = TankLine(visual.Root.transform, accent ? 0.034f : 0.095f,
-                    inward ? new[] { new Vector3(0, 0.044f, 0), new Vector3(0, ReviveCastMoveTolerance, 0) }
+                    inward ? new[] { new Vector3(0, 0.044f, 0), new Vector3(0, .06f, 0) }
                         : new[] { new Vector3(0, 0.115f, 0), new Vector3(0, 0.245f, 0) });
                 marker.sharedMaterial = material;
                 marker.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -93,7 +93,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
                 }
                 // Begin starts a new strip so consecutive streaks are not joined.
                 ribbons.Begin();
-                Level(0f, .24f); Level(.045f, 1f); Level(.31f, BuffFloorRadius); Level(.73f, .57f); Level(1f, 0f);
+                Level(0f, .24f); Level(.045f, 1f); Level(.31f, .92f); Level(.73f, .57f); Level(1f, 0f);
             }
             Color core = Color.Lerp(TankEnergyCyan, TankEnergyWhite, beam.Gain);
             // Each beam gets two wide outer streaks at 7 times the width and two core streaks,
@@ -303,22 +303,22 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
             if (attack.Kind == AttackKind.Gun || attack.Kind == AttackKind.PhotonBeam)
                 return Mathf.RoundToInt(damage * 0.4f);
             if (attack.Kind == AttackKind.Valuable) {
-                flat = HealerAreaIcon; return Mathf.RoundToInt(damage * ReviveCastSeconds);
+                flat = 20; return Mathf.RoundToInt(damage * 3.5f);
             }
             if (attack.Kind == AttackKind.Headbutt) damage = MeleeHeadbuttBaseDamage;
             // A weapon doubles the damage, an active skill doubles it again, and each positional
             // bonus adds to 1 + dash. A weapon hit during the skill, with both bonuses, gives
             // damage × 4 × (1 + 2 × bonus).
             float multiplier = attack.IsMeleeWeapon ? 2f : 1f;
-            float dash = ChaseTarget(enemy) == attack.Player ? MeleePullDashTrailRelease : 0f;
+            float dash = ChaseTarget(enemy) == attack.Player ? .2f : 0f;
             Vector3 toPlayer = attack.Player.transform.position - enemy.transform.position;
             // y is dropped so only horizontal facing counts. At the same spot the normalized
             // vector is zero, so there is no bonus.
             toPlayer.y = 0; if (Vector3.Dot(enemy.transform.forward, toPlayer.normalized) > 0f)
-                dash += MeleePullDashTrailRelease;
+                dash += .2f;
             var state = GetState(Actor(attack.Player));
             if (state != null && Now < state.SkillUntil) multiplier *= 2f;
-            flat = attack.Kind == AttackKind.Headbutt ? HealerCasterStaminaPerUpgrade : HealerAreaIcon;
+            flat = attack.Kind == AttackKind.Headbutt ? 15 : 20;
             return Mathf.RoundToInt(damage * multiplier * (1f + dash));
         }
         return damage;

@@ -169,7 +169,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
     private readonly struct GuardCircleVertex(float angle, float radius, float colorMix, float opacity)
     {
         internal readonly Vector2 Direction = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-        internal readonly Vector2 RadialPhase = new Vector2(Mathf.Sin(radius * AbilityTileKeyHeight), Mathf.Cos(radius * AbilityTileKeyHeight));
+        internal readonly Vector2 RadialPhase = new Vector2(Mathf.Sin(radius * 17), Mathf.Cos(radius * 17));
         internal readonly float WaveAngle = angle + radius * 0.19f;
         internal readonly float ColorMix = colorMix;
         internal readonly float Opacity = opacity;
