@@ -19,14 +19,14 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	{
 		Vector3 position = SupportFloor(healer.transform.position);
 		HolyField holyField = new HolyField(healer, NewHolyRoot("Sustained healing field", position));
-		Transform transform = holyField.Root.transform;
-		holyField.Seal = HolyDisk(transform, "healer-field", 3f, 0.014f, alphaBlend: true);
+		Transform fieldRoot = holyField.Root.transform;
+		holyField.Seal = HolyDisk(fieldRoot, "healer-field", 3f, 0.014f, alphaBlend: true);
 		if ((bool)holyField.Seal)
 		{
-			Texture2D texture2D = holyField.Seal.sharedMaterial.mainTexture as Texture2D;
-			if (texture2D != null)
+			Texture2D sealTexture = holyField.Seal.sharedMaterial.mainTexture as Texture2D;
+			if (sealTexture != null)
 			{
-				texture2D.mipMapBias = -0.65f;
+				sealTexture.mipMapBias = -0.65f;
 			}
 			// Queues 2999, 3000 and 3001 fix the draw order of interior, glow and seal within the
 			// transparent range.
@@ -36,7 +36,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// DropHealingField destroys these cloned meshes.
 			holyField.SealTint = healingSealTint.Clone();
 			holyField.Seal.GetComponent<MeshFilter>().sharedMesh = holyField.SealTint.Mesh;
-			holyField.SealGlow = HolyDisk(transform, "healer-field-glow", 3f, 0.011f, alphaBlend: false);
+			holyField.SealGlow = HolyDisk(fieldRoot, "healer-field-glow", 3f, 0.011f, alphaBlend: false);
 			if ((bool)holyField.SealGlow)
 			{
 				holyField.SealGlow.sharedMaterial.renderQueue = 3000;
@@ -46,36 +46,36 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		for (int i = 0; i < holyField.Floating.Length; i++)
 		{
 			var (shape, radiusOffset, strengthScale, color) = HealingFloatingParts[i];
-			MeshRenderer meshRenderer = holyField.Floating[i] = NewFloatingSigil(transform, "healer-field", 0.014f + radiusOffset, shape, halo: true);
-			if (!meshRenderer)
+			MeshRenderer floatingSigil = holyField.Floating[i] = NewFloatingSigil(fieldRoot, "healer-field", 0.014f + radiusOffset, shape, halo: true);
+			if (!floatingSigil)
 			{
 				continue;
 			}
-			MeshFilter component = meshRenderer.GetComponent<MeshFilter>();
+			MeshFilter sigilFilter = floatingSigil.GetComponent<MeshFilter>();
 			HealingSigilTint source;
-			HealingSigilTint healingSigilTint = source = (healingFloatingTints[i] ??= new HealingSigilTint(component.sharedMesh, color));
-			HealingSigilTint healingSigilTint2 = holyField.FloatingTints[i] = source.Clone();
-			component.sharedMesh = healingSigilTint2.Mesh;
+			HealingSigilTint cachedTint = source = (healingFloatingTints[i] ??= new HealingSigilTint(sigilFilter.sharedMesh, color));
+			HealingSigilTint fieldTint = holyField.FloatingTints[i] = source.Clone();
+			sigilFilter.sharedMesh = fieldTint.Mesh;
 		}
 		for (int j = 0; j < holyField.RimGlints.Length; j++)
 		{
-			MeshRenderer meshRenderer2 = NewRunePlane(transform, "healer-field-rim-glint");
-			holyField.RimGlints[j] = meshRenderer2;
-			TintRune(meshRenderer2, Color.white, 0f);
+			MeshRenderer rimGlint = NewRunePlane(fieldRoot, "healer-field-rim-glint");
+			holyField.RimGlints[j] = rimGlint;
+			TintRune(rimGlint, Color.white, 0f);
 		}
-		holyField.InteriorLight = HolyDisk(transform, "healer-field-interior", 3f, .006f, alphaBlend: false);
+		holyField.InteriorLight = HolyDisk(fieldRoot, "healer-field-interior", 3f, .006f, alphaBlend: false);
 		if ((bool)holyField.InteriorLight)
 		{
 			holyField.InteriorLight.sharedMaterial.renderQueue = 2999;
 		}
-		holyField.Particles = NewHolyParticles(transform, crosses: true);
-		holyField.Caster = NewHolyAura(transform, position, 0.74f, halo: false, 2, ground: false, 0.76f, HealingFieldAuraGlow);
-		holyField.Light = NewHolyLight(transform, 3.36f);
+		holyField.Particles = NewHolyParticles(fieldRoot, crosses: true);
+		holyField.Caster = NewHolyAura(fieldRoot, position, 0.74f, halo: false, 2, ground: false, 0.76f, HealingFieldAuraGlow);
+		holyField.Light = NewHolyLight(fieldRoot, 3.36f);
 		holyField.Light.color = HealingGold;
 		holyField.Light.transform.localPosition = Vector3.up * 0.94f;
 		for (int k = 0; k < holyField.Columns.Length; k++)
 		{
-			holyField.Columns[k] = HolyUpright(transform, "healer-shaft", 0.4f + .14f * (float)(k % 3), 1.24f + 0.31f * (float)(k % 4), alphaBlend: false);
+			holyField.Columns[k] = HolyUpright(fieldRoot, "healer-shaft", 0.4f + .14f * (float)(k % 3), 1.24f + 0.31f * (float)(k % 4), alphaBlend: false);
 		}
 		return holyField;
 	}
@@ -101,47 +101,47 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			ClearHealingFields();
 			return;
 		}
-		double num = Now;
-		foreach (int item2 in roster.OwnersOf(Role.Healer))
+		double combatNow = Now;
+		foreach (int healerActor in roster.OwnersOf(Role.Healer))
 		{
-			CombatState state = GetState(item2);
-			PlayerAvatar healer = ((state != null && state.SkillUntil > num) ? FindActor(item2) : null);
+			CombatState state = GetState(healerActor);
+			PlayerAvatar healer = ((state != null && state.SkillUntil > combatNow) ? FindActor(healerActor) : null);
 			if (!Alive(healer))
 			{
 				continue;
 			}
-			if (healingFields.TryGetValue(item2, out var value))
+			if (healingFields.TryGetValue(healerActor, out var existingField))
 			{
 				// An active field for the same avatar is kept. A fading field, or one whose avatar
 				// changed, is replaced with a fresh one.
-				if (value.Healer == healer && value.Ended < 0f)
+				if (existingField.Healer == healer && existingField.Ended < 0f)
 				{
 					continue;
 				}
-				DropHealingField(value);
+				DropHealingField(existingField);
 			}
-			healingFields[item2] = NewHealingField(healer);
-			if (item2 == LocalActor)
+			healingFields[healerActor] = NewHealingField(healer);
+			if (healerActor == LocalActor)
 			{
 				PlayHealingStartCue(healer.transform.position);
 			}
 		}
-		float num2 = Time.unscaledTime;
+		float unscaledNow = Time.unscaledTime;
 		foreach (KeyValuePair<int, HolyField> healingField in healingFields)
 		{
-			HolyField value2 = healingField.Value;
-			int key = healingField.Key;
-			Role? role = roster.RoleOf(key);
-			bool flag = false;
+			HolyField trackedField = healingField.Value;
+			int fieldActor = healingField.Key;
+			Role? role = roster.RoleOf(fieldActor);
+			bool stillActive = false;
 			if (role == Role.Healer)
 			{
-				CombatState state2 = GetState(key);
-				if (state2 != null && state2.SkillUntil > num && Alive(value2.Healer))
+				CombatState ownerState = GetState(fieldActor);
+				if (ownerState != null && ownerState.SkillUntil > combatNow && Alive(trackedField.Healer))
 				{
-					flag = FindActor(key) == value2.Healer;
+					stillActive = FindActor(fieldActor) == trackedField.Healer;
 				}
 			}
-			if (!UpdateHealingField(value2, flag, num2))
+			if (!UpdateHealingField(trackedField, stillActive, unscaledNow))
 			{
 				// Keys are collected and removed after the loop, because changing the dictionary
 				// while enumerating it throws.
@@ -163,68 +163,68 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		// Fade factor: 1 while active, then eased to 0 over 0.25 s after Ended. For example, 0.125
 		// s after ending it is 0.5.
-		float num = ((field.Ended >= 0f) ? (1f - Mathf.SmoothStep(0f, 1f, (now - field.Ended) / 0.25f)) : 1f);
-		if (num <= 0f)
+		float fade = ((field.Ended >= 0f) ? (1f - Mathf.SmoothStep(0f, 1f, (now - field.Ended) / 0.25f)) : 1f);
+		if (fade <= 0f)
 		{
 			// The field destroys itself here. The caller only removes the dictionary key.
 			DropHealingField(field);
 			return false;
 		}
-		float num2 = now - field.Began;
+		float age = now - field.Began;
 		if (active)
 		{
-			num2 = field.Opening.Advance(num2, 0.37f);
+			age = field.Opening.Advance(age, 0.37f);
 		}
 		// Opening progress over 0.37 s. The radius grows from 0.48 (3 x 0.16) to 3.
-		float num3 = Mathf.SmoothStep(0f, 1f, num2 / 0.37f);
-		float num4 = 3f * Mathf.Lerp(0.16f, 1f, num3);
+		float opening = Mathf.SmoothStep(0f, 1f, age / 0.37f);
+		float fieldRadius = 3f * Mathf.Lerp(0.16f, 1f, opening);
 		// Pulse that is 0 at both the start and the end of the opening and peaks at 1 halfway,
-		// when num3 is 0.5.
-		float num5 = Mathf.Sin(MathF.PI * num3);
-		Vector3 vector = field.Root.transform.position;
-		bool flag = Alive(field.Healer);
-		Vector3 localPoint = (flag ? field.Healer.transform.position : Vector3.zero);
+		// when opening is 0.5.
+		float openingPulse = Mathf.Sin(MathF.PI * opening);
+		Vector3 fieldCenter = field.Root.transform.position;
+		bool healerAlive = Alive(field.Healer);
+		Vector3 localPoint = (healerAlive ? field.Healer.transform.position : Vector3.zero);
 		if (active)
 		{
 			// The field follows the healer only while active. A fading field stays where it last
 			// was.
-			field.Root.transform.position = (vector = SupportFloor(localPoint));
+			field.Root.transform.position = (fieldCenter = SupportFloor(localPoint));
 		}
-		Camera main = Camera.main;
-		Quaternion quaternion = HolyFacing(vector, main);
-		SizeHolyDisk(field.Seal, num4);
-		SizeHolyDisk(field.SealGlow, num4);
-		SizeHolyDisk(field.InteriorLight, num4);
-		float emission = num2 * 1.15f;
+		Camera camera = Camera.main;
+		Quaternion facing = HolyFacing(fieldCenter, camera);
+		SizeHolyDisk(field.Seal, fieldRadius);
+		SizeHolyDisk(field.SealGlow, fieldRadius);
+		SizeHolyDisk(field.InteriorLight, fieldRadius);
+		float emission = age * 1.15f;
 		field.SealTint?.Animate(emission);
-		TintRune(field.Seal, Color.white, num);
-		TintRune(field.SealGlow, HealingGold, num * (.43f + 0.12f * num5));
+		TintRune(field.Seal, Color.white, fade);
+		TintRune(field.SealGlow, HealingGold, fade * (.43f + 0.12f * openingPulse));
 		for (int i = 0; i < field.Floating.Length; i++)
 		{
 			var (shape, radiusOffset, strengthScale, color) = HealingFloatingParts[i];
-			MeshRenderer renderer = field.Floating[i];
+			MeshRenderer floatingRenderer = field.Floating[i];
 			field.FloatingTints[i]?.Animate(emission + (float)i * 0.49f);
-			SizeHolyDisk(renderer, num4);
-			TintRune(renderer, Color.white, num * num3 * strengthScale);
+			SizeHolyDisk(floatingRenderer, fieldRadius);
+			TintRune(floatingRenderer, Color.white, fade * opening * strengthScale);
 		}
-		UpdateHealingRimGlints(field, num4, num2, num);
-		TintRune(field.InteriorLight, Color.white, num * (num3 * 0.17f + num5 * 0.07f));
-		field.Light.intensity = num * (0.04f + num3 * 0.21f + num5 * 0.11f);
+		UpdateHealingRimGlints(field, fieldRadius, age, fade);
+		TintRune(field.InteriorLight, Color.white, fade * (opening * 0.17f + openingPulse * 0.07f));
+		field.Light.intensity = fade * (0.04f + opening * 0.21f + openingPulse * 0.11f);
 		for (int j = 0; j < field.Columns.Length; j++)
 		{
 			// Columns are spread evenly around the circle, shifted 0.31 rad. Every third one sits
 			// at 0.66 of the radius.
-			float f = (float)j * MathF.PI * 2f / (float)field.Columns.Length + 0.31f;
-			Vector3 direction = new Vector3(Mathf.Cos(f), 0f, Mathf.Sin(f)) * (num4 * ((j % 3 == 0) ? 0.66f : .92f));
-			Vector3 position = vector + direction + Vector3.up * (0.6f + .14f * (float)(j % 4));
-			AimHolyUpright(field.Columns[j], position, quaternion);
-			MeshRenderer renderer2 = field.Columns[j];
-			float value = 0.5f + 0.5f * Mathf.Sin(num2 * (2.4f + .18f * (float)j) + (float)j * 1.61f);
-			TintRune(renderer2, Color.white, num * num3 * (0.07f + value * 0.12f));
+			float columnAngle = (float)j * MathF.PI * 2f / (float)field.Columns.Length + 0.31f;
+			Vector3 direction = new Vector3(Mathf.Cos(columnAngle), 0f, Mathf.Sin(columnAngle)) * (fieldRadius * ((j % 3 == 0) ? 0.66f : .92f));
+			Vector3 position = fieldCenter + direction + Vector3.up * (0.6f + .14f * (float)(j % 4));
+			AimHolyUpright(field.Columns[j], position, facing);
+			MeshRenderer column = field.Columns[j];
+			float shimmer = 0.5f + 0.5f * Mathf.Sin(age * (2.4f + .18f * (float)j) + (float)j * 1.61f);
+			TintRune(column, Color.white, fade * opening * (0.07f + shimmer * 0.12f));
 		}
-		if (flag)
+		if (healerAlive)
 		{
-			UpdateHolyAura(field.Caster, field.Healer, field.Particles, main, now, num, castFocus: true);
+			UpdateHolyAura(field.Caster, field.Healer, field.Particles, camera, now, fade, castFocus: true);
 		}
 		else
 		{
@@ -232,17 +232,17 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		if (active)
 		{
-			EmitFieldLights(field, vector, num4, now);
-			List<PlayerAvatar> array = SemiFunc.PlayerGetList();
-			foreach (PlayerAvatar val in array)
+			EmitFieldLights(field, fieldCenter, fieldRadius, now);
+			List<PlayerAvatar> players = SemiFunc.PlayerGetList();
+			foreach (PlayerAvatar teammate in players)
 			{
-				if (InHolyField(field, localPoint, val))
+				if (InHolyField(field, localPoint, teammate))
 				{
-					if (!field.Allies.TryGetValue(val, out var value2))
+					if (!field.Allies.TryGetValue(teammate, out var allyAura))
 					{
-						value2 = (field.Allies[val] = NewHolyAura(field.Root.transform, val.transform.position, .62f, halo: false, 2, ground: true, .62f, HealingFieldAuraGlow));
+						allyAura = (field.Allies[teammate] = NewHolyAura(field.Root.transform, teammate.transform.position, .62f, halo: false, 2, ground: true, .62f, HealingFieldAuraGlow));
 					}
-					UpdateHolyAura(value2, val, field.Particles, main, now, num, castFocus: false);
+					UpdateHolyAura(allyAura, teammate, field.Particles, camera, now, fade, castFocus: false);
 				}
 			}
 			foreach (KeyValuePair<PlayerAvatar, HolyAura> ally in field.Allies)
@@ -264,15 +264,15 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			// While fading, allies are not re-checked for range. Dead allies are hidden rather
 			// than dropped until the field goes.
-			foreach (KeyValuePair<PlayerAvatar, HolyAura> ally2 in field.Allies)
+			foreach (KeyValuePair<PlayerAvatar, HolyAura> fadingAlly in field.Allies)
 			{
-				if (Alive(ally2.Key))
+				if (Alive(fadingAlly.Key))
 				{
-					UpdateHolyAura(ally2.Value, ally2.Key, field.Particles, main, now, num, castFocus: true);
+					UpdateHolyAura(fadingAlly.Value, fadingAlly.Key, field.Particles, camera, now, fade, castFocus: true);
 				}
 				else
 				{
-					ally2.Value.Root.SetActive(value: false);
+					fadingAlly.Value.Root.SetActive(value: false);
 				}
 			}
 		}
@@ -299,9 +299,9 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 
 	private void ClearHealingFields()
 	{
-		foreach (HolyField value in healingFields.Values)
+		foreach (HolyField field in healingFields.Values)
 		{
-			DropHealingField(value);
+			DropHealingField(field);
 		}
 		healingFields.Clear();
 	}
@@ -310,37 +310,37 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	{
 		for (int i = 0; i < field.RimGlints.Length; i++)
 		{
-			MeshRenderer meshRenderer = field.RimGlints[i];
-			if (!meshRenderer)
+			MeshRenderer glint = field.RimGlints[i];
+			if (!glint)
 			{
 				continue;
 			}
-			int num = i % 6;
-			bool flag = i >= 6;
-			float num2 = (float)num * 0.79f + (flag ? (0.3f + (float)(num % 3) * 0.08f) : (.06f * (float)(num % 2)));
-			float num3 = 1.53f + (float)(i % 3) * .14f;
-			// Each glint repeats every 4.86 s and shows only for its first num3 seconds, from 1.53
-			// s upward. The offset num2 staggers the glints.
-			float num4 = Mathf.Repeat(age - num2, 4.86f);
-			meshRenderer.enabled = num4 < num3;
-			if (meshRenderer.enabled)
+			int slot = i % 6;
+			bool secondSet = i >= 6;
+			float phaseOffset = (float)slot * 0.79f + (secondSet ? (0.3f + (float)(slot % 3) * 0.08f) : (.06f * (float)(slot % 2)));
+			float visibleSeconds = 1.53f + (float)(i % 3) * .14f;
+			// Each glint repeats every 4.86 s and shows only for its first visibleSeconds, from 1.53
+			// s upward. The offset phaseOffset staggers the glints.
+			float cycleTime = Mathf.Repeat(age - phaseOffset, 4.86f);
+			glint.enabled = cycleTime < visibleSeconds;
+			if (glint.enabled)
 			{
-				float value = num4 / num3;
+				float visibleProgress = cycleTime / visibleSeconds;
 				// Envelope rises over the first 38% of the glint's visible time and falls over the
 				// last 48%.
-				float num5 = Mathf.SmoothStep(0f, 1f, value / 0.38f) * Mathf.SmoothStep(0f, 1f, (1f - value) / 0.48f);
-				float diagnosticNudgeDegrees = HealingRimAngleNudges[num];
+				float envelope = Mathf.SmoothStep(0f, 1f, visibleProgress / 0.38f) * Mathf.SmoothStep(0f, 1f, (1f - visibleProgress) / 0.48f);
+				float diagnosticNudgeDegrees = HealingRimAngleNudges[slot];
 				// Slots sit 60 degrees apart starting at -90. Glints from index 6 onward form a
 				// second set, turned 40 degrees.
-				float num6 = (-90f + (float)num * 60f + (flag ? 40f : 16) + diagnosticNudgeDegrees) * (MathF.PI / 180f);
-				Vector3 vector = new Vector3(Mathf.Cos(num6), 0f, 0f - Mathf.Sin(num6));
-				float num7 = (((i % 2 == 0) ? 6.5f : HealingRimLongGlint) * (0.89f + 0.11f * num5));
+				float slotAngle = (-90f + (float)slot * 60f + (secondSet ? 40f : 16) + diagnosticNudgeDegrees) * (MathF.PI / 180f);
+				Vector3 glintDirection = new Vector3(Mathf.Cos(slotAngle), 0f, 0f - Mathf.Sin(slotAngle));
+				float glintLength = (((i % 2 == 0) ? 6.5f : HealingRimLongGlint) * (0.89f + 0.11f * envelope));
 				// Positions are authored in art units and scaled to the current field radius.
-				float num8 = radius / HealingRimArtRadius;
-				meshRenderer.transform.localPosition = vector * ((190.5f + 0.215f * num7) * num8) + Vector3.up * 0.022f;
-				meshRenderer.transform.localRotation = Quaternion.LookRotation(vector, Vector3.up);
-				meshRenderer.transform.localScale = new Vector3(5f * num8, 1f, 1.86f * num7 * num8);
-				TintRune(meshRenderer, HealingRimGlintTint, fade * num5);
+				float artScale = radius / HealingRimArtRadius;
+				glint.transform.localPosition = glintDirection * ((190.5f + 0.215f * glintLength) * artScale) + Vector3.up * 0.022f;
+				glint.transform.localRotation = Quaternion.LookRotation(glintDirection, Vector3.up);
+				glint.transform.localScale = new Vector3(5f * artScale, 1f, 1.86f * glintLength * artScale);
+				TintRune(glint, HealingRimGlintTint, fade * envelope);
 			}
 		}
 	}
@@ -376,38 +376,38 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		// Set before loading so a missing or broken atlas is not retried on every draw.
 		triedHudGlyphAtlas = true;
 		Assembly assembly = typeof(ClassModPlugin).Assembly;
-		using Stream stream = assembly.GetManifestResourceStream("RepoClassMod.Assets.HudGlyphs.png");
-		using Stream stream2 = assembly.GetManifestResourceStream("RepoClassMod.Assets.HudGlyphs.txt");
-		if (stream == null || stream2 == null)
+		using Stream atlasImage = assembly.GetManifestResourceStream("RepoClassMod.Assets.HudGlyphs.png");
+		using Stream atlasMetrics = assembly.GetManifestResourceStream("RepoClassMod.Assets.HudGlyphs.txt");
+		if (atlasImage == null || atlasMetrics == null)
 		{
 			return;
 		}
 		using MemoryStream destination = new MemoryStream();
-		stream.CopyTo(destination);
-		Texture2D texture2D = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true)
+		atlasImage.CopyTo(destination);
+		Texture2D atlas = new Texture2D(2, 2, TextureFormat.RGBA32, mipChain: true)
 		{
 			wrapMode = TextureWrapMode.Clamp,
 			filterMode = FilterMode.Trilinear
 		};
 		// markNonReadable drops the CPU-side copy once the image is uploaded.
-		if (!texture2D.LoadImage(destination.ToArray(), markNonReadable: true))
+		if (!atlas.LoadImage(destination.ToArray(), markNonReadable: true))
 		{
-			UnityEngine.Object.Destroy(texture2D);
+			UnityEngine.Object.Destroy(atlas);
 			return;
 		}
-		hudGlyphAtlas = texture2D;
-		using StreamReader streamReader = new StreamReader(stream2);
-		int num = 0;
+		hudGlyphAtlas = atlas;
+		using StreamReader streamReader = new StreamReader(atlasMetrics);
+		int cell = 0;
 		while (streamReader.ReadLine() is string text)
 		{
-			string[] array = text.Split(' ');
+			string[] fields = text.Split(' ');
 			// The atlas is a grid of 16 columns of 128-pixel cells, one line per cell in order,
 			// each line holding a character code and an advance. UV y counts from the bottom, so
 			// row 0 sits at the top. For example, cell 17 is column 1, row 1: y = 1 - 256/height.
-			float x = (float)(num % 16 * 128) / (float)texture2D.width;
-			float y = 1f - (float)(num / 16 + 1) * 128f / (float)texture2D.height;
-			hudGlyphs[(char)int.Parse(array[0])] = (new Rect(x, y, 128f / (float)texture2D.width, 128f / (float)texture2D.height), int.Parse(array[1]));
-			num++;
+			float x = (float)(cell % 16 * 128) / (float)atlas.width;
+			float y = 1f - (float)(cell / 16 + 1) * 128f / (float)atlas.height;
+			hudGlyphs[(char)int.Parse(fields[0])] = (new Rect(x, y, 128f / (float)atlas.width, 128f / (float)atlas.height), int.Parse(fields[1]));
+			cell++;
 		}
 	}
 
@@ -421,75 +421,75 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			return false;
 		}
-		int num = 0;
-		foreach (char key in text)
+		int totalAdvance = 0;
+		foreach (char character in text)
 		{
 			// Any character missing from the atlas rejects the whole string and returns false, so
 			// nothing is ever drawn partly.
-			if (!hudGlyphs.TryGetValue(key, out (Rect, int) tuple))
+			if (!hudGlyphs.TryGetValue(character, out (Rect, int) glyph))
 			{
 				return false;
 			}
-			num += tuple.Item2;
+			totalAdvance += glyph.Item2;
 		}
 		// Scale per advance unit is size/42, shrunk further so the total advance fits the rect
 		// width minus 5. For example, size 21 gives 0.5 unless the text is too wide.
-		float num2 = Mathf.Min((float)size / 42f, (rect.width - 5f) / (float)Mathf.Max(1, num));
-		if (num2 <= 0f)
+		float glyphScale = Mathf.Min((float)size / 42f, (rect.width - 5f) / (float)Mathf.Max(1, totalAdvance));
+		if (glyphScale <= 0f)
 		{
 			return false;
 		}
-		float num3 = (float)num * num2;
-		float x;
+		float textWidth = (float)totalAdvance * glyphScale;
+		float alignedX;
 		switch (anchor)
 		{
 		case TextAnchor.MiddleRight:
-			x = rect.xMax - num3 - 2f;
+			alignedX = rect.xMax - textWidth - 2f;
 			break;
 		case TextAnchor.MiddleLeft:
-			x = rect.x + 1f;
+			alignedX = rect.x + 1f;
 			break;
 		default:
-			x = rect.center.x - num3 * 0.5f;
+			alignedX = rect.center.x - textWidth * 0.5f;
 			break;
 		}
-		float x2 = x;
-		float num4 = rect.center.y - 22 * num2;
-		Matrix4x4 matrix = GUI.matrix;
-		Color color = GUI.color;
-		Matrix4x4 matrix4x = Matrix4x4.identity;
+		float penX = alignedX;
+		float glyphTop = rect.center.y - 22 * glyphScale;
+		Matrix4x4 savedMatrix = GUI.matrix;
+		Color savedColor = GUI.color;
+		Matrix4x4 shear = Matrix4x4.identity;
 		// Shear: x shifts by -0.13 per unit of y. The m03 term cancels that shift at the rect's
 		// vertical centre, so the text slants about its middle line without drifting sideways.
-		matrix4x.m01 = -0.13f;
-		matrix4x.m03 = rect.center.y * 0.13f;
-		GUI.matrix = matrix * matrix4x;
+		shear.m01 = -0.13f;
+		shear.m03 = rect.center.y * 0.13f;
+		GUI.matrix = savedMatrix * shear;
 		if (shadow)
 		{
-			float num5 = Mathf.Clamp((float)size * 0.025f, 0.55f, 1.65f);
-			GUI.color = new Color(HudInk.r, HudInk.g, HudInk.b, color.a * .92f);
-			DrawHudGlyphs(text, x2 + num5 * 0.35f, num4 + num5, num2);
+			float shadowOffset = Mathf.Clamp((float)size * 0.025f, 0.55f, 1.65f);
+			GUI.color = new Color(HudInk.r, HudInk.g, HudInk.b, savedColor.a * .92f);
+			DrawHudGlyphs(text, penX + shadowOffset * 0.35f, glyphTop + shadowOffset, glyphScale);
 		}
-		GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * color.a);
-		DrawHudGlyphs(text, x2, num4, num2);
+		GUI.color = new Color(tint.r, tint.g, tint.b, tint.a * savedColor.a);
+		DrawHudGlyphs(text, penX, glyphTop, glyphScale);
 		// GUI matrix and colour are global IMGUI state and must be restored for whatever draws
 		// next.
-		GUI.matrix = matrix;
-		GUI.color = color;
+		GUI.matrix = savedMatrix;
+		GUI.color = savedColor;
 		return true;
 	}
 
 	private void DrawHudGlyphs(string text, float x, float y, float scale)
 	{
-		foreach (char key in text)
+		foreach (char character in text)
 		{
-			var (sourceRect, num) = hudGlyphs[key];
-			if (key != ' ')
+			var (sourceRect, advance) = hudGlyphs[character];
+			if (character != ' ')
 			{
 				// Each glyph is a 64-unit square drawn 4 units left of the pen. Spaces only
 				// advance.
 				GUI.DrawTextureWithTexCoords(new Rect(x - 4f * scale, y, 64f * scale, 64f * scale), hudGlyphAtlas, sourceRect);
 			}
-			x += (float)num * scale;
+			x += (float)advance * scale;
 		}
 	}
 
@@ -497,88 +497,88 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	{
 		// Rendered at twice the rect size for crisp edges, clamped to 2..2048 pixels per side. For
 		// example, a 150x40 rect becomes 300x80.
-		int num = Mathf.Clamp(Mathf.RoundToInt(rect.width * 2f), 2, 2048);
-		int num2 = Mathf.Clamp(Mathf.RoundToInt(rect.height * 2f), 2, 2048);
-		int num3 = Mathf.RoundToInt(border * 16);
-		int num4 = Mathf.RoundToInt(radius * 16);
-		var key = (num, num2, num3, num4, fill, edge);
-		if (hudFrames.TryGetValue(key, out (Texture2D, int) value))
+		int textureWidth = Mathf.Clamp(Mathf.RoundToInt(rect.width * 2f), 2, 2048);
+		int textureHeight = Mathf.Clamp(Mathf.RoundToInt(rect.height * 2f), 2, 2048);
+		int borderKey = Mathf.RoundToInt(border * 16);
+		int radiusKey = Mathf.RoundToInt(radius * 16);
+		var cacheKey = (textureWidth, textureHeight, borderKey, radiusKey, fill, edge);
+		if (hudFrames.TryGetValue(cacheKey, out (Texture2D, int) cached))
 		{
 			// A cache hit refreshes the last-used frame, so eviction skips frames drawn recently.
-			hudFrames[key] = (value.Item1, Time.frameCount);
-			return value.Item1;
+			hudFrames[cacheKey] = (cached.Item1, Time.frameCount);
+			return cached.Item1;
 		}
 		// Evicts the least recently used frames, by the frame they were last touched, until the
 		// new texture fits the pixel budget. If the cache empties first, a single oversized
 		// texture is still created.
-		while (hudFrames.Count > 0 && hudFramePixels + num * num2 > HudFramePixelBudget)
+		while (hudFrames.Count > 0 && hudFramePixels + textureWidth * textureHeight > HudFramePixelBudget)
 		{
-			var (key2, _) = hudFrames.OrderBy((KeyValuePair<(int, int, int, int, Color32, Color32), (Texture2D, int)> pair) => pair.Value.Item2).First();
-			Texture2D item = hudFrames[key2].Item1;
-			hudFramePixels -= item.width * item.height;
-			UnityEngine.Object.Destroy(item);
-			hudFrames.Remove(key2);
+			var (oldestKey, _) = hudFrames.OrderBy((KeyValuePair<(int, int, int, int, Color32, Color32), (Texture2D, int)> pair) => pair.Value.Item2).First();
+			Texture2D oldestTexture = hudFrames[oldestKey].Item1;
+			hudFramePixels -= oldestTexture.width * oldestTexture.height;
+			UnityEngine.Object.Destroy(oldestTexture);
+			hudFrames.Remove(oldestKey);
 		}
-		Color32[] array = new Color32[num * num2];
-		float num5 = rect.width * 0.5f;
-		float num6 = rect.height * 0.5f;
-		float num7 = Mathf.Min(radius, num5, num6);
-		float num8 = rect.width / (float)num;
-		float num9 = rect.height / (float)num2;
-		float num10 = (float)(int)fill.a / 255f;
-		float num11 = (float)(int)edge.a / 255f;
-		float num12 = 0.72f;
-		for (int i = 0; i < num2; i++)
+		Color32[] pixels = new Color32[textureWidth * textureHeight];
+		float halfRectWidth = rect.width * 0.5f;
+		float halfRectHeight = rect.height * 0.5f;
+		float cornerRadius = Mathf.Min(radius, halfRectWidth, halfRectHeight);
+		float unitsPerPixelX = rect.width / (float)textureWidth;
+		float unitsPerPixelY = rect.height / (float)textureHeight;
+		float fillAlpha = (float)(int)fill.a / 255f;
+		float edgeAlpha = (float)(int)edge.a / 255f;
+		float feather = 0.72f;
+		for (int i = 0; i < textureHeight; i++)
 		{
-			float num13 = Mathf.Abs(((float)i + 0.5f) * num9 - num6) - (num6 - num7);
-			for (int j = 0; j < num; j++)
+			float insetY = Mathf.Abs(((float)i + 0.5f) * unitsPerPixelY - halfRectHeight) - (halfRectHeight - cornerRadius);
+			for (int j = 0; j < textureWidth; j++)
 			{
-				float num14 = Mathf.Abs(((float)j + 0.5f) * num8 - num5) - (num5 - num7);
-				float num15 = Mathf.Max(num14, 0f);
-				float num16 = Mathf.Max(num13, 0f);
+				float insetX = Mathf.Abs(((float)j + 0.5f) * unitsPerPixelX - halfRectWidth) - (halfRectWidth - cornerRadius);
+				float outsideX = Mathf.Max(insetX, 0f);
+				float outsideY = Mathf.Max(insetY, 0f);
 				// Signed distance from the pixel centre to the rounded box, in rect units:
 				// negative inside, zero on the outline. For example, a point exactly on the
 				// outline gives 0, so the outer coverage below is 0.5.
-				float num17 = Mathf.Sqrt(num15 * num15 + num16 * num16) + Mathf.Min(Mathf.Max(num14, num13), 0f) - num7;
+				float signedDistance = Mathf.Sqrt(outsideX * outsideX + outsideY * outsideY) + Mathf.Min(Mathf.Max(insetX, insetY), 0f) - cornerRadius;
 				// Outer coverage fades over 0.72 units across the outline. Inner coverage uses the
 				// same ramp pushed inward by the border width, so the band between them is the
 				// edge ring.
-				float num18 = Mathf.Clamp01(0.5f - num17 / num12);
-				float num19 = Mathf.Clamp01(0.5f - (num17 + border) / num12);
-				float num20 = num19 * num10;
-				float num21 = Mathf.Max(0f, num18 - num19) * num11;
-				float num22 = num20 + num21;
-				if (num22 <= 0f)
+				float outerCoverage = Mathf.Clamp01(0.5f - signedDistance / feather);
+				float innerCoverage = Mathf.Clamp01(0.5f - (signedDistance + border) / feather);
+				float fillShare = innerCoverage * fillAlpha;
+				float edgeShare = Mathf.Max(0f, outerCoverage - innerCoverage) * edgeAlpha;
+				float totalAlpha = fillShare + edgeShare;
+				if (totalAlpha <= 0f)
 				{
 					// Fully transparent pixels keep the edge colour with zero alpha, so bilinear
 					// filtering at the rim blends toward the edge colour instead of black.
-					array[i * num + j] = new Color32(edge.r, edge.g, edge.b, 0);
+					pixels[i * textureWidth + j] = new Color32(edge.r, edge.g, edge.b, 0);
 					continue;
 				}
 				// Share of edge versus fill within this pixel's total alpha. It picks the colour
 				// mix independently of the opacity.
-				float t = num21 / num22;
-				array[i * num + j] = new Color32((byte)Mathf.RoundToInt(Mathf.Lerp(fill.r, edge.r, t)), (byte)Mathf.RoundToInt(Mathf.Lerp(fill.g, edge.g, t)), (byte)Mathf.RoundToInt(Mathf.Lerp(fill.b, edge.b, t)), (byte)Mathf.RoundToInt(num22 * 255f));
+				float t = edgeShare / totalAlpha;
+				pixels[i * textureWidth + j] = new Color32((byte)Mathf.RoundToInt(Mathf.Lerp(fill.r, edge.r, t)), (byte)Mathf.RoundToInt(Mathf.Lerp(fill.g, edge.g, t)), (byte)Mathf.RoundToInt(Mathf.Lerp(fill.b, edge.b, t)), (byte)Mathf.RoundToInt(totalAlpha * 255f));
 			}
 		}
-		Texture2D texture2D = new Texture2D(num, num2, TextureFormat.RGBA32, mipChain: false)
+		Texture2D frameTexture = new Texture2D(textureWidth, textureHeight, TextureFormat.RGBA32, mipChain: false)
 		{
 			name = "Smooth class HUD frame",
 			filterMode = FilterMode.Bilinear,
 			wrapMode = TextureWrapMode.Clamp
 		};
-		texture2D.SetPixels32(array);
-		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-		hudFrames.Add(key, (texture2D, Time.frameCount));
-		hudFramePixels += num * num2;
-		return texture2D;
+		frameTexture.SetPixels32(pixels);
+		frameTexture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+		hudFrames.Add(cacheKey, (frameTexture, Time.frameCount));
+		hudFramePixels += textureWidth * textureHeight;
+		return frameTexture;
 	}
 
 	private void ReleaseHudFrames()
 	{
-		foreach (var (texture2D, _) in hudFrames.Values)
+		foreach (var (frameTexture, _) in hudFrames.Values)
 		{
-			UnityEngine.Object.Destroy(texture2D);
+			UnityEngine.Object.Destroy(frameTexture);
 		}
 		hudFrames.Clear();
 		hudFramePixels = 0;
@@ -590,19 +590,19 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			return false;
 		}
-		int num = Actor(player);
+		int protectedActor = Actor(player);
 		double now = Now;
-		if (Invincible(player.playerHealth) > 0f || (reviveProtectionUntil.TryGetValue(num, out var value) && now < value))
+		if (Invincible(player.playerHealth) > 0f || (reviveProtectionUntil.TryGetValue(protectedActor, out var protectedUntil) && now < protectedUntil))
 		{
 			return true;
 		}
 		Role? role = RoleFor(player);
-		CombatState state = GetState(num);
+		CombatState state = GetState(protectedActor);
 		if (state != null)
 		{
-			Role? role2 = role;
-			Role role3 = Role.Tank;
-			if ((role2.GetValueOrDefault() == role3) & role2.HasValue && now < state.UltimateUntil)
+			Role? heldRole = role;
+			Role tankRole = Role.Tank;
+			if ((heldRole.GetValueOrDefault() == tankRole) & heldRole.HasValue && now < state.UltimateUntil)
 			{
 				return true;
 			}
@@ -622,32 +622,32 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			return false;
 		}
-		int num = Actor(player);
+		int hitActor = Actor(player);
 		// Peers that are neither the owner nor the authority still block the hit but emit no cue.
-		if (num != LocalActor && !IsAuthority)
+		if (hitActor != LocalActor && !IsAuthority)
 		{
 			return true;
 		}
-		float num2 = Time.unscaledTime;
-		var key = (num, sustained);
+		float unscaledNow = Time.unscaledTime;
+		var cueKey = (hitActor, sustained);
 		// Cue throttled per actor and kind: at most every 0.11 s for single hits, every 0.48 s for
 		// sustained ones.
-		if (!lastBlockCue.TryGetValue(key, out var value) || num2 - value >= (sustained ? 0.48f : 0.11f))
+		if (!lastBlockCue.TryGetValue(cueKey, out var lastCue) || unscaledNow - lastCue >= (sustained ? 0.48f : 0.11f))
 		{
-			lastBlockCue[key] = num2;
-			OwnerEffect(num, "immune-ping");
+			lastBlockCue[cueKey] = unscaledNow;
+			OwnerEffect(hitActor, "immune-ping");
 		}
 		return true;
 	}
 
 	private void PlayImmunityPing()
 	{
-		float num = Time.unscaledTime;
-		if (num - lastPlayedImmunityPing < .1f)
+		float unscaledNow = Time.unscaledTime;
+		if (unscaledNow - lastPlayedImmunityPing < .1f)
 		{
 			return;
 		}
-		lastPlayedImmunityPing = num;
+		lastPlayedImmunityPing = unscaledNow;
 		if (!immunityAudio)
 		{
 			immunityAudio = base.gameObject.AddComponent<AudioSource>();
@@ -665,30 +665,30 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			// 6000 samples at 24 kHz is 0.25 s. Tones at 1420 and 2117 Hz decay at rate 19 and a
 			// 3250 Hz overtone dies faster. The attack ramp reaches full level after about 0.74
 			// ms, avoiding a click.
-			float[] array = new float[6000];
-			for (int i = 0; i < array.Length; i++)
+			float[] pingSamples = new float[6000];
+			for (int i = 0; i < pingSamples.Length; i++)
 			{
-				float num = (float)i / 24000f;
-				float num2 = MathF.PI * 2f * num;
-				float num3 = (0.55f * Mathf.Sin(num2 * 1420f) + 0.21f * Mathf.Sin(num2 * 2117f)) * Mathf.Exp((0f - num) * 19f);
-				float num4 = 0.13f * Mathf.Sin(num2 * 3250f) * Mathf.Exp((0f - num) * 72f);
-				array[i] = Mathf.Clamp01(num * 1350f) * (num3 + num4);
+				float seconds = (float)i / 24000f;
+				float phase = MathF.PI * 2f * seconds;
+				float tones = (0.55f * Mathf.Sin(phase * 1420f) + 0.21f * Mathf.Sin(phase * 2117f)) * Mathf.Exp((0f - seconds) * 19f);
+				float overtone = 0.13f * Mathf.Sin(phase * 3250f) * Mathf.Exp((0f - seconds) * 72f);
+				pingSamples[i] = Mathf.Clamp01(seconds * 1350f) * (tones + overtone);
 			}
-			immunityPing = AudioClip.Create("Invulnerability ping", array.Length, 1, 24000, stream: false);
-			immunityPing.SetData(array, 0);
+			immunityPing = AudioClip.Create("Invulnerability ping", pingSamples.Length, 1, 24000, stream: false);
+			immunityPing.SetData(pingSamples, 0);
 		}
 		return immunityPing;
 	}
 
 	private static bool RejectProtectedHit(PlayerAvatar player, bool extendAlreadyTumbling = false)
 	{
-		ClassModPlugin classModPlugin = Active;
-		if (classModPlugin == null)
+		ClassModPlugin plugin = Active;
+		if (plugin == null)
 		{
 			// With no active plugin, the hit is never blocked.
 			return false;
 		}
-		return classModPlugin.BlockProtectedHit(player, extendAlreadyTumbling);
+		return plugin.BlockProtectedHit(player, extendAlreadyTumbling);
 	}
 
 	private void DrawLobbyCursor(Rect panel, float panelScale)
@@ -700,25 +700,25 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		Vector2 mousePosition = Event.current.mousePosition;
 		MenuCursor instance = MenuCursor.instance;
-		GameObject gameObject = (instance ? NativeCursorMesh(instance) : null);
-		if (!panel.Contains(mousePosition) || !gameObject || !gameObject.activeInHierarchy || UnityEngine.InputSystem.Mouse.current == null || Cursor.lockState != CursorLockMode.None)
+		GameObject cursorMesh = (instance ? NativeCursorMesh(instance) : null);
+		if (!panel.Contains(mousePosition) || !cursorMesh || !cursorMesh.activeInHierarchy || UnityEngine.InputSystem.Mouse.current == null || Cursor.lockState != CursorLockMode.None)
 		{
 			RestoreLobbyCursor();
 			return;
 		}
-		if (hiddenLobbyCursorMesh != gameObject)
+		if (hiddenLobbyCursorMesh != cursorMesh)
 		{
 			RestoreLobbyCursor();
-			hiddenLobbyCursorMesh = gameObject;
-			Renderer[] componentsInChildren = gameObject.GetComponentsInChildren<Renderer>(includeInactive: true);
-			foreach (Renderer val in componentsInChildren)
+			hiddenLobbyCursorMesh = cursorMesh;
+			Renderer[] cursorRenderers = cursorMesh.GetComponentsInChildren<Renderer>(includeInactive: true);
+			foreach (Renderer cursorRenderer in cursorRenderers)
 			{
 				// Only renderers not already forced off are recorded, so restoring never
 				// re-enables ones hidden elsewhere.
-				if (!val.forceRenderingOff)
+				if (!cursorRenderer.forceRenderingOff)
 				{
-					val.forceRenderingOff = true;
-					hiddenLobbyCursorRenderers.Add(val);
+					cursorRenderer.forceRenderingOff = true;
+					hiddenLobbyCursorRenderers.Add(cursorRenderer);
 				}
 			}
 		}
@@ -726,11 +726,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			lobbyCursorTexture = CreateLobbyCursorTexture();
 		}
-		float num = 1f / panelScale;
+		float inverseScale = 1f / panelScale;
 		// Cursor size is 3.8% of screen height clamped to 27..47 px. It is divided by the panel
 		// scale so it stays that size on screen.
-		float num2 = Mathf.Clamp((float)Screen.height * 0.038f, 27f, 47f) * num;
+		float cursorSize = Mathf.Clamp((float)Screen.height * 0.038f, 27f, 47f) * inverseScale;
 		// Offset so the pointer tip, 3/32 across and 1/16 down the texture, lands on the mouse.
-		GUI.DrawTexture(new Rect(mousePosition.x - num2 * 3f / 32f, mousePosition.y - num2 * 0.0625f, num2, num2), lobbyCursorTexture, ScaleMode.StretchToFill, alphaBlend: true);
+		GUI.DrawTexture(new Rect(mousePosition.x - cursorSize * 3f / 32f, mousePosition.y - cursorSize * 0.0625f, cursorSize, cursorSize), lobbyCursorTexture, ScaleMode.StretchToFill, alphaBlend: true);
 	}
 }

@@ -65,40 +65,40 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		// fades out over the next 0.2 s instead of vanishing.
 		if (actor == 0)
 		{
-			if (singleHealing.TryGetValue(healerActor, out var value))
+			if (singleHealing.TryGetValue(healerActor, out var link))
 			{
-				value.Until = Mathf.Min(value.Until, unscaledTime);
+				link.Until = Mathf.Min(link.Until, unscaledTime);
 			}
 			return;
 		}
-		PlayerAvatar playerAvatar = FindActor(healerActor);
-		PlayerAvatar playerAvatar2 = FindActor(actor);
+		PlayerAvatar healerAvatar = FindActor(healerActor);
+		PlayerAvatar targetAvatar = FindActor(actor);
 		// A healer healing themselves draws no beam.
-		if (Alive(playerAvatar) && Alive(playerAvatar2) && playerAvatar != playerAvatar2)
+		if (Alive(healerAvatar) && Alive(targetAvatar) && healerAvatar != targetAvatar)
 		{
-			PlayClassCue(ClassEffect.SingleHealTick, HolyNeck(playerAvatar2), true, healerActor);
-			ShowSingleHealLink(playerAvatar, playerAvatar2);
+			PlayClassCue(ClassEffect.SingleHealTick, HolyNeck(targetAvatar), true, healerActor);
+			ShowSingleHealLink(healerAvatar, targetAvatar);
 		}
 	}
 
 	private void ShowSingleHealLink(PlayerAvatar healer, PlayerAvatar target)
 	{
-		int num = Actor(healer);
-		if (num > 0)
+		int healerActor = Actor(healer);
+		if (healerActor > 0)
 		{
 			// The existing link is reused while healer and target stay the same. A change of
 			// target drops the old root before a new link replaces it.
-			if (!singleHealing.TryGetValue(num, out var value) || value.Healer != healer || value.Target != target)
+			if (!singleHealing.TryGetValue(healerActor, out var link) || link.Healer != healer || link.Target != target)
 			{
-				if (value != null)
+				if (link != null)
 				{
-					DropHolyRoot(value.Root);
+					DropHolyRoot(link.Root);
 				}
-				value = (singleHealing[num] = NewHolyLink(healer, target));
+				link = (singleHealing[healerActor] = NewHolyLink(healer, target));
 			}
 			// Each heal tick keeps the beam alive 1.15 s past the tick. The fade-out starts only
 			// after that.
-			value.Until = Time.unscaledTime + 1.15f;
+			link.Until = Time.unscaledTime + 1.15f;
 		}
 	}
 
@@ -130,22 +130,22 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		else
 		{
-			AnimationCurve animationCurve = new AnimationCurve(new Keyframe(0f, 0.16f), new Keyframe(0.19f, 0.62f), new Keyframe(0.57f, 1f), new Keyframe(0.87f, 0.79f), new Keyframe(1f, 0.2f));
+			AnimationCurve taper = new AnimationCurve(new Keyframe(0f, 0.16f), new Keyframe(0.19f, 0.62f), new Keyframe(0.57f, 1f), new Keyframe(0.87f, 0.79f), new Keyframe(1f, 0.2f));
 			for (int j = 0; j < holyLink.Threads.Length; j++)
 			{
 				float width = ((j == 0) ? 0.021f : 0.011f);
-				ClassModPlugin.HolyThread holyThread = new ClassModPlugin.HolyThread
+				ClassModPlugin.HolyThread thread = new ClassModPlugin.HolyThread
 				{
 					Core = NewEnergyLine(parent, material, width),
 					Glow = NewEnergyLine(parent, material, width * 5.3f)
 				};
 				// Core and glow share one width curve, so both taper the same way along the beam.
-				holyThread.Core.widthCurve = (holyThread.Glow.widthCurve = animationCurve);
-				holyThread.Core.startColor = new Color(1f, 0.84f, 0.53f, 0.44f);
-				holyThread.Core.endColor = new Color(1f, 0.97f, 0.78f, 1f);
-				holyThread.Glow.startColor = new Color(1f, 0.57f, 0.15f, 0.21f);
-				holyThread.Glow.endColor = new Color(1f, 0.77f, 0.32f, 0.68f);
-				holyLink.Threads[j] = holyThread;
+				thread.Core.widthCurve = (thread.Glow.widthCurve = taper);
+				thread.Core.startColor = new Color(1f, 0.84f, 0.53f, 0.44f);
+				thread.Core.endColor = new Color(1f, 0.97f, 0.78f, 1f);
+				thread.Glow.startColor = new Color(1f, 0.57f, 0.15f, 0.21f);
+				thread.Glow.endColor = new Color(1f, 0.77f, 0.32f, 0.68f);
+				holyLink.Threads[j] = thread;
 			}
 			return holyLink;
 		}
@@ -167,16 +167,16 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		float unscaledTime = Time.unscaledTime;
 		// Expired keys are collected first and removed after the loop, because removing from a
 		// Dictionary while enumerating it throws.
-		foreach (KeyValuePair<int, ClassModPlugin.HolyLink> item in singleHealing)
+		foreach (KeyValuePair<int, ClassModPlugin.HolyLink> entry in singleHealing)
 		{
-			if (!UpdateSingleHealLink(item.Value, unscaledTime))
+			if (!UpdateSingleHealLink(entry.Value, unscaledTime))
 			{
-				expiredSingleHealing.Add(item.Key);
+				expiredSingleHealing.Add(entry.Key);
 			}
 		}
-		foreach (int item2 in expiredSingleHealing)
+		foreach (int linkActor in expiredSingleHealing)
 		{
-			singleHealing.Remove(item2);
+			singleHealing.Remove(linkActor);
 		}
 		expiredSingleHealing.Clear();
 	}
@@ -185,64 +185,64 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	{
 		// Fade factor: 1 until Until, then 0 after 0.2 s. For example, now = Until + 0.1 gives
 		// SmoothStep(0.5) = 0.5, so the factor is 0.5.
-		float num = 1f - Mathf.SmoothStep(0f, 1f, (now - link.Until) / 0.2f);
-		if (!CombatAvailable || RoleFor(link.Healer) != Role.Healer || !Alive(link.Healer) || !Alive(link.Target) || num <= 0f)
+		float fade = 1f - Mathf.SmoothStep(0f, 1f, (now - link.Until) / 0.2f);
+		if (!CombatAvailable || RoleFor(link.Healer) != Role.Healer || !Alive(link.Healer) || !Alive(link.Target) || fade <= 0f)
 		{
 			DropHolyRoot(link.Root);
 			return false;
 		}
-		float num2 = now - link.Began;
+		float age = now - link.Began;
 		// Fade-in over the first 0.16 s after the link began, multiplied by the fade-out.
-		float num3 = num * Mathf.SmoothStep(0f, 1f, num2 / 0.16f);
-		Vector3 vector = HolyGrabOrigin(link.Healer);
-		Vector3 vector2 = HolyNeck(link.Target);
-		Vector3 vector3 = vector2 - vector;
-		Vector3 normalized = Vector3.Cross(Vector3.up, vector3).normalized;
+		float beamAlpha = fade * Mathf.SmoothStep(0f, 1f, age / 0.16f);
+		Vector3 grabOrigin = HolyGrabOrigin(link.Healer);
+		Vector3 neck = HolyNeck(link.Target);
+		Vector3 delta = neck - grabOrigin;
+		Vector3 lateral = Vector3.Cross(Vector3.up, delta).normalized;
 		// Arc height grows with distance. A 2 m gap gives 0.32, and the height stays within 0.09
 		// to 0.42.
-		float num4 = Mathf.Clamp(vector3.magnitude * 0.16f, 0.09f, 0.42f);
-		link.Root.transform.position = vector;
-		Camera main = Camera.main;
-		UpdateHolyAura(link.Aura, ((Component)link.Target).transform.position, vector2.y, link.Particles, main, now, num, false);
-		AimHolyUpright(link.Source, vector, HolyFacing(vector, main));
-		AimHolyUpright(link.Contact, vector2, HolyFacing(vector2, main));
-		TintRune(link.Source, Color.white, num3 * 0.56f);
-		TintRune(link.Contact, Color.white, num3 * (0.87f + 0.12f * Mathf.Sin(num2 * 14f)));
-		((Component)link.Light).transform.position = vector2;
-		link.Light.intensity = num3 * (0.74f + 0.2f * Mathf.Sin(num2 * 8f));
+		float lift = Mathf.Clamp(delta.magnitude * 0.16f, 0.09f, 0.42f);
+		link.Root.transform.position = grabOrigin;
+		Camera camera = Camera.main;
+		UpdateHolyAura(link.Aura, ((Component)link.Target).transform.position, neck.y, link.Particles, camera, now, fade, false);
+		AimHolyUpright(link.Source, grabOrigin, HolyFacing(grabOrigin, camera));
+		AimHolyUpright(link.Contact, neck, HolyFacing(neck, camera));
+		TintRune(link.Source, Color.white, beamAlpha * 0.56f);
+		TintRune(link.Contact, Color.white, beamAlpha * (0.87f + 0.12f * Mathf.Sin(age * 14f)));
+		((Component)link.Light).transform.position = neck;
+		link.Light.intensity = beamAlpha * (0.74f + 0.2f * Mathf.Sin(age * 8f));
 		for (int i = 0; i < link.Threads.Length; i++)
 		{
-			ClassModPlugin.HolyThread holyThread = link.Threads[i];
-			for (int j = 0; j < holyThread.Points.Length; j++)
+			ClassModPlugin.HolyThread thread = link.Threads[i];
+			for (int j = 0; j < thread.Points.Length; j++)
 			{
 				// Parameter from 0 to 1 along the thread. The thread needs at least two points, or
 				// this divides by zero.
-				float num5 = (float)j / (float)(holyThread.Points.Length - 1);
-				float num6 = Mathf.Sin(num5 * (float)Math.PI);
+				float along = (float)j / (float)(thread.Points.Length - 1);
+				float envelope = Mathf.Sin(along * (float)Math.PI);
 				// Thread i is shifted sideways by (i - 1) times a wobble. With three threads,
 				// thread 1 runs centred and the others flank it. The sine envelope keeps both ends
 				// on the stream.
-				holyThread.Points[j] = HealStreamPoint(vector3, normalized, num4, num5) + normalized * ((float)(i - 1) * (0.055f + 0.027f * Mathf.Sin(num5 * 12f - num2 * 7f + (float)i))) * num6;
+				thread.Points[j] = HealStreamPoint(delta, lateral, lift, along) + lateral * ((float)(i - 1) * (0.055f + 0.027f * Mathf.Sin(along * 12f - age * 7f + (float)i))) * envelope;
 			}
-			((Renderer)holyThread.Core).enabled = (((Renderer)holyThread.Glow).enabled = num3 > 0.015f);
-			UpdateEnergyLine(holyThread.Core, holyThread.Points, num3 * ((i == 0) ? 0.95f : 0.74f), 1.55f);
-			UpdateEnergyLine(holyThread.Glow, holyThread.Points, num3 * ((i == 0) ? 0.7f : 0.4f), 1f);
+			((Renderer)thread.Core).enabled = (((Renderer)thread.Glow).enabled = beamAlpha > 0.015f);
+			UpdateEnergyLine(thread.Core, thread.Points, beamAlpha * ((i == 0) ? 0.95f : 0.74f), 1.55f);
+			UpdateEnergyLine(thread.Glow, thread.Points, beamAlpha * ((i == 0) ? 0.7f : 0.4f), 1f);
 		}
 		for (int k = 0; k < link.Flashes.Length; k++)
 		{
 			// Flashes travel the stream 1.41 times per second, staggered by 0.202 of its length,
 			// and wrap from end back to start.
-			float newTime = Mathf.Repeat(num2 * 1.41f + (float)k * 0.202f, 1f);
-			Vector3 vector4 = vector + HealStreamPoint(vector3, normalized, num4, newTime);
-			AimHolyUpright(link.Flashes[k], vector4, HolyFacing(vector4, main));
-			TintRune(link.Flashes[k], Color.white, num3 * Mathf.Sin((float)Math.PI * newTime) * 0.93f);
+			float flashProgress = Mathf.Repeat(age * 1.41f + (float)k * 0.202f, 1f);
+			Vector3 flashPosition = grabOrigin + HealStreamPoint(delta, lateral, lift, flashProgress);
+			AimHolyUpright(link.Flashes[k], flashPosition, HolyFacing(flashPosition, camera));
+			TintRune(link.Flashes[k], Color.white, beamAlpha * Mathf.Sin((float)Math.PI * flashProgress) * 0.93f);
 		}
 		// Sparks spawn only while the beam is mostly visible, every 36 to 73 ms.
-		if (now >= link.NextSpark && num > 0.55f)
+		if (now >= link.NextSpark && fade > 0.55f)
 		{
 			link.NextSpark = now + HolyRange(0.036f, 0.073f);
-			Vector3 vector5 = vector + HealStreamPoint(vector3, normalized, num4, HolyRange(0.14f, 0.95f));
-			EmitHolyMotes(link.Particles, vector5, 0.065f, 0f, 0.3f, true);
+			Vector3 sparkPosition = grabOrigin + HealStreamPoint(delta, lateral, lift, HolyRange(0.14f, 0.95f));
+			EmitHolyMotes(link.Particles, sparkPosition, 0.065f, 0f, 0.3f, true);
 		}
 		return true;
 	}
@@ -263,13 +263,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			Config.SaveOnConfigSet = false;
 			// Binding and then removing the old dash-volume key keeps it out of the saved file.
-			ConfigEntry<float> configEntry = Config.Bind("Audio", "근딜 돌진 효과음 음량", 50f);
-			Config.Remove(configEntry.Definition);
-			ConfigEntry<float> configEntry2 = Config.Bind("Audio", "스킬 효과음 음량", 100f);
+			ConfigEntry<float> oldDashVolume = Config.Bind("Audio", "근딜 돌진 효과음 음량", 50f);
+			Config.Remove(oldDashVolume.Definition);
+			ConfigEntry<float> oldSkillVolume = Config.Bind("Audio", "스킬 효과음 음량", 100f);
 			// The old shared skill volume seeds both new entries when they have no stored value of
 			// their own.
-			float migrated = SkillAudioRules.Percentage(configEntry2.Value, 100f) * 100f;
-			Config.Remove(configEntry2.Definition);
+			float migrated = SkillAudioRules.Percentage(oldSkillVolume.Value, 100f) * 100f;
+			Config.Remove(oldSkillVolume.Definition);
 			ownSkillEffectsVolume = BindListenerSkillVolume("내 스킬 효과음 음량", "자신이 사용한 직업 스킬 중 본인에게 들리는 효과음의 음량입니다. ", migrated);
 			otherSkillEffectsVolume = BindListenerSkillVolume("다른 플레이어 스킬 효과음 음량", "다른 플레이어가 사용한 직업 스킬 중 본인에게 들리는 효과음의 음량입니다. ", migrated);
 		}
@@ -284,21 +284,21 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 	{
 		// A NaN default tells "no stored value" apart from a real one. The entry is then rebound
 		// with default 100 and a 0–100 range. A stored value of 150 becomes 100.
-		ConfigEntry<float> configEntry = Config.Bind("Audio", key, float.NaN);
-		float value = (float.IsFinite(configEntry.Value) ? Mathf.Clamp(configEntry.Value, 0f, 100f) : migrated);
-		Config.Remove(configEntry.Definition);
-		ConfigEntry<float> configEntry2 = Config.Bind("Audio", key, 100f, new ConfigDescription(description + "0은 음소거, 100은 기본 음량입니다. 각 플레이어가 자신의 음량을 설정합니다.", new AcceptableValueRange<float>(0f, 100f)));
-		configEntry2.Value = value;
-		return configEntry2;
+		ConfigEntry<float> storedEntry = Config.Bind("Audio", key, float.NaN);
+		float startingVolume = (float.IsFinite(storedEntry.Value) ? Mathf.Clamp(storedEntry.Value, 0f, 100f) : migrated);
+		Config.Remove(storedEntry.Definition);
+		ConfigEntry<float> entry = Config.Bind("Audio", key, 100f, new ConfigDescription(description + "0은 음소거, 100은 기본 음량입니다. 각 플레이어가 자신의 음량을 설정합니다.", new AcceptableValueRange<float>(0f, 100f)));
+		entry.Value = startingVolume;
+		return entry;
 	}
 
 	private static bool IsMeleeDashAudio(ClassEffect effect)
 	{
-		ClassEffect classEffect = effect;
-		int num = (int)classEffect;
-		int num2 = 12;
+		ClassEffect checkedEffect = effect;
+		int effectValue = (int)checkedEffect;
+		int firstDashEffect = 12;
 		// The unsigned compare matches effect values 12 and 13 in a single check.
-		if ((uint)(num - num2) <= 1u)
+		if ((uint)(effectValue - firstDashEffect) <= 1u)
 		{
 			return true;
 		}
@@ -319,17 +319,17 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		// Owner precedence: the explicit argument, then the owner recorded earlier for this
 		// source, then the local actor.
-		int ownerActor2 = ((ownerActor != 0) ? ownerActor : (instance.skillAudioSources.TryGetValue(source, out (float, bool, int) value) ? value.Item3 : instance.LocalActor));
+		int owner = ((ownerActor != 0) ? ownerActor : (instance.skillAudioSources.TryGetValue(source, out (float, bool, int) stored) ? stored.Item3 : instance.LocalActor));
 		// The base volume and owner are stored so later slider changes can recompute this source's
 		// volume.
-		instance.skillAudioSources[source] = (original, meleeDash, ownerActor2);
-		source.volume = SkillAudioRules.Volume(original, instance.ownSkillEffectsVolume?.Value ?? 100f, instance.otherSkillEffectsVolume?.Value ?? 100f, meleeDash, ownerActor2, instance.LocalActor);
+		instance.skillAudioSources[source] = (original, meleeDash, owner);
+		source.volume = SkillAudioRules.Volume(original, instance.ownSkillEffectsVolume?.Value ?? 100f, instance.otherSkillEffectsVolume?.Value ?? 100f, meleeDash, owner, instance.LocalActor);
 	}
 
 	private void UpdateSkillAudioVolumes()
 	{
-		float num = ownSkillEffectsVolume?.Value ?? 100f;
-		float num2 = otherSkillEffectsVolume?.Value ?? 100f;
+		float ownVolume = ownSkillEffectsVolume?.Value ?? 100f;
+		float otherVolume = otherSkillEffectsVolume?.Value ?? 100f;
 		int localActor = LocalActor;
 		expiredSkillAudioSources.Clear();
 		foreach (KeyValuePair<AudioSource, (float, bool, int)> skillAudioSource in skillAudioSources)
@@ -340,11 +340,11 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				expiredSkillAudioSources.Add(skillAudioSource.Key);
 				continue;
 			}
-			float num3 = SkillAudioRules.Volume(skillAudioSource.Value.Item1, num, num2, skillAudioSource.Value.Item2, skillAudioSource.Value.Item3, localActor);
+			float scaledVolume = SkillAudioRules.Volume(skillAudioSource.Value.Item1, ownVolume, otherVolume, skillAudioSource.Value.Item2, skillAudioSource.Value.Item3, localActor);
 			// The volume is written only when it changed.
-			if (!Mathf.Approximately(skillAudioSource.Key.volume, num3))
+			if (!Mathf.Approximately(skillAudioSource.Key.volume, scaledVolume))
 			{
-				skillAudioSource.Key.volume = num3;
+				skillAudioSource.Key.volume = scaledVolume;
 			}
 		}
 		foreach (AudioSource expiredSkillAudioSource in expiredSkillAudioSources)
@@ -422,12 +422,12 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		camera.farClipPlane = 4f;
 		camera.clearFlags = CameraClearFlags.SolidColor;
 		camera.backgroundColor = Color.clear;
-		GameObject gameObject = new GameObject("Skill line sample")
+		GameObject lineObject = new GameObject("Skill line sample")
 		{
 			layer = 31
 		};
-		gameObject.transform.SetParent(skillRendererRoot.transform, false);
-		LineRenderer lineRenderer = (skillRendererLine = gameObject.AddComponent<LineRenderer>());
+		lineObject.transform.SetParent(skillRendererRoot.transform, false);
+		LineRenderer lineRenderer = (skillRendererLine = lineObject.AddComponent<LineRenderer>());
 		lineRenderer.useWorldSpace = false;
 		lineRenderer.widthMultiplier = 0.075f;
 		lineRenderer.positionCount = 3;
@@ -444,13 +444,13 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		ParticleSystem particleSystem = (skillRendererParticles = NewFireEmitter("Skill particle sample", skillRendererRoot.transform.position, particleMaterial));
 		((Component)particleSystem).transform.SetParent(skillRendererRoot.transform, false);
 		((Component)particleSystem).gameObject.layer = 31;
-		Renderer component = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
-		component.shadowCastingMode = ShadowCastingMode.Off;
-		component.receiveShadows = false;
-		ParticleSystem.MainModule main = particleSystem.main;
-		main.maxParticles = 12;
-		main.simulationSpace = ParticleSystemSimulationSpace.Local;
-		main.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
+		Renderer particleRenderer = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
+		particleRenderer.shadowCastingMode = ShadowCastingMode.Off;
+		particleRenderer.receiveShadows = false;
+		ParticleSystem.MainModule mainModule = particleSystem.main;
+		mainModule.maxParticles = 12;
+		mainModule.simulationSpace = ParticleSystemSimulationSpace.Local;
+		mainModule.cullingMode = ParticleSystemCullingMode.AlwaysSimulate;
 	}
 
 	private void WarmSkillRenderer(Material material, ParticleSystemRenderMode? particleMode)
@@ -467,26 +467,26 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 				{
 					CreateSkillRendererProbe(material);
 				}
-				Renderer val = skillRendererLine;
+				Renderer lineSample = skillRendererLine;
 				ParticleSystem particleSystem = skillRendererParticles;
-				ParticleSystemRenderer component = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
-				val.enabled = !particleMode.HasValue;
-				val.sharedMaterial = material;
-				((Renderer)component).enabled = particleMode.HasValue;
+				ParticleSystemRenderer particleRenderer = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
+				lineSample.enabled = !particleMode.HasValue;
+				lineSample.sharedMaterial = material;
+				((Renderer)particleRenderer).enabled = particleMode.HasValue;
 				// The probe is active only for this render. The finally block deactivates it
 				// again.
 				skillRendererRoot.SetActive(true);
 				if (particleMode.HasValue)
 				{
-					ParticleSystemRenderMode valueOrDefault = particleMode.GetValueOrDefault();
-					ParticleSystemRenderMode particleSystemRenderMode = (component.renderMode = valueOrDefault);
-					if (particleSystemRenderMode == ParticleSystemRenderMode.Mesh)
+					ParticleSystemRenderMode requestedMode = particleMode.GetValueOrDefault();
+					ParticleSystemRenderMode appliedMode = (particleRenderer.renderMode = requestedMode);
+					if (appliedMode == ParticleSystemRenderMode.Mesh)
 					{
-						component.mesh = luminousDiamond;
+						particleRenderer.mesh = luminousDiamond;
 					}
-					((Renderer)component).sharedMaterial = material;
-					component.lengthScale = 1.3f;
-					component.velocityScale = 0.07f;
+					((Renderer)particleRenderer).sharedMaterial = material;
+					particleRenderer.lengthScale = 1.3f;
+					particleRenderer.velocityScale = 0.07f;
 					particleSystem.Clear(withChildren: false);
 					particleSystem.Play(withChildren: false);
 					// Three particles at x = -0.15, 0 and 0.15, stepped 22 ms so they exist when
@@ -616,32 +616,32 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		{
 			return;
 		}
-		GameObject gameObject = new GameObject("Healing sigil preparation");
+		GameObject holder = new GameObject("Healing sigil preparation");
 		// The temporary object stays inactive and is destroyed in finally, even when preparation
 		// throws. Only the derived mesh and tint are kept.
-		gameObject.SetActive(false);
+		holder.SetActive(false);
 		try
 		{
 			var (shape, radius, lift, tint) = HealingFloatingParts[index];
-			MeshRenderer obj = NewFloatingSigil(gameObject.transform, "healer-field", radius, shape, true);
-			if ((bool)obj)
+			MeshRenderer sigil = NewFloatingSigil(holder.transform, "healer-field", radius, shape, true);
+			if ((bool)sigil)
 			{
-				healingFloatingTints[index] = new HealingSigilTint(((Component)obj).GetComponent<MeshFilter>().sharedMesh, tint);
+				healingFloatingTints[index] = new HealingSigilTint(((Component)sigil).GetComponent<MeshFilter>().sharedMesh, tint);
 			}
 		}
 		finally
 		{
-			UnityEngine.Object.Destroy(gameObject);
+			UnityEngine.Object.Destroy(holder);
 		}
 	}
 
 	private void PrepareSupportSigil(string asset)
 	{
-		GameObject gameObject = new GameObject("Support sigil preparation");
-		gameObject.SetActive(false);
+		GameObject holder = new GameObject("Support sigil preparation");
+		holder.SetActive(false);
 		try
 		{
-			SupportSigil supportSigil = NewSupportSigil(gameObject.transform, asset);
+			SupportSigil supportSigil = NewSupportSigil(holder.transform, asset);
 			if (supportSigil != null && (bool)supportSigil.Line)
 			{
 				WarmSkillMaterial(((Renderer)supportSigil.Line).sharedMaterial);
@@ -649,7 +649,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		finally
 		{
-			UnityEngine.Object.Destroy(gameObject);
+			UnityEngine.Object.Destroy(holder);
 		}
 	}
 
@@ -669,10 +669,10 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 		}
 		long timestamp = Stopwatch.GetTimestamp();
 		// Time budget of 3 ms in Stopwatch ticks: Frequency × 3 / 1000.
-		long num = checked((long)Stopwatch.Frequency * 3L / 1000L);
+		long budgetTicks = checked((long)Stopwatch.Frequency * 3L / 1000L);
 		// One step per call in combat, up to four outside it.
-		int num2 = (inCombat ? 1 : 4);
-		for (int i = 0; i < num2; i = checked(i + 1))
+		int stepLimit = (inCombat ? 1 : 4);
+		for (int i = 0; i < stepLimit; i = checked(i + 1))
 		{
 			if (!enumerator.MoveNext())
 			{
@@ -689,7 +689,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
 			{
 				base.Logger.LogWarning("스킬 리소스 사전 준비 중 일부 작업을 건너뜁니다. " + ex.Message);
 			}
-			if (Stopwatch.GetTimestamp() >= timestamp + num)
+			if (Stopwatch.GetTimestamp() >= timestamp + budgetTicks)
 			{
 				break;
 			}
