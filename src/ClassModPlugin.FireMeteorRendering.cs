@@ -107,8 +107,8 @@ namespace RepoClassMod
                 for (int i = 0; i < shockArcs.Length; i++)
                 {
                     // 3.4915926 is pi + 0.35, so the first two arcs point roughly opposite ways.
-                    // The remaining arcs are spread by BuffSparkAngle.
-                    float angle = i == 0 ? -0.39f : (i == 1 ? 3.4915926f : i * BuffSparkAngle + 0.36f);
+                    // The remaining arcs are spread by 2.399963 radians.
+                    float angle = i == 0 ? -0.39f : (i == 1 ? 3.4915926f : i * 2.399963f + 0.36f);
                     Vector3 direction = right * Mathf.Cos(angle) + forward * Mathf.Sin(angle);
                     // Opposite directions give opposite cross products, so flipping arc 1 makes
                     // both leading arcs bow to the same side.
@@ -142,7 +142,7 @@ namespace RepoClassMod
                     Transform piece = fragments[i];
                     piece.gameObject.SetActive(visible);
                     if (!visible) continue;
-                    float angle = i * BuffSparkAngle + 0.37f;
+                    float angle = i * 2.399963f + 0.37f;
                     Vector3 direction = right * Mathf.Cos(angle) + forward * Mathf.Sin(angle);
                     // Pieces start at 12% of their outward distance and cover the rest as travel
                     // goes to 1.
@@ -367,7 +367,7 @@ namespace RepoClassMod
                 // Five offset copies form one continuous body instead of columns.
                 for (int sheet = 0; sheet < Sheets; sheet++)
                 {
-                    float phase = patch.Phase + sheet * BuffSparkAngle;
+                    float phase = patch.Phase + sheet * 2.399963f;
                     // Sheet 2 sits on the centre line. The others step 0.133 to each side,
                     // spanning about plus or minus 0.27 of the patch size before the wobble.
                     float offset = (sheet - 2f) * 0.133f + Mathf.Sin(phase * 1.9f) * 0.063f;

@@ -280,7 +280,7 @@ namespace RepoClassMod
                     }
                 }
                 float shimmer = 0.5f + 0.5f *
-                                Mathf.Sin(age * (5.2f + wave * 0.46f) + wave * BuffSparkAngle);
+                                Mathf.Sin(age * (5.2f + wave * 0.46f) + wave * 2.399963f);
                 // Shimmer is in 0..1, so opacity ranges from 27% to 100% of strength. Lines under
                 // 0.025 are switched off and their points are not rebuilt.
                 float opacity = strength * (0.27f + 0.73f * shimmer * shimmer);
@@ -299,7 +299,7 @@ namespace RepoClassMod
                     orbit.Start + 8f * Mathf.Sin(age * 1.4f + wave), orbit.Lateral + age *
                     (wave == 1 ? -22f : 19f), orbit.Vertical + 7f *
                     Mathf.Sin(age * 1.2f + wave * 1.8f));
-                float angle = age * orbit.Spin + wave * BuffSparkAngle;
+                float angle = age * orbit.Spin + wave * 2.399963f;
                 float sign = Mathf.Sign(orbit.Spin);
                 float arc = sign * orbit.Arc * Mathf.Lerp(0.76f, 1.12f, shimmer);
                 for (int point = 0; point < accents.FilamentPoints.Length; point++)
@@ -432,7 +432,7 @@ namespace RepoClassMod
                     orbit.Start + Mathf.Sin(age * 1.7f + wave) * 9f,
                     orbit.Lateral + age * (wave % 2 == 0 ? 25f : -18f),
                     orbit.Vertical + 11f * Mathf.Sin(age * 1.5f + wave * 1.6f));
-                float phase = age * orbit.Spin + wave * BuffSparkAngle;
+                float phase = age * orbit.Spin + wave * 2.399963f;
                 float sign = Mathf.Sign(orbit.Spin);
                 for (int spark = 0; spark < 22; spark++)
                 {

@@ -610,7 +610,7 @@ namespace RepoClassMod
             MeshRenderer[] marks = new MeshRenderer[8];
             LineRenderer[] cores = new LineRenderer[4];
             LineRenderer[] glows = new LineRenderer[4];
-            // 33 must be at least two for SetReviveArc.
+            // SetReviveArc needs at least two points.
             Vector3[] points = new Vector3[33];
             Material energy = EffectHaloMaterial();
             var energyCurve = new AnimationCurve(

@@ -42,7 +42,7 @@ namespace RepoClassMod
             declineKey = Config.Bind("Input", "DeclineSwap", Key.F9, "직업 교환 요청을 거절합니다.");
             opacity = Config.Bind("HUD", "Opacity", .35f, "패널 배경의 진하기를 0부터 1까지 조절합니다. 글자와 테두리는 선명하게 유지됩니다.");
             scale = Config.Bind("HUD", "Scale", 1f, "전투 화면 표시 크기를 0.6배부터 2배까지 조절합니다.");
-            offsetX = Config.Bind("HUD", "X", GlassWordSpace, "화면 왼쪽에서 직업 배지까지의 거리입니다. 단위는 픽셀입니다.");
+            offsetX = Config.Bind("HUD", "X", 16f, "화면 왼쪽에서 직업 배지까지의 거리입니다. 단위는 픽셀입니다.");
             offsetY = Config.Bind("HUD", "Y", 205f, "화면 위쪽에서 직업 배지까지의 거리입니다. 단위는 픽셀입니다.");
             InitializeRolePanelVisibility();
             InitializeRangePreview();

@@ -73,10 +73,8 @@ namespace RepoClassMod
             CasterIconAssets = new[] { "caster_fire_2s.png", "caster_fire_4s.png", "caster_meteor_fire.png", "caster_dark_2s.png", "caster_dark_4s.png", "caster_meteor_dark.png" };
             FireChargeGroundAssets = new[] { "caster-fire-charge-orbit-rail", "caster-fire-charge-axis-clear", "caster-fire-charge-meteor-axis-clear" };
 
-            // Each row is a seven-value tuple. Several slots take named constants from unrelated
-            // features as plain numbers, so changing one of those constants also shifts the orbit
-            // that borrows it. The bool splits the rows into two groups. The last value is zero in
-            // the first twelve rows and nonzero in the last eight.
+            // Each row is a seven-value tuple. The bool splits the rows into two groups. The last
+            // value is zero in the first twelve rows and nonzero in the last eight.
             FireChargeOrbitArt = new (bool, float, float, float, float, float, float)[] {
                 (false, 350f, 46f, 845f, 2.37f, 0.26f, 0f), (false, 36f, 71f, 570f, 1.82f, 0.74f, 0f), (false, 107f, 45f, 398f, 1.53f, 0.16f, 0f), (false, 152f, 73f, 224f, 1.08f, 0.50f, 0f),
                 (false, 225f, 46f, 620f, 2.02f, 0.90f, 0f), (false, 271f, 79f, 302f, 1.19f, 0.34f, 0f), (true, 340f, 47f, 1008f, 2.72f, 0.13f, 0f), (true, 27f, 67f, 355f, 1.32f, .62f, 0f),
@@ -120,11 +118,10 @@ namespace RepoClassMod
             FireDartGold = new Color(1f, .76f, .26f);
             FireDartIvory = new Color(1f, .94f, .69f);
 
-            // Seven stops, from darkest to brightest. The (byte) casts of borrowed constants drop
-            // any fraction before the value becomes a channel.
+            // Seven stops, from darkest to brightest.
             FireHeatColors = new[] {
-                new Color32(103, (byte)14, 3, 255), new Color32(195, 32, 3, 255), new Color32(249, 62, 3, 255), new Color32(255, 115, 8, 255),
-                new Color32(255, 173, (byte)28, 255), new Color32(255, 223, 100, 255), new Color32(255, 249, 212, 255)
+                new Color32(103, 14, 3, 255), new Color32(195, 32, 3, 255), new Color32(249, 62, 3, 255), new Color32(255, 115, 8, 255),
+                new Color32(255, 173, 28, 255), new Color32(255, 223, 100, 255), new Color32(255, 249, 212, 255)
             };
             ImpactRingTint = new Color(1f, .44f, .2f, 1f);
 
@@ -281,12 +278,12 @@ namespace RepoClassMod
             // Each entry is a ramp position and its color. The literal positions rise from 0 at
             // the darkest stop to 1 at the near-white one.
             DarkHeatColors = new (float, Color32)[] {
-                (0f, new Color32((byte)19, 3, 40, 255)), (.15f, new Color32(59, 8, 127, 255)), (.32f, new Color32(112, (byte)15, 211, 255)), (.49f, new Color32(145, 24, 255, 255)),
+                (0f, new Color32(19, 3, 40, 255)), (.15f, new Color32(59, 8, 127, 255)), (.32f, new Color32(112, 15, 211, 255)), (.49f, new Color32(145, 24, 255, 255)),
                 (.68f, new Color32(185, 39, 255, 255)), (.84f, new Color32(216, 66, 255, 255)), (.93f, new Color32(239, 124, 255, 255)), (1f, new Color32(251, 237, 255, 255))
             };
 
             DarkProjectileHeatColors = new (float, Color32)[] {
-                (0f, new Color32((byte)20, 3, 40, 255)), (.27f, new Color32((byte)80, 9, 166, 255)), (.60f, new Color32(136, 16, 242, 255)), (.83f, new Color32(184, 34, 255, 255)),
+                (0f, new Color32(20, 3, 40, 255)), (.27f, new Color32(80, 9, 166, 255)), (.60f, new Color32(136, 16, 242, 255)), (.83f, new Color32(184, 34, 255, 255)),
                 (.94f, new Color32(219, 66, 255, 255)), (1f, new Color32(251, 237, 255, 255))
             };
 

@@ -711,7 +711,7 @@ public sealed partial class ClassModPlugin : BaseUnityPlugin, IOnEventCallback, 
         {
             return null;
         }
-        // The 9216 entries and the 96 divisors assume CastGlyphCell is 96.
+        // The 9216 entries are 96 × 96 pixels.
         Color32[] pixels = new Color32[9216];
         for (int u = 0; u < 96; u++)
         {
