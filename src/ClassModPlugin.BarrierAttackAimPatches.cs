@@ -215,12 +215,12 @@ namespace RepoClassMod
             // Bands are added widest first, so the core strip comes last in the mesh.
             if (outerGlow)
             {
-                glow.a = gain * 0.27f;
-                AddTankEnergyBand(width * 13.5f, glow, ref scope, ref arc);
+                glow.a = gain * TankUltimateLayout.OuterGlowGain;
+                AddTankEnergyBand(width * TankUltimateLayout.OuterGlowWidth, glow, ref scope, ref arc);
             }
-            glow.a = gain * 0.73f;
-            AddTankEnergyBand(width * 5.1f, glow, ref scope, ref arc);
-            AddTankEnergyBand(width * 1f, core, ref scope, ref arc);
+            glow.a = gain * TankUltimateLayout.HaloGain;
+            AddTankEnergyBand(width * TankUltimateLayout.HaloWidth, glow, ref scope, ref arc);
+            AddTankEnergyBand(width * TankUltimateLayout.CoreWidth, core, ref scope, ref arc);
         }
 
         static void AddTankEnergyBand(float bandWidth, Color color, ref TankEnergyRibbonScope scope, ref TankEnergyArcShape arc)

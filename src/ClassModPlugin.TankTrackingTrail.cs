@@ -769,7 +769,7 @@ namespace RepoClassMod
             light.transform.localPosition = Vector3.up * (isLocal ? 0.7f : .82f);
             light.type = LightType.Point;
             light.color = TankUltimateGlowBlue;
-            light.range = isLocal ? 2.85f : 5.15f;
+            light.range = isLocal ? 2.85f : TankUltimateLayout.BodyLightRange;
             // Every armor light starts dark.
             light.intensity = 0f;
             light.renderMode = LightRenderMode.ForcePixel;

@@ -34,7 +34,7 @@ namespace RepoClassMod
             body.Light.intensity = fade * TankUltimateLayout.TankBodyLightPower(age, firstPerson);
             float phase = age * 2.8f;
             UpdateTankEmissionSurfaces(visual, body, TankBodyMesh(avatar), camera, time, energyOpacity, phase);
-            float unlockAge = age - .92f;
+            float unlockAge = age - TankUltimateLayout.PulseDuration;
             // Belt and orbit rings are drawn at 46% opacity in first person.
             float wearOpacity = fade * (firstPerson ? 0.46f : 1f);
             UpdateTankUltimateBelt(body.Belt, unlockAge, wearOpacity, phase);
@@ -137,15 +137,15 @@ namespace RepoClassMod
         private void BuildTankUltimateBelt(TankUltimateBody armor, Transform root, Material material)
         {
             var belt = TankVisualNode(root, "Segmented shield belt");
-            belt.localPosition = Vector3.up * 0.8f;
+            belt.localPosition = Vector3.up * TankUltimateLayout.BeltHeight;
             var mesh = new UltimateRibbonMesh();
-            var panelEnds = new int[12];
+            var panelEnds = new int[TankUltimateLayout.BeltPanels];
             float step = Mathf.PI / 6f;
             // Half-width and bevel are arc lengths at the belt radius 0.59, which
             // `ToTankBeltPoint` turns back into angles. Step ≈ 0.5236 rad gives r ≈ 0.128, about
             // 0.217 rad each side. A panel then covers ≈ 0.435 of the 0.524 rad slot, leaving a
             // gap between panels.
-            float r = step * 0.415f * 0.59f, bevel = step * 0.093f * 0.59f;
+            float r = step * 0.415f * TankUltimateLayout.BeltRadius, bevel = step * 0.093f * TankUltimateLayout.BeltRadius;
             var shape = new[] { new Vector2(-r, 0f), new Vector2(-r + bevel, -0.06f), new Vector2(r - bevel, -0.06f), new Vector2(r, 0f), new Vector2(r - bevel, 0.06f), new Vector2(-r + bevel, 0.06f) };
             var bevels = new Vector2[shape.Length];
             for (int p = 0; p < shape.Length; p++)
@@ -160,7 +160,7 @@ namespace RepoClassMod
                 // and negative ones outside.
                 bevels[p] = outward / (1f + Vector2.Dot(before, after));
             }
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < TankUltimateLayout.BeltPanels; i++)
             {
                 float azimuth = i * step; bool accent = i % 3 == 0;
                 var deep = Color.Lerp(TankEnergyBlue, TankEnergyCyan, accent ? 0.4f : 0.23f);
@@ -171,10 +171,10 @@ namespace RepoClassMod
                 AddBeltFace(mesh, azimuth, core, shape[0], shape[1], shape[2], shape[3]);
                 AddBeltOutline(mesh, shape, bevels, azimuth, 0f, 0.016f, TankEnergyBlue, 0.29f);
                 AddBeltOutline(mesh, shape, bevels, azimuth, 0f, accent ? 0.0072f : .006f, TankEnergyCyan, accent ? 0.88f : 0.69f);
-                AddBeltOutline(mesh, shape, bevels, azimuth, 0.0105f, 0.0033f, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.45f), accent ? 0.67f : 0.54f);
-                AddBeltOutline(mesh, shape, bevels, azimuth, -0.015f, 0.0048f, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.62f), accent ? 1f : 0.9f);
+                AddBeltOutline(mesh, shape, bevels, azimuth, TankUltimateLayout.BeltInnerOffset, 0.0033f, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.45f), accent ? 0.67f : 0.54f);
+                AddBeltOutline(mesh, shape, bevels, azimuth, TankUltimateLayout.BeltOuterOffset, TankUltimateLayout.BeltOuterWidth, Color.Lerp(TankEnergyCyan, TankEnergyWhite, 0.62f), accent ? 1f : 0.9f);
                 // Angular width, ≈ 0.413 rad, for the inner line of each panel.
-                float innerWidth = r * 1.9f / 0.59f;
+                float innerWidth = r * 1.9f / TankUltimateLayout.BeltRadius;
                 AddTankBodyArc(mesh, new TankUltimateLayout.Arc(0.589f, 0f, azimuth - innerWidth * 0.5f, innerWidth, 0.0022f, 0.30f), true);
                 var top = new TankUltimateLayout.Arc(0.589f - 0.002f, accent ? 0.002f : -0.021f, azimuth - step * 0.24f, step * 0.48f, accent ? 0.011f : .006f, accent ? 1f : .56f);
                 // Records the cumulative vertex count after panel i. Panel i's vertices therefore
@@ -358,7 +358,7 @@ namespace RepoClassMod
             float fade = visual.Ending < 0f ? 1f : 1f - Mathf.SmoothStep(0f, 1f, (time - visual.Ending) / .42f);
             if (fade <= 0f) { ClearTankUltimate(owner); return; }
             float age = TankUltimateAge(visual.Until, now);
-            if (active) age = visual.Opening.Advance(age, .92f);
+            if (active) age = visual.Opening.Advance(age, TankUltimateLayout.PulseDuration);
             var camera = Camera.main; UpdateTankUltimatePulse(visual, camera, time, age, fade); UpdateTankUltimateBody(visual, avatar, camera, isLocal, active, time, age, fade); UpdateTankTauntMarkers(visual, avatar, camera, time, age, fade, active);
         }
         /// <summary>
@@ -366,23 +366,23 @@ namespace RepoClassMod
         /// age is 0. At `until` it reaches 15, and it stays clamped there
         /// afterwards.
         /// </summary>
-        private static float TankUltimateAge(double until, double now) => Mathf.Clamp(15f - (float)(until - now), 0f, 15f);
+        private static float TankUltimateAge(double until, double now) => Mathf.Clamp(TankUltimateLayout.Duration - (float)(until - now), 0f, TankUltimateLayout.Duration);
         private void UpdateTankUltimatePulse(TankUltimateVisual visual, Camera camera, float time, float age, float fade)
         {
             if (!visual.Pulse) return;
             // The pulse is removed at the same age at which the belt and orbits unlock
             // (`unlockAge` in the body update), so one hands over to the other.
-            if (age >= .92f) { ClearTankUltimatePulse(visual); return; }
+            if (age >= TankUltimateLayout.PulseDuration) { ClearTankUltimatePulse(visual); return; }
             float floor = Mathf.SmoothStep(0f, 1f, age / 0.14f), chest = Mathf.SmoothStep(0f, 1f, (age - 0.035f) / 0.24f);
             // Cubic ease-out over 0.52. At age 0.26 the ring has reached 87.5% of its final
             // radius.
             float grow = 1f - Mathf.Pow(1f - Mathf.Clamp01(age / 0.52f), 3f), fadeOut = 1f - Mathf.SmoothStep(0f, 1f, (age - 0.29f) / 0.63f);
-            float radius = Mathf.Lerp(0.16f, 1.1f, grow), alpha = floor * fade * fadeOut;
+            float radius = Mathf.Lerp(0.16f, TankUltimateLayout.PulseFullScale, grow), alpha = floor * fade * fadeOut;
             visual.Floor.localScale = new Vector3(radius, 1f, radius);
             visual.Pillars.localScale = new Vector3(radius, Mathf.Lerp(0.07f, 1f, chest), radius);
             visual.Air.localScale = new Vector3(radius, 1f, radius);
-            visual.Air.localPosition = Vector3.up * (1.18f * Mathf.Lerp(0.24f, 1f, chest));
-            visual.Air.localRotation = Quaternion.Euler(6.5f, age * 6f, 0f);
+            visual.Air.localPosition = Vector3.up * (TankUltimateLayout.UpperHeight * Mathf.Lerp(0.24f, 1f, chest));
+            visual.Air.localRotation = Quaternion.Euler(TankUltimateLayout.UpperTilt, age * TankUltimateLayout.UpperYaw, 0f);
             visual.AirDetail.localRotation = Quaternion.Euler(0f, age * 83f, 0f);
             float colorPhase = age * 4.1f;
             foreach (var flow in visual.Energy) { flow.Update(colorPhase); TintRune(flow.Renderer, Color.white, alpha); }
@@ -417,7 +417,7 @@ namespace RepoClassMod
             var visual = new TankUltimateVisual(until, age);
             CreateTankUltimateBody(visual, additive, isLocal);
             // A late start past the pulse window builds only the body effect.
-            if (age >= .92f) return visual;
+            if (age >= TankUltimateLayout.PulseDuration) return visual;
             visual.Pulse = TankVisualNode(visual.Root.transform, "Tank ultimate activation pulse");
             visual.Pulse.position = floor;
             visual.Floor = TankVisualNode(visual.Pulse, "Ground rings");
@@ -434,7 +434,7 @@ namespace RepoClassMod
             {
                 // Glints at 1.18 or higher hang under `Air`, which rests at 1.18 once the chest
                 // ramp completes, so that height is subtracted.
-                bool high = glint.Height >= 1.18f; var parent = high ? visual.Air : visual.Floor;
+                bool high = glint.Height >= TankUltimateLayout.UpperHeight; var parent = high ? visual.Air : visual.Floor;
                 var swell = NewRunePlane(parent, star, "Blue star glow"); var core = NewRunePlane(parent, star, "White star core");
                 swell.transform.localPosition = core.transform.localPosition = UltimatePolar(glint.Angle, glint.Radius, high ? glint.Height - 1.18f : glint.Height);
                 visual.Stars.Add(new ValueTuple<TankUltimateLayout.Glint, MeshRenderer, MeshRenderer>(glint, swell, core));
