@@ -207,9 +207,9 @@ namespace RepoClassMod
                 // supported; callers then show no barrier.
                 if (!additive || !alpha || !additive.isSupported || !alpha.isSupported) return false;
 
-                (Color32[] main, Color32[] core) = SupportHexGrid(256, 448);
-                barrierTexture = NewBarrierTexture(256, 448, core);
-                barrierCoreTexture = NewBarrierTexture(256, 448, main);
+                (Color32[] lattice, Color32[] emission) = SupportHexGrid(256, 448);
+                barrierTexture = NewBarrierTexture(256, 448, emission);
+                barrierCoreTexture = NewBarrierTexture(256, 448, lattice);
                 barrierCoreTexture.mipMapBias = -0.46f;
                 // Queues 3000 to 3002 draw the film first, the lattice over it, and the additive
                 // emission last.
